@@ -1,0 +1,47 @@
+// Stand-in for the game's vehicle (the Cruiser) and its interact triggers: fields that hold the handling values, parts, clips and audio sources the plugin copies; nothing drives.
+using System.Runtime.CompilerServices;
+using Unity.Netcode;
+using UnityEngine;
+
+public class VehicleController : NetworkBehaviour
+{
+    public bool carDestroyed;
+    public Rigidbody mainRigidbody;
+    public float EngineTorque, carAcceleration, idleSpeed, steeringWheelTurnSpeed, stability, speed, turboBoostForce, turboBoostUpwardForce, jumpForce, carReactToPlayerHitMultiplier = 1000f, radioSignalTurbulence = 1f;
+    public WheelCollider FrontLeftWheel, FrontRightWheel, BackLeftWheel, BackRightWheel;
+    public AudioSource engineAudio1, engineAudio2, rollingAudio, tireAudio, hornAudio, radioAudio, radioInterference, extremeStressAudio;
+    public AudioClip engineRun, engineRun2, engineRev, engineStartSuccessful, headlightsToggleSFX, jumpInCarSFX, removeKey, twistKey, sitDown;
+    public AudioClip[] gearStickAudios, radioClips, minCollisions, medCollisions, maxCollisions, obstacleCollisions;
+    public GameObject headlightsContainer, startKeyIgnitionTrigger, removeKeyIgnitionTrigger;
+    public Material windshieldBrokenMat;
+    public Animator steeringWheelAnimator, gearStickAnimator;
+    public InteractTrigger driverSeatTrigger, passengerSeatTrigger, driverSideDoorTrigger;
+    public AnimatedObjectTrigger driverSideDoor;
+    private bool radioOn;
+    private string[] carTooltips = { "Gas pedal: [W]", "Brake: [S]", "Boost: [Space]" };
+    private int exitCarLayerMask = 0x901;
+    private float chanceToStartIgnition = 20f;
+    private AudioClip carHoodOpenSFX, carHoodCloseSFX;
+    private Transform ignitionNotTurnedPosition, ignitionTurnedPosition;
+    private MeshRenderer keyObject;
+    private Vector3 positionOffset, rotationOffset;
+}
+public class InteractTrigger : MonoBehaviour
+{
+    public string hoverTip, disabledHoverTip, animationString, stopAnimationString;
+    public Sprite hoverIcon;
+    public Transform playerPositionNode;
+    public bool stopAnimationManually, clampLooking, setVehicleAnimation, hidePlayerItem, holdInteraction, interactable = true;
+    public float minVerticalClamp, maxVerticalClamp, horizontalClamp, timeToHold;
+}
+// A two-state switch (door, lever): boolValue flips, and SetInitialState applies initialBoolState.
+public class AnimatedObjectTrigger : MonoBehaviour
+{
+    public Animator triggerAnimator;
+    public string animationString;
+    public bool boolValue, initialBoolState, setInitialState;
+    public AudioSource thisAudioSource;
+    public AudioClip[] boolTrueAudios = new AudioClip[0], boolFalseAudios = new AudioClip[0], secondaryAudios = new AudioClip[0];
+    public void SetInitialState() { boolValue = initialBoolState; if (triggerAnimator != null && !string.IsNullOrEmpty(animationString)) triggerAnimator.SetBool(animationString, boolValue); }
+    public void TriggerAnimation(GameNetcodeStuff.PlayerControllerB playerWhoTriggered) { boolValue = !boolValue; if (triggerAnimator != null && !string.IsNullOrEmpty(animationString)) triggerAnimator.SetBool(animationString, boolValue); }
+}
