@@ -411,7 +411,7 @@ namespace ELNEVEX.MilitaryTruck
             catch (Exception e) { Plugin.Log.LogWarning("Dropship animation: " + e.Message); }
 
             Transform pt = ship.deliverVehiclePoint;
-            TruckController.SpawnOrMove(pt.position, pt.rotation, log: true);
+            TruckController.SpawnOrMove(pt.position, pt.rotation, send: true);
             TruckController.Current?.HangUnder(ship);
             Plugin.Log.LogInfo("HMMWV is coming down under the dropship.");
             // Returning false skips the game's own vehicle delivery for this order.
@@ -492,7 +492,7 @@ namespace ELNEVEX.MilitaryTruck
                 pos = hit.point;
 
             // The HMMWV starts 30 units above the ground for the drop.
-            TruckController.SpawnOrMove(pos + Vector3.up * 30f, rot, log: true);
+            TruckController.SpawnOrMove(pos + Vector3.up * 30f, rot, send: true);
             TruckController.Current?.StartDrop();
             Plugin.Log.LogInfo($"HMMWV dropped at {pos}.");
         }
@@ -748,7 +748,7 @@ namespace ELNEVEX.MilitaryTruck
                 // The magnet is turned on first, then the HMMWV is placed at the saved local pose
                 // turned into world space, then attached using the same local pose.
                 TruckController.MagnetOnQuiet();
-                TruckController.SpawnOrMove(sor.magnetPoint.TransformPoint(pos), sor.magnetPoint.rotation * rot, log: false);
+                TruckController.SpawnOrMove(sor.magnetPoint.TransformPoint(pos), sor.magnetPoint.rotation * rot, send: false);
                 TruckController.Current?.AttachToMagnetNow(pos, rot);
                 if (TruckController.Current != null && TruckController.Current.MagnetAttached)
                 {

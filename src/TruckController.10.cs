@@ -403,7 +403,7 @@ namespace ELNEVEX.MilitaryTruck{ internal partial class TruckController : MonoBe
         // The host acts directly. A client sends kind 0 with the presser's id, or 0 when there is
         // no player.
         if(TruckNet.IsServer)SendCargoHomeHost(p!=null?p.playerClientId:0);
-        else TruckNet.Send(TruckNet.Msg.SendCargoHome,w=>{w.WriteByte(0);w.WriteULong(p!=null?p.playerClientId:0);},true);
+        else TruckNet.Send(TruckNet.Msg.SendCargoHome,(ref FastBufferWriter w)=>{w.WriteByte(0);w.WriteValueSafe(p!=null?p.playerClientId:0);},true);
     }
     private void SendCargoHomeHost(ulong who)
     {
@@ -423,7 +423,7 @@ namespace ELNEVEX.MilitaryTruck{ internal partial class TruckController : MonoBe
         // positions and random yaws. The message is kind 1, the presser, a count, and then id,
         // position and yaw for each spot.
         ApplyHome(spots,who);
-        if(TruckNet.Online)TruckNet.Send(TruckNet.Msg.SendCargoHome,w=>{w.WriteByte(1);w.WriteULong(who);w.WriteInt(spots.Count);foreach(HomeSpot s in spots){w.WriteULong(s.Id);w.WriteVector3(s.Pos);w.WriteFloat(s.Yaw);}},true);
+        if(TruckNet.Online)TruckNet.Send(TruckNet.Msg.SendCargoHome,(ref FastBufferWriter w)=>{w.WriteByte(1);w.WriteValueSafe(who);w.WriteValueSafe(spots.Count);foreach(HomeSpot s in spots){w.WriteValueSafe(s.Id);w.WriteValueSafe(s.Pos);w.WriteValueSafe(s.Yaw);}},true);
         Plugin.Log.LogInfo($"Sent {spots.Count} item(s) from the HMMWV to the ship.");
     }
     internal void NetSendCargoHome(ref FastBufferReader r)

@@ -531,7 +531,7 @@ namespace ELNEVEX.MilitaryTruck
             _magnetPulledAt = Time.time;
             _autoOffEaten = true;
             if (send && TruckNet.Online)
-                TruckNet.Send(TruckNet.Msg.MagnetPulled, w => { }, true, ulong.MaxValue);
+                TruckNet.Send(TruckNet.Msg.MagnetPulled, null, true, ulong.MaxValue);
         }
 
         // Re-arms the round-start auto-off when the ship lands.
@@ -655,7 +655,7 @@ namespace ELNEVEX.MilitaryTruck
                 _wtTalking = want;
                 SetIntercom(lp.playerClientId, want);
                 if (TruckNet.Online)
-                    TruckNet.Send(TruckNet.Msg.Intercom, w => w.B(want),
+                    TruckNet.Send(TruckNet.Msg.Intercom, (ref FastBufferWriter w) => { w.WriteValueSafe(lp.playerClientId); w.WriteValueSafe(want); },
                         true, ulong.MaxValue);
             }
             foreach (PlayerControllerB p in StartOfRound.Instance.allPlayerScripts)

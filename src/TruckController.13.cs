@@ -404,7 +404,7 @@ namespace ELNEVEX.MilitaryTruck
 
         enum Gear { Park, Drive, Reverse }
 
-        internal enum EngineSwitch { Stop, Run, Start }
+        internal enum EngineSwitch { Stop, Off = Stop, Run, Start }
 
         internal struct Target
         {

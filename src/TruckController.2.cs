@@ -11,6 +11,7 @@ using GameNetcodeStuff;
 using HarmonyLib;
 using System;
 using System.Collections.Generic;
+using Unity.Netcode;
 using UnityEngine;
 
 namespace ELNEVEX.MilitaryTruck;
@@ -65,7 +66,7 @@ internal partial class TruckController : MonoBehaviour
             _rb.AddForceAtPosition((away * 0.75f + Vector3.up * 0.6f) * m * mul * UnityEngine.Random.Range(0.8f, 1.2f), ap, ForceMode.Impulse);
             // mul 1 gives crash set 0 at volume 0.45, and a giant's 1.4 gives set 1 at volume
             // 0.63; the clamp keeps volume between 0.4 and 1.
-            PlayCrash(mul > 1.2f ? 1 : 0, -1, Mathf.Clamp(0.45f * mul, 0.4f, 1f), net: true);
+            PlayCrash(mul > 1.2f ? 1 : 0, -1, Mathf.Clamp(0.45f * mul, 0.4f, 1f), send: true);
         }
     }
 
@@ -235,7 +236,7 @@ internal partial class TruckController
     {
         // The message is sent before the local checks, so other clients hear of the crash even
         // when the local player is not in the truck.
-        if (send) TruckNet.Send(TruckNet.Msg.CrashHurt, w => w.F(speed));
+        if (send) TruckNet.Send(TruckNet.Msg.CrashHurt, (ref FastBufferWriter w) => w.WriteValueSafe(speed), true);
         var p = TruckDebugSpawner.LocalPlayer;
         if (p == null || p.isPlayerDead) return;
         int dmg;
@@ -476,7 +477,7 @@ internal partial class TruckController
         // real steps.
         if (!force && q == _sentSig) return;
         _sentSig = q;
-        TruckNet.Send(TruckNet.Msg.RadioSignal, w => w.I4(q));
+        TruckNet.Send(TruckNet.Msg.RadioSignal, (ref FastBufferWriter w) => w.WriteValueSafe(q), true);
     }
 
     private void UpdateRadio()

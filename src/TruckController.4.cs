@@ -27,7 +27,7 @@ namespace ELNEVEX.MilitaryTruck
         /// stays disabled until UpdateTracers positions it.
         /// </summary>
         Tracer GetTracer(){
-            foreach(var tr in _tracers) if(!tr.On) return tr;
+            foreach(var t in _tracers) if(!t.On) return t;
             // The points are in world space (useWorldSpace below), so moving the truck does not
             // drag tracers that are already flying.
             var go=new GameObject("GJ_Tracer"); go.transform.SetParent(transform,false);
@@ -552,7 +552,7 @@ _recoil = Mathf.MoveTowards(_recoil, 0f, dt * 12f);
             // side.
             int pid=(int)p.playerClientId;
             if(g.IsOwner) GiantShot(g, pid);
-            else TruckNet.Send(TruckNet.Msg.Aggro, new TruckNet.Writer(w => w.U(id).B(pid)), true);
+            else TruckNet.Send(TruckNet.Msg.Aggro, (ref FastBufferWriter w) => { w.WriteValueSafe(id); w.WriteValueSafe(pid); }, true);
         }
 
         /// <summary>

@@ -12,6 +12,7 @@ using BepInEx.Logging;
 using GameNetcodeStuff;
 using HarmonyLib;
 using Newtonsoft.Json;
+using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.Rendering;
@@ -132,7 +133,7 @@ namespace ELNEVEX.MilitaryTruck
                     // event, and DoFlash runs here because the sender does not wait for its own
                     // message. This case returns before the shared panel sound and send.
                     SetAlarm(false, false);
-                    TruckNet.Send(TruckNet.Msg.Flash);
+                    TruckNet.Send(TruckNet.Msg.Flash, null, true);
                     DoFlash();
                     return;
                 case 10: SearchlightOn = !SearchlightOn; break;
@@ -280,7 +281,7 @@ namespace ELNEVEX.MilitaryTruck
                 _alarmAudio.Stop();
                 _flashLeverUntil = 0f;
             }
-            if (send) TruckNet.Send(TruckNet.Msg.FlashAlarm, w => w.WriteValueSafe(on));
+            if (send) TruckNet.Send(TruckNet.Msg.FlashAlarm, (ref FastBufferWriter w) => w.WriteValueSafe(on), true);
         }
 
         /// <summary>

@@ -44,6 +44,10 @@ namespace ELNEVEX.MilitaryTruck
             FlashAlarm = 25,
             Aggro = 26,
             Hop = 27,
+            RadioSignal = 28,
+            Intercom = 29,
+            MagnetPulled = 30,
+            SendCargoHome = 31,
         }
 
         internal delegate void Writer(ref FastBufferWriter w);
@@ -352,6 +356,21 @@ namespace ELNEVEX.MilitaryTruck
                 case Msg.CrashHurt:
                     r.ReadValueSafe(out float hurt);
                     truck.HurtOccupants(hurt, false);
+                    return;
+                case Msg.RadioSignal:
+                    r.ReadValueSafe(out int signal);
+                    truck.NetRadioSignal(signal);
+                    return;
+                case Msg.Intercom:
+                    r.ReadValueSafe(out ulong intercomWho);
+                    r.ReadValueSafe(out bool intercomOn);
+                    truck.NetIntercom(intercomWho, intercomOn);
+                    return;
+                case Msg.MagnetPulled:
+                    truck.MagnetPulledByPlayer(false);
+                    return;
+                case Msg.SendCargoHome:
+                    truck.NetSendCargoHome(ref r);
                     return;
                 default:
                     return;

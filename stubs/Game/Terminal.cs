@@ -1,6 +1,7 @@
 // Stand-in for the game's terminal: keywords and nodes, a typed sentence parsed into a node, nodes loaded onto the screen text, and vehicle purchases paid from the group credits.
 using System;
 using System.Runtime.CompilerServices;
+using TMPro;
 using Unity.Netcode;
 using UnityEngine;
 
@@ -56,8 +57,10 @@ public class Terminal : NetworkBehaviour
     public int lastSyncedClip = -1;
 
     // The screen text as the player sees it; a typed edit goes through TextChanged.
-    public void TypeText(string s) { screenTextValue += s; TextChanged(screenTextValue); }
-    public string screenTextValue = "";
+    public TMP_InputField screenText;
+    public AudioSource terminalAudio;
+    public AudioClip[] syncedAudios = new AudioClip[0];
+    public void TypeText(string s) { screenText.text += s; TextChanged(screenText.text); }
 
     public void TextChanged(string newText)
     {
@@ -66,7 +69,7 @@ public class Terminal : NetworkBehaviour
         if (textAdded < 0) { SetScreen(currentText); textAdded = 0; return; }
         currentText = newText;
     }
-    void SetScreen(string s) { modifyingText = true; screenTextValue = s; modifyingText = false; }
+    void SetScreen(string s) { modifyingText = true; screenText.text = s; modifyingText = false; }
 
     public void OnSubmit()
     {

@@ -58,6 +58,9 @@ namespace UnityEngine
         public float minDistance { get; set; } = 1f;
         public float maxDistance { get; set; } = 500f;
         public AudioRolloffMode rolloffMode { get; set; }
+        private readonly System.Collections.Generic.Dictionary<AudioSourceCurveType, AnimationCurve> _curves = new System.Collections.Generic.Dictionary<AudioSourceCurveType, AnimationCurve>();
+        public void SetCustomCurve(AudioSourceCurveType type, AnimationCurve curve) => _curves[type] = curve;
+        public AnimationCurve GetCustomCurve(AudioSourceCurveType type) => _curves.TryGetValue(type, out AnimationCurve c) ? c : null;
         public bool bypassEffects { get; set; }
         public bool bypassListenerEffects { get; set; }
         public AudioMixerGroup outputAudioMixerGroup { get; set; }

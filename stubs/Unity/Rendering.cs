@@ -101,6 +101,7 @@ namespace UnityEngine
         private Vector3[] _p = new Vector3[0];
         public bool useWorldSpace { get; set; } = true;
         public int numCapVertices { get; set; }
+        public AnimationCurve widthCurve { get; set; }
         public int positionCount { get => _p.Length; set => Array.Resize(ref _p, Math.Max(0, value)); }
         public void SetPosition(int i, Vector3 p) => _p[i] = p;
         public Vector3 GetPosition(int i) => _p[i];
