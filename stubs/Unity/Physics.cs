@@ -322,7 +322,8 @@ namespace UnityEngine
             var ray = new Ray(o, dir);
             foreach (Collider c in All(mask, q))
             {
-                if (c == self || (own != null && c.attachedRigidbody == own)) continue;
+                // A caster's own collider, its body's colliders and colliders ignored against it are not hit.
+                if (c == self || (own != null && c.attachedRigidbody == own) || (self != null && Ignored.Contains(Key(self, c)))) continue;
                 Bounds b = c.bounds;
                 if (b.Contains(o) || !b.IntersectRay(ray, out float d) || d > max) continue;
                 Vector3 p = ray.GetPoint(d), n = Vector3.zero, rel = p - b.center;
