@@ -1,0 +1,52 @@
+using ELNEVEX.MilitaryTruck;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using Xunit;
+
+public class DrivingTests
+{
+    [Fact]
+    public void MoveSteersShiftsAndDrivesTheWheelsParkHoldsAndJumpHops()
+    {
+        var s = new TruckScene();
+        bool auto = Plugin.AutoGearbox.Value;
+        Plugin.AutoGearbox.Value = true; // pedal shifting: the pedal picks Drive or Reverse
+        try
+        {
+            TruckController t = s.Truck;
+            s.Call("EnterSeat", s.Player, 0);
+            FrameLoop.Step(30);
+            Assert.Same(s.Player, t.Driver);
+            WheelCollider[] wheels = t.GetComponentsInChildren<WheelCollider>();
+
+            // Engine off: the park hold keeps the truck still whatever the pedal says.
+            s.SetMove(new Vector2(0f, -1f));
+            FrameLoop.Step(50);
+            Assert.All(wheels, w => Assert.True(w.brakeTorque >= 1e6f));
+            Assert.True(t.GetComponent<Rigidbody>().velocity.magnitude < 0.5f);
+
+            // Engine on (key to RUN, wait out the WAIT lamp, START), then full right and forward.
+            s.SetMove(Vector2.zero);
+            s.Call("OnEngineSwitch");
+            FrameLoop.StepUntil(() => !t.WaitLampOn, 300);
+            s.Call("OnEngineSwitch");
+            Assert.True(t.EngineOn);
+            s.SetMove(new Vector2(1f, 1f));
+            FrameLoop.Step(10);
+            Assert.Equal("D", t.GearName);
+            Assert.True(wheels[0].steerAngle > 0f);
+            Assert.Contains(wheels, w => w.motorTorque > 0f && w.brakeTorque == 0f);
+            Vector3 start = t.transform.position;
+            FrameLoop.Step(100);
+            Assert.True(Vector3.Distance(start, t.transform.position) > 1f);
+
+            // Jump starts a hop: the truck rises.
+            s.SetMove(Vector2.zero);
+            float y = t.transform.position.y;
+            InputSystem.actions.FindAction("Jump").Button.Press();
+            FrameLoop.Step(20);
+            Assert.True(t.transform.position.y > y + 0.2f);
+        }
+        finally { s.Dispose(); Plugin.AutoGearbox.Value = auto; }
+    }
+}
