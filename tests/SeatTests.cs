@@ -1,6 +1,7 @@
 using System.Reflection;
 using ELNEVEX.MilitaryTruck;
 using GameNetcodeStuff;
+using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
@@ -12,6 +13,7 @@ internal sealed class TruckScene
 {
     internal TruckController Truck;
     internal PlayerControllerB Player;
+    internal StartOfRound Round;
     private GameObject _ground, _gnm;
 
     internal TruckScene()
@@ -30,6 +32,10 @@ internal sealed class TruckScene
         Player.gameplayCamera.transform.SetParent(Player.transform, false);
         Player.gameplayCamera.transform.localPosition = new Vector3(0f, 1.6f, 0f);
         gnm.localPlayerController = Player;
+        // Landed on a moon: a truck that sees the ship phase begin without it is left behind.
+        Round = new GameObject("StartOfRound").AddComponent<StartOfRound>();
+        Round.inShipPhase = false;
+        Round.shipHasLanded = true;
         Truck = TruckController.Create(new Vector3(0f, 1f, 0f), Quaternion.identity);
         TruckController.Current = Truck;
         FrameLoop.Step(60);
@@ -47,6 +53,7 @@ internal sealed class TruckScene
         if (Truck != null) Object.Destroy(Truck.gameObject);
         Object.Destroy(Player.gameObject);
         Object.Destroy(_ground);
+        Object.Destroy(Round.gameObject);
         if (_gnm != null) Object.Destroy(_gnm);
         FrameLoop.Step();
         TruckController.Current = null;
@@ -110,5 +117,64 @@ public class SeatTests
             Assert.InRange(p.transform.position.x - before.x, 4.5f, 5.5f);
         }
         finally { s.Dispose(); }
+    }
+
+    [Fact]
+    public void HoldingTheSendHomeButtonMovesCollectedScrapToTheShipFloor()
+    {
+        NetworkManager.CreatePeer("host").StartHost();
+        var s = new TruckScene();
+        var item = GameObject.CreatePrimitive(PrimitiveType.Cube);
+        try
+        {
+            TruckController t = s.Truck;
+            // A scrap item lying in the bed is collected.
+            item.AddComponent<NetworkObject>().Spawn();
+            GrabbableObject scrap = item.AddComponent<GrabbableObject>();
+            scrap.itemProperties = ScriptableObject.CreateInstance<Item>();
+            scrap.itemProperties.isScrap = true;
+            scrap.hasHitGround = true;
+            item.transform.position = t.transform.TransformPoint(new Vector3(0f, 1.9f, -1.4f));
+            FrameLoop.Step(20);
+            Assert.True(t.Carries(scrap));
+
+            // The ship's magnet takes the truck.
+            var elevator = new GameObject("Elevator").transform;
+            elevator.position = new Vector3(0f, 0.5f, -12f);
+            s.Round.elevatorTransform = elevator;
+            s.Round.magnetPoint = new GameObject("Magnet").transform;
+            s.Round.magnetPoint.position = t.transform.position + Vector3.up * 4f;
+            s.Round.magnetOn = true;
+            FrameLoop.Step(200);
+            Assert.True(t.MagnetAttached);
+
+            // Aim at the send-home button from behind the truck and hold Interact for a second.
+            Transform button = t.transform.Find("GJ_SendHomeButton");
+            Vector3 eye = button.position - t.transform.forward * 1.5f;
+            s.Player.transform.position = eye - Vector3.up * 1.6f;
+            s.Player.gameplayCamera.transform.rotation = Quaternion.LookRotation(t.transform.forward);
+            FrameLoop.Step();
+            Assert.Equal(TruckController.TargetKind.SendHome, t.CurrentTarget.Kind);
+            InputAction interact = InputSystem.actions.FindAction("Interact");
+            interact.Button.Press();
+            FrameLoop.Step(60);
+            interact.Button.Release();
+            FrameLoop.Step();
+            Assert.False(t.Carries(scrap));
+            Assert.Same(elevator, item.transform.parent);
+            Assert.True(scrap.isInShipRoom && scrap.isInElevator);
+            Assert.InRange(item.transform.position.y, -0.1f, 0.6f);
+            Object.Destroy(elevator.gameObject);
+            Object.Destroy(s.Round.magnetPoint.gameObject);
+        }
+        finally
+        {
+            InputSystem.actions.FindAction("Interact").Button.Release();
+            s.Dispose();
+            Object.Destroy(item);
+            FrameLoop.Step();
+            NetworkManager.ResetAll();
+            FrameLoop.Step(); // the plugin sees the session end now, not in the next test
+        }
     }
 }
