@@ -206,6 +206,8 @@ namespace ELNEVEX.MilitaryTruck
                     Consider(TargetKind.Lights, 0, _lightSwitch, Vector3.zero, new Vector3(0.07f, 0.07f, 0.07f));
                 if (mine.IsDriver && _parkBrake != null)
                     Consider(TargetKind.ParkBrake, 0, _parkBrake, new Vector3(0f, 0f, -0.04f), new Vector3(0.07f, 0.05f, 0.08f));
+                if (mine.IsDriver && _transferLever != null)
+                    Consider(TargetKind.Transfer, 0, _transferLever, new Vector3(0f, 0.17f, 0f), new Vector3(0.06f, 0.07f, 0.06f));
                 if (mine.IsDriver && _wiperKnob != null)
                     Consider(TargetKind.Wipers, 0, _wiperKnob, Vector3.zero, new Vector3(0.05f, 0.05f, 0.05f));
                 if (mine.IsDriver && _steeringWheel != null)

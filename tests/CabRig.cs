@@ -29,15 +29,34 @@ internal sealed class CabRig : IDisposable
     internal readonly PlayerControllerB Player;
     internal readonly Camera Cam;
     private readonly string _glb;
-    private readonly GameObject _net;
+    private readonly GameObject _net, _ground;
 
-    internal CabRig()
+    internal readonly VehicleController Cruiser;
+
+    /// <param name="cruiser">Puts the game's own vehicle in the scene first: the truck takes its sounds and headlights.</param>
+    internal CabRig(bool cruiser = false)
     {
         Host.Load();
         FrameLoop.ThrowScriptExceptions = true;
+        if (cruiser)
+        {
+            Cruiser = new GameObject("Cruiser").AddComponent<VehicleController>();
+            Cruiser.headlightsToggleSFX = AudioClip.Create("headlights", 4410, 1, 44100, false);
+            Cruiser.twistKey = AudioClip.Create("twist", 4410, 1, 44100, false);
+            Cruiser.gearStickAudios = new[] { AudioClip.Create("gear", 4410, 1, 44100, false) };
+            Cruiser.hornAudio = Cruiser.gameObject.AddComponent<AudioSource>();
+            Cruiser.hornAudio.clip = AudioClip.Create("horn", 44100, 1, 44100, false);
+            Cruiser.headlightsContainer = new GameObject("Headlights");
+            Cruiser.headlightsContainer.transform.SetParent(Cruiser.transform, false);
+            Light beam = Cruiser.headlightsContainer.AddComponent<Light>();
+            beam.intensity = 100f;
+        }
         _glb = Path.Combine(Path.GetDirectoryName(Plugin.Instance.Info.Location), "GJ_MilitaryTruck_ROK.glb");
         File.WriteAllBytes(_glb, Glb());
         ResetModelCache();
+        _ground = new GameObject("Ground");
+        _ground.AddComponent<BoxCollider>().size = new Vector3(200f, 1f, 200f);
+        _ground.transform.position = new Vector3(0f, -0.5f, 0f);
         _net = new GameObject("GameNetworkManager");
         GameNetworkManager gnm = _net.AddComponent<GameNetworkManager>();
         GameObject pg = new GameObject("Player");
@@ -46,6 +65,7 @@ internal sealed class CabRig : IDisposable
         Player.isPlayerControlled = true;
         Player.cursorTip = pg.AddComponent<TextMeshProUGUI>();
         Player.cursorIcon = pg.AddComponent<Image>();
+        Player.movementAudio = pg.AddComponent<AudioSource>();
         Cam = new GameObject("PlayerCamera").AddComponent<Camera>();
         Player.gameplayCamera = Cam;
         gnm.localPlayerController = Player;
@@ -65,14 +85,29 @@ internal sealed class CabRig : IDisposable
         FrameLoop.Step();
     }
 
-    /// <summary>Aims at a part from 0.4 model units behind it (truck-forward direction).</summary>
-    internal void AimAtPart(string name)
+    /// <summary>Aims at a point of a part (its own units) from 0.4 model units behind it (truck-forward direction).</summary>
+    internal void AimAtPart(string name, Vector3 local = default)
     {
-        Vector3 at = Part("Model").InverseTransformPoint(Part(name).position);
+        Vector3 at = Part("Model").InverseTransformPoint(Part(name).TransformPoint(local));
         Aim(at - new Vector3(0f, 0f, 0.4f), at);
     }
 
     internal string Tip => Player.cursorTip.text;
+
+    /// <summary>From outside: opens the driver's door and gets in through it.</summary>
+    internal void BoardDriver()
+    {
+        Aim(new Vector3(-2.5f, 0.9f, 0.35f), new Vector3(-1f, 0.9f, 0.35f));
+        Click();
+        Aim(new Vector3(-1.5f, 0.9f, -0.07f), new Vector3(-0.64f, 0.9f, -0.07f));
+        Click();
+        FrameLoop.Step(120);
+    }
+
+    /// <summary>How many times the clip was played as a one-shot by the truck or the player.</summary>
+    internal int Played(AudioClip clip) =>
+        Truck.GetComponentsInChildren<AudioSource>(true).Concat(Player.GetComponents<AudioSource>())
+            .Sum(a => a.PlayedOneShots.Count(o => o.clip == clip));
 
     internal static InputAction Interact => InputSystem.actions.FindAction("Interact");
 
@@ -87,9 +122,14 @@ internal sealed class CabRig : IDisposable
         UnityEngine.Object.Destroy(Player.gameObject);
         UnityEngine.Object.Destroy(Cam.gameObject);
         UnityEngine.Object.Destroy(_net);
+        UnityEngine.Object.Destroy(_ground);
+        if (Cruiser != null) UnityEngine.Object.Destroy(Cruiser.gameObject);
         FrameLoop.Step();
         File.Delete(_glb);
         ResetModelCache();
+        // The game's vehicle values are kept once found; that vehicle is gone now.
+        if (Cruiser != null) typeof(Plugin).Assembly.GetType("ELNEVEX.MilitaryTruck.CruiserTuning")
+            .GetField("_cached", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
     }
 
     // The model is read once per process; other tests build trucks without it.
