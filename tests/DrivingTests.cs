@@ -8,7 +8,7 @@ public class DrivingTests
     [Fact]
     public void MoveSteersShiftsAndDrivesTheWheelsParkHoldsAndJumpHops()
     {
-        var s = new TruckScene();
+        var s = new PlayerTruckScene();
         bool auto = Plugin.AutoGearbox.Value;
         Plugin.AutoGearbox.Value = true; // pedal shifting: the pedal picks Drive or Reverse
         try

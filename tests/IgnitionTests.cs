@@ -7,7 +7,7 @@ public class IgnitionTests
     [Fact]
     public void KeyRunsWaitCrankStartAndStopEnemiesHearItAndOverRevvingInParkExplodes()
     {
-        var s = new TruckScene();
+        var s = new PlayerTruckScene();
         var rm = new GameObject("RoundManager").AddComponent<RoundManager>();
         var enemyGo = new GameObject("Enemy");
         enemyGo.transform.position = new Vector3(3f, 0.5f, 0f);

@@ -9,14 +9,15 @@ using Xunit;
 // A local player on the ground beside a truck the plugin built. The placeholder truck (no .glb beside the plugin
 // in tests) has no door or key parts, so there is nothing to aim Interact at: the press's own targets
 // (EnterSeat, OnEngineSwitch) are called the way OnInteractPressed calls them.
-internal sealed class TruckScene
+internal sealed class PlayerTruckScene
 {
     internal TruckController Truck;
     internal PlayerControllerB Player;
     internal StartOfRound Round;
     private GameObject _ground, _gnm;
+    private GameNetworkManager _net;
 
-    internal TruckScene()
+    internal PlayerTruckScene()
     {
         Host.Load();
         FrameLoop.ThrowScriptExceptions = true;
@@ -32,12 +33,13 @@ internal sealed class TruckScene
         Player.gameplayCamera.transform.SetParent(Player.transform, false);
         Player.gameplayCamera.transform.localPosition = new Vector3(0f, 1.6f, 0f);
         gnm.localPlayerController = Player;
+        _net = gnm;
         // Landed on a moon: a truck that sees the ship phase begin without it is left behind.
         Round = new GameObject("StartOfRound").AddComponent<StartOfRound>();
         Round.inShipPhase = false;
         Round.shipHasLanded = true;
         Truck = TruckController.Create(new Vector3(0f, 1f, 0f), Quaternion.identity);
-        TruckController.Current = Truck;
+        TruckController.Current = Truck; // as SpawnOrMove records it: the spawner's hover/interact pass runs on it
         FrameLoop.Step(60);
     }
 
@@ -54,6 +56,7 @@ internal sealed class TruckScene
         Object.Destroy(Player.gameObject);
         Object.Destroy(_ground);
         Object.Destroy(Round.gameObject);
+        _net.localPlayerController = null;
         if (_gnm != null) Object.Destroy(_gnm);
         FrameLoop.Step();
         TruckController.Current = null;
@@ -65,7 +68,7 @@ public class SeatTests
     [Fact]
     public void SeatsTakeAndReleaseThePlayerDeathForcesAnExitAndTheBedCarriesAWalker()
     {
-        var s = new TruckScene();
+        var s = new PlayerTruckScene();
         try
         {
             TruckController t = s.Truck;
@@ -123,7 +126,7 @@ public class SeatTests
     public void HoldingTheSendHomeButtonMovesCollectedScrapToTheShipFloor()
     {
         NetworkManager.CreatePeer("host").StartHost();
-        var s = new TruckScene();
+        var s = new PlayerTruckScene();
         var item = GameObject.CreatePrimitive(PrimitiveType.Cube);
         try
         {
