@@ -22,7 +22,8 @@ internal sealed class CabRig : IDisposable
         ("Door_RL", -1.0f, 0.9f, -0.1f), ("Door_RR", 1.0f, 0.9f, -0.1f),
         ("Ctrl_LightSwitch", -0.7f, 1.1f, 0.9f), ("Ctrl_ParkBrake", -0.35f, 0.8f, 0.9f),
         ("Ctrl_WiperKnob", -0.5f, 1.4f, 0.9f), ("Ctrl_SteeringWheel", -0.62f, 1.2f, 1.2f),
-        ("Ctrl_TransferLever", 0.5f, 0.8f, 0.9f), ("Trunk_Lid", 0f, 1.0f, -2.4f),
+        ("Ctrl_TransferLever", -0.9f, 0.8f, 0.9f), ("Trunk_Lid", 0f, 1.0f, -2.4f),
+        ("Ctrl_Ignition", -0.2f, 1.25f, 0.9f), ("Turret_Gun", 0f, 2.0f, -0.3f),
     };
 
     internal readonly TruckController Truck;
@@ -34,7 +35,7 @@ internal sealed class CabRig : IDisposable
     internal readonly VehicleController Cruiser;
 
     /// <param name="cruiser">Puts the game's own vehicle in the scene first: the truck takes its sounds and headlights.</param>
-    internal CabRig(bool cruiser = false)
+    internal CabRig(bool cruiser = false, StartOfRound round = null)
     {
         Host.Load();
         FrameLoop.ThrowScriptExceptions = true;
@@ -67,8 +68,11 @@ internal sealed class CabRig : IDisposable
         Player.cursorIcon = pg.AddComponent<Image>();
         Player.movementAudio = pg.AddComponent<AudioSource>();
         Cam = new GameObject("PlayerCamera").AddComponent<Camera>();
+        Cam.transform.SetParent(pg.transform, false);
+        Cam.transform.localPosition = new Vector3(0f, 1.6f, 0f);
         Player.gameplayCamera = Cam;
         gnm.localPlayerController = Player;
+        if (round != null) round.allPlayerScripts = new[] { Player };
         TruckController.SpawnOrMove(new Vector3(0f, 0.5f, 0f), Quaternion.identity, false);
         Truck = TruckController.Current;
         FrameLoop.Step();
@@ -76,12 +80,16 @@ internal sealed class CabRig : IDisposable
 
     internal Transform Part(string name) => Truck.GetComponentsInChildren<Transform>(true).First(t => t.name == name);
 
-    /// <summary>Puts the camera at a truck-model point and looks along +z (the model's forward) at the given point.</summary>
+    /// <summary>
+    /// Standing: puts the camera at a truck-model point looking at another. Seated, the seat holds the
+    /// camera at its eye point, so the player only turns the head towards the point.
+    /// </summary>
     internal void Aim(Vector3 modelFrom, Vector3 modelAt)
     {
         Transform root = Part("Model");
-        Vector3 from = root.TransformPoint(modelFrom), at = root.TransformPoint(modelAt);
-        Cam.transform.SetPositionAndRotation(from, Quaternion.LookRotation(at - from, Vector3.up));
+        Vector3 at = root.TransformPoint(modelAt);
+        if (!Player.inSpecialInteractAnimation) Cam.transform.position = root.TransformPoint(modelFrom);
+        Cam.transform.rotation = Quaternion.LookRotation(at - Cam.transform.position, Vector3.up);
         FrameLoop.Step();
     }
 
@@ -104,6 +112,15 @@ internal sealed class CabRig : IDisposable
         FrameLoop.Step(120);
     }
 
+    /// <summary>From the driver's seat: turns the key to RUN, waits out the glow plugs and starts.</summary>
+    internal void StartEngine()
+    {
+        AimAtPart("Ctrl_Ignition");
+        Click();
+        FrameLoop.StepUntil(() => !Truck.WaitLampOn, 1000);
+        Click();
+    }
+
     /// <summary>How many times the clip was played as a one-shot by the truck or the player.</summary>
     internal int Played(AudioClip clip) =>
         Truck.GetComponentsInChildren<AudioSource>(true).Concat(Player.GetComponents<AudioSource>())
@@ -120,7 +137,6 @@ internal sealed class CabRig : IDisposable
         Interact.Button.Release();
         UnityEngine.Object.Destroy(Truck.gameObject);
         UnityEngine.Object.Destroy(Player.gameObject);
-        UnityEngine.Object.Destroy(Cam.gameObject);
         UnityEngine.Object.Destroy(_net);
         UnityEngine.Object.Destroy(_ground);
         if (Cruiser != null) UnityEngine.Object.Destroy(Cruiser.gameObject);
