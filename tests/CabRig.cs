@@ -144,7 +144,8 @@ internal sealed class CabRig : IDisposable
         File.Delete(_glb);
         ResetModelCache();
         // The game's vehicle values are kept once found; that vehicle is gone now.
-        if (Cruiser != null) typeof(Plugin).Assembly.GetType("ELNEVEX.MilitaryTruck.CruiserTuning")
+        // (Cruiser is destroyed by now, so Unity's == would call it null: test the reference.)
+        if (!(Cruiser is null)) typeof(Plugin).Assembly.GetType("ELNEVEX.MilitaryTruck.CruiserTuning")
             .GetField("_cached", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
     }
 
