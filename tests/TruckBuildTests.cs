@@ -1,3 +1,4 @@
+using System.Reflection;
 using ELNEVEX.MilitaryTruck;
 using UnityEngine;
 using Xunit;
@@ -15,5 +16,28 @@ public class TruckBuildTests
         Assert.NotEmpty(truck.GetComponentsInChildren<MeshRenderer>(true));
         Object.Destroy(truck.gameObject);
         FrameLoop.Step();
+    }
+
+    [Fact]
+    public void TheModelFileGivesTheMeshesAndTheCruiserPrefabItsWeight()
+    {
+        VehicleController cruiser = new GameObject("Cruiser").AddComponent<VehicleController>();
+        cruiser.gameObject.AddComponent<Rigidbody>().mass = 3000f;
+        try
+        {
+            using var rig = new CabRig();
+            Transform door = rig.Part("Door_FL");
+            Assert.Equal(3, door.GetComponent<MeshFilter>().sharedMesh.vertexCount);
+            Assert.NotEmpty(door.GetComponent<MeshRenderer>().sharedMaterials);
+            Assert.Null(rig.Truck.transform.Find("Model/Body")); // no placeholder cubes beside the model
+            Assert.Equal(3000f * Plugin.MassMultiplier.Value, rig.Truck.GetComponent<Rigidbody>().mass);
+        }
+        finally
+        {
+            Object.Destroy(cruiser.gameObject);
+            FrameLoop.Step();
+            typeof(Plugin).Assembly.GetType("ELNEVEX.MilitaryTruck.CruiserTuning")
+                .GetField("_cached", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+        }
     }
 }
