@@ -24,6 +24,7 @@ internal sealed class CabRig : IDisposable
         ("Ctrl_WiperKnob", -0.5f, 1.4f, 0.9f), ("Ctrl_SteeringWheel", -0.62f, 1.2f, 1.2f),
         ("Ctrl_TransferLever", -0.9f, 0.8f, 0.9f), ("Trunk_Lid", 0f, 1.0f, -2.4f),
         ("Ctrl_Ignition", -0.2f, 1.25f, 0.9f), ("Turret_Gun", 0f, 2.0f, -0.3f),
+        ("Hatch_Roof", 0f, 2.1f, -0.36f), ("Ctrl_HatchHandle", -0.35f, 1.75f, -0.35f), ("Tailgate", 0f, 0.8f, -2.6f),
     };
 
     internal readonly TruckController Truck;
