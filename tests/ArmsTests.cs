@@ -1,0 +1,75 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using ELNEVEX.MilitaryTruck;
+using GameNetcodeStuff;
+using UnityEngine;
+using Xunit;
+
+public class ArmsTests
+{
+    // An arms mesh with the bone names the plugin looks up: shoulder, elbow, wrist and two fingers (the
+    // thumb finger1 and finger2) per side, hanging from the given parent.
+    private static SkinnedMeshRenderer Arms(Transform parent)
+    {
+        var bones = new List<Transform>();
+        Transform Bone(string name, Transform under, Vector3 at)
+        {
+            var b = new GameObject(name).transform;
+            b.SetParent(under, false);
+            b.localPosition = at;
+            bones.Add(b);
+            return b;
+        }
+        foreach (var (s, x) in new[] { ("L", -0.25f), ("R", 0.25f) })
+        {
+            Transform hand = Bone("hand." + s, Bone("arm." + s + "_lower", Bone("arm." + s + "_upper", parent, new Vector3(x, -0.2f, 0f)), new Vector3(0f, -1f, 0f)), new Vector3(0f, -1f, 0f));
+            Bone("finger1." + s, hand, new Vector3(0f, -0.05f, 0f));
+            Bone("finger2." + s, hand, new Vector3(0f, -0.08f, 0f));
+        }
+        var smr = new GameObject("Arms").AddComponent<SkinnedMeshRenderer>();
+        smr.transform.SetParent(parent, false);
+        smr.bones = bones.ToArray();
+        return smr;
+    }
+
+    // The plugin looks the bones up once per player; CabRig's first frame already did, before the mesh was given.
+    private static void ForgetBones()
+    {
+        foreach (string t in new[] { "ArmBoneIK", "FingerCurl" })
+            typeof(Plugin).Assembly.GetType("ELNEVEX.MilitaryTruck." + t).GetField("_for", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+    }
+
+    private static Transform Bone(SkinnedMeshRenderer smr, string name) => smr.bones.First(b => b.name == name);
+
+    [Fact]
+    public void TheDriversHandsGoToTheWheelAndTheFingersCurlByTheConfiguredAngle()
+    {
+        using CabRig rig = new CabRig();
+        SkinnedMeshRenderer arms = rig.Player.thisPlayerModelArms = Arms(rig.Cam.transform);
+        Transform handL = Bone(arms, "hand.L"), handR = Bone(arms, "hand.R");
+        Transform thumb = Bone(arms, "finger1.L"), finger = Bone(arms, "finger2.R");
+        Quaternion thumbRest = thumb.localRotation, fingerRest = finger.localRotation;
+        ForgetBones();
+        rig.BoardDriver();
+        rig.Aim(new Vector3(-0.62f, 1.5f, 0.4f), new Vector3(-0.62f, 1.5f, 10f));
+        FrameLoop.Step(60);
+        Assert.Same(rig.Truck, TruckController.LocalDriven);
+        // Both hands are on the wheel targets; each finger turns from rest by the configured angle times its
+        // hand's grip about the configured axis, the thumb by 0.45 of it.
+        Assert.True(rig.Truck.GetHandTargets(out Vector3 l, out Vector3 r));
+        Assert.True(Vector3.Distance(handL.position, l) < 0.01f && Vector3.Distance(handR.position, r) < 0.01f);
+        rig.Truck.GetGrips(out float gl, out float gr);
+        Assert.True(gl > 0f && gr > 0f);
+        float deg = Plugin.FingerCurlDegrees.Value;
+        Assert.True(Quaternion.Angle(thumb.localRotation, thumbRest * Quaternion.AngleAxis(deg * gl * 0.45f, Vector3.right)) < 0.01f);
+        Assert.True(Quaternion.Angle(finger.localRotation, fingerRest * Quaternion.AngleAxis(deg * gr, Vector3.right)) < 0.01f);
+
+        // Out of the seat the fingers go back to rest.
+        rig.Truck.GetType().GetMethod("ExitSeat", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(rig.Truck, new object[] { rig.Player });
+        FrameLoop.Step(30);
+        Assert.Null(TruckController.LocalDriven);
+        Assert.Equal(fingerRest, finger.localRotation);
+        ForgetBones();
+    }
+}
