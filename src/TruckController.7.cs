@@ -755,9 +755,16 @@ namespace ELNEVEX.MilitaryTruck
             // −1 marks no station when the radio is off or has no clip.
             int radioClip = -1;
             float radioTime = 0f;
-            if (radio && truckController._radioAudio.clip != null)
+            VehicleController vcTune = truckController._tune.Vc;
+            // A queued song's start time is advanced by the time spent waiting.
+            if (radio && truckController._radioPending >= 0) { radioClip = truckController._radioPending; radioTime = truckController._radioPendingTime + (Time.time - truckController._radioPendingAt); }
+            else if (radio && truckController._radioAudio.clip != null)
             {
-                radioClip = truckController._curStation;
+                int mine = RadioSongs.IndexOf(truckController._radioAudio.clip);
+                // Radio clip code: 100 plus the index for the truck's own songs, the vehicle's
+                // radioClips index below that, and -1 when the clip is unknown. This only stays
+                // unambiguous while radioClips has fewer than 100 entries.
+                radioClip = mine >= 0 ? 100 + mine : (vcTune != null && vcTune.radioClips != null ? System.Array.IndexOf(vcTune.radioClips, truckController._radioAudio.clip) : -1);
                 radioTime = truckController._radioAudio.time;
             }
             // Seats are sent as pairs of seat index and playerClientId. The receiver resolves each

@@ -44,6 +44,7 @@ public class DashboardTests
 
         rig.Aim(new Vector3(-0.057f, 1.08f, 0.1f), new Vector3(-0.057f, 1.08f, 0.56f));
         Assert.Equal("Radio on : [E]", rig.Tip);
+        vc.radioClips = new[] { AudioClip.Create("station", 441000, 1, 44100, false) };
         rig.Click();
         Assert.True(rig.Truck.RadioOn);
         Assert.Equal(2, rig.Played(vc.headlightsToggleSFX));

@@ -7,7 +7,7 @@ using Xunit;
 
 public class RadioSongTests
 {
-    private static byte[] Wave(short bits, short channels, int rate, byte[] data)
+    internal static byte[] Wave(short bits, short channels, int rate, byte[] data)
     {
         var m = new MemoryStream();
         var w = new BinaryWriter(m);
@@ -40,6 +40,7 @@ public class RadioSongTests
             File.WriteAllBytes(files[0], Wave(16, 1, 22050, BitConverter.GetBytes((short)16384)));
             File.WriteAllBytes(files[1], Wave(16, 2, 44100, new byte[] { 0, 0x80, 0xFF, 0x7F, 0, 0, 0, 0 }));
             File.WriteAllBytes(files[2], Wave(8, 1, 8000, new byte[] { 1, 2, 3, 4 }));
+            RadioTests.ForgetSongs();
             Assert.Equal(3, RadioSongs.Count);
 
             AudioClip first = Await(0);
@@ -59,6 +60,7 @@ public class RadioSongTests
         finally
         {
             foreach (string f in files) File.Delete(f);
+            RadioTests.ForgetSongs();
         }
     }
 }

@@ -1,0 +1,58 @@
+using System.IO;
+using System.Reflection;
+using ELNEVEX.MilitaryTruck;
+using UnityEngine;
+using Xunit;
+
+public class RadioTests
+{
+    // RadioSongs counts the files once per process and keeps the last decoded song and the failures.
+    internal static void ForgetSongs()
+    {
+        System.Type t = typeof(RadioSongs);
+        void Set(string f, object v) => t.GetField(f, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, v);
+        Set("_count", -1); Set("_job", null); Set("_clip", null); Set("_clipIndex", -1);
+        ((System.Collections.Generic.HashSet<int>)t.GetField("Failed", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
+    }
+
+    [Fact]
+    public void TheRadioSwitchPlaysTheSongsBesideThePluginInTurnAndStaysSilentWithoutThem()
+    {
+        using CabRig rig = new CabRig();
+        string dir = Path.GetDirectoryName(typeof(Plugin).Assembly.Location);
+        string[] files = { Path.Combine(dir, "radio_1.wav"), Path.Combine(dir, "radio_2.wav") };
+        try
+        {
+            foreach (string f in files) File.WriteAllBytes(f, RadioSongTests.Wave(16, 1, 8000, new byte[16000]));
+            ForgetSongs();
+            rig.BoardDriver();
+            AudioSource radio = rig.Truck.RadioProxy.radioAudio;
+            rig.Aim(new Vector3(-0.057f, 1.08f, 0.1f), new Vector3(-0.057f, 1.08f, 0.56f));
+
+            // Each time the radio is turned on, the next song plays once it has been decoded.
+            int first = -1;
+            for (int i = 0; i < 3; i++)
+            {
+                rig.Click();
+                Assert.True(FrameLoop.StepUntil(() => radio.isPlaying && RadioSongs.IndexOf(radio.clip) >= 0, 300));
+                int song = RadioSongs.IndexOf(radio.clip);
+                if (i > 0) Assert.Equal((first + i) % 2, song); else first = song;
+                Assert.True(rig.Truck.RadioOn);
+                rig.Click();
+                Assert.False(rig.Truck.RadioOn || radio.isPlaying);
+            }
+
+            // Without song files (and no game radio clips) turning it on plays nothing and it stays off.
+            foreach (string f in files) File.Delete(f);
+            ForgetSongs();
+            rig.Click();
+            FrameLoop.Step(10);
+            Assert.False(rig.Truck.RadioOn || radio.isPlaying);
+        }
+        finally
+        {
+            foreach (string f in files) File.Delete(f);
+            ForgetSongs();
+        }
+    }
+}
