@@ -72,4 +72,33 @@ public class ArmsTests
         Assert.Equal(fingerRest, finger.localRotation);
         ForgetBones();
     }
+
+    [Fact]
+    public void ARemoteDriversArmsAreSolvedOntoTheWheel()
+    {
+        // Another player whom the network seats at the wheel: the truck places his body and puts his avatar's
+        // hands on the third-person wheel poses.
+        using CabRig rig = new CabRig();
+        var remote = new GameObject("Remote").AddComponent<PlayerControllerB>();
+        remote.isPlayerControlled = true;
+        var head = new GameObject("Head").transform;
+        head.SetParent(remote.transform, false);
+        head.localPosition = new Vector3(0f, 1.6f, 0.4f);
+        remote.thisPlayerModel = Arms(head);
+        Transform handL = Bone(remote.thisPlayerModel, "hand.L"), handR = Bone(remote.thisPlayerModel, "hand.R");
+        try
+        {
+            rig.Truck.NetSeat(0, remote);
+            FrameLoop.Step(60);
+            MethodInfo target = typeof(TruckController).GetMethod("PoseTarget3P", BindingFlags.NonPublic | BindingFlags.Instance);
+            Vector3 l = (Vector3)target.Invoke(rig.Truck, new object[] { "WheelL" }), r = (Vector3)target.Invoke(rig.Truck, new object[] { "WheelR" });
+            Assert.True(Vector3.Distance(handL.position, l) < 0.01f && Vector3.Distance(handR.position, r) < 0.01f);
+        }
+        finally
+        {
+            Object.Destroy(remote.gameObject);
+            ((System.Collections.IDictionary)typeof(Plugin).Assembly.GetType("ELNEVEX.MilitaryTruck.ThirdPersonArms")
+                .GetField("Rigs", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
+        }
+    }
 }
