@@ -64,6 +64,12 @@ public class ItemDropship : NetworkBehaviour
     public float shipTimer;
     public bool deliveringOrder, deliveringVehicle, untetheredVehicle;
     public int vehicleDeliveries;
+    // Once the ship has landed, a vehicle ordered at the terminal comes down with the dropship.
+    void Update()
+    {
+        Terminal t = FindObjectOfType<Terminal>();
+        if (!deliveringVehicle && StartOfRound.Instance != null && StartOfRound.Instance.shipHasLanded && t != null && t.vehicleInDropship) DeliverVehicleOnServer();
+    }
     [MethodImpl(MethodImplOptions.NoInlining)] public void DeliverVehicleOnServer() { deliveringVehicle = true; deliveringOrder = true; shipTimer = 0f; DeliverVehicleClientRpc(); }
     [MethodImpl(MethodImplOptions.NoInlining)] public void DeliverVehicleClientRpc() { vehicleDeliveries++; }
 }
