@@ -1,0 +1,65 @@
+using System.Collections.Generic;
+using System.Reflection;
+using GameNetcodeStuff;
+using UnityEngine;
+using Xunit;
+
+// Job 15: the dog, the giant and the storm meet a player in the truck through the game's own methods the plugin patches.
+public class ShieldTests
+{
+    [Fact]
+    public void SeatedPlayerIsNotGrabbedByTheDogTheGiantSeesThroughTheWallsAndHeldMetalLeavesTheStormList()
+    {
+        var s = new PlayerTruckScene();
+        var dog = new GameObject("Dog").AddComponent<MouthDogAI>();
+        var giant = new GameObject("Giant").AddComponent<ForestGiantAI>();
+        var storm = new GameObject("Storm").AddComponent<StormyWeather>();
+        try
+        {
+            PlayerControllerB p = s.Player;
+            Collider body = p.gameObject.AddComponent<BoxCollider>();
+            s.Call("EnterSeat", p, 1);
+            FrameLoop.Step(30);
+
+            // The dog's grab is skipped for the seated player.
+            dog.OnCollideWithPlayer(body);
+            Assert.Null(dog.inSpecialAnimationWithPlayer);
+
+            // The giant's sight line crosses the cab wall, yet the walls are hidden for its check only.
+            giant.eye = new GameObject("Eye").transform;
+            giant.eye.position = s.Truck.transform.TransformPoint(new Vector3(4f, 1.5f, 0f));
+            List<int> layers = new List<int>();
+            foreach (Collider c in s.Truck.GetComponentsInChildren<Collider>(true)) layers.Add(c.gameObject.layer);
+            giant.OnCollideWithPlayer(body);
+            Assert.Same(p, giant.inSpecialAnimationWithPlayer);
+            int i = 0;
+            foreach (Collider c in s.Truck.GetComponentsInChildren<Collider>(true)) Assert.Equal(layers[i++], c.gameObject.layer);
+
+            // Metal in the seated player's hand is taken off the storm's list, and put back once the player is out.
+            var metal = GameObject.CreatePrimitive(PrimitiveType.Cube).AddComponent<GrabbableObject>();
+            metal.itemProperties = ScriptableObject.CreateInstance<Item>();
+            metal.itemProperties.isConductiveMetal = true;
+            metal.playerHeldBy = p; metal.isHeld = true;
+            storm.enabled = false; storm.enabled = true;
+            var list = (List<GrabbableObject>)typeof(StormyWeather).GetField("metalObjects", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(storm);
+            Assert.Contains(metal, list);
+            FrameLoop.Step(40);
+            Assert.DoesNotContain(metal, list);
+            s.Call("ExitSeat", p);
+            p.transform.position = new Vector3(-10f, 0f, 0f);
+            FrameLoop.Step(40);
+            Assert.Contains(metal, list);
+            Object.Destroy(metal.gameObject);
+            Object.Destroy(giant.eye.gameObject);
+
+            // Out of the truck, the dog grabs.
+            dog.OnCollideWithPlayer(body);
+            Assert.Same(p, dog.inSpecialAnimationWithPlayer);
+        }
+        finally
+        {
+            Object.Destroy(dog.gameObject); Object.Destroy(giant.gameObject); Object.Destroy(storm.gameObject);
+            s.Dispose();
+        }
+    }
+}
