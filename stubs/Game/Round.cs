@@ -1,4 +1,4 @@
-// Stand-in for the game's round/ship managers: StartOfRound, RoundManager (enemy list, audible noise heard by enemies in range, tree removal), GameNetworkManager, the dropship, the ship's map screen, the storm's metal-object targeting; they hold state, nothing is rendered.
+// Stand-in for the game's round/ship managers: StartOfRound, RoundManager (enemy list, audible noise heard by enemies in range, tree removal), GameNetworkManager, the dropship, the ship's map screen, the voice pass (walkie radio or in-place voice), the storm's metal-object targeting; they hold state, nothing is rendered.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using GameNetcodeStuff;
@@ -18,11 +18,25 @@ public class StartOfRound : NetworkBehaviour
     // Default, Room and Colliders layers (0, 8, 11); the second adds Players (3).
     public int collidersAndRoomMaskAndDefault = 0x901, collidersRoomMaskDefaultAndPlayers = 0x909;
     private Dissonance.DissonanceComms voiceChatModule;
-    public int voiceEffectsUpdates;
     void Awake() { Instance = this; }
     [MethodImpl(MethodImplOptions.NoInlining)] public void Start() { Instance = this; }
     [MethodImpl(MethodImplOptions.NoInlining)] public void LoadShipGrabbableItems() { }
-    [MethodImpl(MethodImplOptions.NoInlining)] public void UpdatePlayerVoiceEffects() { voiceEffectsUpdates++; }
+    // The voice pass: a listener holding a walkie hears each player talking into one as radio (2D, high-passed);
+    // everyone else is heard in place (3D, no high-pass).
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void UpdatePlayerVoiceEffects()
+    {
+        PlayerControllerB me = GameNetworkManager.Instance != null ? GameNetworkManager.Instance.localPlayerController : null;
+        if (me == null) return;
+        foreach (PlayerControllerB p in allPlayerScripts)
+        {
+            if (p == null || p == me || p.currentVoiceChatAudioSource == null) continue;
+            bool radio = me.holdingWalkieTalkie && p.speakingToWalkieTalkie;
+            p.currentVoiceChatAudioSource.spatialBlend = radio ? 0f : 1f;
+            AudioHighPassFilter hp = p.currentVoiceChatAudioSource.GetComponent<AudioHighPassFilter>();
+            if (hp != null) hp.enabled = radio;
+        }
+    }
 }
 
 public class RoundManager : NetworkBehaviour
