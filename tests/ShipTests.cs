@@ -39,4 +39,36 @@ public class ShipTests
             s.Dispose();
         }
     }
+
+    [Fact]
+    public void DropshipCarriesTheTruckThenLetsItFallAndLand()
+    {
+        var s = new PlayerTruckScene();
+        var ds = new GameObject("Dropship").AddComponent<ItemDropship>();
+        try
+        {
+            ds.deliverVehiclePoint = new GameObject("HangPoint").transform;
+            ds.deliverVehiclePoint.SetParent(ds.transform, false);
+            ds.transform.position = new Vector3(10f, 12f, 5f);
+            // An order at the terminal arms the dropship for the HMMWV (job 2); the game then calls its delivery.
+            typeof(Plugin).Assembly.GetType("ELNEVEX.MilitaryTruck.HumveeShop")
+                .GetField("_viaDropship", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, true);
+            ds.DeliverVehicleOnServer();
+            FrameLoop.Step(10);
+            ds.transform.position = new Vector3(10f, 8f, 5f);
+            FrameLoop.Step(10);
+            Assert.Equal(new Vector3(10f, 8f, 5f), TruckController.Current.transform.position);
+
+            ds.untetheredVehicle = true;
+            FrameLoop.Step(240);
+            Vector3 landed = TruckController.Current.transform.position;
+            Assert.InRange(landed.y, -0.5f, 1f); // on the ground, where the truck rests
+            Assert.Equal(10f, landed.x, 1);
+        }
+        finally
+        {
+            Object.Destroy(ds.gameObject);
+            s.Dispose();
+        }
+    }
 }
