@@ -1,0 +1,74 @@
+using ELNEVEX.MilitaryTruck;
+using UnityEngine;
+using Xunit;
+
+// Job 17 from the frame loop: a tree ahead of the moving truck breaks, and the ship leaving without the truck on
+// its magnet removes it.
+public class ShipTests
+{
+    [Fact]
+    public void FastTruckBreaksATreeAheadAndIsRemovedWhenTheShipLeavesWithoutIt()
+    {
+        var s = new PlayerTruckScene();
+        RoundManager rm = new GameObject("RoundManager").AddComponent<RoundManager>();
+        GameObject tree = new GameObject("Tree");
+        try
+        {
+            tree.AddComponent<BoxCollider>().isTrigger = true;
+            tree.AddComponent<TerrainObstacleTrigger>();
+            Rigidbody rb = s.Truck.GetComponent<Rigidbody>();
+            tree.transform.position = s.Truck.transform.TransformPoint(new Vector3(0f, 0.5f, 2.5f));
+            FrameLoop.StepUntil(() =>
+            {
+                if (tree == null) return true;
+                rb.velocity = s.Truck.transform.forward * 10f;
+                return false;
+            }, 120);
+            Assert.True(tree == null);
+            Assert.True(rb.velocity.magnitude < 8f);
+
+            s.Round.inShipPhase = true;
+            FrameLoop.Step(2);
+            Assert.True(s.Truck == null);
+            Assert.Null(TruckController.Current);
+        }
+        finally
+        {
+            if (tree != null) Object.Destroy(tree);
+            Object.Destroy(rm.gameObject);
+            s.Dispose();
+        }
+    }
+
+    [Fact]
+    public void DropshipCarriesTheTruckThenLetsItFallAndLand()
+    {
+        var s = new PlayerTruckScene();
+        var ds = new GameObject("Dropship").AddComponent<ItemDropship>();
+        try
+        {
+            ds.deliverVehiclePoint = new GameObject("HangPoint").transform;
+            ds.deliverVehiclePoint.SetParent(ds.transform, false);
+            ds.transform.position = new Vector3(10f, 12f, 5f);
+            // An order at the terminal arms the dropship for the HMMWV (job 2); the game then calls its delivery.
+            typeof(Plugin).Assembly.GetType("ELNEVEX.MilitaryTruck.HumveeShop")
+                .GetField("_viaDropship", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, true);
+            ds.DeliverVehicleOnServer();
+            FrameLoop.Step(10);
+            ds.transform.position = new Vector3(10f, 8f, 5f);
+            FrameLoop.Step(10);
+            Assert.Equal(new Vector3(10f, 8f, 5f), TruckController.Current.transform.position);
+
+            ds.untetheredVehicle = true;
+            FrameLoop.Step(240);
+            Vector3 landed = TruckController.Current.transform.position;
+            Assert.InRange(landed.y, -0.5f, 1f); // on the ground, where the truck rests
+            Assert.Equal(10f, landed.x, 1);
+        }
+        finally
+        {
+            Object.Destroy(ds.gameObject);
+            s.Dispose();
+        }
+    }
+}
