@@ -18,6 +18,8 @@ public class GunTests
         ButtonControl trigger = Mouse.current.leftButton;
         InputAction move = InputSystem.actions.FindAction("Move");
         float scale = Plugin.GunDamageScale.Value;
+        Turret turret = new GameObject("Turret").AddComponent<Turret>();   // the game's turret lends its firing loop
+        turret.firingSFX = AudioClip.Create("loop", 8000, 1, 8000, false);
         try
         {
             using CabRig rig = new CabRig(round: round);
@@ -46,6 +48,12 @@ public class GunTests
             FrameLoop.Step(45);                                   // 0.9 s at one round per 0.125 s: 8 rounds
             Assert.Equal(8f / 60f, t.GunHeat, 4);
             Assert.Equal(192, ai.enemyHP);
+            // Firing shows tracers, the muzzle flash and flying brass, and plays the turret's loop.
+            Transform gunT = rig.Part("Turret_Gun");
+            Assert.Contains(t.GetComponentsInChildren<LineRenderer>(), l => l.name == "GJ_Tracer" && l.enabled);
+            Assert.Contains(gunT.Find("GJ_MuzzleFlash").GetComponentsInChildren<Renderer>(), r => r.name == "Flash" && r.enabled);
+            Assert.True(GameObject.Find("GJ_Casing").activeSelf);
+            Assert.Contains(gunT.GetComponents<AudioSource>(), a => a.clip == turret.firingSFX && a.isPlaying);
             FrameLoop.StepUntil(() => t.GunOverheated, 1000);
             float lockedAt = Time.time;
             Assert.Equal(1f, t.GunHeat);                          // 60 rounds
@@ -113,6 +121,7 @@ public class GunTests
             Object.Destroy(round.gameObject);
             Object.Destroy(foe);
             Object.Destroy(victim.gameObject);
+            Object.Destroy(turret.gameObject);
             FrameLoop.Step(2);
         }
     }
