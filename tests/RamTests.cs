@@ -32,7 +32,7 @@ public class RamTests
     }
 
     [Fact]
-    public void AtSpeedTheTruckKillsBumpsOrRamsAnEnemyAheadOncePerSecondSlowOrFromBehindNothing()
+    public void AtSpeedTheTruckKillsBumpsOrRamsAnEnemyAheadOncePerSecondSlowOrFromBehindNothingAndWalkersNudgeIt()
     {
         var s = new PlayerTruckScene();
         EnemyAI small = Enemy("Small", EnemySize.Small), medium = Enemy("Medium", EnemySize.Medium), giant = Enemy("Giant", EnemySize.Giant);
@@ -63,6 +63,18 @@ public class RamTests
             FrameLoop.Step(50);
             Drive(t, 12f, giant, ahead);
             Assert.Equal(1, giant.enemyHP);
+
+            // Standing still: a grazing enemy at the nose does nothing; one walking at the truck bumps it up.
+            Rigidbody rb = t.GetComponent<Rigidbody>();
+            foreach (bool walks in new[] { false, true })
+            {
+                medium.movingTowardsTargetPlayer = walks;
+                rb.velocity = Vector3.zero;
+                FrameLoop.Step(10);
+                medium.transform.position = t.transform.TransformPoint(new Vector3(0f, 1.5f, 3f));
+                Assert.Equal(walks, FrameLoop.StepUntil(() => rb.velocity.y > 0.5f, 6));
+                medium.transform.position = new Vector3(0f, -50f, 0f);
+            }
         }
         finally
         {
