@@ -20,6 +20,7 @@ public class GunTests
         float scale = Plugin.GunDamageScale.Value;
         Turret turret = new GameObject("Turret").AddComponent<Turret>();   // the game's turret lends its firing loop
         turret.firingSFX = AudioClip.Create("loop", 8000, 1, 8000, false);
+        turret.turretDeactivate = AudioClip.Create("tail", 8000, 1, 8000, false);
         try
         {
             using CabRig rig = new CabRig(round: round);
@@ -67,6 +68,9 @@ public class GunTests
             FrameLoop.Step();
             Assert.Equal(hp - 1, ai.enemyHP);                     // fires again
             trigger.Release();
+            FrameLoop.Step();                                     // the loop stops and its tail rings out
+            Assert.Contains(gunT.GetComponents<AudioSource>(), a => a.clip == turret.firingSFX && !a.isPlaying);
+            Assert.Contains(gunT.GetComponents<AudioSource>(), a => a.PlayedOneShots.Exists(o => o.clip == turret.turretDeactivate));
             Object.Destroy(foe);
 
             // A/D turn the ring up to its 90-degree limit; W/S pitch the view down to its 22-degree limit.
