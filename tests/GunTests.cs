@@ -18,6 +18,9 @@ public class GunTests
         ButtonControl trigger = Mouse.current.leftButton;
         InputAction move = InputSystem.actions.FindAction("Move");
         float scale = Plugin.GunDamageScale.Value;
+        Turret turret = new GameObject("Turret").AddComponent<Turret>();   // the game's turret lends its firing loop
+        turret.firingSFX = AudioClip.Create("loop", 8000, 1, 8000, false);
+        turret.turretDeactivate = AudioClip.Create("tail", 8000, 1, 8000, false);
         try
         {
             using CabRig rig = new CabRig(round: round);
@@ -46,6 +49,12 @@ public class GunTests
             FrameLoop.Step(45);                                   // 0.9 s at one round per 0.125 s: 8 rounds
             Assert.Equal(8f / 60f, t.GunHeat, 4);
             Assert.Equal(192, ai.enemyHP);
+            // Firing shows tracers, the muzzle flash and flying brass, and plays the turret's loop.
+            Transform gunT = rig.Part("Turret_Gun");
+            Assert.Contains(t.GetComponentsInChildren<LineRenderer>(), l => l.name == "GJ_Tracer" && l.enabled);
+            Assert.Contains(gunT.Find("GJ_MuzzleFlash").GetComponentsInChildren<Renderer>(), r => r.name == "Flash" && r.enabled);
+            Assert.True(GameObject.Find("GJ_Casing").activeSelf);
+            Assert.Contains(gunT.GetComponents<AudioSource>(), a => a.clip == turret.firingSFX && a.isPlaying);
             FrameLoop.StepUntil(() => t.GunOverheated, 1000);
             float lockedAt = Time.time;
             Assert.Equal(1f, t.GunHeat);                          // 60 rounds
@@ -59,6 +68,9 @@ public class GunTests
             FrameLoop.Step();
             Assert.Equal(hp - 1, ai.enemyHP);                     // fires again
             trigger.Release();
+            FrameLoop.Step();                                     // the loop stops and its tail rings out
+            Assert.Contains(gunT.GetComponents<AudioSource>(), a => a.clip == turret.firingSFX && !a.isPlaying);
+            Assert.Contains(gunT.GetComponents<AudioSource>(), a => a.PlayedOneShots.Exists(o => o.clip == turret.turretDeactivate));
             Object.Destroy(foe);
 
             // A/D turn the ring up to its 90-degree limit; W/S pitch the view down to its 22-degree limit.
@@ -113,6 +125,7 @@ public class GunTests
             Object.Destroy(round.gameObject);
             Object.Destroy(foe);
             Object.Destroy(victim.gameObject);
+            Object.Destroy(turret.gameObject);
             FrameLoop.Step(2);
         }
     }
