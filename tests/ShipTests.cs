@@ -71,4 +71,28 @@ public class ShipTests
             s.Dispose();
         }
     }
+
+    [Fact]
+    public void AHardCrashAtSpeedHurtsTheSeatedDriver()
+    {
+        using CabRig rig = new CabRig(cruiser: true);
+        AudioClip hard = AudioClip.Create("hard", 4410, 1, 44100, false);
+        rig.Cruiser.maxCollisions = new[] { hard };
+        rig.Cruiser.medCollisions = new[] { hard };
+        var wall = new GameObject("Wall");
+        try
+        {
+            rig.BoardDriver();
+            Assert.Same(rig.Player, rig.Truck.Driver);
+            Rigidbody rb = rig.Truck.GetComponent<Rigidbody>();
+            wall.transform.position = new Vector3(0f, -50f, 0f);
+            wall.AddComponent<BoxCollider>().size = new Vector3(10f, 6f, 1f);
+            for (int i = 0; i < 10; i++) { rb.velocity = rig.Truck.transform.forward * 25f; FrameLoop.Step(); }
+            wall.transform.position = rig.Truck.transform.TransformPoint(new Vector3(0f, 1.5f, 3.5f));
+            FrameLoop.StepUntil(() => { rb.velocity = rig.Truck.transform.forward * 25f; return rig.Player.health < 100; }, 20);
+            Assert.Equal(80, rig.Player.health); // 25 m/s in a seat: 20
+            Assert.Equal(CauseOfDeath.Inertia, rig.Player.lastCauseOfDeath);
+        }
+        finally { Object.Destroy(wall); }
+    }
 }
