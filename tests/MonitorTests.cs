@@ -63,6 +63,18 @@ public class MonitorTests
             FrameLoop.Step(30);
             Assert.Contains("GJ_HMMWV_GunCamera", rendered);
             Assert.DoesNotContain("GJ_HMMWV_RadarCamera", rendered);
+
+            // The panel's flash switch, held: an enemy beside the truck is stunned and the switch recharges.
+            EnemyAI enemy = new GameObject("Enemy").AddComponent<EnemyAI>();
+            enemy.transform.position = rig.Truck.transform.position + new Vector3(4f, 0f, 0f);
+            rig.Aim(new Vector3(-0.644f, 1.153f, -0.5f), new Vector3(-0.644f, 1.153f, -0.12f));
+            Assert.Equal("FLASH (stuns everything around) : [Hold E]", rig.Tip);
+            rig.Press();
+            FrameLoop.Step(130); // a 2 s hold
+            rig.Release();
+            Object.Destroy(enemy.gameObject);
+            Assert.True(enemy.stunNormalizedTimer > 0f);
+            Assert.StartsWith("Flash: recharging", rig.Tip);
         }
         finally
         {
