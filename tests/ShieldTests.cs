@@ -4,7 +4,7 @@ using GameNetcodeStuff;
 using UnityEngine;
 using Xunit;
 
-// Job 15: the dog, the giant and the storm meet a player in the truck through the game's own methods the plugin patches.
+// Job 15: the dog, the giant (its grab and its sight) and the storm meet a player in the truck through the game's own methods the plugin patches.
 public class ShieldTests
 {
     [Fact]
@@ -25,9 +25,20 @@ public class ShieldTests
             dog.OnCollideWithPlayer(body);
             Assert.Null(dog.inSpecialAnimationWithPlayer);
 
-            // The giant's sight line crosses the cab wall, yet the walls are hidden for its check only.
+            // A giant looking at the cab spots the rider over a few quarter-second looks and gives chase.
             giant.eye = new GameObject("Eye").transform;
             giant.eye.position = s.Truck.transform.TransformPoint(new Vector3(4f, 1.5f, 0f));
+            giant.eye.rotation = Quaternion.LookRotation(p.gameplayCamera.transform.position - giant.eye.position);
+            s.Round.allPlayerScripts = new[] { p };
+            var rm = new GameObject("RoundManager").AddComponent<RoundManager>();
+            rm.SpawnedEnemies.Add(giant);
+            FrameLoop.Step(20);
+            Assert.Null(giant.chasingPlayer);
+            FrameLoop.Step(120);
+            Assert.Same(p, giant.chasingPlayer);
+            Object.Destroy(rm.gameObject);
+
+            // The giant's sight line crosses the cab wall, yet the walls are hidden for its check only.
             List<int> layers = new List<int>();
             foreach (Collider c in s.Truck.GetComponentsInChildren<Collider>(true)) layers.Add(c.gameObject.layer);
             giant.OnCollideWithPlayer(body);
