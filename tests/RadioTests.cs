@@ -55,4 +55,39 @@ public class RadioTests
             ForgetSongs();
         }
     }
+
+    [Fact]
+    public void TheOtherTvModListsTheTruckRadioAndFindsItNearby()
+    {
+        typeof(RadioSongs).Assembly.GetType("ELNEVEX.MilitaryTruck.TubeTvCompat")
+            .GetField("_tried", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+        var s = new PlayerTruckScene();   // building the radio patches the mod's plugin type, loaded here
+        try
+        {
+            var tv = new LethalTubeTV.Plugin();
+            tv.DiscoverSyncedDevices();
+            tv.DiscoverSyncedDevices();
+            Assert.Equal("Cruiser radio", Assert.Single(tv.Devices).Value);
+            Assert.False(tv.TryFindNearbyControlDevice(out _)); // 4 m from the radio
+            s.Player.transform.position = new Vector3(-1f, 0f, 0f);
+            Assert.True(tv.TryFindNearbyControlDevice(out string label));
+            Assert.Equal("HMMWV radio", label);
+        }
+        finally { s.Dispose(); }
+    }
+}
+
+namespace LethalTubeTV
+{
+    // The other TV mod's plugin type, as far as TubeTvCompat reaches into it: a device list and a nearby lookup.
+    public class Plugin
+    {
+        private readonly System.Collections.Generic.Dictionary<int, object> _cruiserSync = new System.Collections.Generic.Dictionary<int, object>();
+        internal System.Collections.Generic.Dictionary<int, object> Devices => _cruiserSync;
+        private object CreateSyncedAudioDevice(VehicleController v, AudioSource radio, AudioSource interference, string label) => label;
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public void DiscoverSyncedDevices() { }
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public bool TryFindNearbyControlDevice(out string label) { label = null; return false; }
+    }
 }
