@@ -1,6 +1,10 @@
+using System.Collections;
+using System.Reflection;
 using ELNEVEX.MilitaryTruck;
+using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using Xunit;
 
 public class NetTests
@@ -54,6 +58,97 @@ public class NetTests
             NetworkManager.ResetAll();
             Object.Destroy(host.gameObject);
             Object.Destroy(client.gameObject);
+            FrameLoop.Step(2);
+        }
+    }
+
+    private static FieldInfo Field(string name) => typeof(TruckController).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance);
+
+    [Fact]
+    public void SeatHatchGunPanelTrunkTailgateAndCargoChangesOnTheHostReachTheClient()
+    {
+        StartOfRound round = new GameObject("Round").AddComponent<StartOfRound>();
+        PlayerControllerB other = new GameObject("Client player").AddComponent<PlayerControllerB>();
+        other.playerClientId = 1;
+        other.isPlayerControlled = true;
+        NetworkManager host = NetworkManager.CreatePeer("host"), client = NetworkManager.CreatePeer("c1");
+        InputAction move = InputSystem.actions.FindAction("Move");
+        GameObject box = null;
+        try
+        {
+            using CabRig rig = new CabRig(round: round);
+            round.allPlayerScripts = new[] { rig.Player, other };
+            TruckController t = rig.Truck;
+            GameNetworkManager gnm = GameNetworkManager.Instance;
+            host.StartHost();
+            client.StartClient();
+            NetworkManager.DeliverImmediately = false;
+            // The client's first frame opens its channel and says hello; the host answers with the whole state.
+            NetworkManager.Singleton = client; gnm.localPlayerController = other; FrameLoop.Step();
+            NetworkManager.Singleton = host; gnm.localPlayerController = rig.Player; FrameLoop.Step();
+            NetworkManager.DeliverPending();
+
+            // On the host: the player gets in, opens the roof hatch, stands up in it and swings the gun right;
+            // the monitor is switched, the lid and tailgate opened, and a box lying in the bed is adopted.
+            NetworkManager.Singleton = host; gnm.localPlayerController = rig.Player;
+            rig.BoardDriver();
+            rig.AimAtPart("Ctrl_HatchHandle", new Vector3(0f, -0.07f, 0f));
+            rig.Click();
+            rig.Aim(Vector3.zero, new Vector3(0f, 1.58f, -0.085f));
+            rig.Click();
+            FrameLoop.Step(60);
+            move.Value = new Vector2(1f, 0f);
+            FrameLoop.Step(20);
+            move.Value = Vector2.zero;
+            FrameLoop.Step();
+            float gunYaw = (float)Field("_gunYaw").GetValue(t);
+            Assert.NotEqual(0f, gunYaw);
+            typeof(TruckController).GetMethod("PressPanel", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(t, new object[] { 0 });
+            bool monitor = t.MonitorPower;
+            AudioClip click = Sfx.TopSwitch(0, monitor);
+            t.SetTrunk(true, true);
+            t.SetTailgate(true, true);
+            box = new GameObject("Box");
+            box.transform.position = rig.Part("Model").TransformPoint(new Vector3(-0.3f, 0.8f, -1.5f));
+            box.AddComponent<BoxCollider>().size = new Vector3(0.2f, 0.2f, 0.2f);
+            GrabbableObject item = box.AddComponent<GrabbableObject>();
+            item.itemProperties = ScriptableObject.CreateInstance<Item>();
+            item.hasHitGround = true;
+            box.AddComponent<NetworkObject>().Spawn();
+            FrameLoop.Step(30);
+            Assert.True(t.Carries(item));
+
+            // The client's copy still has none of it (and its own player is not the gunner) until the messages land.
+            NetworkManager.Singleton = client; gnm.localPlayerController = other;
+            object gunnerSeat = ((IList)Field("_seats").GetValue(t))[4];
+            gunnerSeat.GetType().GetField("Occupant").SetValue(gunnerSeat, null);
+            Field("_localSeat").SetValue(t, -1);
+            Field("_gunYaw").SetValue(t, 0f);
+            typeof(TruckController).GetProperty("MonitorPower", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(t, !monitor);
+            t.SetHatch(false, false);
+            t.SetTrunk(false, false);
+            t.SetTailgate(false, false);
+            ((IList)Field("_cargo").GetValue(t)).Clear();
+            int clicks = rig.Played(click);
+            NetworkManager.DeliverPending();
+            Assert.Equal(clicks + 1, rig.Played(click));    // the pressed switch clicks here too
+            Assert.Same(rig.Player, t.SeatOccupant(4));
+            Assert.Equal(gunYaw, (float)Field("_gunYaw").GetValue(t));
+            Assert.Equal(monitor, t.MonitorPower);
+            Assert.True(t.HatchOpen);
+            Assert.True(t.TrunkOpen);
+            Assert.True(t.TailgateOpen);
+            Assert.True(t.Carries(item));
+        }
+        finally
+        {
+            move.Value = Vector2.zero;
+            NetworkManager.ResetAll();
+            Object.Destroy(host.gameObject);
+            Object.Destroy(client.gameObject);
+            Object.Destroy(other.gameObject);
+            Object.Destroy(round.gameObject);
+            if (box != null) Object.Destroy(box);
             FrameLoop.Step(2);
         }
     }
