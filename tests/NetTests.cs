@@ -88,9 +88,27 @@ public class NetTests
             NetworkManager.Singleton = host; gnm.localPlayerController = rig.Player; FrameLoop.Step();
             NetworkManager.DeliverPending();
 
-            // On the host: the player gets in, opens the roof hatch, stands up in it and swings the gun right;
-            // the monitor is switched, the lid and tailgate opened, and a box lying in the bed is adopted.
+            // On the host: from behind, the player opens the lid and the tailgate and stores the box he holds in
+            // the bed; then he gets in, opens the roof hatch, stands up in it and swings the gun right, and the
+            // monitor is switched.
             NetworkManager.Singleton = host; gnm.localPlayerController = rig.Player;
+            FrameLoop.Step(150);
+            rig.Aim(new Vector3(0f, 1f, -3.5f), new Vector3(0f, 1f, -2.4f));
+            rig.Click();
+            rig.Aim(new Vector3(0f, 0.8f, -3.5f), new Vector3(0f, 0.8f, -2.6f));
+            rig.Click();
+            box = new GameObject("Box");
+            box.AddComponent<BoxCollider>().size = new Vector3(0.2f, 0.2f, 0.2f);
+            GrabbableObject item = box.AddComponent<GrabbableObject>();
+            item.itemProperties = ScriptableObject.CreateInstance<Item>();
+            box.AddComponent<NetworkObject>().Spawn();
+            rig.Player.currentlyHeldObjectServer = item; rig.Player.isHoldingObject = true;
+            item.isHeld = true; item.playerHeldBy = rig.Player;
+            rig.Aim(new Vector3(0.3f, 1.6f, -3.0f), new Vector3(0.3f, 0.705f, -1.6f));
+            rig.Press();
+            FrameLoop.Step(50);
+            rig.Release();
+            Assert.True(t.Carries(item));
             rig.BoardDriver();
             rig.AimAtPart("Ctrl_HatchHandle", new Vector3(0f, -0.07f, 0f));
             rig.Click();
@@ -100,23 +118,12 @@ public class NetTests
             move.Value = new Vector2(1f, 0f);
             FrameLoop.Step(20);
             move.Value = Vector2.zero;
-            FrameLoop.Step();
+            FrameLoop.Step(5);                                     // the aim goes out every 66 ms
             float gunYaw = (float)Field("_gunYaw").GetValue(t);
             Assert.NotEqual(0f, gunYaw);
             typeof(TruckController).GetMethod("PressPanel", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(t, new object[] { 0 });
             bool monitor = t.MonitorPower;
             AudioClip click = Sfx.TopSwitch(0, monitor);
-            t.SetTrunk(true, true);
-            t.SetTailgate(true, true);
-            box = new GameObject("Box");
-            box.transform.position = rig.Part("Model").TransformPoint(new Vector3(-0.3f, 0.8f, -1.5f));
-            box.AddComponent<BoxCollider>().size = new Vector3(0.2f, 0.2f, 0.2f);
-            GrabbableObject item = box.AddComponent<GrabbableObject>();
-            item.itemProperties = ScriptableObject.CreateInstance<Item>();
-            item.hasHitGround = true;
-            box.AddComponent<NetworkObject>().Spawn();
-            FrameLoop.Step(30);
-            Assert.True(t.Carries(item));
 
             // The client's copy still has none of it (and its own player is not the gunner) until the messages land.
             NetworkManager.Singleton = client; gnm.localPlayerController = other;
