@@ -64,7 +64,9 @@ public class MonitorTests
             Assert.Contains("GJ_HMMWV_GunCamera", rendered);
             Assert.DoesNotContain("GJ_HMMWV_RadarCamera", rendered);
 
-            // The panel's flash switch, held: an enemy beside the truck is stunned and the switch recharges.
+            // The panel's flash switch, held: an enemy beside the truck is stunned, the seated player is blinded
+            // for 4 s, and the switch recharges.
+            HUDManager hud = new GameObject("HUD").AddComponent<HUDManager>();
             EnemyAI enemy = new GameObject("Enemy").AddComponent<EnemyAI>();
             enemy.transform.position = rig.Truck.transform.position + new Vector3(4f, 0f, 0f);
             rig.Aim(new Vector3(-0.644f, 1.153f, -0.5f), new Vector3(-0.644f, 1.153f, -0.12f));
@@ -75,6 +77,14 @@ public class MonitorTests
             Object.Destroy(enemy.gameObject);
             Assert.True(enemy.stunNormalizedTimer > 0f);
             Assert.StartsWith("Flash: recharging", rig.Tip);
+            hud.flashFilter = 0f;                      // the HUD fades it; the truck holds it
+            FrameLoop.Step();
+            Assert.Equal(1f, hud.flashFilter);
+            FrameLoop.Step(200);
+            hud.flashFilter = 0f;
+            FrameLoop.Step();
+            Assert.Equal(0f, hud.flashFilter);
+            Object.Destroy(hud.gameObject);
         }
         finally
         {

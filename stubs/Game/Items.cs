@@ -50,9 +50,14 @@ public class StunGrenadeItem : GrabbableObject
 {
     public AudioClip explodeSFX;
     public GameObject stunGrenadeExplosion;
-    // Stuns every living enemy within 12 m for enemyStunTime seconds.
+    // Stuns every living enemy within 12 m for enemyStunTime seconds, and flashes the local player within 15 m:
+    // the HUD flash filter rises with closeness (times the multiplier), plus addToFlashSeverity.
     public static void StunExplosion(Vector3 explosionPosition, bool affectAudio, float flashSeverityMultiplier, float enemyStunTime, float flashSeverityDistanceRolloff = 1f, bool isHeldItem = false, PlayerControllerB playerHeldBy = null, PlayerControllerB playerThrownBy = null, float addToFlashSeverity = 0f)
     {
+        PlayerControllerB me = GameNetworkManager.Instance != null ? GameNetworkManager.Instance.localPlayerController : null;
+        float d = me != null ? Vector3.Distance(me.transform.position, explosionPosition) : float.MaxValue;
+        if (HUDManager.Instance != null && d < 15f)
+            HUDManager.Instance.flashFilter = Mathf.Max(HUDManager.Instance.flashFilter, Mathf.Clamp01(1f - d / 15f * flashSeverityDistanceRolloff) * flashSeverityMultiplier + addToFlashSeverity);
         foreach (EnemyAI e in FindObjectsOfType<EnemyAI>())
             if (!e.isEnemyDead && Vector3.Distance(e.transform.position, explosionPosition) < 12f) e.SetEnemyStunned(true, enemyStunTime, playerThrownBy);
     }
