@@ -46,6 +46,15 @@ public class DrivingTests
             InputSystem.actions.FindAction("Jump").Button.Press();
             FrameLoop.Step(20);
             Assert.True(t.transform.position.y > y + 0.2f);
+
+            // Rolled 25 degrees onto its side, the upright torques bring it back towards level.
+            InputSystem.actions.FindAction("Jump").Button.Release();
+            FrameLoop.Step(100);
+            Rigidbody rb = t.GetComponent<Rigidbody>();
+            rb.rotation = t.transform.rotation * Quaternion.Euler(0f, 0f, 25f);
+            t.transform.rotation = rb.rotation;
+            FrameLoop.Step(100);
+            Assert.True(Vector3.Angle(t.transform.up, Vector3.up) < 10f, $"still tilted {Vector3.Angle(t.transform.up, Vector3.up)}");
         }
         finally { s.Dispose(); Plugin.AutoGearbox.Value = auto; }
     }
