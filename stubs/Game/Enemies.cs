@@ -15,14 +15,13 @@ public class EnemyAI : NetworkBehaviour
     public bool isEnemyDead, movingTowardsTargetPlayer;
     public int enemyHP = 3, currentBehaviourStateIndex;
     public float stunNormalizedTimer;
-    public PlayerControllerB inSpecialAnimationWithPlayer, stunnedByPlayer;
+    public PlayerControllerB inSpecialAnimationWithPlayer;
     // Last noise heard (DetectNoise), for tests.
-    public Vector3 lastNoisePosition;
     public float lastNoiseLoudness;
-    public int lastNoiseID = -1, noisesHeard;
+    public int lastNoiseID = -1;
     public virtual void Update() { if (stunNormalizedTimer > 0f) stunNormalizedTimer = Mathf.Max(0f, stunNormalizedTimer - Time.deltaTime); }
     [MethodImpl(MethodImplOptions.NoInlining)] public virtual void OnCollideWithPlayer(Collider other) { }
-    public virtual void DetectNoise(Vector3 noisePosition, float noiseLoudness, int timesPlayedInOneSpot = 0, int noiseID = 0) { lastNoisePosition = noisePosition; lastNoiseLoudness = noiseLoudness; lastNoiseID = noiseID; noisesHeard++; }
+    public virtual void DetectNoise(Vector3 noisePosition, float noiseLoudness, int timesPlayedInOneSpot = 0, int noiseID = 0) { lastNoiseLoudness = noiseLoudness; lastNoiseID = noiseID; }
     public void HitEnemyOnLocalClient(int force = 1, Vector3 hitDirection = default, PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1) => HitEnemy(force, playerWhoHit, playHitSFX, hitID);
     public virtual void HitEnemy(int force = 1, PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1)
     {
@@ -36,7 +35,6 @@ public class EnemyAI : NetworkBehaviour
     {
         if (isEnemyDead) return;
         stunNormalizedTimer = setToStunned ? setToStunTime * (enemyType != null ? enemyType.stunTimeMultiplier : 1f) : 0f;
-        stunnedByPlayer = setToStunned ? setStunnedByPlayer : null;
     }
     public void SwitchToBehaviourState(int stateIndex) { currentBehaviourStateIndex = stateIndex; }
     // A grab needs a living player touched and, for a grabber with eyes, in unobstructed sight.
@@ -55,7 +53,6 @@ public class EnemyAI : NetworkBehaviour
 public class EnemyAICollisionDetect : MonoBehaviour, IHittable
 {
     public EnemyAI mainScript;
-    public bool canCollideWithEnemies;
     void OnTriggerStay(Collider other) { if (mainScript != null && other != null && other.CompareTag("Player")) mainScript.OnCollideWithPlayer(other); }
     public bool Hit(int force, Vector3 hitDirection, PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1)
     {
@@ -69,11 +66,9 @@ public class ForestGiantAI : EnemyAI
 {
     public Transform eye;
     public PlayerControllerB chasingPlayer;
-    public Vector3 investigatePosition;
-    public bool investigating;
     private float[] playerStealthMeters = new float[4];
     [MethodImpl(MethodImplOptions.NoInlining)] public override void OnCollideWithPlayer(Collider other) { PlayerControllerB p = GrabbablePlayer(other, eye, true); if (p != null) inSpecialAnimationWithPlayer = p; }
-    private void ReactToNoise(float distanceToNoise, Vector3 noisePosition) { if (currentBehaviourStateIndex == 0) { investigating = true; investigatePosition = noisePosition; } }
+    private void ReactToNoise(float distanceToNoise, Vector3 noisePosition) { }
     public void BeginChasingNewPlayerServerRpc(int playerId)
     {
         StartOfRound r = StartOfRound.Instance;

@@ -1,4 +1,4 @@
-// Stand-in for the game's HUD, sound manager and walkie-talkies: the tip lines, hold meter, flash filter and ear ringing are held as values; camera shakes are counted.
+// Stand-in for the game's HUD, sound manager and walkie-talkies: the tip lines, hold meter, flash filter and ear ringing are held as values.
 using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
@@ -16,16 +16,14 @@ public class HUDManager : MonoBehaviour
     public float flashFilter, holdFillAmount;
     public Image holdInteractionFillAmount;
     public CanvasGroup holdInteractionCanvasGroup;
-    public string lastTipHeader, lastTipBody;
-    public int shakes;
     void Awake() { Instance = this; }
-    public void DisplayTip(string headerText, string bodyText, bool isWarning = false, bool useSave = false, string prefsKey = "") { lastTipHeader = headerText; lastTipBody = bodyText; }
+    public void DisplayTip(string headerText, string bodyText, bool isWarning = false, bool useSave = false, string prefsKey = "") { }
     public void ChangeControlTipMultiple(string[] allLines, bool holdingItem = false, Item itemProperties = null)
     {
         for (int i = 0; i < controlTipLines.Length; i++) if (controlTipLines[i] != null) controlTipLines[i].text = allLines != null && i < allLines.Length ? allLines[i] : "";
     }
     public void ClearControlTips() { foreach (TextMeshProUGUI t in controlTipLines) if (t != null) t.text = ""; }
-    public void ShakeCamera(ScreenShakeType shakeType) { shakes++; }
+    public void ShakeCamera(ScreenShakeType shakeType) { }
 }
 
 public class SoundManager : MonoBehaviour

@@ -8,11 +8,10 @@ using UnityEngine;
 public class Item : ScriptableObject
 {
     public string itemName, grabAnim = "HoldOneHanded";
-    public bool isScrap, isConductiveMetal, twoHanded;
+    public bool isScrap, isConductiveMetal;
     public float weight = 1f, verticalOffset;
     public Vector3 restingRotation;
     public AudioClip dropSFX;
-    public string[] toolTips = new string[0];
 }
 
 public interface IHittable { bool Hit(int force, Vector3 hitDirection, PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1); }
@@ -22,10 +21,8 @@ public class GrabbableObject : NetworkBehaviour
     public Item itemProperties;
     public PlayerControllerB playerHeldBy;
     public bool grabbable = true, isHeld, isPocketed, isHeldByEnemy, deactivated, isInShipRoom, isInElevator, hasHitGround, reachedFloorTarget;
-    public Transform parentObject;
     public Vector3 targetFloorPosition, startFallingPosition;
     public float fallTime;
-    public int scrapValue;
     [MethodImpl(MethodImplOptions.NoInlining)]
     public Vector3 GetItemFloorPosition(Vector3 startPosition = default)
     {
@@ -42,8 +39,7 @@ public class GrabbableObject : NetworkBehaviour
         hasHitGround = true;
         if (RoundManager.Instance != null) RoundManager.Instance.PlayAudibleNoise(transform.position, 8f, 0.5f, 0, isInElevator && StartOfRound.Instance != null && StartOfRound.Instance.inShipPhase);
     }
-    public int controlTipsShown;
-    public virtual void SetControlTipsForItem() { controlTipsShown++; }
+    public virtual void SetControlTipsForItem() { }
 }
 
 public class StunGrenadeItem : GrabbableObject

@@ -17,7 +17,7 @@ namespace GameNetcodeStuff
         public bool isPlayerControlled, isPlayerDead, isInHangarShipRoom, isInElevator, inVehicleAnimation, isCrouching, clampLooking, disableLookInput, holdingWalkieTalkie, speakingToWalkieTalkie,
             inSpecialInteractAnimation, inTerminalMenu, isClimbingLadder, isGrabbingObjectAnimation, isHoldingObject, isInsideFactory, isTypingChat, voiceMuffledByEnemy;
         public Vector2 moveInputVector;
-        public Transform thisPlayerBody, rightArmProceduralTarget;
+        public Transform rightArmProceduralTarget;
         public Camera gameplayCamera;
         public Animator playerBodyAnimator;
         public CharacterController thisController;

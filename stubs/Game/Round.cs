@@ -77,7 +77,6 @@ public class ItemDropship : NetworkBehaviour
     public Transform deliverVehiclePoint;
     public float shipTimer;
     public bool deliveringOrder, deliveringVehicle, untetheredVehicle;
-    public int vehicleDeliveries;
     // Once the ship has landed, a vehicle ordered at the terminal comes down with the dropship.
     void Update()
     {
@@ -85,7 +84,7 @@ public class ItemDropship : NetworkBehaviour
         if (!deliveringVehicle && StartOfRound.Instance != null && StartOfRound.Instance.shipHasLanded && t != null && t.vehicleInDropship) DeliverVehicleOnServer();
     }
     [MethodImpl(MethodImplOptions.NoInlining)] public void DeliverVehicleOnServer() { deliveringVehicle = true; deliveringOrder = true; shipTimer = 0f; DeliverVehicleClientRpc(); }
-    [MethodImpl(MethodImplOptions.NoInlining)] public void DeliverVehicleClientRpc() { vehicleDeliveries++; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void DeliverVehicleClientRpc() { }
 }
 
 public class ElevatorAnimationEvents : MonoBehaviour
@@ -99,7 +98,6 @@ public class ManualCameraRenderer : NetworkBehaviour
 {
     public Camera cam, mapCamera;
     public List<TransformAndName> radarTargets = new List<TransformAndName>();
-    public int targetTransformIndex;
     private float cameraNearPlane = -2.47f, cameraFarPlane = 7.52f;
 }
 
@@ -108,8 +106,7 @@ public class TransformAndName
 {
     public Transform transform;
     public string name;
-    public bool isNonPlayer;
-    public TransformAndName(Transform newTransform, string newName, bool isNonPlayer = false) { transform = newTransform; name = newName; this.isNonPlayer = isNonPlayer; }
+    public TransformAndName(Transform newTransform, string newName) { transform = newTransform; name = newName; }
 }
 
 // The storm: conductive items on the ground are listed; every strikeInterval seconds one is targeted and warned.

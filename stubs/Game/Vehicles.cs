@@ -8,7 +8,7 @@ public class VehicleController : NetworkBehaviour
     public bool carDestroyed;
     public Rigidbody mainRigidbody;
     public float EngineTorque, carAcceleration, idleSpeed, steeringWheelTurnSpeed, stability, speed, turboBoostForce, turboBoostUpwardForce, jumpForce, carReactToPlayerHitMultiplier = 1000f, radioSignalTurbulence = 1f;
-    public WheelCollider FrontLeftWheel, FrontRightWheel, BackLeftWheel, BackRightWheel;
+    public WheelCollider FrontLeftWheel, BackLeftWheel;
     public AudioSource engineAudio1, engineAudio2, rollingAudio, tireAudio, hornAudio, radioAudio, radioInterference, extremeStressAudio;
     public AudioClip engineRun, engineRun2, engineRev, engineStartSuccessful, headlightsToggleSFX, jumpInCarSFX, removeKey, twistKey, sitDown;
     public AudioClip[] gearStickAudios, radioClips, minCollisions, medCollisions, maxCollisions, obstacleCollisions;
@@ -28,10 +28,10 @@ public class VehicleController : NetworkBehaviour
 }
 public class InteractTrigger : MonoBehaviour
 {
-    public string hoverTip, disabledHoverTip, animationString, stopAnimationString;
+    public string hoverTip, animationString, stopAnimationString;
     public Sprite hoverIcon;
     public Transform playerPositionNode;
-    public bool stopAnimationManually, clampLooking, setVehicleAnimation, hidePlayerItem, holdInteraction, interactable = true;
+    public bool stopAnimationManually, clampLooking, setVehicleAnimation, hidePlayerItem, holdInteraction;
     public float minVerticalClamp, maxVerticalClamp, horizontalClamp, timeToHold;
 }
 // A two-state switch (door, lever): boolValue flips, and SetInitialState applies initialBoolState.
@@ -43,5 +43,4 @@ public class AnimatedObjectTrigger : MonoBehaviour
     public AudioSource thisAudioSource;
     public AudioClip[] boolTrueAudios = new AudioClip[0], boolFalseAudios = new AudioClip[0], secondaryAudios = new AudioClip[0];
     public void SetInitialState() { boolValue = initialBoolState; if (triggerAnimator != null && !string.IsNullOrEmpty(animationString)) triggerAnimator.SetBool(animationString, boolValue); }
-    public void TriggerAnimation(GameNetcodeStuff.PlayerControllerB playerWhoTriggered) { boolValue = !boolValue; if (triggerAnimator != null && !string.IsNullOrEmpty(animationString)) triggerAnimator.SetBool(animationString, boolValue); }
 }

@@ -4,7 +4,7 @@ using UnityEngine;
 
 public class TerrainObstacleTrigger : MonoBehaviour { }
 public class VehicleCollisionTrigger : MonoBehaviour { public VehicleController mainScript; }
-public class OccludeAudio : MonoBehaviour { public bool overridingLowPass; public float lowPassOverride = 20000f; }
+public class OccludeAudio : MonoBehaviour { public bool overridingLowPass; }
 
 namespace Dissonance
 {
