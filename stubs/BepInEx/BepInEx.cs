@@ -37,13 +37,6 @@ namespace BepInEx
     public static class Paths
     {
         private static readonly string Root = Path.Combine(Path.GetTempPath(), "bepinex_stub_" + Environment.ProcessId);
-        public static string GameRootPath { get; set; } = Root;
-        public static string BepInExRootPath { get; set; } = Path.Combine(Root, "BepInEx");
         public static string ConfigPath { get; set; } = Path.Combine(Root, "BepInEx", "config");
-        public static string BepInExConfigPath { get; set; } = Path.Combine(Root, "BepInEx", "config", "BepInEx.cfg");
-        public static string PluginPath { get; set; } = Path.Combine(Root, "BepInEx", "plugins");
-        public static string PatcherPluginPath { get; set; } = Path.Combine(Root, "BepInEx", "patchers");
-        public static string CachePath { get; set; } = Path.Combine(Root, "BepInEx", "cache");
-        public static string ManagedPath { get; set; } = Path.Combine(Root, "Managed");
     }
 }

@@ -25,23 +25,14 @@ namespace BepInEx.Configuration
         public bool Equals(ConfigDefinition o) => !(o is null) && Section == o.Section && Key == o.Key;
         public override bool Equals(object o) => Equals(o as ConfigDefinition);
         public override int GetHashCode() => (Section, Key).GetHashCode();
-        public static bool operator ==(ConfigDefinition a, ConfigDefinition b) => a is null ? b is null : a.Equals(b);
-        public static bool operator !=(ConfigDefinition a, ConfigDefinition b) => !(a == b);
         public override string ToString() => Section + "." + Key;
     }
 
     public class ConfigDescription
     {
         public string Description { get; }
-        public object[] Tags { get; }
-        public ConfigDescription(string description, object acceptableValues = null, params object[] tags) { Description = description ?? ""; Tags = tags ?? new object[0]; }
+        public ConfigDescription(string description, object acceptableValues = null, params object[] tags) { Description = description ?? ""; }
         public static ConfigDescription Empty { get; } = new ConfigDescription("");
-    }
-
-    public sealed class SettingChangedEventArgs : EventArgs
-    {
-        public ConfigEntryBase ChangedSetting { get; }
-        public SettingChangedEventArgs(ConfigEntryBase changedSetting) { ChangedSetting = changedSetting; }
     }
 
     public abstract class ConfigEntryBase
@@ -66,13 +57,12 @@ namespace BepInEx.Configuration
     public sealed class ConfigEntry<T> : ConfigEntryBase
     {
         private T _value;
-        public event EventHandler SettingChanged;
         internal ConfigEntry(ConfigFile configFile, ConfigDefinition definition, T defaultValue, ConfigDescription configDescription)
             : base(configFile, definition, typeof(T), defaultValue, configDescription) { _value = defaultValue; }
         public T Value
         {
             get => _value;
-            set { if (Equals(_value, value)) return; _value = value; SettingChanged?.Invoke(this, EventArgs.Empty); OnSettingChanged(this); }
+            set { if (Equals(_value, value)) return; _value = value; OnSettingChanged(this); }
         }
         public override object BoxedValue { get => Value; set => Value = (T)value; }
     }
@@ -117,8 +107,6 @@ namespace BepInEx.Configuration
         private Dictionary<ConfigDefinition, string> OrphanedEntries { get; } = new Dictionary<ConfigDefinition, string>();
         public string ConfigFilePath { get; }
         public bool SaveOnConfigSet { get; set; } = true;
-        public event EventHandler ConfigReloaded;
-        public event EventHandler<SettingChangedEventArgs> SettingChanged;
 
         public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
@@ -130,26 +118,13 @@ namespace BepInEx.Configuration
             else if (saveOnInit) Save();
         }
 
-        public int Count => _entries.Count;
-        public ICollection<ConfigDefinition> Keys => _entries.Keys;
         public bool ContainsKey(ConfigDefinition key) => _entries.ContainsKey(key);
         public ConfigEntryBase this[ConfigDefinition key] => _entries[key];
-        public ConfigEntryBase this[string section, string key] => _entries[new ConfigDefinition(section, key)];
-        public bool Remove(ConfigDefinition key) => _entries.Remove(key);
-        public void Clear() => _entries.Clear();
         public IEnumerator<KeyValuePair<ConfigDefinition, ConfigEntryBase>> GetEnumerator() => _entries.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 
-        public bool TryGetEntry<T>(string section, string key, out ConfigEntry<T> entry) => TryGetEntry(new ConfigDefinition(section, key), out entry);
-        public bool TryGetEntry<T>(ConfigDefinition configDefinition, out ConfigEntry<T> entry)
-        {
-            lock (_lock) { bool ok = _entries.TryGetValue(configDefinition, out var e); entry = (ConfigEntry<T>)e; return ok; }
-        }
-
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
             Bind(new ConfigDefinition(section, key), defaultValue, new ConfigDescription(description));
-        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null) =>
-            Bind(new ConfigDefinition(section, key), defaultValue, configDescription);
         public ConfigEntry<T> Bind<T>(ConfigDefinition configDefinition, T defaultValue, ConfigDescription configDescription = null)
         {
             lock (_lock)
@@ -187,7 +162,6 @@ namespace BepInEx.Configuration
                 }
                 finally { _loading = false; }
             }
-            ConfigReloaded?.Invoke(this, EventArgs.Empty);
         }
 
         public void Save()
@@ -220,7 +194,6 @@ namespace BepInEx.Configuration
 
         internal void OnSettingChanged(object sender, ConfigEntryBase changedEntry)
         {
-            SettingChanged?.Invoke(sender, new SettingChangedEventArgs(changedEntry));
             if (SaveOnConfigSet && !_loading) Save();
         }
     }

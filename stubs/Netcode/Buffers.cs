@@ -8,12 +8,12 @@ using UnityEngine;
 
 namespace Unity.Collections
 {
-    public enum Allocator { Invalid = 0, None = 1, Temp = 2, TempJob = 3, Persistent = 4, AudioKernel = 5 }
+    public enum Allocator { None = 1, Temp = 2 }
 }
 
 namespace Unity.Netcode
 {
-    public enum NetworkDelivery { Unreliable, UnreliableSequenced, Reliable, ReliableSequenced, ReliableFragmentedSequenced }
+    public enum NetworkDelivery { UnreliableSequenced, ReliableSequenced, ReliableFragmentedSequenced }
 
     internal sealed class ByteBuffer
     {
@@ -24,16 +24,10 @@ namespace Unity.Netcode
     public struct FastBufferWriter : IDisposable
     {
         public struct ForPrimitives { }
-        public struct ForEnums { }
         private readonly ByteBuffer _b;
         public FastBufferWriter(int size, Allocator allocator, int maxSize = -1)
         { _b = new ByteBuffer { Data = new byte[Math.Max(size, 0)], Max = Math.Max(maxSize, size) }; }
-        public bool IsInitialized => _b != null && !_b.Disposed;
-        public int Position => _b.Pos;
         public int Length => Math.Max(_b.Pos, _b.Len);
-        public int Capacity => _b.Data.Length;
-        public int MaxCapacity => _b.Max;
-        public void Seek(int where) { if (_b.Pos > _b.Len) _b.Len = _b.Pos; _b.Pos = Math.Max(0, Math.Min(where, Length)); }
         public bool TryBeginWrite(int bytes)
         {
             _b.Live(nameof(FastBufferWriter));
@@ -56,7 +50,6 @@ namespace Unity.Netcode
             if (!BitConverter.IsLittleEndian) s.Reverse();
         }
         public void WriteValueSafe<T>(in T value, ForPrimitives unused = default) where T : unmanaged, IComparable, IConvertible, IComparable<T>, IEquatable<T> => Put(value);
-        public void WriteValueSafe<T>(in T value, ForEnums unused = default) where T : unmanaged, Enum => Put(value);
         public void WriteValueSafe(in Vector3 value) { Put(value.x); Put(value.y); Put(value.z); }
         public void WriteValueSafe(in Quaternion value) { Put(value.x); Put(value.y); Put(value.z); Put(value.w); }
         public void WriteValueSafe(string s, bool oneByteChars = false)
@@ -64,7 +57,6 @@ namespace Unity.Netcode
             Put((uint)s.Length);
             foreach (char c in s) { if (oneByteChars) Put((byte)c); else Put(c); }
         }
-        public void WriteByteSafe(byte value) => Put(value);
         public void WriteByte(byte value) => Put(value);
         public void WriteBytesSafe(byte[] value, int size = -1, int offset = 0)
         {
@@ -83,11 +75,8 @@ namespace Unity.Netcode
             int n = length < 0 ? buffer.Length - offset : length;
             _b = new ByteBuffer { Data = buffer.AsSpan(offset, n).ToArray(), Len = n, Max = n };
         }
-        public FastBufferReader(FastBufferWriter writer, Allocator copyAllocator, int length = -1, int offset = 0) : this(writer.ToArray(), copyAllocator, length, offset) { }
-        public bool IsInitialized => _b != null && !_b.Disposed;
         public int Length => _b.Len;
         public int Position => _b.Pos;
-        public void Seek(int where) => _b.Pos = Math.Max(0, Math.Min(where, _b.Len));
         public bool TryBeginRead(int bytes) { _b.Live(nameof(FastBufferReader)); return _b.Pos + bytes <= _b.Len; }
         private ReadOnlySpan<byte> Take(int n)
         {
@@ -103,7 +92,6 @@ namespace Unity.Netcode
             var c = s.ToArray(); Array.Reverse(c); return MemoryMarshal.Read<T>(c);
         }
         public void ReadValueSafe<T>(out T value, FastBufferWriter.ForPrimitives unused = default) where T : unmanaged, IComparable, IConvertible, IComparable<T>, IEquatable<T> => value = Get<T>();
-        public void ReadValueSafe<T>(out T value, FastBufferWriter.ForEnums unused = default) where T : unmanaged, Enum => value = Get<T>();
         public void ReadValueSafe(out Vector3 value) { value = new Vector3(Get<float>(), Get<float>(), Get<float>()); }
         public void ReadValueSafe(out Quaternion value) { value = new Quaternion(Get<float>(), Get<float>(), Get<float>(), Get<float>()); }
         public void ReadValueSafe(out string s, bool oneByteChars = false)
@@ -114,7 +102,6 @@ namespace Unity.Netcode
             for (int i = 0; i < n; i++) chars[i] = oneByteChars ? (char)Get<byte>() : Get<char>();
             s = new string(chars);
         }
-        public void ReadByteSafe(out byte value) => value = Get<byte>();
         public byte[] ToArray() { _b.Live(nameof(FastBufferReader)); return _b.Data.AsSpan(0, _b.Len).ToArray(); }
         public void Dispose() { if (_b != null) _b.Disposed = true; }
     }

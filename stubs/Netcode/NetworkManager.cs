@@ -31,15 +31,12 @@ namespace Unity.Netcode
         private NetworkManager _host;
         private ulong _nextClientId = 1;
         public bool IsServer { get; private set; }
-        public bool IsHost { get; private set; }
-        public bool IsClient { get; private set; }
         public bool IsListening { get; private set; }
         public bool IsConnectedClient { get; private set; }
         public ulong LocalClientId { get; private set; }
         public IReadOnlyList<ulong> ConnectedClientsIds => IsServer ? _clientIds : throw new NotServerException("ConnectedClientIds should only be accessed on server.");
         public CustomMessagingManager CustomMessagingManager { get; private set; }
         public NetworkSpawnManager SpawnManager { get; private set; }
-        public event Action<ulong> OnClientConnectedCallback, OnClientDisconnectCallback;
 
         public static NetworkManager CreatePeer(string name) => new GameObject(name).AddComponent<NetworkManager>();
         private void Awake() { if (!Peers.Contains(this)) Peers.Add(this); if (Singleton == null) Singleton = this; }
@@ -53,7 +50,7 @@ namespace Unity.Netcode
         }
         private void Begin(bool server, ulong id)
         {
-            IsServer = IsHost = server; IsClient = IsListening = IsConnectedClient = true; LocalClientId = id;
+            IsServer = server; IsListening = IsConnectedClient = true; LocalClientId = id;
             CustomMessagingManager = new CustomMessagingManager(this); SpawnManager = new NetworkSpawnManager();
         }
         public bool StartHost()
@@ -61,7 +58,6 @@ namespace Unity.Netcode
             if (IsListening) return false;
             Begin(true, ServerClientId);
             _clientIds.Add(ServerClientId);
-            RunAs(this, () => OnClientConnectedCallback?.Invoke(ServerClientId));
             return true;
         }
         public bool StartClient()
@@ -72,15 +68,7 @@ namespace Unity.Netcode
             Begin(false, host._nextClientId++);
             _host = host; host._clients.Add(this); host._clientIds.Add(LocalClientId);
             foreach (var o in host.SpawnManager.SpawnedObjects) SpawnManager.SpawnedObjects[o.Key] = o.Value;
-            ulong id = LocalClientId;
-            RunAs(host, () => host.OnClientConnectedCallback?.Invoke(id));
-            RunAs(this, () => OnClientConnectedCallback?.Invoke(id));
             return true;
-        }
-        public void DisconnectClient(ulong clientId)
-        {
-            if (!IsServer) throw new NotServerException("Only server can disconnect remote clients. Please use `Shutdown()` instead.");
-            _clients.Find(c => c.LocalClientId == clientId)?.Shutdown();
         }
         public void Shutdown(bool discardMessageQueue = false)
         {
@@ -91,11 +79,9 @@ namespace Unity.Netcode
             {
                 NetworkManager h = _host;
                 h._clients.Remove(this); h._clientIds.Remove(id);
-                RunAs(h, () => h.OnClientDisconnectCallback?.Invoke(id));
             }
-            IsServer = IsHost = IsClient = IsListening = IsConnectedClient = false;
+            IsServer = IsListening = IsConnectedClient = false;
             CustomMessagingManager = null; SpawnManager = null; _host = null; _clientIds.Clear(); _clients.Clear(); LocalClientId = 0;
-            RunAs(this, () => OnClientDisconnectCallback?.Invoke(id));
         }
 
         internal IEnumerable<NetworkManager> Group => IsServer ? new[] { this }.Concat(_clients) : new[] { this };
@@ -139,16 +125,8 @@ namespace Unity.Netcode
         internal CustomMessagingManager(NetworkManager nm) { _nm = nm; }
 
         public void RegisterNamedMessageHandler(string name, HandleNamedMessageDelegate callback) => _handlers[name] = callback;
-        public void UnregisterNamedMessageHandler(string name) => _handlers.Remove(name);
         public void SendNamedMessage(string messageName, ulong clientId, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced) =>
             _nm.Send(messageName, clientId, messageStream, networkDelivery);
-        public void SendNamedMessage(string messageName, IReadOnlyList<ulong> clientIds, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
-        {
-            if (!_nm.IsServer) throw new InvalidOperationException("Clients may not send messages to multiple users");
-            foreach (ulong id in clientIds.ToArray()) _nm.Send(messageName, id, messageStream, networkDelivery);
-        }
-        public void SendNamedMessageToAll(string messageName, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced) =>
-            SendNamedMessage(messageName, _nm.ConnectedClientsIds, messageStream, networkDelivery);
 
         internal void Receive(string name, ulong sender, byte[] data)
         {

@@ -7,13 +7,11 @@ namespace Unity.Netcode
 {
     public sealed class NetworkObject : MonoBehaviour
     {
-        private NetworkManager _spawner;
         public ulong NetworkObjectId { get; internal set; }
         public ulong OwnerClientId { get; internal set; }
         public bool IsSpawned { get; private set; }
         public NetworkManager NetworkManager => NetworkManager.Singleton;
         public bool IsOwner => NetworkManager != null && NetworkManager.IsListening && OwnerClientId == NetworkManager.LocalClientId;
-        public bool IsOwnedByServer => OwnerClientId == NetworkManager.ServerClientId;
 
         private static NetworkManager Server()
         {
@@ -27,35 +25,17 @@ namespace Unity.Netcode
         {
             NetworkManager nm = Server();
             if (IsSpawned) throw new InvalidOperationException("Object is already spawned");
-            _spawner = nm; NetworkObjectId = NetworkManager.NextObjectId(); OwnerClientId = clientId; IsSpawned = true;
+            NetworkObjectId = NetworkManager.NextObjectId(); OwnerClientId = clientId; IsSpawned = true;
             foreach (NetworkManager p in nm.Group) p.SpawnManager.SpawnedObjects[NetworkObjectId] = this;
             foreach (NetworkBehaviour b in GetComponentsInChildren<NetworkBehaviour>(true)) if (b.NetworkObject == this) b.OnNetworkSpawn();
         }
-        public void Despawn(bool destroy = true)
-        {
-            if (!IsSpawned) return;
-            Server();
-            foreach (NetworkBehaviour b in GetComponentsInChildren<NetworkBehaviour>(true)) if (b.NetworkObject == this) b.OnNetworkDespawn();
-            if (_spawner != null && _spawner.IsListening) foreach (NetworkManager p in _spawner.Group) p.SpawnManager.SpawnedObjects.Remove(NetworkObjectId);
-            IsSpawned = false;
-            if (destroy) Destroy(gameObject);
-        }
-        public void ChangeOwnership(ulong newOwnerClientId) { Server(); OwnerClientId = newOwnerClientId; }
-        public void RemoveOwnership() => ChangeOwnership(NetworkManager.ServerClientId);
     }
 
     public abstract class NetworkBehaviour : MonoBehaviour
     {
         public NetworkObject NetworkObject => GetComponentInParent<NetworkObject>();
-        public NetworkManager NetworkManager => NetworkManager.Singleton;
         public ulong NetworkObjectId => NetworkObject is NetworkObject o && o != null ? o.NetworkObjectId : 0;
-        public ulong OwnerClientId => NetworkObject is NetworkObject o && o != null ? o.OwnerClientId : 0;
         public bool IsOwner => NetworkObject is NetworkObject o && o != null && o.IsOwner;
-        public bool IsSpawned => NetworkObject is NetworkObject o && o != null && o.IsSpawned;
-        public bool IsServer => NetworkManager != null && NetworkManager.IsListening && NetworkManager.IsServer;
-        public bool IsClient => NetworkManager != null && NetworkManager.IsListening && NetworkManager.IsClient;
-        public bool IsHost => NetworkManager != null && NetworkManager.IsListening && NetworkManager.IsHost;
         public virtual void OnNetworkSpawn() { }
-        public virtual void OnNetworkDespawn() { }
     }
 }
