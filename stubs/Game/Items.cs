@@ -9,7 +9,7 @@ public class Item : ScriptableObject
 {
     public string itemName, grabAnim = "HoldOneHanded";
     public bool isScrap, isConductiveMetal;
-    public float weight = 1f, verticalOffset;
+    public float verticalOffset;
     public Vector3 restingRotation;
     public AudioClip dropSFX;
 }

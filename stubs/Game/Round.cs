@@ -9,7 +9,6 @@ public class StartOfRound : NetworkBehaviour
 {
     public static StartOfRound Instance;
     public PlayerControllerB[] allPlayerScripts = new PlayerControllerB[0];
-    public PlayerControllerB localPlayerController;
     public Transform elevatorTransform, magnetPoint, middleOfShipNode;
     public Collider shipInnerRoomBounds;
     public AnimatedObjectTrigger magnetLever;

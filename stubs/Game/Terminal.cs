@@ -34,7 +34,6 @@ public class TerminalNode : ScriptableObject
 public class TerminalNodesList : ScriptableObject
 {
     public TerminalKeyword[] allKeywords = new TerminalKeyword[0];
-    public TerminalNode[] terminalNodes = new TerminalNode[0];
 }
 
 [Serializable]

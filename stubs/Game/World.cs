@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using UnityEngine;
 
 public class TerrainObstacleTrigger : MonoBehaviour { }
-public class VehicleCollisionTrigger : MonoBehaviour { public VehicleController mainScript; }
+public class VehicleCollisionTrigger : MonoBehaviour { }
 public class OccludeAudio : MonoBehaviour { public bool overridingLowPass; }
 
 namespace Dissonance

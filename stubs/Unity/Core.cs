@@ -10,7 +10,7 @@ using System.Reflection;
 namespace UnityEngine
 {
     [Flags]
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
+    public enum HideFlags { HideAndDontSave = 61 }
 
     public class Object
     {
@@ -46,7 +46,6 @@ namespace UnityEngine
         public static void DontDestroyOnLoad(Object o) { }
 
         public static T Instantiate<T>(T original) where T : Object => (T)CloneObject(original, null, false);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false);
         public static T Instantiate<T>(T original, Transform parent, bool worldStays) where T : Object =>
             (T)CloneObject(original, parent, worldStays);
         public static T Instantiate<T>(T original, Vector3 pos, Quaternion rot) where T : Object
@@ -55,13 +54,6 @@ namespace UnityEngine
             TransformOf(c)?.SetPositionAndRotation(pos, rot);
             return c;
         }
-        public static T Instantiate<T>(T original, Vector3 pos, Quaternion rot, Transform parent) where T : Object
-        {
-            var c = (T)CloneObject(original, parent, false);
-            TransformOf(c)?.SetPositionAndRotation(pos, rot);
-            return c;
-        }
-        public static Object Instantiate(Object original) => CloneObject(original, null, false);
         private static Transform TransformOf(Object o) => o is GameObject g ? g.transform : o is Component c ? c.transform : null;
 
         private static Object CloneObject(Object original, Transform parent, bool worldStays)
@@ -80,11 +72,9 @@ namespace UnityEngine
         }
 
         public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object => FindObjectsOfType<T>(includeInactive).FirstOrDefault();
         public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object =>
             FindObjectsOfType(typeof(T), includeInactive).Cast<T>().ToArray();
-        public static Object FindObjectOfType(Type t) => FindObjectsOfType(t, false).FirstOrDefault();
         public static Object[] FindObjectsOfType(Type t) => FindObjectsOfType(t, false);
         public static Object[] FindObjectsOfType(Type t, bool includeInactive)
         {
@@ -118,9 +108,6 @@ namespace UnityEngine
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
         public Transform transform { get; private set; }
-        public GameObject gameObject => this;
-        public SceneManagement.Scene scene => default;
-        public bool isStatic { get; set; }
 
         public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, Type.EmptyTypes) { }
@@ -156,13 +143,9 @@ namespace UnityEngine
         }
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
         public Component GetComponent(Type t) => _components.FirstOrDefault(c => t.IsInstanceOfType(c) && !c._destroyed);
-        public bool TryGetComponent<T>(out T c) { c = GetComponent<T>(); return c != null && !(c is Object o && !o); }
         public T[] GetComponents<T>() => _components.Where(c => c is T && !c._destroyed).Cast<T>().ToArray();
-        public T GetComponentInChildren<T>() => transform.InChildren<T>(false);
         public T GetComponentInChildren<T>(bool inactive) => transform.InChildren<T>(inactive);
-        public T[] GetComponentsInChildren<T>() => transform.AllInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool inactive) => transform.AllInChildren<T>(inactive);
-        public T GetComponentInParent<T>() => transform.InParent<T>();
 
         public static GameObject Find(string name) =>
             All.FirstOrDefault(g => !g._destroyed && g.activeInHierarchy && (g.name == name || g.transform.Path().EndsWith("/" + name.TrimStart('/'))));
@@ -239,18 +222,13 @@ namespace UnityEngine
         public GameObject gameObject => _gameObject;
         public Transform transform => _gameObject?.transform;
         public override string name { get => _gameObject?.name ?? ""; set { if (_gameObject != null) _gameObject.name = value; } }
-        public string tag { get => _gameObject.tag; set => _gameObject.tag = value; }
         public bool CompareTag(string t) => _gameObject.CompareTag(t);
         public T GetComponent<T>() => _gameObject.GetComponent<T>();
-        public Component GetComponent(Type t) => _gameObject.GetComponent(t);
-        public bool TryGetComponent<T>(out T c) => _gameObject.TryGetComponent(out c);
         public T[] GetComponents<T>() => _gameObject.GetComponents<T>();
-        public T GetComponentInChildren<T>() => transform.InChildren<T>(false);
         public T GetComponentInChildren<T>(bool inactive) => transform.InChildren<T>(inactive);
         public T[] GetComponentsInChildren<T>() => transform.AllInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool inactive) => transform.AllInChildren<T>(inactive);
         public T GetComponentInParent<T>() => transform.InParent<T>();
-        public T[] GetComponentsInParent<T>() => transform.AllInParent<T>();
         internal virtual void OnAttached() { }
         internal virtual object CloneShallow()
         {
@@ -300,29 +278,11 @@ namespace UnityEngine
         internal readonly float Seconds;
         public WaitForSeconds(float seconds) { Seconds = seconds; }
     }
-    public sealed class WaitForSecondsRealtime : YieldInstruction
-    {
-        internal readonly float Seconds;
-        public WaitForSecondsRealtime(float seconds) { Seconds = seconds; }
-    }
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
-    public sealed class WaitUntil : YieldInstruction
-    {
-        internal readonly Func<bool> Predicate;
-        public WaitUntil(Func<bool> p) { Predicate = p; }
-    }
-    public sealed class WaitWhile : YieldInstruction
-    {
-        internal readonly Func<bool> Predicate;
-        public WaitWhile(Func<bool> p) { Predicate = p; }
-    }
 
     public class MonoBehaviour : Behaviour
     {
         internal bool _awoken, _started;
         internal readonly List<Coroutine> _coroutines = new List<Coroutine>();
-        public bool useGUILayout { get; set; } = true;
 
         public Coroutine StartCoroutine(IEnumerator routine)
         {
@@ -333,13 +293,6 @@ namespace UnityEngine
             return co;
         }
         public void StopCoroutine(Coroutine co) { if (co != null) { co.Done = true; _coroutines.Remove(co); } }
-        public void StopCoroutine(IEnumerator routine)
-        {
-            foreach (Coroutine co in _coroutines.ToArray())
-                if (co.Stack.Contains(routine)) StopCoroutine(co);
-        }
-        public void StopAllCoroutines() { foreach (Coroutine co in _coroutines.ToArray()) StopCoroutine(co); }
-        public static void print(object message) => Debug.Log(message);
         internal override object CloneShallow()
         {
             var c = (MonoBehaviour)base.CloneShallow();
@@ -354,15 +307,9 @@ namespace UnityEngine
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; } = 0.02f;
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedTime => time;
         public static float unscaledTime => time;
-        public static float unscaledDeltaTime => deltaTime;
-        public static float smoothDeltaTime => deltaTime;
         public static float realtimeSinceStartup => time;
-        public static double timeAsDouble => time;
-        public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
-        public static bool inFixedTimeStep { get; internal set; }
     }
 
     /// <summary>
@@ -376,8 +323,6 @@ namespace UnityEngine
         private static readonly List<MonoBehaviour> Live = new List<MonoBehaviour>();
         private static readonly List<(Object obj, float at)> Doomed = new List<(Object, float)>();
         private static readonly Dictionary<(Type, string), MethodInfo> Methods = new Dictionary<(Type, string), MethodInfo>();
-        /// <summary>Called at the start of each frame, before FixedUpdate; the input stand-in uses it.</summary>
-        public static event Action BeforeFrame;
         /// <summary>Raised after each frame, once the Destroy calls are carried out.</summary>
         public static event Action AfterFrame;
         public static bool InFrame { get; private set; }
@@ -394,16 +339,6 @@ namespace UnityEngine
             return condition();
         }
 
-        /// <summary>Destroys every object and resets the clock, for a fresh scene.</summary>
-        public static void Reset()
-        {
-            foreach (GameObject g in GameObject.All.ToArray()) if (g.transform.parent == null) g.DestroyNow();
-            foreach (GameObject g in GameObject.All.ToArray()) g.DestroyNow();
-            Live.Clear();
-            Doomed.Clear();
-            Time.time = 0; Time.frameCount = 0;
-        }
-
         private static void OneFrame()
         {
             InFrame = true;
@@ -411,11 +346,8 @@ namespace UnityEngine
             {
                 Time.time += Time.deltaTime;
                 Time.frameCount++;
-                BeforeFrame?.Invoke();
-                Time.inFixedTimeStep = true;
                 Call("FixedUpdate");
                 if (Physics.autoSimulation) Physics.Simulate(Time.deltaTime);
-                Time.inFixedTimeStep = false;
                 RunStarts();
                 Call("Update");
                 foreach (MonoBehaviour mb in Live.ToArray())
@@ -534,8 +466,6 @@ namespace UnityEngine
                 case null: return true;
                 case float until: return Time.time >= until - 1e-5f;
                 case Coroutine other: return other.Done;
-                case WaitUntil wu: return wu.Predicate();
-                case WaitWhile ww: return !ww.Predicate();
                 default: return true;
             }
         }
@@ -563,9 +493,6 @@ namespace UnityEngine
                 {
                     case IEnumerator nested: co.Stack.Push(nested); continue;
                     case WaitForSeconds w: co.Waiting = Time.time + w.Seconds; return;
-                    case WaitForSecondsRealtime w: co.Waiting = Time.time + w.Seconds; return;
-                    case WaitUntil wu: if (wu.Predicate()) continue; co.Waiting = wu; return;
-                    case WaitWhile ww: if (!ww.Predicate()) continue; co.Waiting = ww; return;
                     case Coroutine other: if (other.Done) continue; co.Waiting = other; return;
                     default: co.Waiting = null; return;
                 }
