@@ -8,8 +8,8 @@ using System.Reflection;
 namespace UnityEngine
 {
     public enum ForceMode { Force = 0, Acceleration = 5, Impulse = 1, VelocityChange = 2 }
-    public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
-    public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
+    public enum RigidbodyInterpolation { None, Interpolate }
+    public enum CollisionDetectionMode { ContinuousDynamic }
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
 
     public class Collider : Component
@@ -19,7 +19,6 @@ namespace UnityEngine
         public Rigidbody attachedRigidbody => transform?.InParent<Rigidbody>();
         public Bounds bounds => WorldBounds();
         public Vector3 ClosestPoint(Vector3 p) => bounds.ClosestPoint(p);
-        public Vector3 ClosestPointOnBounds(Vector3 p) => bounds.ClosestPoint(p);
         internal virtual Bounds WorldBounds() => Box(Vector3.zero, Vector3.zero);
         // World AABB of a local box carried through the transform (scale, rotation, position).
         internal Bounds Box(Vector3 c, Vector3 size)
@@ -61,7 +60,6 @@ namespace UnityEngine
     public class MeshCollider : Collider
     {
         public Mesh sharedMesh;
-        public bool convex { get; set; }
         internal override Bounds WorldBounds() => sharedMesh == null ? base.WorldBounds() : Box(sharedMesh.bounds.center, sharedMesh.bounds.size);
     }
     public class CharacterController : Collider
@@ -69,23 +67,19 @@ namespace UnityEngine
         public Vector3 center { get; set; }
         public float radius { get; set; } = 0.5f;
         public float height { get; set; } = 2f;
-        public float stepOffset { get; set; } = 0.3f;
-        public float slopeLimit { get; set; } = 45f;
         public float skinWidth { get; set; } = 0.08f;
-        public Vector3 velocity { get; private set; }
         // Set by Move: true when a downward ray from the feet finds ground within the skin width.
         public bool isGrounded { get; set; }
         internal override Bounds WorldBounds() => Capsule(center, radius, height, 1);
         public CollisionFlags Move(Vector3 motion)
         {
             transform.position += motion;
-            velocity = Time.deltaTime > 0 ? motion / Time.deltaTime : Vector3.zero;
             Vector3 feet = transform.TransformPoint(center) + Vector3.up * (radius - height * 0.5f);
             isGrounded = Physics.Cast(feet, Vector3.down, radius + skinWidth + 0.01f, -1, QueryTriggerInteraction.Ignore, this, null).Count > 0;
             return isGrounded ? CollisionFlags.Below : CollisionFlags.None;
         }
     }
-    [Flags] public enum CollisionFlags { None = 0, Sides = 1, Above = 2, Below = 4 }
+    [Flags] public enum CollisionFlags { None = 0, Below = 4 }
 
     public struct RaycastHit
     {
@@ -93,32 +87,22 @@ namespace UnityEngine
         public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider { get; set; }
-        public Transform transform => collider != null ? collider.transform : null;
         public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
     }
 
     public struct ContactPoint
     {
         public Vector3 point { get; internal set; }
-        public Vector3 normal { get; internal set; }
-        public float separation { get; internal set; }
-        public Collider thisCollider { get; internal set; }
-        public Collider otherCollider { get; internal set; }
     }
 
     public class Collision
     {
         internal ContactPoint[] _contacts = new ContactPoint[0];
         public Collider collider { get; internal set; }
-        public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
-        public GameObject gameObject => collider != null ? collider.gameObject : null;
-        public Transform transform => collider != null ? collider.transform : null;
         public Vector3 relativeVelocity { get; internal set; }
         public Vector3 impulse { get; internal set; }
         public int contactCount => _contacts.Length;
-        public ContactPoint[] contacts => (ContactPoint[])_contacts.Clone();
         public ContactPoint GetContact(int i) => _contacts[i];
-        public int GetContacts(ContactPoint[] into) { int n = Math.Min(into.Length, _contacts.Length); Array.Copy(_contacts, into, n); return n; }
     }
 
     public class Rigidbody : Component
@@ -172,8 +156,6 @@ namespace UnityEngine
                 default: _dv += f; break;
             }
         }
-        public void AddForce(float x, float y, float z, ForceMode mode = ForceMode.Force) => AddForce(new Vector3(x, y, z), mode);
-        public void AddRelativeForce(Vector3 f, ForceMode mode = ForceMode.Force) => AddForce(transform.TransformDirection(f), mode);
         public void AddTorque(Vector3 t, ForceMode mode = ForceMode.Force)
         {
             Vector3 i = Vector3.Max(inertiaTensor, Vector3.one * 1e-4f), a = new Vector3(t.x / i.x, t.y / i.y, t.z / i.z);
@@ -185,8 +167,6 @@ namespace UnityEngine
                 default: _dw += t; break;
             }
         }
-        public void AddTorque(float x, float y, float z, ForceMode mode = ForceMode.Force) => AddTorque(new Vector3(x, y, z), mode);
-        public void AddRelativeTorque(Vector3 t, ForceMode mode = ForceMode.Force) => AddTorque(transform.TransformDirection(t), mode);
         public void AddForceAtPosition(Vector3 f, Vector3 p, ForceMode mode = ForceMode.Force)
         {
             AddForce(f, mode);
@@ -230,12 +210,6 @@ namespace UnityEngine
 
     public struct JointSpring { public float spring, damper, targetPosition; }
     public struct WheelFrictionCurve { public float extremumSlip, extremumValue, asymptoteSlip, asymptoteValue, stiffness; }
-    public struct WheelHit
-    {
-        public Collider collider;
-        public Vector3 point, normal, forwardDir, sidewaysDir;
-        public float force, forwardSlip, sidewaysSlip;
-    }
 
     public class WheelCollider : Collider
     {
@@ -252,7 +226,6 @@ namespace UnityEngine
         public float mass { get; set; } = 20f;
         public float wheelDampingRate { get; set; } = 0.25f;
         public float forceAppPointDistance { get; set; }
-        public float sprungMass { get; set; }
         public float rpm { get; private set; }
         public void ConfigureVehicleSubsteps(float speedThreshold, int stepsBelow, int stepsAbove) { }
         internal Vector3 Center => transform.TransformPoint(center);
@@ -266,14 +239,6 @@ namespace UnityEngine
             return hits.Count > 0;
         }
         public bool isGrounded => enabled && gameObject.activeInHierarchy && Ground(out _);
-        public bool GetGroundHit(out WheelHit hit)
-        {
-            hit = default;
-            if (!isGrounded) return false;
-            Ground(out RaycastHit h);
-            hit = new WheelHit { collider = h.collider, point = h.point, normal = h.normal, forwardDir = Forward, sidewaysDir = Vector3.Cross(h.normal, Forward) };
-            return true;
-        }
         public void GetWorldPose(out Vector3 pos, out Quaternion quat)
         {
             float travel = isGrounded && Ground(out RaycastHit h) ? Mathf.Clamp(h.distance - radius, 0f, suspensionDistance) : suspensionDistance;
@@ -290,17 +255,15 @@ namespace UnityEngine
 
     public static class Physics
     {
-        public const int IgnoreRaycastLayer = 4, DefaultRaycastLayers = -5, AllLayers = -1;
+        public const int DefaultRaycastLayers = -5, AllLayers = -1;
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
         public static bool queriesHitTriggers { get; set; } = true;
         public static bool autoSimulation { get; set; } = true;
-        public static bool autoSyncTransforms { get; set; }
         private static readonly HashSet<(int, int)> Ignored = new HashSet<(int, int)>();
         private static readonly Dictionary<(int, int), (Collider a, Collider b, bool trigger)> Touching = new Dictionary<(int, int), (Collider, Collider, bool)>();
         private static (int, int) Key(Collider a, Collider b) => a._id < b._id ? (a._id, b._id) : (b._id, a._id);
 
         public static void IgnoreCollision(Collider a, Collider b, bool ignore = true) { if (ignore) Ignored.Add(Key(a, b)); else Ignored.Remove(Key(a, b)); }
-        public static bool GetIgnoreCollision(Collider a, Collider b) => Ignored.Contains(Key(a, b));
         public static void SyncTransforms() { }
 
         // Every enabled collider on an active object, wheel colliders excepted (queries do not see them).
@@ -348,8 +311,6 @@ namespace UnityEngine
             Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, q);
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
             Cast(origin, direction, maxDistance, layerMask, q, null, null).ToArray();
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
-            RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, q);
         public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
         {
             var hits = Cast(origin, direction, maxDistance, layerMask, q, null, null);
@@ -357,12 +318,8 @@ namespace UnityEngine
             hits.CopyTo(0, results, 0, n);
             return n;
         }
-        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
-            RaycastNonAlloc(ray.origin, ray.direction, results, maxDistance, layerMask, q);
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
             Raycast(start, end - start, out _, Vector3.Distance(start, end), layerMask, q);
-        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
-            Raycast(start, end - start, out hitInfo, Vector3.Distance(start, end), layerMask, q);
 
         // The oriented box is widened to its world AABB before it is tested against the colliders' AABBs.
         private static Bounds OrientedBox(Vector3 c, Vector3 half, Quaternion rot)
@@ -391,8 +348,6 @@ namespace UnityEngine
             Overlap(b => b.SqrDistance(position) <= radius * radius, layerMask, q).ToArray();
         public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
             Fill(Overlap(b => b.SqrDistance(position) <= radius * radius, layerMask, q), results);
-        public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
-            OverlapSphere(position, radius, layerMask, q).Length > 0;
         // The capsule is sampled as spheres along its axis.
         public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
             Overlap(b => { for (int i = 0; i <= 8; i++) if (b.SqrDistance(Vector3.Lerp(point0, point1, i / 8f)) <= radius * radius) return true; return false; }, layerMask, q).ToArray();
@@ -457,7 +412,7 @@ namespace UnityEngine
             return new Collision
             {
                 collider = other, relativeVelocity = rel, impulse = n * (Mathf.Max(0f, Vector3.Dot(rel, n)) * m),
-                _contacts = new[] { new ContactPoint { point = o.center, normal = n, separation = -o.size[axis], thisCollider = self, otherCollider = other } },
+                _contacts = new[] { new ContactPoint { point = o.center } },
             };
         }
 
