@@ -1,5 +1,5 @@
 // Stand-in for the HD render pipeline's per-light and per-camera data components: they keep the settings
-// the plugin writes (shadows on, custom frame settings and their override mask); nothing is rendered.
+// the plugin writes (custom frame settings and their override mask); nothing is rendered.
 namespace UnityEngine.Rendering
 {
     public struct BitArray128
@@ -20,7 +20,6 @@ namespace UnityEngine.Rendering.HighDefinition
     {
         public BitArray128 bitDatas;
         public void SetEnabled(FrameSettingsField f, bool on) => bitDatas[(uint)f] = on;
-        public bool IsEnabled(FrameSettingsField f) => bitDatas[(uint)f];
     }
     public struct FrameSettingsOverrideMask { public BitArray128 mask; }
     public class HDAdditionalCameraData : MonoBehaviour
@@ -31,7 +30,6 @@ namespace UnityEngine.Rendering.HighDefinition
     }
     public class HDAdditionalLightData : MonoBehaviour
     {
-        internal bool _shadows;
-        public void EnableShadows(bool enabled) => _shadows = enabled;
+        public void EnableShadows(bool enabled) { }
     }
 }

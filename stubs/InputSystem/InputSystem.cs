@@ -31,8 +31,7 @@ namespace UnityEngine.InputSystem
 
     public class InputAction
     {
-        public string name { get; }
-        public InputAction(string name) { this.name = name; }
+        public InputAction(string name) { }
         public Vector2 Value { get; set; }
         public ButtonControl Button { get; } = new ButtonControl();
         public T ReadValue<T>() where T : struct => Value is T v ? v : default;

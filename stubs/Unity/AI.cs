@@ -9,13 +9,10 @@ namespace UnityEngine.AI
         public NavMeshObstacleShape shape { get; set; } = NavMeshObstacleShape.Capsule;
         public Vector3 center { get; set; }
         public Vector3 size { get; set; } = Vector3.one;
-        public float radius { get; set; } = 0.5f;
-        public float height { get; set; } = 1f;
         public bool carving { get; set; }
         public bool carveOnlyStationary { get; set; } = true;
         public float carvingMoveThreshold { get; set; } = 0.1f;
         public float carvingTimeToStationary { get; set; } = 0.5f;
-        public Vector3 velocity { get; set; }
     }
 
     public class NavMeshAgent : Behaviour
@@ -25,13 +22,7 @@ namespace UnityEngine.AI
         public float stoppingDistance { get; set; }
         public bool isStopped { get; set; }
         public bool hasPath { get; private set; }
-        public bool isOnNavMesh => enabled && gameObject.activeInHierarchy;
         public Vector3 velocity { get; set; }
-        public Vector3 destination { get => hasPath ? _dest : transform.position; set => SetDestination(value); }
-        public float remainingDistance => hasPath ? Vector3.Distance(transform.position, _dest) : 0f;
-        public bool SetDestination(Vector3 target) { _dest = target; hasPath = true; return true; }
-        public void ResetPath() { hasPath = false; velocity = Vector3.zero; }
-        public bool Warp(Vector3 p) { transform.position = p; hasPath = false; return true; }
         internal void Step(float dt)
         {
             if (!isActiveAndEnabled || !hasPath || isStopped) return;

@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine's animation: Animator keeps its parameter values (a parameter exists once it has been set),
-// curves and clips hold their keys and events, and the Animation Rigging
+// clips hold their events, and the Animation Rigging
 // constraints hold weight and bindings; nothing is posed. Also the DefaultExecutionOrder attribute.
 using System;
 using System.Collections.Generic;
@@ -9,21 +9,17 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class DefaultExecutionOrder : Attribute
     {
-        public DefaultExecutionOrder(int order) { this.order = order; }
-        public int order { get; }
+        public DefaultExecutionOrder(int order) { }
     }
 
     public struct Keyframe
     {
-        public Keyframe(float time, float value) { this.time = time; this.value = value; }
-        public float time { get; set; }
-        public float value { get; set; }
+        public Keyframe(float time, float value) { }
     }
 
     public class AnimationCurve
     {
-        public AnimationCurve(params Keyframe[] keys) { this.keys = keys; }
-        public Keyframe[] keys { get; set; }
+        public AnimationCurve(params Keyframe[] keys) { }
     }
 
     public sealed class AnimationEvent
@@ -52,7 +48,6 @@ namespace UnityEngine
     public class Animator : Behaviour
     {
         private readonly Dictionary<string, (AnimatorControllerParameterType type, float value)> _params = new Dictionary<string, (AnimatorControllerParameterType, float)>();
-        public float speed { get; set; } = 1f;
         public RuntimeAnimatorController runtimeAnimatorController { get; set; }
         public int layerCount => 1;
         public bool IsInTransition(int layerIndex) => false;
@@ -69,7 +64,6 @@ namespace UnityEngine
         private void Set(string n, AnimatorControllerParameterType t, float v) => _params[n] = (t, v);
         public bool GetBool(string n) => Get(n) != 0f;
         public void SetBool(string n, bool v) => Set(n, AnimatorControllerParameterType.Bool, v ? 1f : 0f);
-        public float GetFloat(string n) => Get(n);
         public void SetFloat(string n, float v) => Set(n, AnimatorControllerParameterType.Float, v);
         public void SetInteger(string n, int v) => Set(n, AnimatorControllerParameterType.Int, v);
         public void SetTrigger(string n) => Set(n, AnimatorControllerParameterType.Trigger, 1f);

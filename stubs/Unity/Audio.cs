@@ -8,7 +8,7 @@ using UnityEngine.Audio;
 namespace UnityEngine
 {
     public enum AudioRolloffMode { Logarithmic, Linear, Custom }
-    public enum AudioSourceCurveType { CustomRolloff, SpatialBlend, ReverbZoneMix, Spread }
+    public enum AudioSourceCurveType { CustomRolloff }
 
     public sealed class AudioClip : Object, ICloneState
     {
@@ -79,7 +79,6 @@ namespace UnityEngine
             _playing = true; _start = Time.time;
         }
         public void Stop() { _playing = false; _from = 0f; _oneShotEnd = float.NegativeInfinity; }
-        public void Pause() { _from = time; _playing = false; }
         public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
         public void PlayOneShot(AudioClip clip, float volumeScale)
         {
@@ -95,11 +94,7 @@ namespace UnityEngine
         public float cutoffFrequency { get; set; } = 5000f;
         public float lowpassResonanceQ { get; set; } = 1f;
     }
-    public class AudioHighPassFilter : Behaviour
-    {
-        public float cutoffFrequency { get; set; } = 5000f;
-        public float highpassResonanceQ { get; set; } = 1f;
-    }
+    public class AudioHighPassFilter : Behaviour { }
 }
 
 namespace UnityEngine.Audio

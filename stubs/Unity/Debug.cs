@@ -13,18 +13,6 @@ namespace UnityEngine
             lock (Lines) Lines.Add(line);
             Console.WriteLine(line);
         }
-        public static void Log(object message) => Write("", message);
-        public static void LogWarning(object message) => Write("Warning: ", message);
-        public static void LogError(object message) => Write("Error: ", message);
         public static void LogException(Exception e) => Write("Exception: ", e);
-    }
-}
-
-namespace UnityEngine.SceneManagement
-{
-    public struct Scene
-    {
-        public string name;
-        public bool IsValid() => name != null;
     }
 }
