@@ -10,23 +10,17 @@ namespace UnityEngine
 {
     public class Mesh : Object
     {
-        private Vector3[] _v = new Vector3[0], _n = new Vector3[0];
-        private Vector2[] _uv = new Vector2[0];
+        private Vector3[] _v = new Vector3[0];
         private List<int[]> _sub = new List<int[]> { new int[0] };
         public Bounds bounds { get; set; }
         public IndexFormat indexFormat { get; set; }
-        public bool isReadable { get; private set; } = true;
         public int vertexCount => _v.Length;
         public Vector3[] vertices { get => (Vector3[])_v.Clone(); set { _v = (Vector3[])value.Clone(); RecalculateBounds(); } }
-        public Vector3[] normals { get => (Vector3[])_n.Clone(); set => _n = (Vector3[])value.Clone(); }
-        public Vector2[] uv { get => (Vector2[])_uv.Clone(); set => _uv = (Vector2[])value.Clone(); }
-        public int[] triangles { get => _sub.SelectMany(s => s).ToArray(); set { _sub = new List<int[]> { (int[])value.Clone() }; } }
         public int subMeshCount { get => _sub.Count; set { while (_sub.Count < value) _sub.Add(new int[0]); if (value >= 0 && value < _sub.Count) _sub.RemoveRange(value, _sub.Count - value); } }
         public void SetVertices(List<Vector3> v) => vertices = v.ToArray();
-        public void SetNormals(List<Vector3> n) => _n = n.ToArray();
-        public void SetUVs(int channel, List<Vector2> uvs) { if (channel == 0) _uv = uvs.ToArray(); }
+        public void SetNormals(List<Vector3> n) { }
+        public void SetUVs(int channel, List<Vector2> uvs) { }
         public void SetTriangles(int[] t, int submesh) => _sub[submesh] = (int[])t.Clone();
-        public int[] GetTriangles(int submesh) => (int[])_sub[submesh].Clone();
         public void RecalculateBounds()
         {
             if (_v.Length == 0) { bounds = default; return; }
@@ -34,7 +28,7 @@ namespace UnityEngine
             foreach (Vector3 p in _v) b.Encapsulate(p);
             bounds = b;
         }
-        public void UploadMeshData(bool markNoLongerReadable) { if (markNoLongerReadable) isReadable = false; }
+        public void UploadMeshData(bool markNoLongerReadable) { }
         internal static Mesh Primitive(PrimitiveType type)
         {
             var m = new Mesh { name = type.ToString() };
@@ -49,7 +43,7 @@ namespace UnityEngine
             return m;
         }
     }
-    public class MeshFilter : Component { public Mesh sharedMesh; public Mesh mesh { get => sharedMesh; set => sharedMesh = value; } }
+    public class MeshFilter : Component { public Mesh sharedMesh; }
 
     public class Renderer : Component, ICloneState
     {
@@ -104,7 +98,6 @@ namespace UnityEngine
         public AnimationCurve widthCurve { get; set; }
         public int positionCount { get => _p.Length; set => Array.Resize(ref _p, Math.Max(0, value)); }
         public void SetPosition(int i, Vector3 p) => _p[i] = p;
-        public Vector3 GetPosition(int i) => _p[i];
         internal override Bounds WorldBounds()
         {
             if (_p.Length == 0) return base.WorldBounds();
@@ -157,30 +150,24 @@ namespace UnityEngine
         public void SetTexture(string n, Texture t) => _p[n] = t;
         public Color GetColor(string n) => _p.TryGetValue(n, out object o) && o is Color c ? c : HasProperty(n) ? Color.white : default;
         public float GetFloat(string n) => _p.TryGetValue(n, out object o) && o is float f ? f : 0f;
-        public int GetInt(string n) => (int)GetFloat(n);
         public Texture GetTexture(string n) => _p.TryGetValue(n, out object o) ? o as Texture : null;
         public void EnableKeyword(string k) => _kw.Add(k);
         public void DisableKeyword(string k) => _kw.Remove(k);
-        public bool IsKeywordEnabled(string k) => _kw.Contains(k);
-        public string[] shaderKeywords => _kw.ToArray();
     }
 
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum TextureWrapMode { Repeat, Clamp }
     public class Texture : Object
     {
         public virtual int width { get; set; }
         public virtual int height { get; set; }
         public TextureWrapMode wrapMode { get; set; }
-        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public int anisoLevel { get; set; } = 1;
     }
     public class Texture2D : Texture, ICloneState
     {
         internal Color[] _px;
         private static Texture2D _white;
-        public bool isReadable { get; private set; } = true;
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat format, bool mipChain) { Resize(width, height); }
         internal void Resize(int w, int h) { base.width = w; base.height = h; _px = new Color[w * h]; }
@@ -188,17 +175,12 @@ namespace UnityEngine
         public override int height { get => base.height; set { } }
         public static Texture2D whiteTexture { get { if (_white == null) { _white = new Texture2D(4, 4) { name = "UnityWhite" }; _white.SetPixels(Enumerable.Repeat(Color.white, 16).ToArray()); } return _white; } }
         public void SetPixels(Color[] c) { if (c.Length != _px.Length) throw new ArgumentException("Array size must match the texture size"); _px = (Color[])c.Clone(); }
-        public void SetPixel(int x, int y, Color c) => _px[y * width + x] = c;
-        public Color GetPixel(int x, int y) => _px[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
-        public Color[] GetPixels() => (Color[])_px.Clone();
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { if (makeNoLongerReadable) isReadable = false; }
-        public void Apply() { }
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
         void ICloneState.AfterClone() => _px = (Color[])_px.Clone();
     }
     // LoadImage reads the size from a PNG or JPEG header and resizes the texture (pixels are not decoded).
     public static class ImageConversion
     {
-        public static bool LoadImage(Texture2D tex, byte[] data) => LoadImage(tex, data, false);
         public static bool LoadImage(Texture2D tex, byte[] data, bool markNonReadable)
         {
             if (tex == null || data == null || data.Length < 24) return false;
@@ -220,22 +202,11 @@ namespace UnityEngine
     }
     public class RenderTexture : Texture
     {
-        public int depth { get; set; }
-        private bool _created;
-        public RenderTexture(int width, int height, int depth) { this.width = width; this.height = height; this.depth = depth; }
-        public bool Create() => _created = true;
-        public bool IsCreated() => _created;
-        public void Release() => _created = false;
+        public RenderTexture(int width, int height, int depth) { this.width = width; this.height = height; }
+        public void Release() { }
     }
-    public class Sprite : Object
-    {
-        public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
-        public static Sprite Create(Texture2D t, Rect r, Vector2 pivot) => new Sprite { texture = t, rect = r, pivot = pivot };
-    }
+    public class Sprite : Object { }
 
-    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
     public class Camera : Behaviour
     {
         static Camera() { FrameLoop.AfterFrame += () => { foreach (Camera c in FindObjectsOfType<Camera>()) if (c.enabled) c.Render(); }; }
@@ -244,24 +215,17 @@ namespace UnityEngine
         public float orthographicSize { get; set; } = 5f;
         public RenderTexture targetTexture { get; set; }
         public int cullingMask { get; set; } = -1;
-        public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
-        public Color backgroundColor { get; set; }
         public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
-        public float depth { get; set; }
-        public static Camera main => FindObjectsOfType<Camera>().FirstOrDefault(c => c.enabled && c.CompareTag("MainCamera"));
-        public static Camera current { get; private set; }
-        // Renders nothing: raises the pipeline's begin/end camera events with this camera as current.
+        // Renders nothing: raises the pipeline's begin/end camera events with this camera.
         public void Render()
         {
-            current = this;
-            try { RenderPipelineManager.Raise(this, true); RenderPipelineManager.Raise(this, false); }
-            finally { current = null; }
+            RenderPipelineManager.Raise(this, true); RenderPipelineManager.Raise(this, false);
         }
     }
 
-    public enum LightType { Spot, Directional, Point, Area, Rectangle = 3, Disc }
-    public enum LightShadows { None, Hard, Soft }
+    public enum LightType { Spot, Point }
+    public enum LightShadows { None, Hard }
     public class Light : Behaviour
     {
         public LightType type { get; set; } = LightType.Point;
@@ -276,7 +240,7 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum ShadowCastingMode { Off, On, ShadowsOnly }
     public enum IndexFormat { UInt16, UInt32 }
     public struct ScriptableRenderContext { }
     public static class RenderPipelineManager
