@@ -264,7 +264,7 @@ namespace UnityEngine
         public bool isActiveAndEnabled => _enabled && gameObject != null && gameObject.activeInHierarchy && !_destroyed;
     }
 
-    public class Coroutine : YieldInstruction
+    public class Coroutine
     {
         internal readonly Stack<IEnumerator> Stack = new Stack<IEnumerator>();
         internal MonoBehaviour Owner;
@@ -272,8 +272,7 @@ namespace UnityEngine
         internal bool Done;
         internal int Frame = -1;
     }
-    public class YieldInstruction { }
-    public sealed class WaitForSeconds : YieldInstruction
+    public sealed class WaitForSeconds
     {
         internal readonly float Seconds;
         public WaitForSeconds(float seconds) { Seconds = seconds; }
