@@ -3,8 +3,8 @@ using System.Collections.Generic;
 using UnityEngine;
 
 public class TerrainObstacleTrigger : MonoBehaviour { }
-public class VehicleCollisionTrigger : MonoBehaviour { public VehicleController mainScript; }
-public class OccludeAudio : MonoBehaviour { public bool overridingLowPass; public float lowPassOverride = 20000f; }
+public class VehicleCollisionTrigger : MonoBehaviour { }
+public class OccludeAudio : MonoBehaviour { public bool overridingLowPass; }
 
 namespace Dissonance
 {
