@@ -354,13 +354,13 @@ namespace UnityEngine
         public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
             OverlapCapsule(start, end, radius, layerMask, q).Length > 0;
 
-        // One physics step: rigidbodies and nav agents move, then overlapping pairs that involve a rigidbody send their Enter/Exit messages.
+        // One physics step: rigidbodies move, then overlapping pairs that involve a rigidbody send their Enter/Exit messages.
         public static void Simulate(float step)
         {
-            var parts = new List<Component>();
+            var bodies = new List<Rigidbody>();
             foreach (GameObject g in GameObject.All.ToArray())
-                if (!g._destroyed && g.activeInHierarchy) foreach (Component c in g._components.ToArray()) if ((c is Rigidbody || c is AI.NavMeshAgent) && !c._destroyed) parts.Add(c);
-            foreach (Component c in parts) if (c is Rigidbody rb) rb.Step(step); else ((AI.NavMeshAgent)c).Step(step);
+                if (!g._destroyed && g.activeInHierarchy) foreach (Component c in g._components.ToArray()) if (c is Rigidbody rb && !c._destroyed) bodies.Add(rb);
+            foreach (Rigidbody rb in bodies) rb.Step(step);
             Contacts();
         }
 
