@@ -274,25 +274,6 @@ namespace ELNEVEX.MilitaryTruck
                 Driver.movementAudio.PlayOneShot(vc.twistKey, 0.6f);
         }
 
-        // Clips 0..n-1 are stock, 100+i is one of the mod's own files.
-        private AudioClip RadioClip(int clip)
-        {
-            VehicleController vc = _tune.Vc;
-            if (clip >= 100)
-            {
-                int n = RadioSongs.Count;
-                // With n mod songs, 100+i plays song (i % n). For example, with 3 songs clip 104
-                // plays song 1.
-                if (n > 0) return RadioSongs.Get(((clip - 100) % n));
-                // With no mod songs, 100+i falls back to stock clip i, wrapped to the stock count.
-                clip -= 100;
-            }
-            if (vc != null && vc.radioClips != null && vc.radioClips.Length > 0 && clip >= 0)
-                return vc.radioClips[clip % vc.radioClips.Length];
-            // A negative clip, such as the -1 off marker, gives null.
-            return null;
-        }
-
         // Next song: mod songs in order, looping; otherwise a random stock clip.
         private void NextSong()
         {
@@ -308,86 +289,6 @@ namespace ELNEVEX.MilitaryTruck
                 // at 0.
                 SetRadio(true, pick, Random.Range(0f, Mathf.Max(0f, vc.radioClips[pick].length - 5f)), true);
             }
-        }
-
-        private void ToggleRadio()
-        {
-            VehicleController vc = _tune.Vc;
-            bool on = !RadioOn;
-            // -1 means no clip. Passing it with on=true makes SetRadio turn the radio back off.
-            int clip = -1;
-            float time = 0f;
-            if (on)
-            {
-                int n = RadioSongs.Count;
-                if (n > 0)
-                {
-                    // First press picks a song at random, next press moves straight on.
-                    int s = _lastSong < 0 ? Random.Range(0, n) : (_lastSong + 1) % n;
-                    clip = 100 + s;
-                }
-                else if (vc != null && vc.radioClips != null && vc.radioClips.Length > 0)
-                {
-                    clip = Random.Range(0, vc.radioClips.Length);
-                    time = Random.Range(0f, Mathf.Max(0f, vc.radioClips[clip].length - 5f));
-                }
-            }
-            SetRadio(on, clip, time, true);
-        }
-
-        internal void SetRadio(bool on, int clip, float time, bool send)
-        {
-            VehicleController vc = _tune.Vc;
-            RadioOn = on;
-            AudioClip c = on ? RadioClip(clip) : null;
-            // Any new radio call cancels a song that was still waiting to load.
-            _radioPending = -1;
-            // The clip is still loading. Wait for it instead of starting silent.
-            if (c == null && on && clip >= 100 && RadioSongs.Count > 0 &&
-                !RadioSongs.HasFailed((clip - 100) % RadioSongs.Count))
-            {
-                if (clip >= 100) _lastSong = clip - 100;
-                _radioPending = clip;
-                _radioPendingTime = time;
-                _radioPendingAt = Time.time;
-                _radioAudio.Stop();
-            }
-            else if (c != null)
-            {
-                if (clip >= 100) _lastSong = clip - 100;
-                _radioAudio.clip = c;
-                // The clamp leaves at least one second of the clip to play.
-                _radioAudio.time = Mathf.Clamp(time, 0f, Mathf.Max(0f, c.length - 1f));
-                _radioAudio.volume = 0.55f;
-                _radioAudio.Play();
-            }
-            else { RadioOn = false; _radioAudio.Stop(); }
-            if (vc != null && vc.headlightsToggleSFX != null)
-                _oneShotAudio.PlayOneShot(vc.headlightsToggleSFX, 0.6f);
-            // The final RadioOn is sent, so peers see the radio off when no clip was found.
-            if (send) TruckNet.SendRadio(RadioOn, clip, time);
-        }
-
-        // Song isn't loaded yet. Take it when it arrives; give up if it never does.
-        private void UpdateRadioPending()
-        {
-            if (_radioPending < 0) return;
-            // Turning the radio off during the wait drops the pending song.
-            if (!RadioOn) { _radioPending = -1; return; }
-            int n = RadioSongs.Count;
-            int s = n > 0 ? (_radioPending - 100) % n : -1;
-            // The wait is given up when there are no songs or the load failed.
-            if (s < 0 || RadioSongs.HasFailed(s)) { _radioPending = -1; RadioOn = false; return; }
-            AudioClip c = RadioSongs.Get(s);
-            // Still loading: try again next frame.
-            if (c == null) return;
-            _radioPending = -1;
-            _radioAudio.clip = c;
-            // The start time moves on by however long the load took. For example, a song asked for
-            // at 10 s that arrives 3 s later starts at 13 s.
-            _radioAudio.time = Mathf.Clamp(_radioPendingTime + (Time.time - _radioPendingAt), 0f, Mathf.Max(0f, c.length - 1f));
-            _radioAudio.volume = 0.55f;
-            _radioAudio.Play();
         }
 
         private void HornDown()
