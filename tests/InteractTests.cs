@@ -1,5 +1,6 @@
 using ELNEVEX.MilitaryTruck;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using Xunit;
 
 public class InteractTests
@@ -24,5 +25,20 @@ public class InteractTests
         FrameLoop.Step(120);
         rig.Release();
         Assert.Same(rig.Player, rig.Truck.Driver);
+
+        // At speed, the aim at the parking brake finds it in the frame it is taken: the hover pass runs after the
+        // truck has carried its driver along.
+        bool auto = Plugin.AutoGearbox.Value;
+        Plugin.AutoGearbox.Value = true; // pedal shifting: the pedal picks Drive
+        InputAction move = InputSystem.actions.FindAction("Move");
+        try
+        {
+            rig.StartEngine();
+            move.Value = new Vector2(0f, 1f);
+            Assert.True(FrameLoop.StepUntil(() => rig.Truck.GetComponent<Rigidbody>().velocity.magnitude > 13f, 3000));
+            rig.AimAtPart("Ctrl_ParkBrake");
+            Assert.Equal("Parking brake : [E]", rig.Tip);
+        }
+        finally { move.Value = Vector2.zero; Plugin.AutoGearbox.Value = auto; }
     }
 }

@@ -9,7 +9,8 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class DefaultExecutionOrder : Attribute
     {
-        public DefaultExecutionOrder(int order) { }
+        public int order { get; }
+        public DefaultExecutionOrder(int order) { this.order = order; }
     }
 
     public struct Keyframe

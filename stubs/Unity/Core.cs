@@ -314,14 +314,16 @@ namespace UnityEngine
     /// <summary>
     /// The engine's player loop in small: each Step advances Time by one frame, runs FixedUpdate,
     /// Update, the coroutines, LateUpdate and OnGUI on every active component, then carries out
-    /// the Destroy calls that are due. Awake runs in AddComponent, Start before a component's
-    /// first Update, OnDestroy when it is destroyed.
+    /// the Destroy calls that are due. Components run in their class's DefaultExecutionOrder, lower
+    /// first (0 without one), equal orders in the order they were added. Awake runs in AddComponent,
+    /// Start before a component's first Update, OnDestroy when it is destroyed.
     /// </summary>
     public static class FrameLoop
     {
         private static readonly List<MonoBehaviour> Live = new List<MonoBehaviour>();
         private static readonly List<(Object obj, float at)> Doomed = new List<(Object, float)>();
         private static readonly Dictionary<(Type, string), MethodInfo> Methods = new Dictionary<(Type, string), MethodInfo>();
+        private static readonly Dictionary<Type, int> Orders = new Dictionary<Type, int>();
         /// <summary>Raised after each frame, once the Destroy calls are carried out.</summary>
         public static event Action AfterFrame;
         public static bool InFrame { get; private set; }
@@ -401,9 +403,17 @@ namespace UnityEngine
             return m;
         }
 
+        private static int Order(MonoBehaviour mb)
+        {
+            Type t = mb.GetType();
+            if (!Orders.TryGetValue(t, out int o)) Orders[t] = o = t.GetCustomAttribute<DefaultExecutionOrder>()?.order ?? 0;
+            return o;
+        }
+
         internal static void Added(MonoBehaviour mb)
         {
-            Live.Add(mb);
+            int order = Order(mb);
+            Live.Insert(Live.FindLastIndex(m => Order(m) <= order) + 1, mb);
             if (mb.gameObject.activeInHierarchy) Awaken(mb);
         }
         private static void Awaken(MonoBehaviour mb)
