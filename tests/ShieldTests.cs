@@ -4,7 +4,8 @@ using GameNetcodeStuff;
 using UnityEngine;
 using Xunit;
 
-// Job 15: the dog, the giant (its grab and its sight) and the storm meet a player in the truck through the game's own methods the plugin patches.
+// Job 15: the dog, the giant (its grab and its sight) and the storm meet a player in the truck through the game's own methods the plugin patches;
+// the grabs come from the enemies' collision relays touching the player on the physics steps.
 public class ShieldTests
 {
     [Fact]
@@ -14,20 +15,34 @@ public class ShieldTests
         var dog = new GameObject("Dog").AddComponent<MouthDogAI>();
         var giant = new GameObject("Giant").AddComponent<ForestGiantAI>();
         var storm = new GameObject("Storm").AddComponent<StormyWeather>();
+        // An enemy's collision relay: a trigger on a kinematic body, kept away until it is put on the player.
+        Transform Relay(EnemyAI e)
+        {
+            var g = new GameObject("Collision");
+            g.transform.SetParent(e.transform, false);
+            g.transform.position = new Vector3(50f, 0f, 0f);
+            g.AddComponent<BoxCollider>().isTrigger = true;
+            g.AddComponent<Rigidbody>().isKinematic = true;
+            g.AddComponent<EnemyAICollisionDetect>().mainScript = e;
+            return g.transform;
+        }
+        Transform dogTouch = Relay(dog), giantTouch = Relay(giant);
         try
         {
             PlayerControllerB p = s.Player;
-            Collider body = p.gameObject.AddComponent<BoxCollider>();
+            p.gameObject.AddComponent<BoxCollider>();
+            p.gameObject.tag = "Player";
             s.Call("EnterSeat", p, 1);
             FrameLoop.Step(30);
 
             // The dog's grab is skipped for the seated player.
-            dog.OnCollideWithPlayer(body);
+            dogTouch.position = p.transform.position;
+            FrameLoop.Step();
             Assert.Null(dog.inSpecialAnimationWithPlayer);
 
             // A giant looking at the cab spots the rider over a few quarter-second looks and gives chase.
             giant.eye = new GameObject("Eye").transform;
-            giant.eye.position = s.Truck.transform.TransformPoint(new Vector3(4f, 1.5f, 0f));
+            giant.eye.position = s.Truck.transform.TransformPoint(new Vector3(4f, 6f, 0f));
             giant.eye.rotation = Quaternion.LookRotation(p.gameplayCamera.transform.position - giant.eye.position);
             s.Round.allPlayerScripts = new[] { p };
             var rm = new GameObject("RoundManager").AddComponent<RoundManager>();
@@ -38,10 +53,11 @@ public class ShieldTests
             Assert.Same(p, giant.chasingPlayer);
             Object.Destroy(rm.gameObject);
 
-            // The giant's sight line crosses the cab wall, yet the walls are hidden for its check only.
+            // The giant's sight line from above crosses the cab roof, yet the walls are hidden for its check only.
             List<int> layers = new List<int>();
             foreach (Collider c in s.Truck.GetComponentsInChildren<Collider>(true)) layers.Add(c.gameObject.layer);
-            giant.OnCollideWithPlayer(body);
+            giantTouch.position = p.transform.position;
+            FrameLoop.Step();
             Assert.Same(p, giant.inSpecialAnimationWithPlayer);
             int i = 0;
             foreach (Collider c in s.Truck.GetComponentsInChildren<Collider>(true)) Assert.Equal(layers[i++], c.gameObject.layer);
@@ -64,7 +80,8 @@ public class ShieldTests
             Object.Destroy(giant.eye.gameObject);
 
             // Out of the truck, the dog grabs.
-            dog.OnCollideWithPlayer(body);
+            dogTouch.position = p.transform.position;
+            FrameLoop.Step();
             Assert.Same(p, dog.inSpecialAnimationWithPlayer);
         }
         finally

@@ -1,6 +1,7 @@
 // Stand-in for UnityEngine's physics: colliders with world AABB bounds, queries (rays, overlaps) against those AABBs,
 // rigidbodies integrated once per frame after FixedUpdate (forces, gravity, drag, velocity), wheel colliders that
-// raycast for ground, push, brake and hold their body up, and trigger/collision enter/exit messages from AABB overlaps.
+// raycast for ground, push, brake and hold their body up, and trigger/collision enter/exit messages (and trigger stay on
+// each step) from AABB overlaps.
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -354,7 +355,8 @@ namespace UnityEngine
         public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
             OverlapCapsule(start, end, radius, layerMask, q).Length > 0;
 
-        // One physics step: rigidbodies move, then overlapping pairs that involve a rigidbody send their Enter/Exit messages.
+        // One physics step: rigidbodies move, then overlapping pairs that involve a rigidbody send their Enter/Exit messages,
+        // and overlapping trigger pairs OnTriggerStay.
         public static void Simulate(float step)
         {
             var bodies = new List<Rigidbody>();
@@ -367,7 +369,7 @@ namespace UnityEngine
         private static void Contacts()
         {
             var all = new List<Collider>(All(AllLayers, QueryTriggerInteraction.Collide));
-            var now = new Dictionary<(int, int), (Collider, Collider, bool)>();
+            var now = new Dictionary<(int, int), (Collider a, Collider b, bool trigger)>();
             foreach (Collider a in all)
             {
                 Rigidbody ra = a.attachedRigidbody;
@@ -385,6 +387,7 @@ namespace UnityEngine
                 }
             }
             foreach (var p in now) if (!Touching.ContainsKey(p.Key)) Send(p.Value, "Enter");
+            foreach (var p in now) if (p.Value.trigger) Send(p.Value, "Stay");
             foreach (var p in Touching) if (!now.ContainsKey(p.Key) && p.Value.a && p.Value.b) Send(p.Value, "Exit");
             Touching.Clear();
             foreach (var p in now) Touching[p.Key] = p.Value;
