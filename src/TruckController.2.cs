@@ -411,8 +411,22 @@ internal partial class TruckController
         if (setClip && st != null && st.Length > 0) _radioAudio.clip = st[_curStation % st.Length];
     }
 
+    /// <summary>
+    /// After switching, the new state, station and playback time are sent so other clients can play
+    /// the same song from the same point. With songs beside the plugin, turning on plays the next
+    /// one (the first time a random one) through SetRadio, which sends it.
+    /// </summary>
+    private void ToggleRadio()
+    {
+        if (!RadioOn && RadioSongs.Count > 0) { SetRadio(true, 100 + (_lastSong < 0 ? UnityEngine.Random.Range(0, RadioSongs.Count) : _lastSong + 1), 0f, true); return; }
+        SetRadioLocal(!RadioOn, true); var vc = _tune.Vc; if (vc != null && vc.headlightsToggleSFX != null) _oneShotAudio.PlayOneShot(vc.headlightsToggleSFX, 0.6f); TruckNet.SendRadio(RadioOn, _curStation, _radioAudio.time);
+    }
+
     private void NextSong()
     {
+        // With songs beside the plugin they take the stations' place: SetRadio plays the next one,
+        // turning the radio on if it was off, and sends it.
+        if (RadioSongs.Count > 0) { SetRadio(true, 101 + _lastSong, 0f, true); return; }
         var st = Stations; if (st == null || st.Length == 0) return;
         // Turning on without setting a clip here leaves the station change below to pick the clip
         // once.
@@ -445,84 +459,44 @@ internal partial class TruckController
         else { _radioAudio.Stop(); _radioInterf.Stop(); }
     }
 
-    // Clips 0..n-1 are stock, 100+i is one of the mod's own files.
-    private AudioClip RadioClip(int clip)
-    {
-        VehicleController vc = _tune.Vc;
-        if (clip >= 100)
-        {
-            int n = RadioSongs.Count;
-            // With n mod songs, 100+i plays song (i % n). For example, with 3 songs clip 104
-            // plays song 1.
-            if (n > 0) return RadioSongs.Get(((clip - 100) % n));
-            // With no mod songs, 100+i falls back to stock clip i, wrapped to the stock count.
-            clip -= 100;
-        }
-        if (vc != null && vc.radioClips != null && vc.radioClips.Length > 0 && clip >= 0)
-            return vc.radioClips[clip % vc.radioClips.Length];
-        // A negative clip, such as the -1 off marker, gives null.
-        return null;
-    }
-
-    private void ToggleRadio()
-    {
-        VehicleController vc = _tune.Vc;
-        bool on = !RadioOn;
-        // -1 means no clip. Passing it with on=true makes SetRadio turn the radio back off.
-        int clip = -1;
-        float time = 0f;
-        if (on)
-        {
-            int n = RadioSongs.Count;
-            if (n > 0)
-            {
-                // First press picks a song at random, next press moves straight on.
-                int s = _lastSong < 0 ? UnityEngine.Random.Range(0, n) : (_lastSong + 1) % n;
-                clip = 100 + s;
-            }
-            else if (vc != null && vc.radioClips != null && vc.radioClips.Length > 0)
-            {
-                clip = UnityEngine.Random.Range(0, vc.radioClips.Length);
-                time = UnityEngine.Random.Range(0f, Mathf.Max(0f, vc.radioClips[clip].length - 5f));
-            }
-        }
-        SetRadio(on, clip, time, true);
-    }
-
     internal void SetRadio(bool on, int clip, float time, bool send)
     {
-        VehicleController vc = _tune.Vc;
-        SetRadioLocal(on, false);
-        AudioClip c = on ? RadioClip(clip) : null;
-        // Any new radio call cancels a song that was still waiting to load.
+        // Clips 100 and up are the songs beside the plugin, 100+i song i wrapped to their count. A
+        // song RadioSongs rejected is skipped for the next one; with none left, 100+i is stock clip i.
+        int n = RadioSongs.Count, song = -1;
+        for (int k = 0; on && clip >= 100 && song < 0 && k < n; k++) if (!RadioSongs.HasFailed((clip - 100 + k) % n)) song = (clip - 100 + k) % n;
+        if (clip >= 100 && song < 0) clip -= 100;
+        // A negative clip index keeps the current station; others wrap to the station count.
+        var st = Stations; if (song < 0 && clip >= 0 && st != null && st.Length > 0) _curStation = clip % st.Length;
+        bool was = RadioOn;
+        // Any new radio call cancels a song that was still waiting to load. A song plays once (then
+        // UpdateRadio plays the next), a station loops.
         _radioPending = -1;
-        // The clip is still loading. Wait for it instead of starting silent.
-        if (c == null && on && clip >= 100 && RadioSongs.Count > 0 &&
-            !RadioSongs.HasFailed((clip - 100) % RadioSongs.Count))
+        _radioAudio.loop = song < 0;
+        SetRadioLocal(on, song < 0);
+        AudioClip c = song >= 0 ? RadioSongs.Get(song) : null;
+        if (song >= 0) _lastSong = song;
+        // The song is still loading. Wait for it instead of starting silent.
+        if (song >= 0 && c == null)
         {
-            if (clip >= 100) _lastSong = clip - 100;
-            _radioPending = clip;
+            _radioPending = 100 + song;
             _radioPendingTime = time;
             _radioPendingAt = Time.time;
             _radioAudio.Stop();
         }
-        else if (c != null)
-        {
-            if (clip >= 100) _lastSong = clip - 100;
-            _radioAudio.clip = c;
-            // The clamp leaves at least one second of the clip to play.
-            _radioAudio.time = Mathf.Clamp(time, 0f, Mathf.Max(0f, c.length - 1f));
-            _radioAudio.volume = 0.55f;
-            _radioAudio.Play();
-        }
-        else { RadioOn = false; _radioAudio.Stop(); }
-        if (vc != null && vc.headlightsToggleSFX != null)
-            _oneShotAudio.PlayOneShot(vc.headlightsToggleSFX, 0.6f);
-        // The final RadioOn is sent, so peers see the radio off when no clip was found.
-        if (send) TruckNet.SendRadio(RadioOn, clip, time);
+        else if (c != null) { _radioAudio.clip = c; _radioAudio.volume = 0.55f; _radioAudio.Play(); }
+        // The received time is clamped to the clip, leaving 0.1 s before its end.
+        if (on && _radioAudio.clip != null && _radioPending < 0) _radioAudio.time = Mathf.Clamp(time, 0f, Mathf.Max(0f, _radioAudio.clip.length - 0.1f));
+        var vc = _tune.Vc;
+        // The switch sound plays only when the on state really changes, so repeated updates stay
+        // silent.
+        if (was != on && vc != null && vc.headlightsToggleSFX != null) _oneShotAudio.PlayOneShot(vc.headlightsToggleSFX, 0.6f);
+
+        // Callers applying state that came from the network can pass false so it is not sent back.
+        if (send) TruckNet.SendRadio(RadioOn, song >= 0 ? 100 + song : _curStation, song >= 0 ? time : _radioAudio.time);
     }
 
-    // Song isn't loaded yet. Take it when it arrives; give up if it never does.
+    // Song isn't loaded yet. Take it when it arrives; skip it if it never does.
     private void UpdateRadioPending()
     {
         if (_radioPending < 0) return;
@@ -530,8 +504,8 @@ internal partial class TruckController
         if (!RadioOn) { _radioPending = -1; return; }
         int n = RadioSongs.Count;
         int s = n > 0 ? (_radioPending - 100) % n : -1;
-        // The wait is given up when there are no songs or the load failed.
-        if (s < 0 || RadioSongs.HasFailed(s)) { _radioPending = -1; RadioOn = false; return; }
+        // A song RadioSongs rejected (or none to load) is skipped: SetRadio takes the next one.
+        if (s < 0 || RadioSongs.HasFailed(s)) { SetRadio(true, _radioPending + 1, 0f, false); return; }
         AudioClip c = RadioSongs.Get(s);
         // Still loading: try again next frame.
         if (c == null) return;
@@ -569,6 +543,8 @@ internal partial class TruckController
         ProxyRadioOn(RadioOn);            
         UpdateRadioPending();
         if (!RadioOn || _radioAudio == null) return;  
+        // When a song ends on the physics owner, the next one plays and is sent (see SetRadio).
+        if (!_radioAudio.loop && !_radioAudio.isPlaying && _radioPending < 0 && IsPhysicsOwner) SetRadio(true, 101 + _lastSong, 0f, true);
         if (!_radioAudio.isPlaying && _radioAudio.clip != null && _radioPending < 0) _radioAudio.Play();
         _radioUsedBefore = true;
         // Signal: the physics owner drives random dropouts and sends the quality to the others

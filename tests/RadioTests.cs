@@ -1,6 +1,7 @@
 using System.IO;
 using System.Reflection;
 using ELNEVEX.MilitaryTruck;
+using Unity.Netcode;
 using UnityEngine;
 using Xunit;
 
@@ -16,41 +17,85 @@ public class RadioTests
     }
 
     [Fact]
-    public void TheRadioSwitchPlaysTheSongsBesideThePluginInTurnAndStaysSilentWithoutThem()
+    public void TheRadioStepsThroughStationsOrTheSongsBesideThePluginSkippingARejectedOneAndFollowsTheOtherSide()
     {
-        using CabRig rig = new CabRig();
+        using CabRig rig = new CabRig(cruiser: true);
         string dir = Path.GetDirectoryName(typeof(Plugin).Assembly.Location);
-        string[] files = { Path.Combine(dir, "radio_1.wav"), Path.Combine(dir, "radio_2.wav") };
+        string[] files = { Path.Combine(dir, "radio_1.wav"), Path.Combine(dir, "radio_2.wav"), Path.Combine(dir, "radio_3.wav"), Path.Combine(dir, "radio_4.wav") };
+        NetworkManager host = NetworkManager.CreatePeer("host"), client = NetworkManager.CreatePeer("c1");
         try
         {
-            foreach (string f in files) File.WriteAllBytes(f, RadioSongTests.Wave(16, 1, 8000, new byte[16000]));
             ForgetSongs();
             rig.BoardDriver();
             AudioSource radio = rig.Truck.RadioProxy.radioAudio;
-            rig.Aim(new Vector3(-0.057f, 1.08f, 0.1f), new Vector3(-0.057f, 1.08f, 0.56f));
+            AudioClip click = rig.Cruiser.headlightsToggleSFX;
+            void Switch() { rig.Aim(new Vector3(-0.057f, 1.08f, 0.1f), new Vector3(-0.057f, 1.08f, 0.56f)); rig.Click(); }
+            void Change() { rig.Aim(new Vector3(0.37f, 1.06f, 0.1f), new Vector3(0.37f, 1.06f, 0.4f)); rig.Click(); }
 
-            // Each time the radio is turned on, the next song plays once it has been decoded.
-            int first = -1;
-            for (int i = 0; i < 3; i++)
+            // The game's clips only: Change station moves to the other one; off and on again resumes it (a few rounds, so a
+            // station picked at random could not pass by chance).
+            AudioClip[] stations = { AudioClip.Create("station1", 441000, 1, 44100, false), AudioClip.Create("station2", 441000, 1, 44100, false) };
+            rig.Cruiser.radioClips = stations;
+            Switch();
+            for (int i = 0; i < 4; i++)
             {
-                rig.Click();
-                Assert.True(FrameLoop.StepUntil(() => radio.isPlaying && RadioSongs.IndexOf(radio.clip) >= 0, 300));
-                int song = RadioSongs.IndexOf(radio.clip);
-                if (i > 0) Assert.Equal((first + i) % 2, song); else first = song;
-                Assert.True(rig.Truck.RadioOn);
-                rig.Click();
-                Assert.False(rig.Truck.RadioOn || radio.isPlaying);
+                AudioClip was = radio.clip;
+                Change();
+                Assert.Contains(radio.clip, stations);
+                Assert.NotSame(was, radio.clip);
+                was = radio.clip;
+                Switch();
+                Switch();
+                Assert.True(rig.Truck.RadioOn && radio.isPlaying);
+                Assert.Same(was, radio.clip);
             }
 
-            // Without song files (and no game radio clips) turning it on plays nothing and it stays off.
-            foreach (string f in files) File.Delete(f);
+            // Songs radio_1..3 and a 32-bit radio_4 that RadioSongs rejects: they take the stations' place.
+            for (int i = 0; i < 4; i++) File.WriteAllBytes(files[i], RadioSongTests.Wave(i < 3 ? (short)16 : (short)32, 1, 8000, new byte[48000]));
             ForgetSongs();
-            rig.Click();
-            FrameLoop.Step(10);
-            Assert.False(rig.Truck.RadioOn || radio.isPlaying);
+            int Playing() => FrameLoop.StepUntil(() => radio.isPlaying && RadioSongs.IndexOf(radio.clip) >= 0, 300) ? RadioSongs.IndexOf(radio.clip) : -1;
+            int Next(int s) => s == 2 ? 0 : s + 1;
+            Switch();
+            Switch();
+            int song = Playing();
+            // Each change plays the next song in turn, radio_4 skipped; the radio turned off and on goes on too.
+            for (int i = 0; i < 4; i++)
+            {
+                if (i < 3) Change(); else { Switch(); Switch(); }
+                Assert.Equal(Next(song), song = Playing());
+            }
+            // At a song's end the next one plays.
+            FrameLoop.StepUntil(() => !radio.isPlaying || RadioSongs.IndexOf(radio.clip) != song, 200);
+            Assert.Equal(Next(song), Playing());
+
+            // Host and client (one truck serves both): the client takes the host's whole state without a click. The
+            // host changes the song; the client's copy, put back on the old one, follows his Radio message, no click.
+            int clicks = rig.Played(click);
+            host.StartHost();
+            client.StartClient();
+            NetworkManager.DeliverImmediately = false;
+            NetworkManager.Singleton = client; FrameLoop.Step();
+            NetworkManager.Singleton = host; FrameLoop.Step();
+            NetworkManager.DeliverPending();
+            Assert.Equal(clicks, rig.Played(click));
+            rig.BoardDriver();                   // the spawn the client took from the host left the seat
+            song = Playing();
+            Change();
+            int sent = Playing();
+            Assert.Equal(Next(song), sent);
+            NetworkManager.Singleton = client;
+            rig.Truck.SetRadio(true, 100 + song, 0f, false);
+            Assert.Equal(song, Playing());
+            clicks = rig.Played(click);
+            NetworkManager.DeliverPending();
+            Assert.Equal(sent, Playing());
+            Assert.Equal(clicks, rig.Played(click));
         }
         finally
         {
+            NetworkManager.ResetAll();
+            Object.Destroy(host.gameObject);
+            Object.Destroy(client.gameObject);
             foreach (string f in files) File.Delete(f);
             ForgetSongs();
         }
