@@ -114,9 +114,6 @@ namespace ELNEVEX.MilitaryTruck
         Quaternion _wiperLRest = Quaternion.identity, _wiperRRest = Quaternion.identity;
         float _wiperAngle = 90f;
 
-        int _radioPending = -1;
-        int _lastSong = -1;
-
         class Tracer { public LineRenderer L; public Vector3 From, To; public float T0, Len; public bool On; }
         readonly List<Tracer> _tracers = new List<Tracer>();
 

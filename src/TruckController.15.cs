@@ -78,7 +78,6 @@ namespace ELNEVEX.MilitaryTruck
         bool _hornHeld, _hornFromNet;
         Light[] _headLights;
         float[] _headIntensity, _headRange;
-        float _radioPendingTime = -1f, _radioPendingAt;
 
         // Right-arm control reach
         Transform _rightHandTarget;

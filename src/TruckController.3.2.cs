@@ -274,23 +274,6 @@ namespace ELNEVEX.MilitaryTruck
                 Driver.movementAudio.PlayOneShot(vc.twistKey, 0.6f);
         }
 
-        // Next song: mod songs in order, looping; otherwise a random stock clip.
-        private void NextSong()
-        {
-            if (!RadioOn) { ToggleRadio(); return; }
-            int n = RadioSongs.Count;
-            VehicleController vc = _tune.Vc;
-            // Song index wraps: with 4 songs and _lastSong 3 the next clip is 100.
-            if (n > 0) SetRadio(true, 100 + (_lastSong + 1) % n, 0f, true);
-            else if (vc != null && vc.radioClips != null && vc.radioClips.Length > 0)
-            {
-                int pick = Random.Range(0, vc.radioClips.Length);
-                // A random start at least 5 s before the clip's end. Clips shorter than 5 s start
-                // at 0.
-                SetRadio(true, pick, Random.Range(0f, Mathf.Max(0f, vc.radioClips[pick].length - 5f)), true);
-            }
-        }
-
         private void HornDown()
         {
             _hornHeld = true;
@@ -347,13 +330,6 @@ namespace ELNEVEX.MilitaryTruck
             _parkAnim = Mathf.MoveTowards(_parkAnim, ParkBrake ? 1f : 0f, dt * 6f);
             if (_parkBrake != null)
                 _parkBrake.localPosition = _parkBrakeRest + new Vector3(0f, 0f, -0.06f * _parkAnim);
-            UpdateRadioPending();
-            // When a song ends on the physics owner, start the next one.
-            if (_radioAudio != null && RadioOn && _radioPending < 0 && !_radioAudio.isPlaying && IsPhysicsOwner)
-            {
-                RadioOn = false;
-                ToggleRadio();
-            }
             // Horn held locally but we are not the driver any more: let go.
             if (_hornHeld && !_hornFromNet)
             {
