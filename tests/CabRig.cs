@@ -1,10 +1,8 @@
-// Test helper for the cab jobs: a small model file beside the plugin (the parts the truck's controls are
-// named after), the local player with a camera the test aims, and a press of the Interact action.
+// Test helper for the cab jobs: a truck the plugin builds from the model file it ships beside the plugin, the
+// local player with a camera the test aims, and a press of the Interact action.
 using System;
-using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Text;
 using ELNEVEX.MilitaryTruck;
 using GameNetcodeStuff;
 using TMPro;
@@ -14,23 +12,9 @@ using UnityEngine.UI;
 
 internal sealed class CabRig : IDisposable
 {
-    // Part name and glTF position (right-handed: z is negated by the loader).
-    // Part name and its place under the model root (x right, y up, z forward); the file stores z negated.
-    private static readonly (string name, float x, float y, float z)[] Parts =
-    {
-        ("Door_FL", -1.0f, 0.9f, 0.7f), ("Door_FR", 1.0f, 0.9f, 0.7f),
-        ("Door_RL", -1.0f, 0.9f, -0.1f), ("Door_RR", 1.0f, 0.9f, -0.1f),
-        ("Ctrl_LightSwitch", -0.7f, 1.1f, 0.9f), ("Ctrl_ParkBrake", -0.35f, 0.8f, 0.9f),
-        ("Ctrl_WiperKnob", -0.5f, 1.4f, 0.9f), ("Ctrl_SteeringWheel", -0.62f, 1.2f, 1.2f),
-        ("Ctrl_TransferLever", -0.9f, 0.8f, 0.9f), ("Trunk_Lid", 0f, 1.0f, -2.4f),
-        ("Ctrl_Ignition", -0.2f, 1.25f, 0.9f), ("Turret_Gun", 0f, 2.0f, -0.3f),
-        ("Hatch_Roof", 0f, 2.1f, -0.36f), ("Ctrl_HatchHandle", -0.35f, 1.75f, -0.35f), ("Tailgate", 0f, 0.8f, -2.6f),
-    };
-
     internal readonly TruckController Truck;
     internal readonly PlayerControllerB Player;
     internal readonly Camera Cam;
-    private readonly string _glb;
     private readonly GameObject _net, _ground;
 
     internal readonly VehicleController Cruiser;
@@ -53,9 +37,6 @@ internal sealed class CabRig : IDisposable
             Light beam = Cruiser.headlightsContainer.AddComponent<Light>();
             beam.intensity = 100f;
         }
-        _glb = Path.Combine(Path.GetDirectoryName(Plugin.Instance.Info.Location), "GJ_MilitaryTruck_ROK.glb");
-        File.WriteAllBytes(_glb, Glb());
-        ResetModelCache();
         _ground = new GameObject("Ground");
         _ground.AddComponent<BoxCollider>().size = new Vector3(200f, 1f, 200f);
         _ground.transform.position = new Vector3(0f, -0.5f, 0f);
@@ -142,40 +123,9 @@ internal sealed class CabRig : IDisposable
         UnityEngine.Object.Destroy(_ground);
         if (Cruiser != null) UnityEngine.Object.Destroy(Cruiser.gameObject);
         FrameLoop.Step();
-        File.Delete(_glb);
-        ResetModelCache();
         // The game's vehicle values are kept once found; that vehicle is gone now.
         // (Cruiser is destroyed by now, so Unity's == would call it null: test the reference.)
         if (!(Cruiser is null)) typeof(Plugin).Assembly.GetType("ELNEVEX.MilitaryTruck.CruiserTuning")
             .GetField("_cached", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-    }
-
-    // The model is read once per process; other tests build trucks without it.
-    private static void ResetModelCache()
-    {
-        Type t = typeof(Plugin).Assembly.GetType("ELNEVEX.MilitaryTruck.GlbModel");
-        t.GetField("_tried", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
-        t.GetField("_parts", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-    }
-
-    // One triangle per part, 0.2 across, in a binary glTF.
-    private static byte[] Glb()
-    {
-        float[] tri = { -0.1f, -0.1f, 0f, 0.1f, -0.1f, 0f, 0f, 0.1f, 0f };
-        byte[] bin = new byte[36];
-        Buffer.BlockCopy(tri, 0, bin, 0, 36);
-        string nodes = string.Join(",", Parts.Select(p => FormattableString.Invariant($"{{\"name\":\"{p.name}\",\"mesh\":0,\"translation\":[{p.x},{p.y},{-p.z}]}}")));
-        string json = "{\"asset\":{\"version\":\"2.0\"},\"buffers\":[{\"byteLength\":36}],"
-            + "\"bufferViews\":[{\"buffer\":0,\"byteOffset\":0,\"byteLength\":36}],"
-            + "\"accessors\":[{\"bufferView\":0,\"componentType\":5126,\"count\":3,\"type\":\"VEC3\"}],"
-            + "\"meshes\":[{\"primitives\":[{\"attributes\":{\"POSITION\":0}}]}],"
-            + "\"nodes\":[" + nodes + "],\"scenes\":[{\"nodes\":[" + string.Join(",", Enumerable.Range(0, Parts.Length)) + "]}],\"scene\":0}";
-        byte[] js = Encoding.UTF8.GetBytes(json.PadRight((json.Length + 3) / 4 * 4));
-        using MemoryStream ms = new MemoryStream();
-        using BinaryWriter w = new BinaryWriter(ms);
-        w.Write(0x46546C67); w.Write(2); w.Write(12 + 8 + js.Length + 8 + bin.Length);
-        w.Write(js.Length); w.Write(0x4E4F534A); w.Write(js);
-        w.Write(bin.Length); w.Write(0x004E4942); w.Write(bin);
-        return ms.ToArray();
     }
 }

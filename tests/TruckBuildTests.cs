@@ -1,3 +1,4 @@
+using System.IO;
 using System.Reflection;
 using ELNEVEX.MilitaryTruck;
 using UnityEngine;
@@ -9,13 +10,29 @@ public class TruckBuildTests
     public void CreateBuildsATruckWithPlaceholderCubesThatRunsFrames()
     {
         Host.Load();
-        TruckController truck = TruckController.Create(new Vector3(0f, 2f, 0f), Quaternion.identity);
-        FrameLoop.ThrowScriptExceptions = true;
-        FrameLoop.Step(30);
-        Assert.NotNull(truck.GetComponent<Rigidbody>());
-        Assert.NotEmpty(truck.GetComponentsInChildren<MeshRenderer>(true));
-        Object.Destroy(truck.gameObject);
-        FrameLoop.Step();
+        // Without the model file beside the plugin (moved aside for this case only).
+        string glb = Path.Combine(Path.GetDirectoryName(Plugin.Instance.Info.Location), "GJ_MilitaryTruck_ROK.glb");
+        File.Move(glb, glb + ".aside");
+        ForgetModel();
+        try
+        {
+            TruckController truck = TruckController.Create(new Vector3(0f, 2f, 0f), Quaternion.identity);
+            FrameLoop.ThrowScriptExceptions = true;
+            FrameLoop.Step(30);
+            Assert.NotNull(truck.GetComponent<Rigidbody>());
+            Assert.NotNull(truck.transform.Find("Model/Body"));
+            Object.Destroy(truck.gameObject);
+            FrameLoop.Step();
+        }
+        finally { File.Move(glb + ".aside", glb); ForgetModel(); }
+    }
+
+    // The model is read once per process.
+    private static void ForgetModel()
+    {
+        System.Type t = typeof(Plugin).Assembly.GetType("ELNEVEX.MilitaryTruck.GlbModel");
+        t.GetField("_tried", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+        t.GetField("_parts", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
     }
 
     [Fact]
