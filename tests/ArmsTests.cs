@@ -66,8 +66,7 @@ public class ArmsTests
         Assert.True(Quaternion.Angle(finger.localRotation, fingerRest * Quaternion.AngleAxis(deg * gr, Vector3.right)) < 0.01f);
 
         // Out of the seat the fingers go back to rest.
-        rig.Truck.GetType().GetMethod("ExitSeat", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(rig.Truck, new object[] { rig.Player });
-        FrameLoop.Step(30);
+        rig.Leave(0);
         Assert.Null(TruckController.LocalDriven);
         Assert.Equal(fingerRest, finger.localRotation);
         ForgetBones();

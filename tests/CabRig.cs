@@ -84,14 +84,26 @@ internal sealed class CabRig : IDisposable
 
     internal string Tip => Player.cursorTip.text;
 
-    /// <summary>From outside: opens the driver's door and gets in through it.</summary>
-    internal void BoardDriver()
+    internal void BoardDriver() => Board(0);
+
+    /// <summary>From outside: opens the seat's door (0 driver, 1 passenger, 2 and 3 rear) and gets in through it.</summary>
+    internal void Board(int seat)
     {
-        Aim(new Vector3(-2.5f, 0.9f, 0.35f), new Vector3(-1f, 0.9f, 0.35f));
+        float x = seat % 2 == 0 ? -1f : 1f, z = seat < 2 ? 0.35f : -0.5f, sz = seat < 2 ? -0.07f : -0.8f;
+        Aim(new Vector3(2.5f * x, 0.9f, z), new Vector3(x, 0.9f, z));
         Click();
-        Aim(new Vector3(-1.5f, 0.9f, -0.07f), new Vector3(-0.64f, 0.9f, -0.07f));
+        FrameLoop.Step(30);
+        Aim(new Vector3(1.5f * x, 0.9f, sz), new Vector3(0.64f * x, 0.9f, sz));
         Click();
         FrameLoop.Step(120);
+    }
+
+    /// <summary>Seated: gets out through the seat's own door.</summary>
+    internal void Leave(int seat)
+    {
+        AimAtPart(new[] { "Door_FL", "Door_FR", "Door_RL", "Door_RR" }[seat], new Vector3(0f, 0f, -0.3f));
+        Click();
+        FrameLoop.Step(60);
     }
 
     /// <summary>From the driver's seat: turns the key to RUN, waits out the glow plugs and starts.</summary>
@@ -117,7 +129,7 @@ internal sealed class CabRig : IDisposable
     public void Dispose()
     {
         Interact.Button.Release();
-        UnityEngine.Object.Destroy(Truck.gameObject);
+        if (Truck != null) UnityEngine.Object.Destroy(Truck.gameObject);
         UnityEngine.Object.Destroy(Player.gameObject);
         UnityEngine.Object.Destroy(_net);
         UnityEngine.Object.Destroy(_ground);

@@ -14,8 +14,7 @@ public class DrivingTests
         try
         {
             TruckController t = s.Truck;
-            s.Call("EnterSeat", s.Player, 0);
-            FrameLoop.Step(30);
+            s.Rig.BoardDriver();
             Assert.Same(s.Player, t.Driver);
             WheelCollider[] wheels = t.GetComponentsInChildren<WheelCollider>();
 
@@ -27,9 +26,7 @@ public class DrivingTests
 
             // Engine on (key to RUN, wait out the WAIT lamp, START), then full right and forward.
             s.SetMove(Vector2.zero);
-            s.Call("OnEngineSwitch");
-            FrameLoop.StepUntil(() => !t.WaitLampOn, 300);
-            s.Call("OnEngineSwitch");
+            s.Rig.StartEngine();
             Assert.True(t.EngineOn);
             s.SetMove(new Vector2(1f, 1f));
             FrameLoop.Step(10);

@@ -17,38 +17,38 @@ public class IgnitionTests
         try
         {
             TruckController t = s.Truck;
-            s.Call("EnterSeat", s.Player, 0);
-            FrameLoop.Step(30);
+            s.Rig.BoardDriver();
             Assert.Equal(TruckController.EngineSwitch.Off, t.SwitchPos);
+            s.Rig.AimAtPart("Ctrl_Ignition");
 
             // OFF -> RUN lights the WAIT lamp; the glow-plug wait already makes noise enemies hear.
-            s.Call("OnEngineSwitch");
+            s.Rig.Click();
             Assert.Equal(TruckController.EngineSwitch.Run, t.SwitchPos);
             Assert.True(t.WaitLampOn);
             FrameLoop.Step(5);
             Assert.Equal(2692, enemy.lastNoiseID);
 
             // START while WAIT is lit cranks without catching and springs back to RUN.
-            s.Call("OnEngineSwitch");
+            s.Rig.Click();
             Assert.Equal(TruckController.EngineSwitch.Start, t.SwitchPos);
             Assert.True(FrameLoop.StepUntil(() => t.SwitchPos == TruckController.EngineSwitch.Run, 200));
             Assert.False(t.EngineOn);
 
             // After the lamp goes out, START catches: one loud burst, then the key turns the engine off.
             FrameLoop.StepUntil(() => !t.WaitLampOn, 300);
-            s.Call("OnEngineSwitch");
+            s.Rig.Click();
             Assert.True(t.EngineOn);
             FrameLoop.Step();
             Assert.Equal(0.6f, enemy.lastNoiseLoudness);
             FrameLoop.StepUntil(() => t.SwitchPos == TruckController.EngineSwitch.Run, 200);
-            s.Call("OnEngineSwitch");
+            s.Rig.Click();
             Assert.False(t.EngineOn);
             Assert.Equal(TruckController.EngineSwitch.Stop, t.SwitchPos);
 
             // Start again and hold the pedal in Park: 5 s of over-revving blows the truck up.
-            s.Call("OnEngineSwitch");
+            s.Rig.Click();
             FrameLoop.StepUntil(() => !t.WaitLampOn, 300);
-            s.Call("OnEngineSwitch");
+            s.Rig.Click();
             Assert.True(t.EngineOn);
             s.SetMove(new Vector2(0f, 1f));
             Assert.True(FrameLoop.StepUntil(() => t.Destroyed, 400));

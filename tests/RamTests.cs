@@ -40,8 +40,7 @@ public class RamTests
         try
         {
             TruckController t = s.Truck;
-            s.Call("EnterSeat", s.Player, 0);
-            FrameLoop.Step(30);
+            s.Rig.BoardDriver();
             Assert.Same(s.Player, t.Driver);
 
             // Slow with the engine off, or with the enemy behind: nothing.

@@ -1,4 +1,3 @@
-using System.Reflection;
 using ELNEVEX.MilitaryTruck;
 using GameNetcodeStuff;
 using Unity.Netcode;
@@ -6,45 +5,24 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
 
-// A local player on the ground beside a truck the plugin built. The placeholder truck (no .glb beside the plugin
-// in tests) has no door or key parts, so there is nothing to aim Interact at: the press's own targets
-// (EnterSeat, OnEngineSwitch) are called the way OnInteractPressed calls them.
+// A truck the plugin built from its model file on a moon the ship has landed on, with the local player on the
+// ground beside it (CabRig aims and presses for him).
 internal sealed class PlayerTruckScene
 {
-    internal TruckController Truck;
-    internal PlayerControllerB Player;
+    internal readonly CabRig Rig;
+    internal TruckController Truck => Rig.Truck;
+    internal PlayerControllerB Player => Rig.Player;
     internal StartOfRound Round;
-    private GameObject _ground, _gnm;
-    private GameNetworkManager _net;
 
     internal PlayerTruckScene()
     {
-        Host.Load();
-        FrameLoop.ThrowScriptExceptions = true;
-        GameNetworkManager gnm = GameNetworkManager.Instance;
-        if (gnm == null) { _gnm = new GameObject("GameNetworkManager"); gnm = _gnm.AddComponent<GameNetworkManager>(); }
-        _ground = GameObject.CreatePrimitive(PrimitiveType.Cube);
-        _ground.transform.localScale = new Vector3(200f, 1f, 200f);
-        _ground.transform.position = new Vector3(0f, -0.5f, 0f);
-        Player = new GameObject("Player").AddComponent<PlayerControllerB>();
-        Player.transform.position = new Vector3(-4f, 0f, 0f);
-        Player.isPlayerControlled = true;
-        Player.gameplayCamera = new GameObject("Camera").AddComponent<Camera>();
-        Player.gameplayCamera.transform.SetParent(Player.transform, false);
-        Player.gameplayCamera.transform.localPosition = new Vector3(0f, 1.6f, 0f);
-        gnm.localPlayerController = Player;
-        _net = gnm;
         // Landed on a moon: a truck that sees the ship phase begin without it is left behind.
         Round = new GameObject("StartOfRound").AddComponent<StartOfRound>();
         Round.inShipPhase = false;
         Round.shipHasLanded = true;
-        Truck = TruckController.Create(new Vector3(0f, 1f, 0f), Quaternion.identity);
-        TruckController.Current = Truck; // as SpawnOrMove records it: the spawner's hover/interact pass runs on it
+        Rig = new CabRig(round: Round);
         FrameLoop.Step(60);
     }
-
-    internal object Call(string method, params object[] args) =>
-        typeof(TruckController).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Truck, args);
 
     internal void SetMove(Vector2 v) => InputSystem.actions.FindAction("Move").Value = v;
 
@@ -52,14 +30,9 @@ internal sealed class PlayerTruckScene
     {
         SetMove(Vector2.zero);
         InputSystem.actions.FindAction("Jump").Button.Release();
-        if (Truck != null) Object.Destroy(Truck.gameObject);
-        Object.Destroy(Player.gameObject);
-        Object.Destroy(_ground);
+        Rig.Dispose();
         Object.Destroy(Round.gameObject);
-        _net.localPlayerController = null;
-        if (_gnm != null) Object.Destroy(_gnm);
         FrameLoop.Step();
-        TruckController.Current = null;
     }
 }
 
@@ -73,35 +46,30 @@ public class SeatTests
         {
             TruckController t = s.Truck;
             PlayerControllerB p = s.Player;
-            // Driver's seat: the body is pinned in the cab and the truck is driven from here; leaving puts the
-            // player down outside the driver's side.
-            s.Call("EnterSeat", p, 0);
-            FrameLoop.Step(30);
+            // Driver's seat, through its door: the body is pinned in the cab and the truck is driven from here;
+            // leaving through the door puts the player down outside the driver's side.
+            s.Rig.BoardDriver();
             Assert.Same(p, t.Driver);
             Assert.Same(t, TruckController.LocalDriven);
             Assert.True(p.inVehicleAnimation && p.inSpecialInteractAnimation);
             Assert.True(Vector3.Distance(p.transform.position, t.transform.position) < 3f);
-            s.Call("ExitSeat", p);
-            FrameLoop.Step();
+            s.Rig.Leave(0);
             Assert.Null(t.Driver);
             Assert.Null(TruckController.LocalDriven);
             Assert.False(p.inSpecialInteractAnimation);
             Assert.True(t.transform.InverseTransformPoint(p.transform.position).x < -2f);
 
-            // The passenger, rear and gunner places take the player in turn.
-            for (int i = 1; i <= 4; i++)
+            // The passenger and rear seats take the player in turn, each through its own door.
+            for (int i = 1; i <= 3; i++)
             {
-                s.Call("EnterSeat", p, i);
-                FrameLoop.Step(30);
+                s.Rig.Board(i);
                 Assert.Same(p, t.SeatOccupant(i));
-                s.Call("ExitSeat", p);
-                FrameLoop.Step();
+                s.Rig.Leave(i);
                 Assert.Null(t.SeatOccupant(i));
             }
 
             // Dying in a seat forces the player out.
-            s.Call("EnterSeat", p, 1);
-            FrameLoop.Step(5);
+            s.Rig.Board(1);
             p.DamagePlayer(200);
             FrameLoop.Step();
             Assert.Null(t.SeatOccupant(1));

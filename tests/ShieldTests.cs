@@ -18,8 +18,7 @@ public class ShieldTests
         {
             PlayerControllerB p = s.Player;
             Collider body = p.gameObject.AddComponent<BoxCollider>();
-            s.Call("EnterSeat", p, 1);
-            FrameLoop.Step(30);
+            s.Rig.Board(1);
 
             // The dog's grab is skipped for the seated player.
             dog.OnCollideWithPlayer(body);
@@ -56,7 +55,7 @@ public class ShieldTests
             Assert.Contains(metal, list);
             FrameLoop.Step(40);
             Assert.DoesNotContain(metal, list);
-            s.Call("ExitSeat", p);
+            s.Rig.Leave(1);
             p.transform.position = new Vector3(-10f, 0f, 0f);
             FrameLoop.Step(40);
             Assert.Contains(metal, list);

@@ -24,7 +24,7 @@ public class VoiceTests
         try
         {
             s.Round.allPlayerScripts = new[] { s.Player, rider, far };
-            s.Call("EnterSeat", s.Player, 0);
+            s.Rig.BoardDriver();
             s.Truck.NetSeat(1, rider); // the other occupant is seated by the network
             FrameLoop.Step(120);
             Assert.False(rider.currentVoiceChatAudioSource.GetComponent<AudioHighPassFilter>().enabled);
