@@ -137,7 +137,8 @@ namespace ELNEVEX.MilitaryTruck
             PlayClick(vc != null ? vc.twistKey : null);
             // With warm true the engine starts as soon as the key reaches START. The wait below
             // only holds the key there before it returns to RUN.
-            if (warm) SetIgnition(true);
+            // The key stood at START with the engine off, so the next UpdateEngineNoise sends the catch burst.
+            if (warm) { _wasCranking = true; SetIgnition(true); }
             else Plugin.Log.LogInfo("START while the WAIT lamp was still on: nothing happens, wait for the lamp.");
             yield return new WaitForSeconds(FiringTraverseFactor);
             SwitchPos = EngineSwitch.Run;

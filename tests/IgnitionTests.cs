@@ -14,6 +14,9 @@ public class IgnitionTests
         var enemy = enemyGo.AddComponent<EnemyAI>();
         enemyGo.AddComponent<BoxCollider>().isTrigger = true;
         enemyGo.AddComponent<EnemyAICollisionDetect>().mainScript = enemy;
+        var farGo = new GameObject("FarEnemy"); // beyond the 15 m WAIT pulses, within the 18 m catch burst
+        farGo.transform.position = new Vector3(16.5f, 2.5f, 0.9f);
+        var far = farGo.AddComponent<EnemyAI>();
         try
         {
             TruckController t = s.Truck;
@@ -27,19 +30,22 @@ public class IgnitionTests
             Assert.True(t.WaitLampOn);
             FrameLoop.Step(5);
             Assert.Equal(2692, enemy.lastNoiseID);
+            Assert.Equal(-1, far.lastNoiseID);
 
             // START while WAIT is lit cranks without catching and springs back to RUN.
             s.Call("OnEngineSwitch");
             Assert.Equal(TruckController.EngineSwitch.Start, t.SwitchPos);
             Assert.True(FrameLoop.StepUntil(() => t.SwitchPos == TruckController.EngineSwitch.Run, 200));
             Assert.False(t.EngineOn);
+            Assert.Equal(-1, far.lastNoiseID);
 
             // After the lamp goes out, START catches: one loud burst, then the key turns the engine off.
             FrameLoop.StepUntil(() => !t.WaitLampOn, 300);
             s.Call("OnEngineSwitch");
             Assert.True(t.EngineOn);
             FrameLoop.Step();
-            Assert.Equal(0.6f, enemy.lastNoiseLoudness);
+            Assert.Equal(2692, far.lastNoiseID);
+            Assert.Equal(0.6f, far.lastNoiseLoudness);
             FrameLoop.StepUntil(() => t.SwitchPos == TruckController.EngineSwitch.Run, 200);
             s.Call("OnEngineSwitch");
             Assert.False(t.EngineOn);
@@ -60,6 +66,7 @@ public class IgnitionTests
         {
             s.Dispose();
             Object.Destroy(enemyGo);
+            Object.Destroy(farGo);
             Object.Destroy(rm.gameObject);
             FrameLoop.Step();
         }
