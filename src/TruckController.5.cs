@@ -563,7 +563,7 @@ namespace ELNEVEX.MilitaryTruck
         // the red wait lamp is only a countdown indicator while the glow runs
         internal bool WaitLampOn => SwitchPos != EngineSwitch.Off && !EngineOn && Time.time < _glowUntil;
         /// <summary>
-        /// Read by the light code; set outside this part.
+        /// Follows the light switch: set when the lamps are built and by SetLightMode.
         /// </summary>
         internal bool HeadlightsOn { get; private set; }
         private void BuildAudio()
@@ -643,6 +643,7 @@ namespace ELNEVEX.MilitaryTruck
             Plugin.Log.LogInfo($"Dash backlight: {map.Count} materials on {_panelRenderers.Count} renderers");
 
             VehicleController cc = _tune.Vc;                    // the cruiser's headlights: cloned once, lit with the lights switch
+            HeadlightsOn = Lights != LightMode.Off;
             if (cc != null && cc.headlightsContainer != null)
             {
                 _headlights = CruiserParts.CloneVisual(cc.headlightsContainer, "Headlights", true);
@@ -655,8 +656,8 @@ namespace ELNEVEX.MilitaryTruck
                     // The clone's rotation relative to the truck matches the cruiser lights'
                     // rotation relative to the cruiser body.
                     _headlights.transform.localRotation = Quaternion.Inverse(cc.transform.rotation) * cc.headlightsContainer.transform.rotation;
-                    // The clone stays inactive until the headlights are switched on.
-                    _headlights.SetActive(false);
+                    // The clone is lit from the start when the switch starts at a lit mode.
+                    _headlights.SetActive(HeadlightsOn);
                 }
             }
         }

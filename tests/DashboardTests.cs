@@ -12,6 +12,7 @@ public class DashboardTests
         rig.BoardDriver();
         VehicleController vc = rig.Cruiser;
         Light beam = rig.Truck.GetComponentsInChildren<Light>(true).First(l => l.intensity == 100f);
+        Assert.True(beam.gameObject.activeInHierarchy); // the switch starts at SERVICE: the beams shine from the spawn
 
         rig.AimAtPart("Ctrl_LightSwitch");
         Assert.Equal("Lights: BLACKOUT : [E]", rig.Tip);
