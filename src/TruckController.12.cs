@@ -6,8 +6,8 @@
  * IgnoreWalkForWheels makes the wheels ignore the walk list. CheckMagnet picks a hang pose and
  * AttachToMagnet stores it relative to the magnet point; FollowMagnet then moves the kinematic
  * body onto it and calls DetachFromMagnet when the magnet goes off without a hold. The flags
- * _wasInOrbit, _autoOffEaten and _magnetPulledAt, set by TrackRoundStart and MagnetPulledByPlayer,
- * decide which switch-offs are held, and WalkieStep and NetIntercom record keyed players in
+ * _wasInOrbit, _autoOffEaten and _magnetPulledAt, set by TrackRoundStart and MagnetPulledByPlayer
+ * (run by MagnetLeverPatch when the local player pulls the ship's magnet lever), decide which switch-offs are held, and WalkieStep and NetIntercom record keyed players in
  * _wtIntercom through SetIntercom, which WalkieCleanup empties.
  */
 using System;
@@ -532,6 +532,17 @@ namespace ELNEVEX.MilitaryTruck
             _autoOffEaten = true;
             if (send && TruckNet.Online)
                 TruckNet.Send(TruckNet.Msg.MagnetPulled, null, true, ulong.MaxValue);
+        }
+
+        // The local player pulling the ship's magnet lever.
+        [HarmonyPatch(typeof(AnimatedObjectTrigger), nameof(AnimatedObjectTrigger.TriggerAnimation))]
+        internal static class MagnetLeverPatch
+        {
+            static void Postfix(AnimatedObjectTrigger __instance)
+            {
+                if (Current != null && StartOfRound.Instance != null && StartOfRound.Instance.magnetLever == __instance)
+                    Current.MagnetPulledByPlayer(true);
+            }
         }
 
         // Re-arms the round-start auto-off when the ship lands.

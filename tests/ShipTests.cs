@@ -2,12 +2,13 @@ using ELNEVEX.MilitaryTruck;
 using UnityEngine;
 using Xunit;
 
-// Job 17 from the frame loop: a tree ahead of the moving truck breaks, and the ship leaving without the truck on
-// its magnet removes it.
+// Job 17 from the frame loop: a tree ahead of the moving truck breaks, the ship's magnet over it hangs it on and
+// keeps it through the flight until a player pulls the magnet lever, and the ship leaving without the truck on its
+// magnet removes it.
 public class ShipTests
 {
     [Fact]
-    public void FastTruckBreaksATreeAheadAndIsRemovedWhenTheShipLeavesWithoutIt()
+    public void FastTruckBreaksATreeAheadHangsOnTheMagnetUntilTheLeverAndIsRemovedWhenTheShipLeavesWithoutIt()
     {
         var s = new PlayerTruckScene();
         RoundManager rm = new GameObject("RoundManager").AddComponent<RoundManager>();
@@ -27,6 +28,23 @@ public class ShipTests
             Assert.True(tree == null);
             Assert.True(rb.velocity.magnitude < 8f);
 
+            s.Round.magnetPoint = new GameObject("MagnetPoint").transform;
+            s.Round.magnetPoint.SetParent(s.Round.transform, false);
+            s.Round.magnetPoint.position = s.Truck.transform.position + Vector3.up * 3f;
+            s.Round.magnetLever = s.Round.gameObject.AddComponent<AnimatedObjectTrigger>();
+            s.Round.magnetLever.boolValue = s.Round.magnetOn = true;
+            FrameLoop.Step(60);
+            Assert.True(s.Truck.MagnetAttached);
+            s.Round.inShipPhase = true; // the ship leaves with the truck on its magnet
+            FrameLoop.Step(2);
+            Assert.True(s.Truck.MagnetAttached);
+            s.Round.magnetLever.TriggerAnimation(s.Player); // in orbit the player's pull releases it
+            FrameLoop.Step(2);
+            Assert.False(s.Truck.MagnetAttached);
+            Assert.False(s.Round.magnetOn);
+
+            s.Round.inShipPhase = false;
+            FrameLoop.Step(2);
             s.Round.inShipPhase = true;
             FrameLoop.Step(2);
             Assert.True(s.Truck == null);

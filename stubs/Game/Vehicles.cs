@@ -1,5 +1,6 @@
-// Stand-in for the game's vehicle (the Cruiser) and its interact triggers: fields that hold the handling values, parts, clips and audio sources the plugin copies; nothing drives.
+// Stand-in for the game's vehicle (the Cruiser) and its interact triggers (a player's pull flips a two-state switch): fields that hold the handling values, parts, clips and audio sources the plugin copies; nothing drives.
 using System.Runtime.CompilerServices;
+using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
 
@@ -37,6 +38,14 @@ public class InteractTrigger : MonoBehaviour
 // A two-state switch (door, lever): boolValue flips, and SetInitialState applies initialBoolState.
 public class AnimatedObjectTrigger : MonoBehaviour
 {
+    // A player pulls the switch: boolValue flips, and the ship's magnet lever turns the magnet with it.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void TriggerAnimation(PlayerControllerB playerWhoTriggered)
+    {
+        boolValue = !boolValue;
+        if (triggerAnimator != null && !string.IsNullOrEmpty(animationString)) triggerAnimator.SetBool(animationString, boolValue);
+        if (StartOfRound.Instance != null && StartOfRound.Instance.magnetLever == this) StartOfRound.Instance.magnetOn = boolValue;
+    }
     public Animator triggerAnimator;
     public string animationString;
     public bool boolValue, initialBoolState, setInitialState;
