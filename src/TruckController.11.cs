@@ -497,6 +497,7 @@ namespace ELNEVEX.MilitaryTruck
                 {
                     DropCargo(c);
                     _cargo.RemoveAt(i);
+                    if (it != null) TruckNet.SendCargoRemove(it.NetworkObjectId); // pairs with CargoAdd
                     continue;
                 }
                 if (it.isHeld || it.playerHeldBy != null) continue; // held by a player

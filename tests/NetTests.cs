@@ -146,6 +146,18 @@ public class NetTests
             Assert.True(t.TrunkOpen);
             Assert.True(t.TailgateOpen);
             Assert.True(t.Carries(item));
+
+            // On the host the player takes the box back out of the bed; the client's copy lets it go when the
+            // message lands.
+            IList cargo = (IList)Field("_cargo").GetValue(t);
+            object entry = cargo[0];
+            NetworkManager.Singleton = host; gnm.localPlayerController = rig.Player;
+            item.isHeld = true; item.playerHeldBy = rig.Player;
+            Assert.True(FrameLoop.StepUntil(() => !t.Carries(item), 200));
+            NetworkManager.Singleton = client; gnm.localPlayerController = other;
+            cargo.Add(entry);
+            NetworkManager.DeliverPending();
+            Assert.False(t.Carries(item));
         }
         finally
         {
