@@ -9,7 +9,8 @@ using Xunit;
 public class ArmsTests
 {
     // An arms mesh with the bone names the plugin looks up: shoulder, elbow, wrist and two fingers (the
-    // thumb finger1 and finger2) per side, hanging from the given parent.
+    // thumb finger1 and finger2) per side, hanging from the given parent, with a person's upper arm (0.45 m)
+    // and forearm (0.42 m).
     private static SkinnedMeshRenderer Arms(Transform parent)
     {
         var bones = new List<Transform>();
@@ -23,7 +24,7 @@ public class ArmsTests
         }
         foreach (var (s, x) in new[] { ("L", -0.25f), ("R", 0.25f) })
         {
-            Transform hand = Bone("hand." + s, Bone("arm." + s + "_lower", Bone("arm." + s + "_upper", parent, new Vector3(x, -0.2f, 0f)), new Vector3(0f, -1f, 0f)), new Vector3(0f, -1f, 0f));
+            Transform hand = Bone("hand." + s, Bone("arm." + s + "_lower", Bone("arm." + s + "_upper", parent, new Vector3(x, -0.2f, 0f)), new Vector3(0f, -0.45f, 0f)), new Vector3(0f, -0.42f, 0f));
             Bone("finger1." + s, hand, new Vector3(0f, -0.05f, 0f));
             Bone("finger2." + s, hand, new Vector3(0f, -0.08f, 0f));
         }
@@ -69,6 +70,35 @@ public class ArmsTests
         rig.Leave(0);
         Assert.Null(TruckController.LocalDriven);
         Assert.Equal(fingerRest, finger.localRotation);
+        ForgetBones();
+    }
+
+    [Fact]
+    public void AnAimedControlTakesTheHandThatWorksIt()
+    {
+        // The driver's left hand goes to the key, light switch, park brake and wiper knob, the right to the
+        // transfer lever and gear stick; the rear-left passenger's right hand goes to the roof hatch handle.
+        using CabRig rig = new CabRig();
+        SkinnedMeshRenderer arms = rig.Player.thisPlayerModelArms = Arms(rig.Cam.transform);
+        Transform handL = Bone(arms, "hand.L"), handR = Bone(arms, "hand.R");
+        MethodInfo target = typeof(TruckController).GetMethod("PoseTarget", BindingFlags.NonPublic | BindingFlags.Instance);
+        void Reaches(string part, string pose, Transform hand, Vector3 grip = default)
+        {
+            rig.AimAtPart(part, grip);
+            FrameLoop.Step(60);
+            Assert.True(Vector3.Distance(hand.position, (Vector3)target.Invoke(rig.Truck, new object[] { pose })) < 0.01f, part);
+        }
+        ForgetBones();
+        rig.BoardDriver();
+        Reaches("Ctrl_Ignition", "Ignition", handL);
+        Reaches("Ctrl_LightSwitch", "Lights", handL);
+        Reaches("Ctrl_ParkBrake", "ParkBrake", handL);
+        Reaches("Ctrl_WiperKnob", "Wipers", handL);
+        Reaches("Ctrl_TransferLever", "Transfer", handR, new Vector3(0f, 0.17f, 0f));
+        Reaches("Ctrl_GearStick", "Gear", handR, new Vector3(0f, 0.22f, 0f));
+        rig.Leave(0);
+        rig.Board(2);
+        Reaches("Ctrl_HatchHandle", "Hatch", handR);
         ForgetBones();
     }
 
