@@ -331,7 +331,6 @@ internal partial class TruckController
         // change.
         if (mode == Lights) return;
         Lights = mode;
-        HeadlightsOn = Lights != LightMode.Off;
         if (_headlights != null) _headlights.SetActive(HeadlightsOn);
         if (_headLights != null) for (int i = 0; i < _headLights.Length; i++)
         {

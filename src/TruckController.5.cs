@@ -563,9 +563,9 @@ namespace ELNEVEX.MilitaryTruck
         // the red wait lamp is only a countdown indicator while the glow runs
         internal bool WaitLampOn => SwitchPos != EngineSwitch.Off && !EngineOn && Time.time < _glowUntil;
         /// <summary>
-        /// Follows the light switch: set when the lamps are built and by SetLightMode.
+        /// Follows the light switch: on in every mode but Off.
         /// </summary>
-        internal bool HeadlightsOn { get; private set; }
+        internal bool HeadlightsOn => Lights != LightMode.Off;
         private void BuildAudio()
         {
             VehicleController cc = _tune.Vc;
@@ -643,7 +643,6 @@ namespace ELNEVEX.MilitaryTruck
             Plugin.Log.LogInfo($"Dash backlight: {map.Count} materials on {_panelRenderers.Count} renderers");
 
             VehicleController cc = _tune.Vc;                    // the cruiser's headlights: cloned once, lit with the lights switch
-            HeadlightsOn = Lights != LightMode.Off;
             if (cc != null && cc.headlightsContainer != null)
             {
                 _headlights = CruiserParts.CloneVisual(cc.headlightsContainer, "Headlights", true);
