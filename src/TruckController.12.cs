@@ -7,8 +7,9 @@
  * AttachToMagnet stores it relative to the magnet point; FollowMagnet then moves the kinematic
  * body onto it and calls DetachFromMagnet when the magnet goes off without a hold. The flags
  * _wasInOrbit, _autoOffEaten and _magnetPulledAt, set by TrackRoundStart and MagnetPulledByPlayer
- * (run by MagnetLeverPatch when the local player pulls the ship's magnet lever), decide which switch-offs are held, and WalkieStep and NetIntercom record keyed players in
- * _wtIntercom through SetIntercom, which WalkieCleanup empties.
+ * (run by MagnetLeverPatch when the local player pulls the ship's magnet lever), decide which
+ * switch-offs are held, and WalkieStep and NetIntercom record keyed players in _wtIntercom
+ * through SetIntercom, which WalkieCleanup empties.
  */
 using System;
 using System.Collections.Generic;
