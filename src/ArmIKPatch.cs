@@ -34,11 +34,11 @@ namespace ELNEVEX.MilitaryTruck
             bool drivenR = Drive(__instance.rightArmRigSecondaryLocal, rp, on, k);
             Drive(__instance.leftArmRigSecondaryLocal, lp, on, k);
             // When the secondary right-arm rig could not be driven, ramp the procedural
-            // right-arm rig onto the wheel instead.
-            if (!drivenR && __instance.rightArmProceduralRig != null && __instance.rightArmProceduralTarget != null && on)
+            // right-arm rig onto the wheel instead, and drop it at once on release.
+            if (!drivenR && __instance.rightArmProceduralRig != null && __instance.rightArmProceduralTarget != null)
             {
-                __instance.rightArmProceduralTarget.position = rp;
-                __instance.rightArmProceduralRig.weight = Mathf.Lerp(__instance.rightArmProceduralRig.weight, 1f, k);
+                if (on) __instance.rightArmProceduralTarget.position = rp;
+                __instance.rightArmProceduralRig.weight = Mathf.Lerp(__instance.rightArmProceduralRig.weight, on ? 1f : 0f, on ? k : 1f);
             }
             _active = on;
         }

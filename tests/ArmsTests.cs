@@ -74,6 +74,29 @@ public class ArmsTests
     }
 
     [Fact]
+    public void WithTheGamesRigIKTheProceduralRightArmTakesTheWheelAndLetsGoWhenTheDriverLeaves()
+    {
+        using CabRig rig = new CabRig();
+        PlayerControllerB p = rig.Player;
+        p.rightArmProceduralRig = p.gameObject.AddComponent<UnityEngine.Animations.Rigging.Rig>();
+        p.rightArmProceduralRig.weight = 0f;
+        p.rightArmProceduralTarget = new GameObject("RightArmTarget").transform;
+        p.rightArmProceduralTarget.SetParent(p.transform, false);
+        Plugin.UseRigIK.Value = true;
+        try
+        {
+            rig.BoardDriver();
+            FrameLoop.Step(60);
+            Assert.True(rig.Truck.GetHandTargets(out _, out Vector3 r));
+            Assert.Equal(r, p.rightArmProceduralTarget.position);
+            Assert.True(p.rightArmProceduralRig.weight > 0.99f);
+            rig.Leave(0);
+            Assert.Equal(0f, p.rightArmProceduralRig.weight);
+        }
+        finally { Plugin.UseRigIK.Value = false; }
+    }
+
+    [Fact]
     public void AnAimedControlTakesTheHandThatWorksIt()
     {
         // The driver's left hand goes to the key, light switch, park brake and wiper knob, the right to the
