@@ -679,6 +679,7 @@ namespace ELNEVEX.MilitaryTruck
                 SessionGone = false; // a save is being played again
                 _loadEngine = false;
                 Pending = false;
+                _viaDropship = false; // an order armed in the last session's dropship is not this save's
                 if (!TruckNet.IsServer) return;
 
                 // A HMMWV from the previous game is removed before the save is read.

@@ -83,6 +83,40 @@ public class ShopTests
     }
 
     [Fact]
+    public void AnOrderLeftInTheDropshipWhenTheHostQuitsDoesNotTakeTheNextSavesCruiser()
+    {
+        Host.Load();
+        FrameLoop.ThrowScriptExceptions = true;
+        StartOfRound round = new GameObject("StartOfRound").AddComponent<StartOfRound>();
+        Terminal t = MakeTerminal(1000);
+        Enter(t, "humvee");
+        Enter(t, "confirm");
+        Assert.True(t.vehicleInDropship);            // in orbit, armed in the dropship; then the host quits
+        Clean(round, t);
+
+        round = new GameObject("StartOfRound").AddComponent<StartOfRound>();
+        round.LoadShipGrabbableItems();              // another save, with no order in it
+        t = MakeTerminal(1000);
+        t.buyableVehicles = new[] { new BuyableVehicle { vehicleDisplayName = "Cruiser", creditsWorth = 400 } };
+        TerminalNode cruiser = ScriptableObject.CreateInstance<TerminalNode>();
+        cruiser.buyVehicleIndex = 0;
+        t.terminalNodes.allKeywords = new[] { Word("cruiser", cruiser) };
+        ItemDropship ship = new GameObject("Dropship").AddComponent<ItemDropship>();
+        ship.deliverVehiclePoint = ship.transform;
+        try
+        {
+            Enter(t, "cruiser");
+            Assert.Equal(600, t.groupCredits);
+            round.inShipPhase = false;
+            round.shipHasLanded = true;
+            FrameLoop.Step(10);
+            Assert.True(ship.deliveringVehicle);     // the game's own delivery brings the Cruiser
+            Assert.Null(TruckController.Current);
+        }
+        finally { Clean(round, t, ship); }
+    }
+
+    [Fact]
     public void TooFewCreditsAreRefusedAndWithoutADropshipTheTruckIsDroppedNearTheShip()
     {
         Host.Load();
