@@ -95,7 +95,7 @@ namespace ELNEVEX.MilitaryTruck
         private void PlaceEnemyMarks(Vector3 centre)
         {
             _markCentre = centre;
-            _markWanted = false;
+            _markWanted = !GunCamMode;       // the radar shows them, the gun camera doesn't
             if (!_markWanted)                    // nothing on the screen: skip cost
             {
                 foreach (var old in _enemyMarks)

@@ -408,7 +408,7 @@ namespace ELNEVEX.MilitaryTruck
         private void PlaceEnemyMarks(Vector3 centre)
         {
             _markCentre = centre;
-            _markWanted = false;
+            _markWanted = !GunCamMode;       // the radar shows them, the gun camera doesn't
             if (!_markWanted)
             {
                 foreach (var mr in _enemyMarks) if (mr != null) mr.enabled = false;

@@ -19,6 +19,18 @@ public class MonitorTests
         List<string> rendered = new List<string>();
         void Seen(ScriptableRenderContext c, Camera cam) { if (cam.targetTexture != null) rendered.Add(cam.name); }
         RenderPipelineManager.beginCameraRendering += Seen;
+        // Where the enemy marks are lit while the radar camera renders.
+        List<Vector3> marks = new List<Vector3>();
+        void Lit(ScriptableRenderContext c, Camera cam)
+        {
+            if (cam.name == "GJ_HMMWV_RadarCamera")
+                marks.AddRange(Object.FindObjectsOfType<MeshRenderer>().Where(m => m.name == "GJ_RadarEnemyMark" && m.enabled).Select(m => m.transform.position));
+        }
+        RenderPipelineManager.endCameraRendering += Lit;
+        RoundManager rm = new GameObject("RoundManager").AddComponent<RoundManager>();
+        EnemyAI near = new GameObject("NearBob").AddComponent<EnemyAI>();
+        near.transform.position = new Vector3(43f, 0f, 40f);
+        rm.SpawnedEnemies.Add(near);
         try
         {
             using CabRig rig = new CabRig(round: round);
@@ -54,6 +66,7 @@ public class MonitorTests
             FrameLoop.Step(30);
             Assert.Equal("Bob", rig.Truck.MonitorTargetName);
             Assert.Equal(new Vector3(40f, 3.636f, 40f), radar.transform.position);
+            Assert.Contains(new Vector3(43f, 1.5f, 40f), marks);   // the enemy beside Bob is a red mark
 
             rig.Aim(new Vector3(-0.722f, 1.153f, -0.5f), new Vector3(-0.722f, 1.153f, -0.12f));
             Assert.Equal("Gun camera (OFF) : [E]", rig.Tip);
@@ -89,6 +102,9 @@ public class MonitorTests
         finally
         {
             RenderPipelineManager.beginCameraRendering -= Seen;
+            RenderPipelineManager.endCameraRendering -= Lit;
+            Object.Destroy(near.gameObject);
+            Object.Destroy(rm.gameObject);
             Object.Destroy(round.mapScreen.mapCamera.gameObject);
             Object.Destroy(round.mapScreen.gameObject);
             Object.Destroy(round.gameObject);
