@@ -282,9 +282,11 @@ namespace ELNEVEX.MilitaryTruck
 
             float traverse = Mathf.Clamp(Plugin.GunTraverse.Value, 0f, 180f);
             float speed = Plugin.GunTraverseSpeed.Value * (_gunFiring ? FiringTraverseFactor : 1f);
-            _gunYaw = Mathf.Clamp(_gunYaw + turn * speed * Time.deltaTime, -traverse, traverse);
+            _gunYaw += turn * speed * Time.deltaTime;
             if (traverse >= 180f)
                 _gunYaw = Mathf.DeltaAngle(0f, _gunYaw);
+            else
+                _gunYaw = Mathf.Clamp(_gunYaw, -traverse, traverse);
             p.ladderCameraHorizontal = 0f;
 
             // Yaw is applied before aiming because AimBarrelAtView reads the muzzle position from

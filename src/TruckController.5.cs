@@ -205,9 +205,10 @@ namespace ELNEVEX.MilitaryTruck
             // The ring turns slower while firing, scaled by FiringTraverseFactor.
             float speed = Plugin.GunTraverseSpeed.Value * (_gunFiring ? FiringTraverseFactor : 1f);
             // GunTraverse is clamped to 0..180, so the ring swings at most that many degrees each
-            // way from rest.
-            _gunYaw = Mathf.Clamp(_gunYaw + strafe * speed * Time.deltaTime, -yawMax, yawMax);
+            // way from rest; at 180 it turns all the way round.
+            _gunYaw += strafe * speed * Time.deltaTime;
             if (yawMax >= 180f) _gunYaw = Mathf.DeltaAngle(0f, _gunYaw);   // wrap instead of hitting the clamp
+            else _gunYaw = Mathf.Clamp(_gunYaw, -yawMax, yawMax);
 
             p.ladderCameraHorizontal = 0f;
             // The first pass moves the gun to the new ring angle, so AimBarrelAtView measures from

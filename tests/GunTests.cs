@@ -17,7 +17,7 @@ public class GunTests
         NetworkManager host = NetworkManager.CreatePeer("host"), client = NetworkManager.CreatePeer("c1");
         ButtonControl trigger = Mouse.current.leftButton;
         InputAction move = InputSystem.actions.FindAction("Move");
-        float scale = Plugin.GunDamageScale.Value;
+        float scale = Plugin.GunDamageScale.Value, traverse = Plugin.GunTraverse.Value;
         Turret turret = new GameObject("Turret").AddComponent<Turret>();   // the game's turret lends its firing loop
         turret.firingSFX = AudioClip.Create("loop", 8000, 1, 8000, false);
         turret.turretDeactivate = AudioClip.Create("tail", 8000, 1, 8000, false);
@@ -105,6 +105,14 @@ public class GunTests
             GameNetworkManager.Instance.localPlayerController = rig.Player;
             Assert.Equal(100 - 5 * 3, victim.health);
 
+            // At a 180-degree traverse the ring turns on past the rear: 90 + 2 s at 70 degrees a second.
+            Plugin.GunTraverse.Value = 180f;
+            move.Value = new Vector2(1f, 0f);
+            FrameLoop.Step(100);
+            move.Value = Vector2.zero;
+            FrameLoop.Step();
+            Assert.Equal(230f, t.GunYawTwist.eulerAngles.y, 0);
+
             // Interact takes the gunner back down to his seat; the handle then closes the hatch.
             rig.Click();
             FrameLoop.Step(60);
@@ -119,6 +127,7 @@ public class GunTests
             trigger.Release();
             move.Value = Vector2.zero;
             Plugin.GunDamageScale.Value = scale;
+            Plugin.GunTraverse.Value = traverse;
             NetworkManager.ResetAll();
             Object.Destroy(host.gameObject);
             Object.Destroy(client.gameObject);
