@@ -113,7 +113,8 @@ internal partial class TruckController
         var vc = _tune.Vc;
         SwitchPos = EngineSwitch.Start;
         PlayClick(vc != null ? vc.twistKey : null);
-        if (warm) SetIgnition(true);
+        // The key stood at START with the engine off, so the next UpdateEngineNoise sends the catch burst.
+        if (warm) { _wasCranking = true; SetIgnition(true); }
         else Plugin.Log.LogInfo("START while the WAIT lamp was still on: nothing happens, wait for the lamp.");
         yield return new WaitForSeconds(FiringTraverseFactor);
         SwitchPos = EngineSwitch.Run; // the selector snaps back on release, the ignition stays on
