@@ -100,7 +100,7 @@ internal static class Wav
             bool data = b[p] == 'd' && b[p + 1] == 'a' && b[p + 2] == 't' && b[p + 3] == 'a';
             int len = BitConverter.ToInt32(b, p + 4);
             if (fmt) { channels = BitConverter.ToInt16(b, p + 10); rate = BitConverter.ToInt32(b, p + 12); bits = BitConverter.ToInt16(b, p + 22); }
-            else if (data) { dataAt = p + 8; dataLen = Math.Min(len, b.Length - dataAt); break; }
+            else if (data) { dataAt = p + 8; dataLen = len < 0 ? b.Length - dataAt : Math.Min(len, b.Length - dataAt); break; }
             if (len < 0) break;
             p += 8 + len + (len & 1);
         }

@@ -37,8 +37,9 @@ namespace ELNEVEX.MilitaryTruck
                 {
                     dataAt = pos + 8;
                     // A data chunk that claims more bytes than the file holds is cut to what is
-                    // there.
-                    dataLen = Math.Min(size, b.Length - dataAt);
+                    // there; a length past the signed range (a streaming writer's 0xFFFFFFFF
+                    // placeholder) reads as negative here and also means the rest of the file.
+                    dataLen = size < 0 ? b.Length - dataAt : Math.Min(size, b.Length - dataAt);
                     break;
                 }
                 if (size < 0) break;

@@ -34,14 +34,18 @@ public class RadioSongTests
     {
         Host.Load();
         string dir = Path.GetDirectoryName(typeof(Plugin).Assembly.Location);
-        string[] files = { Path.Combine(dir, "radio_1.wav"), Path.Combine(dir, "radio_2.wav"), Path.Combine(dir, "radio_3.wav") };
+        string[] files = { Path.Combine(dir, "radio_1.wav"), Path.Combine(dir, "radio_2.wav"), Path.Combine(dir, "radio_3.wav"), Path.Combine(dir, "radio_4.wav") };
         try
         {
             File.WriteAllBytes(files[0], Wave(16, 1, 22050, BitConverter.GetBytes((short)16384)));
             File.WriteAllBytes(files[1], Wave(16, 2, 44100, new byte[] { 0, 0x80, 0xFF, 0x7F, 0, 0, 0, 0 }));
             File.WriteAllBytes(files[2], Wave(8, 1, 8000, new byte[] { 1, 2, 3, 4 }));
+            // A streaming writer's data length, 0xFFFFFFFF, is read as the rest of the file.
+            byte[] streamed = Wave(16, 1, 8000, BitConverter.GetBytes((short)-16384));
+            BitConverter.GetBytes(uint.MaxValue).CopyTo(streamed, 40);
+            File.WriteAllBytes(files[3], streamed);
             RadioTests.ForgetSongs();
-            Assert.Equal(3, RadioSongs.Count);
+            Assert.Equal(4, RadioSongs.Count);
 
             AudioClip first = Await(0);
             var one = new float[1];
@@ -56,6 +60,10 @@ public class RadioSongTests
 
             Assert.Null(Await(2));
             Assert.True(RadioSongs.HasFailed(2));
+
+            AudioClip fourth = Await(3);
+            fourth.GetData(one, 0);
+            Assert.Equal((1, -0.5f), (fourth.samples, one[0]));
         }
         finally
         {
