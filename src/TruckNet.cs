@@ -95,7 +95,7 @@ namespace ELNEVEX.MilitaryTruck
                 _helloUntil = nm.IsServer ? 0f : Time.time + 60f;
                 _nextHello = 0f;
             }
-            if (_cmm != null && nm != null && !nm.IsServer && _helloUntil > 0f && Time.time > _nextHello)
+            if (cmm != null && nm != null && !nm.IsServer && _helloUntil > 0f && Time.time > _nextHello)
             {
                 if (Time.time > _helloUntil)
                 {

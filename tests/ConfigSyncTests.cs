@@ -48,9 +48,23 @@ public class ConfigSyncTests
             AsSide(client);                 // host gone: the client's own price, recorded at the first sync
             Assert.Equal(own, Plugin.HumveePrice.Value);
             Assert.Equal(onDisk, File.ReadAllText(cfg));
+
+            // A client joins and gets the host's truck; the host is gone before its settings come, just as the
+            // client's next hello is due: the client's session still ends, and its copy of the truck goes.
+            host.StartHost();
+            client.StartClient();
+            AsSide(client);                 // the channel opens and says hello
+            TruckController.SpawnOrMove(Vector3.zero, Quaternion.identity, false);
+            float due = Time.time + 2f;
+            FrameLoop.StepUntil(() => Time.time + Time.deltaTime > due, 200);
+            host.Shutdown();
+            AsSide(client);
+            Assert.Null(TruckController.Current);
         }
         finally
         {
+            if (TruckController.Current != null) Object.Destroy(TruckController.Current.gameObject);
+            TruckController.Current = null;
             NetworkManager.ResetAll();
             Object.Destroy(host.gameObject);
             Object.Destroy(client.gameObject);
