@@ -55,12 +55,13 @@ namespace ELNEVEX.MilitaryTruck
                 }
             }
 
+            // The clone is returned inactive. The caller decides when it appears. It is made
+            // inactive before it leaves the inactive holder, so its kept scripts don't wake.
+            clone.SetActive(false);
             // The clone is detached with its world pose kept before the holder is destroyed, so it
             // does not go down with the holder.
             clone.transform.SetParent(null, true);
             Object.Destroy(holder);
-            // The clone is returned inactive. The caller decides when it appears.
-            clone.SetActive(false);
             return clone;
         }
 
