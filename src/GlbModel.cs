@@ -319,11 +319,16 @@ internal static class GlbModel
         }
 
         JArray scenes = (JArray)doc["scenes"];
-        // Uses the declared default scene, or scene 0. Without scenes, every node is walked as a
-        // root.
+        // Uses the declared default scene, or scene 0. Without scenes, every node that is no
+        // node's child is walked as a root.
         JArray roots = scenes?[(int)(doc["scene"] ?? 0)]?["nodes"] as JArray;
         if (roots != null) foreach (JToken r in roots) Walk((int)r, Matrix4x4.identity);
-        else for (int i = 0; i < nodes.Count; i++) Walk(i, Matrix4x4.identity);
+        else
+        {
+            var children = new HashSet<int>();
+            foreach (JToken n in nodes) if (n["children"] is JArray ch) foreach (JToken c in ch) children.Add((int)c);
+            for (int i = 0; i < nodes.Count; i++) if (!children.Contains(i)) Walk(i, Matrix4x4.identity);
+        }
 
         return parts;
     }
