@@ -155,7 +155,8 @@ namespace ELNEVEX.MilitaryTruck
                 {
                     float f = (t - 0.05f) / 0.4f;
                     float hz = 180f + 260f * f;
-                    float tri = 2f * ((hz * t) % 1f) - 1f;     // saw: the whine
+                    // saw: the whine; its phase is the time since 50 ms times the mean pitch so far
+                    float tri = 2f * ((0.2f * f * (180f + hz)) % 1f) - 1f;
                     s += (tri * 0.18f + Noise() * 0.06f) * Mathf.Sin(Mathf.PI * f);
                 }
                 s += Beep(2093f, t, 0.48f, 0.04f) * 0.35f + Beep(2637f, t, 0.56f, 0.06f) * 0.35f;
