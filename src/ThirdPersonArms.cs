@@ -18,6 +18,7 @@ namespace ELNEVEX.MilitaryTruck
         {
             public Arm L, R;
             public float W;                  // 0..1 fade of the whole override
+            public float WL, WR;             // 0..1 fade of each arm, so a hand that lets go eases out
             public Vector3 SL, SR;           // where the hands are held, truck local
             public bool Init;
             // Finger bones of the avatar mesh, curled by the grip while holding something.
@@ -123,14 +124,17 @@ namespace ELNEVEX.MilitaryTruck
             float a = 1f - Mathf.Exp(-Time.deltaTime * 10f);
             Vector3 tl = truck.InverseTransformPoint(left), tr = truck.InverseTransformPoint(right);
             if (!r.Init) { r.SL = tl; r.SR = tr; r.Init = true; }
-            r.SL = Vector3.Lerp(r.SL, tl, a);
-            r.SR = Vector3.Lerp(r.SR, tr, a);
+            // A hand that has let go keeps its last hold while its arm eases out.
+            if (useL) r.SL = Vector3.Lerp(r.SL, tl, a);
+            if (useR) r.SR = Vector3.Lerp(r.SR, tr, a);
+            r.WL = Mathf.MoveTowards(r.WL, useL ? 1f : 0f, Time.deltaTime * 4f);
+            r.WR = Mathf.MoveTowards(r.WR, useR ? 1f : 0f, Time.deltaTime * 4f);
 
             // fwd is the truck's backward direction, so the pole leans the elbow toward the back.
             Vector3 down = -truck.up, out1 = truck.right, fwd = -truck.forward;
             // The elbow goes down and a little back, outward on each side.
-            if (useL) Solve(r.L, truck.TransformPoint(r.SL), down - out1 * 0.7f + fwd * 0.2f, rotL, twL, truck, r.W);
-            if (useR) Solve(r.R, truck.TransformPoint(r.SR), down + out1 * 0.7f + fwd * 0.2f, rotR, twR, truck, r.W);
+            if (r.WL > 0f) Solve(r.L, truck.TransformPoint(r.SL), down - out1 * 0.7f + fwd * 0.2f, rotL, twL, truck, r.WL);
+            if (r.WR > 0f) Solve(r.R, truck.TransformPoint(r.SR), down + out1 * 0.7f + fwd * 0.2f, rotR, twR, truck, r.WR);
 
             // The grip fades out when a hand lets go and is also scaled by W, so the fingers relax
             // along with the arm.
