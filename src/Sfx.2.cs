@@ -143,8 +143,9 @@ internal static class Sfx
             {
                 float k = (t - 0.05f) / 0.40f;
                 float f = 180f + 260f * k;
-                // Sawtooth from the wrapped phase; f climbs from 180 to 440 Hz across the sweep.
-                float saw = 2f * (f * t % 1f) - 1f;
+                // Sawtooth from the wrapped phase, the time since 50 ms times the mean pitch so far;
+                // f climbs from 180 to 440 Hz across the sweep.
+                float saw = 2f * (0.2f * k * (180f + f) % 1f) - 1f;
                 s += (saw * 0.18f + Noise() * 0.06f) * Mathf.Sin(Mathf.PI * k);
             }
             return s + Beep(2093f, t, 0.48f, 0.04f) * 0.35f + Beep(2637f, t, 0.56f, 0.06f) * 0.35f
