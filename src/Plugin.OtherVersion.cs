@@ -27,7 +27,7 @@ public class Plugin : BaseUnityPlugin
     internal static ConfigEntry<float> MassMultiplier;
     internal static ConfigEntry<bool> AutoGearbox;
     internal static ConfigEntry<float> DriverViewUp;
-    internal static ConfigEntry<float> DriverViewBack;
+    internal static ConfigEntry<float> SeatForward;
     internal static ConfigEntry<float> SeatLookDown;
     internal static ConfigEntry<float> FingerCurlDegrees;
     internal static ConfigEntry<string> FingerCurlAxis;
@@ -134,7 +134,7 @@ public class Plugin : BaseUnityPlugin
         StableRideStrength = Hidden.Bind("Vehicle", "StableRideStrength", 1f, "How strongly rolling is damped (0.5 = softer, 2 = rock solid).");
         HandFollowsAim = Hidden.Bind("Hands", "HandFollowsAim", true, "Like the cruiser: looking at a control in the cab (the [E] tip shows) moves the hand over to it.");
         FingerCurlAxis = Hidden.Bind("Hands", "FingerCurlAxis", "X", "Bone axis the fingers bend around (X, Y or Z), in case they twist sideways instead of closing.");
-        DriverViewBack = Hidden.Bind("Seats", "SeatForward", 0.14f, "Move everyone sitting in the HMMWV forward (+) or back (-), in metres, so the view isn't inside the seat back.");
+        SeatForward = Hidden.Bind("Seats", "SeatForward", 0.14f, "Move everyone sitting in the HMMWV forward (+) or back (-), in metres, so the view isn't inside the seat back.");
 
         // PatchAll applies this assembly's attribute patches, such as StartOfRoundStartPatch;
         // HumveeShop adds its own on the same instance.

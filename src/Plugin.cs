@@ -46,7 +46,7 @@ namespace ELNEVEX.MilitaryTruck
         /// </summary>
         internal static ConfigEntry<float> Scale, TorqueMultiplier, MassMultiplier;
         internal static ConfigEntry<bool> AutoGearbox;
-        internal static ConfigEntry<float> DriverViewUp, DriverViewBack, SeatLookDown, FingerCurlDegrees;
+        internal static ConfigEntry<float> DriverViewUp, SeatForward, SeatLookDown, FingerCurlDegrees;
         internal static ConfigEntry<string> FingerCurlAxis;
         internal static ConfigEntry<bool> UseRigIK, HandFollowsAim, StableRide, HollowCabin, DevSpawnKey;
         internal static ConfigEntry<float> GlassOpacity;
@@ -211,7 +211,7 @@ namespace ELNEVEX.MilitaryTruck
                 "Old method (the game's arm IK rigs) instead of moving the arm bones directly.");
             FingerCurlAxis = Hidden.Bind("Hands", "FingerCurlAxis", "X",
                 "Bone axis the fingers bend around (X, Y or Z), in case they twist sideways instead of closing.");
-            DriverViewBack = Hidden.Bind("Seats", "SeatForward", 0.14f,
+            SeatForward = Hidden.Bind("Seats", "SeatForward", 0.14f,
                 "Move everyone sitting in the HMMWV forward (+) or back (-), in metres, so the view isn't inside the seat back.");
 
             // One Harmony instance serves both the attribute patches that PatchAll finds, such as

@@ -92,8 +92,8 @@ namespace ELNEVEX.MilitaryTruck
         static InputAction _interactAct;
         TargetKind _holdKind;
         int _holdIndex;
-        bool _storing, _fillShown;
-        float _storeHoldStart;
+        bool _holding, _fillShown;
+        float _holdStart;
         const float StoreHoldTime = 0.7f;
         float _enterTime;
         Animator _paramsFor;
@@ -346,7 +346,7 @@ namespace ELNEVEX.MilitaryTruck
         /// Caches "3P_" + name, so per-frame lookups don't allocate a new string. The cache gains
         /// one entry per distinct name.
         /// </summary>
-        static string P3(string name) { if (!P3Names.TryGetValue(name, out var n)) P3Names[name] = n = "3P_" + name; return n; }
+        static string ThirdPersonName(string name) { if (!ThirdPersonNames.TryGetValue(name, out var n)) ThirdPersonNames[name] = n = "3P_" + name; return n; }
 
         /// <summary>
         /// The third-person target is the first-person target shifted by the difference between the
@@ -355,7 +355,7 @@ namespace ELNEVEX.MilitaryTruck
         Vector3 PoseTarget3P(string name)
         {
             Vector3 w = PoseTarget(name);
-            Vector3 off = HandTuner.Offset(P3(name)) - HandTuner.Offset(name);
+            Vector3 off = HandTuner.Offset(ThirdPersonName(name)) - HandTuner.Offset(name);
             Vector3 r = transform.right, u = transform.up, f = transform.forward;
             // Gun grips take axes rotated by GunTwist, so their offsets follow the turret instead
             // of the hull.
@@ -417,8 +417,8 @@ namespace ELNEVEX.MilitaryTruck
                 {
                     // A reach resets that hand's orientation to identity, dropping the wheel or
                     // gun twist.
-                    if (reach.Left) { l = true; lt = PoseTarget3P(reach.Key); lp = HandTuner.Rot(P3(reach.Key)); lor = Quaternion.identity; lg = HandTuner.Grip(P3(reach.Key)); }
-                    else { r = true; rt = PoseTarget3P(reach.Key); rp = HandTuner.Rot(P3(reach.Key)); ror = Quaternion.identity; rg = HandTuner.Grip(P3(reach.Key)); }
+                    if (reach.Left) { l = true; lt = PoseTarget3P(reach.Key); lp = HandTuner.Rot(ThirdPersonName(reach.Key)); lor = Quaternion.identity; lg = HandTuner.Grip(ThirdPersonName(reach.Key)); }
+                    else { r = true; rt = PoseTarget3P(reach.Key); rp = HandTuner.Rot(ThirdPersonName(reach.Key)); ror = Quaternion.identity; rg = HandTuner.Grip(ThirdPersonName(reach.Key)); }
                 }
 
                 // A third-person pose being tuned locally is shown on every remote body too.

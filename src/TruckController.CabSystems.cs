@@ -396,7 +396,7 @@ namespace ELNEVEX.MilitaryTruck
             if (col != null) UnityEngine.Object.DestroyImmediate(col);
             g.name = front ? "HeadLens" : "TailLens";
             g.transform.SetParent(_modelRoot, false);
-            g.transform.localPosition = U(m); // the beam-head pos the lights sit at
+            g.transform.localPosition = SwapYZ(m); // the beam-head pos the lights sit at
             g.transform.localRotation = Quaternion.Euler(90f, 0f, 0f);
             g.transform.localScale = front
                 ? new Vector3(0.17f, 0.012f, 0.17f) : new Vector3(0.11f, 0.012f, 0.11f);
@@ -434,7 +434,7 @@ namespace ELNEVEX.MilitaryTruck
             // The root faces forward for a head lamp and backward for a tail lamp, so each part's
             // +Z offset points away from the truck. Head lamps are also scaled to 0.56.
             root.SetParent(_modelRoot, false);
-            root.localPosition = U(m); // base at the bumper, glass face forward
+            root.localPosition = SwapYZ(m); // base at the bumper, glass face forward
             root.localRotation = Quaternion.LookRotation(
                 front ? Vector3.forward : Vector3.back, Vector3.up);
             if (front) root.localScale = Vector3.one * 0.56f; // smaller bullet headlamp
@@ -504,7 +504,7 @@ namespace ELNEVEX.MilitaryTruck
                     var go = UnityEngine.Object.Instantiate(_headLights[0].gameObject,
                                                  _modelRoot, false);
                     go.name = "TailLight";
-                    go.transform.localPosition = U(p - new Vector3(0f, 0.06f, 0f)); // just behind the lens
+                    go.transform.localPosition = SwapYZ(p - new Vector3(0f, 0.06f, 0f)); // just behind the lens
                     go.transform.localRotation = Quaternion.LookRotation(Vector3.back, Vector3.up);
                     var l = go.GetComponent<Light>();
                     // A clone with no Light is destroyed and skipped, so _tailLights can hold
@@ -535,7 +535,7 @@ namespace ELNEVEX.MilitaryTruck
                     var go = UnityEngine.Object.Instantiate(_headLights[0].gameObject,
                                                  _modelRoot, false);
                     go.name = "CabinLight";
-                    go.transform.localPosition = U(c.pos);
+                    go.transform.localPosition = SwapYZ(c.pos);
                     go.transform.localRotation = Quaternion.LookRotation(Vector3.down, Vector3.forward);
                     var l = go.GetComponent<Light>();
                     if (l == null) { UnityEngine.Object.Destroy(go); continue; }

@@ -176,7 +176,7 @@ namespace ELNEVEX.MilitaryTruck
             // The item keeps its resting rotation plus a random yaw within ±25°, so stowed items
             // do not all line up.
             Quaternion localRot = Quaternion.Euler(rot.x, rot.y + UnityEngine.Random.Range(-25f, 25f), rot.z);
-            Vector3 world = _modelRoot.TransformPoint(U(land));
+            Vector3 world = _modelRoot.TransformPoint(SwapYZ(land));
             // The item is raised by the distance from its pivot down to its lowest point in the
             // final rotation, plus 0.025, so it sits on the surface instead of sinking into it.
             float lift = LowestBelowPivot(g, transform.rotation * localRot);
@@ -224,7 +224,7 @@ namespace ELNEVEX.MilitaryTruck
                 Vector3 s = origin + dir * ts;
                 if (Mathf.Abs(s.x) > 0.54f && Mathf.Abs(s.x) < 1.05f && s.y > -2.05f && s.y < -0.95f)
                 {
-                    world = _modelRoot.TransformPoint(U(new Vector3(Mathf.Sign(s.x) * Mathf.Clamp(Mathf.Abs(s.x), 0.67f, 0.84f), Mathf.Clamp(s.y, -1.95f, -1.03f), ShelfZ)));
+                    world = _modelRoot.TransformPoint(SwapYZ(new Vector3(Mathf.Sign(s.x) * Mathf.Clamp(Mathf.Abs(s.x), 0.67f, 0.84f), Mathf.Clamp(s.y, -1.95f, -1.03f), ShelfZ)));
                     return true;
                 }
             }
@@ -236,7 +236,7 @@ namespace ELNEVEX.MilitaryTruck
             if (Mathf.Abs(floor.x) > 0.75f || floor.y < -2.3f || floor.y > -1f) return false;
             // An accepted floor hit is then clamped into the narrower placement area of x ±0.56
             // and y −1.92 to −1.25.
-            world = _modelRoot.TransformPoint(U(new Vector3(Mathf.Clamp(floor.x, -0.56f, 0.56f), Mathf.Clamp(floor.y, -1.92f, -1.25f), CargoFloorZ)));
+            world = _modelRoot.TransformPoint(SwapYZ(new Vector3(Mathf.Clamp(floor.x, -0.56f, 0.56f), Mathf.Clamp(floor.y, -1.92f, -1.25f), CargoFloorZ)));
             return true;
         }
 
@@ -260,7 +260,7 @@ namespace ELNEVEX.MilitaryTruck
             // 0.9 is clamped to 0.56.
             float x = shelf ? Mathf.Sign(land.x) * Mathf.Clamp(Mathf.Abs(land.x), 0.65f, 0.86f) : Mathf.Clamp(land.x, -0.56f, 0.56f);
             float y = shelf ? Mathf.Clamp(land.y, -1.95f, -1.03f) : Mathf.Clamp(land.y, -1.92f, -1.25f);
-            world = _modelRoot.TransformPoint(U(new Vector3(x, y, shelf ? ShelfZ : CargoFloorZ)));
+            world = _modelRoot.TransformPoint(SwapYZ(new Vector3(x, y, shelf ? ShelfZ : CargoFloorZ)));
             return true;
         }
 

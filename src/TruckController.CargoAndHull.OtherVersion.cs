@@ -38,7 +38,7 @@ internal partial class TruckController : MonoBehaviour {
             // The accepted bands are wider than the clamp bands, so a hit near an edge is pulled
             // inward. For example, h.x = -1.0 gives x = -0.84, and h.y = -0.97 gives y = -1.03.
             if (Mathf.Abs(h.x) > 0.54f && Mathf.Abs(h.x) < 1.05f && h.y > -2.05f && h.y < -0.95f) {
-                world = _modelRoot.TransformPoint(U(new Vector3(Mathf.Sign(h.x) * Mathf.Clamp(Mathf.Abs(h.x), 0.67f, 0.84f), Mathf.Clamp(h.y, -1.95f, -1.03f), ShelfZ)));
+                world = _modelRoot.TransformPoint(SwapYZ(new Vector3(Mathf.Sign(h.x) * Mathf.Clamp(Mathf.Abs(h.x), 0.67f, 0.84f), Mathf.Clamp(h.y, -1.95f, -1.03f), ShelfZ)));
                 return true;
             }
         }
@@ -54,7 +54,7 @@ internal partial class TruckController : MonoBehaviour {
             return false;
         }
 
-        world = _modelRoot.TransformPoint(U(new Vector3(Mathf.Clamp(hf.x, -0.56f, 0.56f), Mathf.Clamp(hf.y, DeckBackY, -1.25f), CargoFloorZ)));
+        world = _modelRoot.TransformPoint(SwapYZ(new Vector3(Mathf.Clamp(hf.x, -0.56f, 0.56f), Mathf.Clamp(hf.y, DeckBackY, -1.25f), CargoFloorZ)));
         return true;
     }
 
@@ -76,7 +76,7 @@ internal partial class TruckController : MonoBehaviour {
         shelf = Mathf.Abs(p.x) > ShelfInnerX && p.y > -2f && p.y < -0.98f && p.z > 1.0250001f;
         float x = shelf ? Mathf.Sign(p.x) * Mathf.Clamp(Mathf.Abs(p.x), 0.65f, 0.86f) : Mathf.Clamp(p.x, -0.56f, 0.56f);
         float y = shelf ? Mathf.Clamp(p.y, -1.95f, -1.03f) : Mathf.Clamp(p.y, DeckBackY, -1.25f);
-        world = _modelRoot.TransformPoint(U(new Vector3(x, y, shelf ? ShelfZ : CargoFloorZ)));
+        world = _modelRoot.TransformPoint(SwapYZ(new Vector3(x, y, shelf ? ShelfZ : CargoFloorZ)));
         return true;
     }
 
@@ -379,7 +379,7 @@ internal partial class TruckController : MonoBehaviour {
 
         // Centre and size in model coordinates.
         void cm(float x, float y, float z, float sx, float sy, float sz, bool walkOnly) =>
-            ShellBox(transform, _walkRoot, L(x, y, z), U(new Vector3(sx, sy, sz)) * S, Quaternion.identity, walkOnly);
+            ShellBox(transform, _walkRoot, L(x, y, z), SwapYZ(new Vector3(sx, sy, sz)) * S, Quaternion.identity, walkOnly);
 
         // Floor plates.
         cm(0f, -0.685f, 0.41f, 1.24f, 3.07f, 0.22f, false);
@@ -448,7 +448,7 @@ internal partial class TruckController : MonoBehaviour {
         if (_trunkLid != null) {
             // The lid gets a plate along its length and two side walls.
             Transform rseg = WalkBody(_trunkLid, "WalkLid");
-            Vector3 ld = U(new Vector3(0f, -0.963f, -0.387f));
+            Vector3 ld = SwapYZ(new Vector3(0f, -0.963f, -0.387f));
             Quaternion lrot = Quaternion.LookRotation(ld.normalized, Vector3.up);
             // ld runs along the lid. The plate sits at its midpoint, faces along it and is as long
             // as it.
@@ -460,7 +460,7 @@ internal partial class TruckController : MonoBehaviour {
 
         if (_tailgate != null) {
             Transform rseg = WalkBody(_tailgate, "WalkTailgate");
-            ShellBox(_tailgate, rseg, U(new Vector3(0f, 0.035f, 0.255f)), U(new Vector3(1.2f, 0.06f, 0.51f)), Quaternion.identity);
+            ShellBox(_tailgate, rseg, SwapYZ(new Vector3(0f, 0.035f, 0.255f)), SwapYZ(new Vector3(1.2f, 0.06f, 0.51f)), Quaternion.identity);
         }
 
         // Each walk box overlaps its body box but sits on another rigidbody; without these ignores
@@ -527,12 +527,12 @@ internal partial class TruckController : MonoBehaviour {
             // this client owns the physics online.
             bool passRider = mountedHere || _walkColliders.Count > 0 || (settle && p != local && p.isPlayerControlled);
             // The dictionaries hold the current ignore state, so SetIgnore runs only on a change.
-            if (passRider != _ignA.ContainsKey(p)) {
-                SetIgnore(_ignA, _colliders, p, passRider);
+            if (passRider != _bodyIgnored.ContainsKey(p)) {
+                SetIgnore(_bodyIgnored, _colliders, p, passRider);
             }
 
-            if (mountedHere != _ignB.ContainsKey(p)) {
-                SetIgnore(_ignB, _walkColliders, p, mountedHere);
+            if (mountedHere != _walkIgnored.ContainsKey(p)) {
+                SetIgnore(_walkIgnored, _walkColliders, p, mountedHere);
             }
         }
     }

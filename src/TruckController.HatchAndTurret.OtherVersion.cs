@@ -348,7 +348,7 @@ namespace ELNEVEX.MilitaryTruck
                 return _turretGun != null ? _turretGun.TransformPoint(gunLocal) : transform.position;
 
             int seat = GunnerSeat;
-            Vector3 pivot = seat >= 0 ? U(new Vector3(_seats[seat].Eye.x, _seats[seat].Eye.y, 0f)) : Vector3.zero;
+            Vector3 pivot = seat >= 0 ? SwapYZ(new Vector3(_seats[seat].Eye.x, _seats[seat].Eye.y, 0f)) : Vector3.zero;
             pivot.y = _gunRestPos.y;
             Quaternion yaw = Quaternion.AngleAxis(_gunYaw, Vector3.up);
             // This is the same yaw swing as ApplyGunYaw with no pitch or recoil. Grip points
@@ -374,7 +374,7 @@ namespace ELNEVEX.MilitaryTruck
                 return;
 
             int seat = GunnerSeat;
-            Vector3 pivot = seat >= 0 ? U(new Vector3(_seats[seat].Eye.x, _seats[seat].Eye.y, 0f)) : Vector3.zero;
+            Vector3 pivot = seat >= 0 ? SwapYZ(new Vector3(_seats[seat].Eye.x, _seats[seat].Eye.y, 0f)) : Vector3.zero;
             Quaternion yaw = Quaternion.AngleAxis(_gunYaw, Vector3.up);
             // Recoil adds to the pitch, and both are negated because a positive X Euler angle
             // points the nose down.

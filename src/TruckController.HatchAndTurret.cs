@@ -270,7 +270,7 @@ namespace ELNEVEX.MilitaryTruck
             if (_turretGun == null || !_gunRestSet) return _turretGun != null ? _turretGun.TransformPoint(gunLocal) : transform.position;
             int gs = GunnerSeat;
             // The ring hinge sits under the gunner's eye X and Y at the gun's rest height.
-            Vector3 hingeRest = gs >= 0 ? U(new Vector3(_seats[gs].Eye.x, _seats[gs].Eye.y, 0f)) : Vector3.zero;
+            Vector3 hingeRest = gs >= 0 ? SwapYZ(new Vector3(_seats[gs].Eye.x, _seats[gs].Eye.y, 0f)) : Vector3.zero;
             hingeRest.y = _gunRestPos.y;
             Quaternion twist = Quaternion.AngleAxis(_gunYaw, Vector3.up);
             // Applies only the ring yaw around that hinge, with no pitch or recoil, so a grip
@@ -294,7 +294,7 @@ namespace ELNEVEX.MilitaryTruck
         {
             if (_turretGun == null || !_gunRestSet) return;
             int gs = GunnerSeat;
-            Vector3 hingeRest = gs >= 0 ? U(new Vector3(_seats[gs].Eye.x, _seats[gs].Eye.y, 0f)) : Vector3.zero;
+            Vector3 hingeRest = gs >= 0 ? SwapYZ(new Vector3(_seats[gs].Eye.x, _seats[gs].Eye.y, 0f)) : Vector3.zero;
             Quaternion ring = Quaternion.AngleAxis(_gunYaw, Vector3.up);                  // the ring spins around the up axis
             // Pitch and recoil add together; with 10 degrees of pitch and 2 of recoil, the gun
             // tips 12 degrees about its local X axis.

@@ -68,23 +68,23 @@ namespace ELNEVEX.MilitaryTruck
             Object.DestroyImmediate(sides);
             Object.DestroyImmediate(baseCol);
             _walkRoot = WalkBody(transform, "WalkShell");
-            db(0f, -0.685f, 0.41f, 1.24f, 3.07f, 0.22f, false); // cabin floor
+            HullBox(0f, -0.685f, 0.41f, 1.24f, 3.07f, 0.22f, false); // cabin floor
             foreach (float wx in new float[] { -0.83f, 0.83f })
             {
-                db(wx, -2.035f, 0.41f, 0.42f, 0.37f, 0.22f, false); // headers
-                db(wx, -0.065f, 0.41f, 0.42f, 1.83f, 0.22f, false); // pillars
+                HullBox(wx, -2.035f, 0.41f, 0.42f, 0.37f, 0.22f, false); // headers
+                HullBox(wx, -0.065f, 0.41f, 0.42f, 1.83f, 0.22f, false); // pillars
             }
-            db(0f, 1.605f, 0.885f, 2.1f, 1.51f, 0.53f, false); // cab ceiling
-            db(0f, 0.83f, 1.375f, 2.06f, 0.1f, 0.45f, false); // gun step
-            db(0f, 0.5775f, 1.6f, 2.06f, 0.605f, 0.1f, false); // ring ledge
-            db(0f, -0.9125f, 1.6f, 2.06f, 0.935f, 0.1f, false); // below ring
+            HullBox(0f, 1.605f, 0.885f, 2.1f, 1.51f, 0.53f, false); // cab ceiling
+            HullBox(0f, 0.83f, 1.375f, 2.06f, 0.1f, 0.45f, false); // gun step
+            HullBox(0f, 0.5775f, 1.6f, 2.06f, 0.605f, 0.1f, false); // ring ledge
+            HullBox(0f, -0.9125f, 1.6f, 2.06f, 0.935f, 0.1f, false); // below ring
             foreach (float ox in new float[] { -0.695f, 0.695f })
-                db(ox, -0.085f, 1.6f, 0.67f, 0.72f, 0.1f, false); // hatch sides
+                HullBox(ox, -0.085f, 1.6f, 0.67f, 0.72f, 0.1f, false); // hatch sides
             // Counts are taken just before the hatch top, so the first entry it appends to each
             // list can be picked out below. For example, with 30 colliders already listed the
             // cover is _colliders[30]. If nothing is appended, the cover fields stay null.
             int hc = _colliders.Count, hw = _walkColliders.Count;
-            db(0f, -0.085f, 1.6f, 0.72f, 0.72f, 0.1f, false); // hatch top
+            HullBox(0f, -0.085f, 1.6f, 0.72f, 0.72f, 0.1f, false); // hatch top
             _hatchCover = _colliders.Count > hc ? _colliders[hc] : null;
             _hatchCoverWalk = _walkColliders.Count > hw ? _walkColliders[hw] : null;
             UpdateHatchCover();
@@ -92,44 +92,44 @@ namespace ELNEVEX.MilitaryTruck
             // Cargo box walls.
             foreach (float ox in new float[] { -1.03f, 1.03f })
             {
-                db(ox, -1.67f, 0.76f, 0.06f, 1f, 0.48f, false); // planks
-                db(ox, 0f, 1.49f, 0.06f, 1.75f, 0.12f, false); // header
+                HullBox(ox, -1.67f, 0.76f, 0.06f, 1f, 0.48f, false); // planks
+                HullBox(ox, 0f, 1.49f, 0.06f, 1.75f, 0.12f, false); // header
                 // Scaling the side offset puts the mullion posts further out than the planks:
                 // ±1.03 × 1.13 ≈ ±1.164.
-                db(ox * 1.13f, -0.06f, 0.27f, 0.24f, 1.6f, 0.08f, true); // mullion posts
+                HullBox(ox * 1.13f, -0.06f, 0.27f, 0.24f, 1.6f, 0.08f, true); // mullion posts
             }
             foreach (float ox in new float[] { -0.8f, 0.8f })
-                db(ox, -2.18f, 0.76f, 0.4f, 0.12f, 0.48f, false); // firing port sill
-            db(0f, -2.18f, 0.535f, 1.2f, 0.12f, 0.03f, false);
-            db(0f, -2.36f, 0.3f, 1.8f, 0.3f, 0.08f, true); // ridge column
+                HullBox(ox, -2.18f, 0.76f, 0.4f, 0.12f, 0.48f, false); // firing port sill
+            HullBox(0f, -2.18f, 0.535f, 1.2f, 0.12f, 0.03f, false);
+            HullBox(0f, -2.36f, 0.3f, 1.8f, 0.3f, 0.08f, true); // ridge column
             // The nested loops place four corner posts, one at each pairing of x ±0.64 with the
             // listed values 0.22 and -0.52.
             foreach (float wx in new float[] { -0.64f, 0.64f })
                 foreach (float wz in new float[] { 0.22f, -0.52f })
-                    db(wx, wz, 0.645f, 0.46f, 0.5f, 0.1f, true); // corner posts
+                    HullBox(wx, wz, 0.645f, 0.46f, 0.5f, 0.1f, true); // corner posts
 
-            db(0f, 0f, 0.57f, 0.32f, 1.4f, 0.1f, true); // shelving
+            HullBox(0f, 0f, 0.57f, 0.32f, 1.4f, 0.1f, true); // shelving
 
-            db(0f, -1.42f, 0.6125f, 1.13f, 1.16f, 0.185f, false); // bench
+            HullBox(0f, -1.42f, 0.6125f, 1.13f, 1.16f, 0.185f, false); // bench
 
             // Access ramp: plate and hinge walls.
             const float rampLocalY = -0.6f, rampLocalZ = 0.52f;
             {
-                // The plate faces along U(b − a) and is centred on the midpoint of a and b, pulled
+                // The plate faces along SwapYZ(b − a) and is centred on the midpoint of a and b, pulled
                 // back by half its 0.04 thickness along the ramp's up so its upper face, not its
                 // centre, meets that point. Its length is |b − a| plus 0.04. Here b − a = (0,
                 // −0.26, 0.185), about 0.319 long before scaling by S.
                 Vector3 a = new Vector3(0f, rampLocalY, rampLocalZ);
                 Vector3 b = new Vector3(0f, -0.86f, 0.705f);
                 Quaternion ramp = Quaternion.LookRotation(
-                    U(b - a).normalized, Vector3.up);
+                    SwapYZ(b - a).normalized, Vector3.up);
                 Vector3 mid = (a + b) * 0.5f;
                 ShellBox(transform, _walkRoot,
                     L(mid.x, mid.y, mid.z) - ramp * Vector3.up * (0.02f * S),
                     new Vector3(1.13f, 0.04f, (b - a).magnitude + 0.04f) * S,
                     ramp, false); // plate
                 foreach (float rx in new float[] { -0.78f, 0.78f })
-                    db(rx, -1.5f, 1.04f, 0.43f, 1.16f, 0.04f, false); // hinge wall
+                    HullBox(rx, -1.5f, 1.04f, 0.43f, 1.16f, 0.04f, false); // hinge wall
                 // Door colliders, each with a twin on the walk body.
                 foreach (Door d in _doors)
                 {
@@ -153,7 +153,7 @@ namespace ELNEVEX.MilitaryTruck
                     // side walls sit at 0.5 of lv, offset ±0.98 sideways and 0.2 down, and run 0.9
                     // of its length.
                     Transform lw = WalkBody(_trunkLid, "WalkLid");
-                    Vector3 lv = U(new Vector3(0f, -0.963f, -0.387f));
+                    Vector3 lv = SwapYZ(new Vector3(0f, -0.963f, -0.387f));
                     Quaternion lid = Quaternion.LookRotation(lv.normalized, Vector3.up);
                     ShellBox(_trunkLid, lw, lv * 0.6f,
                         new Vector3(1.95f, 0.06f, lv.magnitude * 0.8f), lid, false);
@@ -165,8 +165,8 @@ namespace ELNEVEX.MilitaryTruck
                 if (_tailgate != null)
                 {
                     Transform tw = WalkBody(_tailgate, "WalkTailgate");
-                    ShellBox(_tailgate, tw, U(new Vector3(0f, 0.035f, 0.255f)),
-                        U(new Vector3(1.2f, 0.06f, 0.51f)), Quaternion.identity, false);
+                    ShellBox(_tailgate, tw, SwapYZ(new Vector3(0f, 0.035f, 0.255f)),
+                        SwapYZ(new Vector3(1.2f, 0.06f, 0.51f)), Quaternion.identity, false);
                 }
 
                 // Cross-ignore the two sets so they don't collide with each other.
@@ -230,10 +230,10 @@ namespace ELNEVEX.MilitaryTruck
                            || remoteOwned
                               && p != local
                               && p.isPlayerControlled;
-                // _ignA and _ignB record which players are currently ignored, so SetIgnore runs
+                // _bodyIgnored and _walkIgnored record which players are currently ignored, so SetIgnore runs
                 // only when a player's state flips rather than on every pass.
-                if (ignore != _ignA.ContainsKey(p)) SetIgnore(_ignA, _colliders, p, ignore);
-                if (driver != _ignB.ContainsKey(p)) SetIgnore(_ignB, _walkColliders, p, driver);
+                if (ignore != _bodyIgnored.ContainsKey(p)) SetIgnore(_bodyIgnored, _colliders, p, ignore);
+                if (driver != _walkIgnored.ContainsKey(p)) SetIgnore(_walkIgnored, _walkColliders, p, driver);
             }
         }
 

@@ -32,7 +32,7 @@ namespace ELNEVEX.MilitaryTruck
 
             // 2) The step from the authored wheel node to wherever the wheel instance sits, plus the
             //    configured view offset.
-            Vector3 viewOffset = new Vector3(0f, Plugin.DriverViewUp.Value, Plugin.DriverViewBack.Value);
+            Vector3 viewOffset = new Vector3(0f, Plugin.DriverViewUp.Value, Plugin.SeatForward.Value);
             Vector3 wheelLocal = transform.InverseTransformPoint(_steeringWheel.position);
             Vector3 step = wheelLocal - _tune.WheelFromNode
                          + viewOffset;          // where your eyes should be, relative to where you are
@@ -131,14 +131,14 @@ namespace ELNEVEX.MilitaryTruck
         }
 
         /// <summary>Swaps the model's Y and Z axes into Unity's convention.</summary>
-        private static Vector3 U(Vector3 m) => new Vector3(m.x, m.z, m.y);
+        private static Vector3 SwapYZ(Vector3 m) => new Vector3(m.x, m.z, m.y);
 
         /// <summary>The two spots in the roof hatch where a player can stand up.</summary>
         private void TryHatchStand(Action<TargetKind, int, Transform, Vector3, Vector3> tryBox) {
-            tryBox(TargetKind.StandUp, 0, _modelRoot, U(new Vector3(0f, -0.085f, 1.58f)),
-                U(new Vector3(StoreHoldTime, StoreHoldTime, ScreenH)));
-            tryBox(TargetKind.StandUp, 1, _modelRoot, U(new Vector3(0f, GunnerStepY, 0.86f)),
-                U(new Vector3(WheelMount1, WheelMount1, CoolPerSecond)));
+            tryBox(TargetKind.StandUp, 0, _modelRoot, SwapYZ(new Vector3(0f, -0.085f, 1.58f)),
+                SwapYZ(new Vector3(StoreHoldTime, StoreHoldTime, ScreenH)));
+            tryBox(TargetKind.StandUp, 1, _modelRoot, SwapYZ(new Vector3(0f, GunnerStepY, 0.86f)),
+                SwapYZ(new Vector3(WheelMount1, WheelMount1, CoolPerSecond)));
         }
 
         /// <summary>The nearest truck part under the local player's crosshair, with its prompt.</summary>
@@ -183,9 +183,9 @@ namespace ELNEVEX.MilitaryTruck
                         TryBox(TargetKind.Horn, 0, _steeringWheel, Vector3.zero, new Vector3(0.11f, 0.11f, 0.11f));
                     // Only seats 0 and 1 get the radio boxes.
                     if (_localSeat <= 1)
-                        TryBox(TargetKind.Radio, 0, _modelRoot, U(new Vector3(0.002f, 0.587f, 1.085f)), U(new Vector3(0.37f, 0.32f, 0.19f)));
+                        TryBox(TargetKind.Radio, 0, _modelRoot, SwapYZ(new Vector3(0.002f, 0.587f, 1.085f)), SwapYZ(new Vector3(0.37f, 0.32f, 0.19f)));
                     if (_localSeat <= 1)
-                        TryBox(TargetKind.RadioNext, 0, _modelRoot, U(new Vector3(0.154f, 0.331f, 0.732f)), U(new Vector3(0.09f, 0.097f, 0.058f)));
+                        TryBox(TargetKind.RadioNext, 0, _modelRoot, SwapYZ(new Vector3(0.154f, 0.331f, 0.732f)), SwapYZ(new Vector3(0.09f, 0.097f, 0.058f)));
                     if (_hatchHandle != null)
                         TryBox(TargetKind.Hatch, 0, _hatchHandle, new Vector3(0f, -0.07f, 0f), new Vector3(0.12f, 0.17f, 0.12f));
                     // Panel targets are offered only to seats from index 2 up.
@@ -217,7 +217,7 @@ namespace ELNEVEX.MilitaryTruck
                     if (_tailgate != null)
                         TryBox(TargetKind.Tailgate, 0, _tailgate, _tailBounds.center, _tailBounds.size + Vector3.one * 0.03f);
                     if ((TrunkOpen || TailgateOpen) && p.isHoldingObject && p.currentlyHeldObjectServer != null)
-                        TryBox(TargetKind.Cargo, 0, _modelRoot, U(CargoCenter), U(CargoSize));
+                        TryBox(TargetKind.Cargo, 0, _modelRoot, SwapYZ(CargoCenter), SwapYZ(CargoSize));
 
                     // Seats are reachable from inside the cab, or through an open door beside them.
                     Vector3 local = transform.InverseTransformPoint(cam.position) / S;
@@ -232,7 +232,7 @@ namespace ELNEVEX.MilitaryTruck
                                         && Mathf.Abs(local.x) >= 0.8f && local.y <= 1.75f;
                         if (!inside && !throughDoor) continue;
                         // Seats are capped at 2.1 even when reach is longer.
-                        if (RayBox(_modelRoot, U(q.BoxCenter), U(q.BoxSize), cam.position, cam.forward, out float sd)
+                        if (RayBox(_modelRoot, SwapYZ(q.BoxCenter), SwapYZ(q.BoxSize), cam.position, cam.forward, out float sd)
                             && sd < Mathf.Min(bestDist, 2.1f)) {
                             bestDist = sd;
                             best = new Target { Kind = TargetKind.Seat, Index = i };
@@ -386,14 +386,14 @@ namespace ELNEVEX.MilitaryTruck
             CurrentTarget = p != null && !TruckDebugSpawner.UiBlocksInput(p) && !_seatEntering
                 ? FindTarget(p) : new Target { Kind = TargetKind.None, Index = -1 };
             // Moving the aim to any other target, or a different index, cancels a running hold.
-            if (_storing && (CurrentTarget.Kind != _holdKind || CurrentTarget.Index != _holdIndex)) CancelHold();   // let go
+            if (_holding && (CurrentTarget.Kind != _holdKind || CurrentTarget.Index != _holdIndex)) CancelHold();   // let go
             // Once nothing is being held, a fill left showing is cleared a single time.
-            if (!_storing && _fillShown) ClearHoldFill();
+            if (!_holding && _fillShown) ClearHoldFill();
             if (p == null) return;
 
             // Chained store: while E stays down and the cargo space is still the aim, re-arm the hold
             // as soon as the player holds the next item.
-            if (_chainStore && _eHeld && !_storing
+            if (_chainStore && _eHeld && !_holding
               && CurrentTarget.Kind == TargetKind.Cargo
               && p.isHoldingObject && p.currentlyHeldObjectServer != null
               && !p.isGrabbingObjectAnimation
@@ -407,13 +407,13 @@ namespace ELNEVEX.MilitaryTruck
                     if (CurrentTarget.Icon != null) p.cursorIcon.sprite = CurrentTarget.Icon;
                 }
                 string tip = CurrentTarget.Tip;
-                if (_storing && CurrentTarget.Kind == _holdKind) {
+                if (_holding && CurrentTarget.Kind == _holdKind) {
                     _fillShown = true;
                     // Completion is only checked here, while the aim still matches the held
                     // target. A hold fires only through this per-frame update.
-                    if (Time.time - _storeHoldStart >= _holdTime) {
+                    if (Time.time - _holdStart >= _holdTime) {
                         // Held through: the hold's action runs now.
-                        _storing = false;
+                        _holding = false;
                         ClearHoldFill();
                         if (_holdKind == TargetKind.Cargo) {
                             PutInTrunk(p);
@@ -483,7 +483,7 @@ namespace ELNEVEX.MilitaryTruck
             _eHeld = false;
             _chainStore = false;
             if (_hornHeld) HornUp();
-            if (_storing) CancelHold();
+            if (_holding) CancelHold();
         }
 
         /// <summary>Whether the game's Interact action is still pressed; true when it can't be found.</summary>
@@ -500,8 +500,8 @@ namespace ELNEVEX.MilitaryTruck
             _holdKind = k;
             _holdIndex = i;
             _holdTime = time;
-            _storeHoldStart = Time.time;
-            _storing = true;
+            _holdStart = Time.time;
+            _holding = true;
             // A fresh hold starts from an empty bar rather than the last one's fill.
             ClearHoldFill();
         }
@@ -509,8 +509,8 @@ namespace ELNEVEX.MilitaryTruck
         /// <summary>Interact let go before the fill completed: stand down without the action.</summary>
         private void CancelHold() {
             // The lever only counts if it was held to completion — otherwise back to black.
-            bool lever = _storing && _holdKind == TargetKind.Panel && _holdIndex == 9;
-            _storing = false;
+            bool lever = _holding && _holdKind == TargetKind.Panel && _holdIndex == 9;
+            _holding = false;
             if (lever) SetAlarm(false);
         }
 
@@ -519,12 +519,12 @@ namespace ELNEVEX.MilitaryTruck
         /// fills it for its own triggers.
         /// </summary>
         internal void LateHoldFill() {
-            if (!_storing) return;
+            if (!_holding) return;
             HUDManager h = HUDManager.Instance;
             if (h == null) return;
             // This assumes _holdTime > 0. Halfway through a 2 s hold, p is 0.5 and holdFillAmount
             // is 1 (seconds).
-            float p = Mathf.Clamp01((Time.time - _storeHoldStart) / _holdTime);
+            float p = Mathf.Clamp01((Time.time - _holdStart) / _holdTime);
             try {
                 // Both the fill amount and the cursor's fill image.
                 h.holdFillAmount = p * _holdTime;

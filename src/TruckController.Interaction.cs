@@ -4,8 +4,8 @@
  * camera against small boxes placed in the local spaces of doors, controls and the model root, and
  * keeps the nearest hit. UpdateLocalHover runs it every frame, stores the result in CurrentTarget,
  * draws the tip and completes timed holds. OnInteractPressed acts on that stored CurrentTarget and
- * OnInteractReleased ends holds, so hover must run before a press. The hold fields (_storing,
- * _holdKind, _holdIndex, _holdTime, _storeHoldStart, _eHeld, _chainStore) are shared by all of
+ * OnInteractReleased ends holds, so hover must run before a press. The hold fields (_holding,
+ * _holdKind, _holdIndex, _holdTime, _holdStart, _eHeld, _chainStore) are shared by all of
  * these. It also fits the seat roots to the steering wheel and swings the doors each frame.
  */
 using System;
@@ -47,10 +47,10 @@ namespace ELNEVEX.MilitaryTruck
                     _steeringWheel.localScale = Vector3.one * Mathf.Clamp(_tune.WheelDiameter / native, 0.6f, 1.8f);
             }
 
-            Vector3 off = new Vector3(0f, Plugin.DriverViewUp.Value, Plugin.DriverViewBack.Value);
+            Vector3 off = new Vector3(0f, Plugin.DriverViewUp.Value, Plugin.SeatForward.Value);
             // The wheel is measured after rescaling, in truck space; subtracting WheelFromNode
             // gives the root that would put the wheel in place, and the config offsets then shift
-            // the view up and back.
+            // the view up and forward.
             Vector3 wheelLocal = transform.InverseTransformPoint(_steeringWheel.position);
             Vector3 rootLocal = (wheelLocal - _tune.WheelFromNode) + off;
             // The first seat is taken as the driver, so the seat list must not be empty here.
@@ -152,7 +152,7 @@ namespace ELNEVEX.MilitaryTruck
         /// Swaps the y and z components; boxes placed under _modelRoot are written with those two
         /// exchanged and passed through this.
         /// </summary>
-        private static Vector3 U(Vector3 m) => new Vector3(m.x, m.z, m.y);
+        private static Vector3 SwapYZ(Vector3 m) => new Vector3(m.x, m.z, m.y);
 
         /// <summary>
         /// Offers both standing boxes under _modelRoot, as indices 0 and 1, through the caller's
@@ -160,8 +160,8 @@ namespace ELNEVEX.MilitaryTruck
         /// </summary>
         private void TryHatchStand(Action<TargetKind, int, Transform, Vector3, Vector3> tryBox)
         {
-            tryBox(TargetKind.StandUp, 0, _modelRoot, U(new Vector3(0f, -0.085f, 1.58f)), U(new Vector3(0.44f, 0.44f, 0.22f)));
-            tryBox(TargetKind.StandUp, 1, _modelRoot, U(new Vector3(0f, 0.45f, 0.86f)), U(new Vector3(0.30f, 0.30f, 0.12f)));
+            tryBox(TargetKind.StandUp, 0, _modelRoot, SwapYZ(new Vector3(0f, -0.085f, 1.58f)), SwapYZ(new Vector3(0.44f, 0.44f, 0.22f)));
+            tryBox(TargetKind.StandUp, 1, _modelRoot, SwapYZ(new Vector3(0f, 0.45f, 0.86f)), SwapYZ(new Vector3(0.30f, 0.30f, 0.12f)));
         }
         /// <summary>
         /// Range scales with the truck: with grabDistance 3 and S 2 the reach is max(3,7) ×
@@ -215,9 +215,9 @@ namespace ELNEVEX.MilitaryTruck
                 // Seats 0 and 1 reach the radio and station buttons; seats 2 and up get the panel
                 // targets instead.
                 if (_localSeat <= 1)
-                    Consider(TargetKind.Radio, 0, _modelRoot, U(new Vector3(-0.057f, 0.56f, 1.08f)), U(new Vector3(0.25f, 0.41f, 0.27f)));
+                    Consider(TargetKind.Radio, 0, _modelRoot, SwapYZ(new Vector3(-0.057f, 0.56f, 1.08f)), SwapYZ(new Vector3(0.25f, 0.41f, 0.27f)));
                 if (_localSeat <= 1)
-                    Consider(TargetKind.RadioNext, 0, _modelRoot, U(new Vector3(0.237f, 0.565f, 1.06f)), U(new Vector3(0.28f, 0.38f, 0.23f)));
+                    Consider(TargetKind.RadioNext, 0, _modelRoot, SwapYZ(new Vector3(0.237f, 0.565f, 1.06f)), SwapYZ(new Vector3(0.28f, 0.38f, 0.23f)));
                 if (_hatchHandle != null)
                     Consider(TargetKind.Hatch, 0, _hatchHandle, new Vector3(0f, -0.07f, 0f), new Vector3(0.12f, 0.17f, 0.12f));
                 if (_localSeat >= 2)
@@ -276,7 +276,7 @@ namespace ELNEVEX.MilitaryTruck
                                      RayBox(_tailgate, _tailBounds.center, _tailBounds.size + Vector3.one * 0.03f,
                                             cam.position, cam.forward, out float tgHit);
                 if ((TrunkOpen || TailgateOpen) && !aimAtTailgate && p.isHoldingObject && p.currentlyHeldObjectServer != null)
-                    Consider(TargetKind.Cargo, 0, _modelRoot, U(CargoCenter), U(CargoSize));
+                    Consider(TargetKind.Cargo, 0, _modelRoot, SwapYZ(CargoCenter), SwapYZ(CargoSize));
 
                 // A loose item hit no more than 0.1 m beyond the truck target takes priority so it
                 // can be picked up. Keeping its distance as bestDist also rules out seats further
@@ -299,7 +299,7 @@ namespace ELNEVEX.MilitaryTruck
                                 Mathf.Abs(boat.x) >= 0.8f && boat.y <= 1.75f;
                     if (!onStern && !peek) continue;
                     // Seats are only taken within 2.1, and only when nearer than the current best.
-                    if (RayBox(_modelRoot, U(st.BoxCenter), U(st.BoxSize), cam.position, cam.forward, out float seatHit)
+                    if (RayBox(_modelRoot, SwapYZ(st.BoxCenter), SwapYZ(st.BoxSize), cam.position, cam.forward, out float seatHit)
                         && seatHit < Mathf.Min(bestDist, 2.1f))
                     {
                         bestDist = seatHit;
@@ -461,15 +461,15 @@ namespace ELNEVEX.MilitaryTruck
 
             // A hold survives only while the same kind and index stay under the aim; looking away
             // cancels it.
-            if (_storing && (CurrentTarget.Kind != _holdKind || CurrentTarget.Index != _holdIndex)) CancelHold();
-            if (!_storing && _fillShown) ClearHoldFill();
+            if (_holding && (CurrentTarget.Kind != _holdKind || CurrentTarget.Index != _holdIndex)) CancelHold();
+            if (!_holding && _fillShown) ClearHoldFill();
 
             if (p == null) return;
 
             // Chain storing: after a completed store, if Interact is still down and the player now
             // holds another item the truck does not already carry, the next store hold starts
             // without a new press.
-            if (_chainStore && _eHeld && !_storing && CurrentTarget.Kind == TargetKind.Cargo && p.isHoldingObject &&
+            if (_chainStore && _eHeld && !_holding && CurrentTarget.Kind == TargetKind.Cargo && p.isHoldingObject &&
                 p.currentlyHeldObjectServer != null && !p.isGrabbingObjectAnimation &&
                 !Carries(p.currentlyHeldObjectServer) && InteractStillHeld())
                 StartHold(TargetKind.Cargo, 0, StoreHoldTime);
@@ -482,15 +482,15 @@ namespace ELNEVEX.MilitaryTruck
                     if (CurrentTarget.Icon != null) p.cursorIcon.sprite = CurrentTarget.Icon;
                 }
                 string tipText = CurrentTarget.Tip;
-                if (_storing && CurrentTarget.Kind == _holdKind)
+                if (_holding && CurrentTarget.Kind == _holdKind)
                 {
                     _fillShown = true;
                     // On completion the hold is cleared before acting. Cargo stores the item and
                     // allows chaining, SendHome sends the scrap, and any other kind presses the
                     // panel at _holdIndex.
-                    if (Time.time - _storeHoldStart >= _holdTime)
+                    if (Time.time - _holdStart >= _holdTime)
                     {
-                        _storing = false;
+                        _holding = false;
                         ClearHoldFill();
                         if (_holdKind == TargetKind.Cargo) { PutInTrunk(p); _chainStore = true; }
                         else if (_holdKind == TargetKind.SendHome) { PressSendHome(p); }
@@ -602,14 +602,14 @@ namespace ELNEVEX.MilitaryTruck
         }
         /// <summary>
         /// Ends chaining, releases the horn and cancels any running hold. A hold that already
-        /// completed has cleared _storing, so it is left alone.
+        /// completed has cleared _holding, so it is left alone.
         /// </summary>
         internal void OnInteractReleased()
         {
             _eHeld = false;
             _chainStore = false;
             if (_hornHeld) HornUp();
-            if (_storing) CancelHold();
+            if (_holding) CancelHold();
         }
 
         /// <summary>
@@ -630,16 +630,16 @@ namespace ELNEVEX.MilitaryTruck
             _holdKind = k;
             _holdIndex = i;
             _holdTime = time;
-            _storeHoldStart = Time.time;
-            _storing = true;
+            _holdStart = Time.time;
+            _holding = true;
             ClearHoldFill();
         }
         private void CancelHold()
         {
             // The panic alarm is turned off only when a panel 9 hold is still running; a completed
-            // one has already cleared _storing, so its alarm stays on.
-            bool wasPanic = _storing && _holdKind == TargetKind.Panel && _holdIndex == 9;
-            _storing = false;
+            // one has already cleared _holding, so its alarm stays on.
+            bool wasPanic = _holding && _holdKind == TargetKind.Panel && _holdIndex == 9;
+            _holding = false;
             if (wasPanic) SetAlarm(false, true);
         }
     }

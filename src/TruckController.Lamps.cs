@@ -26,7 +26,7 @@ internal partial class TruckController
         if (col != null) Object.DestroyImmediate(col);
         q.name = front ? "HeadLens" : "TailLens";
         q.transform.SetParent(_modelRoot, false);
-        q.transform.localPosition = U(m);
+        q.transform.localPosition = SwapYZ(m);
         // A cylinder's axis is Y; the 90-degree X turn lays the flat face along Z.
         q.transform.localRotation = Quaternion.Euler(90f, 0, 0);
         q.transform.localScale = front ? new Vector3(0.17f, 0.012f, 0.17f) : new Vector3(0.11f, 0.012f, 0.11f);
@@ -61,7 +61,7 @@ internal partial class TruckController
             return p.transform;
         }
         root.SetParent(_modelRoot, false);
-        root.localPosition = U(m);
+        root.localPosition = SwapYZ(m);
         // Head lamps face +Z and tail lamps face -Z.
         root.localRotation = Quaternion.LookRotation(front ? Vector3.forward : Vector3.back, Vector3.up);
         // Only head lamps are shrunk, to 0.56. Tail lamps keep the part sizes as given.
@@ -126,8 +126,8 @@ internal partial class TruckController
             {
                 var go = Instantiate(_headLights[0].gameObject, _modelRoot, false); // NOT worldPositionStays: that kept world coordinates
                 go.name = "TailLight";
-                // Each red light sits 0.06 below its lens before U converts the position.
-                go.transform.localPosition = U(m - new Vector3(0, 0.06f, 0));
+                // Each red light sits 0.06 below its lens before SwapYZ converts the position.
+                go.transform.localPosition = SwapYZ(m - new Vector3(0, 0.06f, 0));
                 // Pointed BACK, not UP: a spot aimed at the sky hits nothing.
                 go.transform.localRotation = Quaternion.LookRotation(Vector3.back, Vector3.up);
                 var lt = go.GetComponent<Light>();
@@ -159,7 +159,7 @@ internal partial class TruckController
             {
                 var go = Instantiate(_headLights[0].gameObject, _modelRoot, false);
                 go.name = "CabinLight";
-                go.transform.localPosition = U(m);
+                go.transform.localPosition = SwapYZ(m);
                 go.transform.localRotation = Quaternion.LookRotation(Vector3.down, Vector3.forward);
                 var lt = go.GetComponent<Light>();
                 if (lt == null) { Destroy(go); continue; }

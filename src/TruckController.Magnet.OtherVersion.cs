@@ -217,8 +217,8 @@ namespace ELNEVEX.MilitaryTruck
         float _standEyeHeight = 2.2f;
 
         private readonly HashSet<string> _params = new HashSet<string>();
-        readonly Dictionary<PlayerControllerB, List<Collider>> _ignA = new Dictionary<PlayerControllerB, List<Collider>>();
-        readonly Dictionary<PlayerControllerB, List<Collider>> _ignB = new Dictionary<PlayerControllerB, List<Collider>>();
+        readonly Dictionary<PlayerControllerB, List<Collider>> _bodyIgnored = new Dictionary<PlayerControllerB, List<Collider>>();
+        readonly Dictionary<PlayerControllerB, List<Collider>> _walkIgnored = new Dictionary<PlayerControllerB, List<Collider>>();
         readonly List<Collider> _ignoredPlayerColliders = new List<Collider>();
         Bounds _lidBounds = new Bounds(Vector3.zero, Vector3.one * 0.5f);
         Bounds _tailBounds = new Bounds(Vector3.zero, Vector3.one * 0.3f);
@@ -231,7 +231,7 @@ namespace ELNEVEX.MilitaryTruck
         bool _autoOffEaten = true;
         float _roundStartAt = -100f;
         bool _wasInShipPhase = true;
-        static readonly Dictionary<string, string> P3Names = new Dictionary<string, string>();
+        static readonly Dictionary<string, string> ThirdPersonNames = new Dictionary<string, string>();
 
         static readonly Vector3 SteeringAxis = new Vector3(0f, -0.335f, 0.942f);
         static readonly Vector3 WindshieldAxis = new Vector3(0f, 0f, 1f);

@@ -14,9 +14,9 @@ namespace ELNEVEX.MilitaryTruck
             // PanelTip and PressPanel switch on. The top row must therefore hold at most 8
             // switches, or its ids run into the bottom ones.
             for (int i = 0; i < TopSwX.Length; i++)
-                tryBox(TargetKind.Panel, i, _modelRoot, U(new Vector3(TopSwX[i], TopSwY, TopSwZ)), U(new Vector3(0.022f, 0.035f, 0.03f)));
+                tryBox(TargetKind.Panel, i, _modelRoot, SwapYZ(new Vector3(TopSwX[i], TopSwY, TopSwZ)), SwapYZ(new Vector3(0.022f, 0.035f, 0.03f)));
             for (int i = 0; i < BotSwX.Length; i++)
-                tryBox(TargetKind.Panel, 8 + i, _modelRoot, U(new Vector3(BotSwX[i], BotSwY, BotSwZ)), U(new Vector3(0.034f, 0.045f, 0.045f)));
+                tryBox(TargetKind.Panel, 8 + i, _modelRoot, SwapYZ(new Vector3(BotSwX[i], BotSwY, BotSwZ)), SwapYZ(new Vector3(0.034f, 0.045f, 0.045f)));
         }
 
         private string PanelTip(int i)

@@ -24,18 +24,18 @@ namespace ELNEVEX.MilitaryTruck
     internal partial class TruckController : MonoBehaviour
     {
         /// <summary>
-        /// Reports each switch as a box under _modelRoot, with position and size passed through U.
+        /// Reports each switch as a box under _modelRoot, with position and size passed through SwapYZ.
         /// The indices match the cases of PanelTip and PressPanel.
         /// </summary>
         private void TryPanelTargets(Action<TargetKind, int, Transform, Vector3, Vector3> tryBox)
         {
             // Top-row switches take indices 0 upward, in TopSwX order, and share one Y and Z.
             for (int i = 0; i < TopSwX.Length; i++)
-                tryBox(TargetKind.Panel, i, _modelRoot, U(new Vector3(TopSwX[i], TopSwY, TopSwZ)), U(new Vector3(0.022f, 0.035f, 0.030f)));
+                tryBox(TargetKind.Panel, i, _modelRoot, SwapYZ(new Vector3(TopSwX[i], TopSwY, TopSwZ)), SwapYZ(new Vector3(0.022f, 0.035f, 0.030f)));
             // Bottom-row switches start at 8 whatever the top-row count, so 8 is the gun camera, 9
             // the flash and 10 the area lights. They get larger boxes than the top row.
             for (int i = 0; i < BotSwX.Length; i++)
-                tryBox(TargetKind.Panel, 8 + i, _modelRoot, U(new Vector3(BotSwX[i], BotSwY, BotSwZ)), U(new Vector3(0.034f, 0.045f, 0.045f)));
+                tryBox(TargetKind.Panel, 8 + i, _modelRoot, SwapYZ(new Vector3(BotSwX[i], BotSwY, BotSwZ)), SwapYZ(new Vector3(0.034f, 0.045f, 0.045f)));
         }
 
         /// <summary>

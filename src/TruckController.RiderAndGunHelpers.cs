@@ -239,7 +239,7 @@ namespace ELNEVEX.MilitaryTruck
 			Quad(Vector3.zero, Vector3.zero, new Vector3(0.32f, 0.32f, 1f));
 			Quad(new Vector3(0f, 0f, CoolPerSecond), new Vector3(0f, 90f, 0f), new Vector3(0.45f, CoolPerSecond, 1f));
 			Quad(new Vector3(0f, 0f, CoolPerSecond), new Vector3(0f, 90f, 90f), new Vector3(0.45f, CoolPerSecond, 1f));
-			_mzR = rends.ToArray();
+			_mzRenderers = rends.ToArray();
 
 			// light travelling with the muzzle, copied from a headlight
 			if (_headLights != null && _headLights.Length > 0 && _headLights[0] != null)
@@ -302,7 +302,7 @@ namespace ELNEVEX.MilitaryTruck
 
 		private void SetMuzzle(bool on)
 		{
-			if (_mzR != null) foreach (Renderer r in _mzR) if (r != null) r.enabled = on;
+			if (_mzRenderers != null) foreach (Renderer r in _mzRenderers) if (r != null) r.enabled = on;
 			if (_mzLight != null) _mzLight.gameObject.SetActive(on);
 		}
 

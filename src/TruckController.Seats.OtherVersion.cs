@@ -416,10 +416,10 @@ namespace ELNEVEX.MilitaryTruck
                               || (IsPhysicsOwner && TruckNet.Online && p != TruckDebugSpawner.LocalPlayer);
             // Both ignore sets are cleared before being applied again, so colliders are collected
             // fresh each call, including a newly held item.
-            SetIgnore(_ignA, _colliders, p, false);
-            SetIgnore(_ignB, _walkColliders, p, false);
-            SetIgnore(_ignA, _colliders, p, ignoreBody);
-            SetIgnore(_ignB, _walkColliders, p, ignoreWalk);
+            SetIgnore(_bodyIgnored, _colliders, p, false);
+            SetIgnore(_walkIgnored, _walkColliders, p, false);
+            SetIgnore(_bodyIgnored, _colliders, p, ignoreBody);
+            SetIgnore(_walkIgnored, _walkColliders, p, ignoreWalk);
         }
 
         // ------------------------------------------------------------------ 트렁크 문
@@ -578,7 +578,7 @@ namespace ELNEVEX.MilitaryTruck
             Transform head = p.gameplayCamera.transform;
             Vector3 lp = _modelRoot.InverseTransformPoint(head.position);
             Vector3 lf = _modelRoot.InverseTransformDirection(head.forward);
-            // Y and z are swapped here and undone by U() later, so in this block z is the height
+            // Y and z are swapped here and undone by SwapYZ() later, so in this block z is the height
             // axis that CargoFloorZ and ShelfZ are measured on.
             Vector3 origin = new Vector3(lp.x, lp.z, lp.y);
             Vector3 dir = new Vector3(lf.x, lf.z, lf.y);
@@ -615,7 +615,7 @@ namespace ELNEVEX.MilitaryTruck
             Quaternion rot = Quaternion.Euler(rest.x, rest.y + UnityEngine.Random.Range(-25f, 25f), rest.z);
 
             // 바닥 접촉을 월드 기준으로 맞춘다.
-            Vector3 smPos = _modelRoot.TransformPoint(U(lPost));
+            Vector3 smPos = _modelRoot.TransformPoint(SwapYZ(lPost));
             // The pivot is lifted by the item's lowest point under the chosen rotation plus 2.5
             // cm, so the item rests on the floor instead of sinking into it.
             float drop = LowestBelowPivot(item, transform.rotation * rot);

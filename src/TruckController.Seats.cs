@@ -24,9 +24,9 @@ namespace ELNEVEX.MilitaryTruck{ internal partial class TruckController : MonoBe
     /// </summary>
     internal void LateHoldFill()
     {
-        if(!_storing)return;
+        if(!_holding)return;
         HUDManager h=HUDManager.Instance;if(h==null)return;
-        float t=Mathf.Clamp01((Time.time-_storeHoldStart)/_holdTime);
+        float t=Mathf.Clamp01((Time.time-_holdStart)/_holdTime);
         try{
             // holdFillAmount is read as progress over the hold duration while the fill image
             // takes a 0-1 ratio, so multiply by the time this action holds for.
@@ -357,11 +357,11 @@ namespace ELNEVEX.MilitaryTruck{ internal partial class TruckController : MonoBe
         bool walk=!collide;
         // The main colliders are ignored while seated, whenever the truck has walk colliders, or
         // for remote players when this host owns the physics online.
-        bool ignA=walk||_walkColliders.Count>0||(IsPhysicsOwner&&TruckNet.Online&&p!=TruckDebugSpawner.LocalPlayer);
+        bool ignoreBody=walk||_walkColliders.Count>0||(IsPhysicsOwner&&TruckNet.Online&&p!=TruckDebugSpawner.LocalPlayer);
         // Both lists are released before being applied again, so the snapshots pick up current
         // colliders such as a newly held item.
-        SetIgnore(_ignA,_colliders,p,false);SetIgnore(_ignB,_walkColliders,p,false);
-        SetIgnore(_ignA,_colliders,p,ignA);SetIgnore(_ignB,_walkColliders,p,walk);
+        SetIgnore(_bodyIgnored,_colliders,p,false);SetIgnore(_walkIgnored,_walkColliders,p,false);
+        SetIgnore(_bodyIgnored,_colliders,p,ignoreBody);SetIgnore(_walkIgnored,_walkColliders,p,walk);
     }
     private Transform HomeButton()
     {

@@ -45,7 +45,7 @@ namespace ELNEVEX.MilitaryTruck
         /// <summary>
         /// Static, so every truck instance shares one name table.
         /// </summary>
-        static readonly Dictionary<string, string> P3Names = new Dictionary<string, string>();
+        static readonly Dictionary<string, string> ThirdPersonNames = new Dictionary<string, string>();
 
         internal Quaternion TwistL = Quaternion.identity, TwistR = Quaternion.identity;
         /// <summary>
@@ -227,8 +227,8 @@ namespace ELNEVEX.MilitaryTruck
         /// <summary>
         /// Two separate per-player lists of colliders, one held in each dictionary.
         /// </summary>
-        readonly Dictionary<PlayerControllerB, List<Collider>> _ignA = new Dictionary<PlayerControllerB, List<Collider>>();
-        readonly Dictionary<PlayerControllerB, List<Collider>> _ignB = new Dictionary<PlayerControllerB, List<Collider>>();
+        readonly Dictionary<PlayerControllerB, List<Collider>> _bodyIgnored = new Dictionary<PlayerControllerB, List<Collider>>();
+        readonly Dictionary<PlayerControllerB, List<Collider>> _walkIgnored = new Dictionary<PlayerControllerB, List<Collider>>();
         float _sendHomeAt = -100f;
         /// <summary>
         /// Default 0.5 m and 0.3 m cubes at the origin, used until other values are assigned.
@@ -285,10 +285,10 @@ namespace ELNEVEX.MilitaryTruck
 
         /// <summary>
         /// Adds one shell box to transform and _walkRoot and passes walkOnly through. The y and z
-        /// size arguments are swapped before scaling by S. For example, db(…, 1, 2, 3) builds a
+        /// size arguments are swapped before scaling by S. For example, HullBox(…, 1, 2, 3) builds a
         /// size of (1, 3, 2) * S.
         /// </summary>
-        void db(float cx, float cy, float cz, float sx, float sy, float sz, bool walkOnly = false)
+        void HullBox(float cx, float cy, float cz, float sx, float sy, float sz, bool walkOnly = false)
         {
             ShellBox(transform, _walkRoot, L(cx, cy, cz), new Vector3(sx, sz, sy) * S,
                 Quaternion.identity, walkOnly);

@@ -129,7 +129,7 @@ namespace ELNEVEX.MilitaryTruck
 		private Vector3 _stepPush;
 		private Transform _mzRoot;
 		private Light _mzLight;
-		private Renderer[] _mzR;
+		private Renderer[] _mzRenderers;
 		private float _mzUntil;
 		private float _mzBaseI;
 		private static Material _mzMat;
@@ -290,9 +290,9 @@ namespace ELNEVEX.MilitaryTruck
 		private static InputAction _interactAct;
 		private TargetKind _holdKind;
 		private int _holdIndex;
-		private bool _storing;
+		private bool _holding;
 		private bool _fillShown;
-		private float _storeHoldStart;
+		private float _holdStart;
 		private const float StoreHoldTime = 0.7f;
 		private float _enterTime;
 		private Transform _homeBtn;
@@ -424,12 +424,12 @@ namespace ELNEVEX.MilitaryTruck
 		}
 
 		// The "3P_" twin of a pose name, cached.
-		private static string P3(string name)
+		private static string ThirdPersonName(string name)
 		{
 			// The cache avoids building a new string on every frame call; the first lookup of
 			// "WheelL" stores "3P_WheelL".
 			string v;
-			if (!P3Names.TryGetValue(name, out v)) P3Names[name] = v = "3P_" + name;
+			if (!ThirdPersonNames.TryGetValue(name, out v)) ThirdPersonNames[name] = v = "3P_" + name;
 			return v;
 		}
 
@@ -440,7 +440,7 @@ namespace ELNEVEX.MilitaryTruck
 			// The offset difference is not multiplied by S. For example, if the 3P offset is 0.05
 			// higher than the plain one, the hand moves 0.05 along the truck's up axis.
 			Vector3 hand = PoseTarget(name);
-			Vector3 off = HandTuner.Offset(P3(name)) - HandTuner.Offset(name);
+			Vector3 off = HandTuner.Offset(ThirdPersonName(name)) - HandTuner.Offset(name);
 			Vector3 side = transform.right;
 			Vector3 up = transform.up;
 			Vector3 fwd = transform.forward;
@@ -482,9 +482,9 @@ namespace ELNEVEX.MilitaryTruck
 				{
 					left = right = true;
 					lPos3 = PoseTarget3P("GunL"); rPos3 = PoseTarget3P("GunR");
-					lRot = HandTuner.Rot(P3("GunL")); rRot = HandTuner.Rot(P3("GunR"));
+					lRot = HandTuner.Rot(ThirdPersonName("GunL")); rRot = HandTuner.Rot(ThirdPersonName("GunR"));
 					lTwist = rTwist = GunTwist;
-					lGrip = HandTuner.Grip(P3("GunL")); rGrip = HandTuner.Grip(P3("GunR"));
+					lGrip = HandTuner.Grip(ThirdPersonName("GunL")); rGrip = HandTuner.Grip(ThirdPersonName("GunR"));
 				}
 				else if (s.IsDriver)
 				{
@@ -497,8 +497,8 @@ namespace ELNEVEX.MilitaryTruck
 					Vector3 axis = _modelRoot.TransformDirection(SteeringAxis).normalized;
 					left = right = true;
 					lPos3 = PoseTarget3P("WheelL"); rPos3 = PoseTarget3P("WheelR");
-					lRot = HandTuner.Rot(P3("WheelL")); rRot = HandTuner.Rot(P3("WheelR"));
-					lGrip = HandTuner.Grip(P3("WheelL")); rGrip = HandTuner.Grip(P3("WheelR"));
+					lRot = HandTuner.Rot(ThirdPersonName("WheelL")); rRot = HandTuner.Rot(ThirdPersonName("WheelR"));
+					lGrip = HandTuner.Grip(ThirdPersonName("WheelL")); rGrip = HandTuner.Grip(ThirdPersonName("WheelR"));
 					lTwist = Quaternion.AngleAxis(_rimL + HandWheelTurn, axis);
 					rTwist = Quaternion.AngleAxis(_rimR + HandWheelTurn, axis);
 				}
@@ -508,8 +508,8 @@ namespace ELNEVEX.MilitaryTruck
 				RemoteReach rr;
 				if (_remoteReach.TryGetValue(p, out rr) && Time.time < rr.Until)
 				{
-					if (rr.Left) { left = true; lPos3 = PoseTarget3P(rr.Key); lRot = HandTuner.Rot(P3(rr.Key)); lTwist = Quaternion.identity; lGrip = HandTuner.Grip(P3(rr.Key)); }
-					else { right = true; rPos3 = PoseTarget3P(rr.Key); rRot = HandTuner.Rot(P3(rr.Key)); rTwist = Quaternion.identity; rGrip = HandTuner.Grip(P3(rr.Key)); }
+					if (rr.Left) { left = true; lPos3 = PoseTarget3P(rr.Key); lRot = HandTuner.Rot(ThirdPersonName(rr.Key)); lTwist = Quaternion.identity; lGrip = HandTuner.Grip(ThirdPersonName(rr.Key)); }
+					else { right = true; rPos3 = PoseTarget3P(rr.Key); rRot = HandTuner.Rot(ThirdPersonName(rr.Key)); rTwist = Quaternion.identity; rGrip = HandTuner.Grip(ThirdPersonName(rr.Key)); }
 				}
 				// While a "3P_" hand pose is being tuned, it is shown on every seated remote
 				// player. The "3P_" prefix is stripped to find the plain target, and the tuner's

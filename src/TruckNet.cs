@@ -11,7 +11,7 @@ namespace ELNEVEX.MilitaryTruck
     {
         private const string Channel = "GJ_MilitaryTruck";
 
-        private static CustomMessagingManager _cmm;
+        private static CustomMessagingManager _messaging;
         private static float _helloUntil;
         private static float _nextHello;
 
@@ -57,7 +57,7 @@ namespace ELNEVEX.MilitaryTruck
             get
             {
                 NetworkManager nm = NetworkManager.Singleton;
-                return nm != null && nm.IsListening && nm.CustomMessagingManager != null && _cmm == nm.CustomMessagingManager;
+                return nm != null && nm.IsListening && nm.CustomMessagingManager != null && _messaging == nm.CustomMessagingManager;
             }
         }
 
@@ -86,16 +86,16 @@ namespace ELNEVEX.MilitaryTruck
         internal static void Tick()
         {
             NetworkManager nm = NetworkManager.Singleton;
-            CustomMessagingManager cmm = nm != null && nm.IsListening ? nm.CustomMessagingManager : null;
-            if (cmm != null && cmm != _cmm)
+            CustomMessagingManager messaging = nm != null && nm.IsListening ? nm.CustomMessagingManager : null;
+            if (messaging != null && messaging != _messaging)
             {
-                _cmm = cmm;
-                cmm.RegisterNamedMessageHandler(Channel, OnMessage);
+                _messaging = messaging;
+                messaging.RegisterNamedMessageHandler(Channel, OnMessage);
                 Plugin.Log.LogInfo("Truck network channel ready (" + (nm.IsServer ? "host" : "client") + ").");
                 _helloUntil = nm.IsServer ? 0f : Time.time + 60f;
                 _nextHello = 0f;
             }
-            if (cmm != null && nm != null && !nm.IsServer && _helloUntil > 0f && Time.time > _nextHello)
+            if (messaging != null && nm != null && !nm.IsServer && _helloUntil > 0f && Time.time > _nextHello)
             {
                 if (Time.time > _helloUntil)
                 {
@@ -109,9 +109,9 @@ namespace ELNEVEX.MilitaryTruck
                     Plugin.Log.LogInfo("Truck net: hello to the host.");
                 }
             }
-            else if (cmm == null && _cmm != null)
+            else if (messaging == null && _messaging != null)
             {
-                _cmm = null;
+                _messaging = null;
                 TruckController.OnSessionEnded();
                 ConfigSync.Restore();
                 HumveeShop.Pending = false;
