@@ -47,22 +47,22 @@ namespace ELNEVEX.MilitaryTruck
         /// Ease-out cubic: 1 − (1 − t)³. For example, t = 0.5 gives 1 − 0.125 = 0.875, so motion is
         /// fast at the start and slows near the end.
         /// </summary>
-        private static float Snap(float t) { t = Mathf.Clamp01(t); float a = 1f - t; return 1f - a * a * a; }
+        private static float EaseOutCubic(float t) { t = Mathf.Clamp01(t); float a = 1f - t; return 1f - a * a * a; }
         private void UpdateTrunk(float dt)
         {
             // The step is dt / 0.45, so a full open or close takes 0.45 s of accumulated dt.
-            _trunkAnim = Mathf.MoveTowards(_trunkAnim, TrunkOpen ? 1f : 0f, dt / (0.45f));
-            // When closing, the curve is mirrored as 1 − Snap(1 − anim), so the lid also slows as
+            _trunkAnim = Mathf.MoveTowards(_trunkAnim, TrunkOpen ? 1f : 0f, dt / 0.45f);
+            // When closing, the curve is mirrored as 1 − EaseOutCubic(1 − anim), so the lid also slows as
             // it nears its target. At anim 0.5 this gives 0.875 while opening and 0.125 while
             // closing.
-            float pOuter = TrunkOpen ? Snap(_trunkAnim) : 1f - Snap(1f - _trunkAnim);
+            float pLid = TrunkOpen ? EaseOutCubic(_trunkAnim) : 1f - EaseOutCubic(1f - _trunkAnim);
             // The lid swings up to 80° about its local x axis, relative to the rest rotation it
             // started from.
-            if (_trunkLid != null) _trunkLid.localRotation = _trunkRest * Quaternion.Euler(80f * pOuter, 0f, 0f);
+            if (_trunkLid != null) _trunkLid.localRotation = _trunkRest * Quaternion.Euler(80f * pLid, 0f, 0f);
 
             // The tailgate uses the same easing over 0.4 s and swings to −90°.
-            _tailAnim = Mathf.MoveTowards(_tailAnim, TailgateOpen ? 1f : 0f, dt / (0.4f));
-            float pTail = TailgateOpen ? Snap(_tailAnim) : 1f - Snap(1f - _tailAnim);
+            _tailAnim = Mathf.MoveTowards(_tailAnim, TailgateOpen ? 1f : 0f, dt / 0.4f);
+            float pTail = TailgateOpen ? EaseOutCubic(_tailAnim) : 1f - EaseOutCubic(1f - _tailAnim);
             if (_tailgate != null) _tailgate.localRotation = _tailRest * Quaternion.Euler(-90f * pTail, 0f, 0f);
         }
 
@@ -137,7 +137,6 @@ namespace ELNEVEX.MilitaryTruck
             GrabbableObject it = p != null ? p.currentlyHeldObjectServer : null;
             // Placement needs the lid or the tailgate open and no grab animation in progress.
             if (it == null || (!TrunkOpen && !TailgateOpen) || p.isGrabbingObjectAnimation) return;
-            GrabbableObject g = it;
             Transform cam = p.gameplayCamera.transform;
 
             // Locate direction and contact plane inside the current cargo model frame.
@@ -152,10 +151,10 @@ namespace ELNEVEX.MilitaryTruck
             Vector3 land = origin + dir * (Mathf.Abs(dir.z) > 0.001f ? (CargoFloorZ - origin.z) / dir.z : 1f);
 
             // Keep a visible bed margin at every wall so the item is clearly inside the trunk.
-            Vector3 innerMin = CargoCenter - CargoSize * 0.5f + new Vector3(CoolPerSecond, 0.12f, 0f);
-            // The bed box is shrunk by CoolPerSecond in x and by 0.12 in y, so the landing point
+            Vector3 innerMin = CargoCenter - CargoSize * 0.5f + new Vector3(0.2f, 0.12f, 0f);
+            // The bed box is shrunk by 0.2 in x and by 0.12 in y, so the landing point
             // stays off the walls.
-            Vector3 innerMax = CargoCenter + CargoSize * 0.5f - new Vector3(CoolPerSecond, 0.12f, 0f);
+            Vector3 innerMax = CargoCenter + CargoSize * 0.5f - new Vector3(0.2f, 0.12f, 0f);
             land = new Vector3(
                 Mathf.Clamp(land.x, innerMin.x, innerMax.x),
                 Mathf.Clamp(land.y, Mathf.Max(innerMin.y, -1.92f), innerMax.y),
@@ -172,27 +171,27 @@ namespace ELNEVEX.MilitaryTruck
                     land = new Vector3(Mathf.Sign(s.x) * Mathf.Clamp(Mathf.Abs(s.x), 0.67f, 0.84f), Mathf.Clamp(s.y, -1.95f, -1.03f), ShelfZ);
             }
 
-            Vector3 rot = g.itemProperties != null ? g.itemProperties.restingRotation : Vector3.zero;
+            Vector3 rot = it.itemProperties != null ? it.itemProperties.restingRotation : Vector3.zero;
             // The item keeps its resting rotation plus a random yaw within ±25°, so stowed items
             // do not all line up.
             Quaternion localRot = Quaternion.Euler(rot.x, rot.y + UnityEngine.Random.Range(-25f, 25f), rot.z);
             Vector3 world = _modelRoot.TransformPoint(SwapYZ(land));
             // The item is raised by the distance from its pivot down to its lowest point in the
             // final rotation, plus 0.025, so it sits on the surface instead of sinking into it.
-            float lift = LowestBelowPivot(g, transform.rotation * localRot);
+            float lift = LowestBelowPivot(it, transform.rotation * localRot);
             Vector3 worldTarget = world + transform.up * (lift + 0.025f);
             // The target is also stored in truck-local space, so PinCargo can keep the item fixed
             // relative to the moving truck.
             Vector3 localTarget = transform.InverseTransformPoint(worldTarget);
             // The id is read before the discard, because the item leaves the player's hand on the
             // next line.
-            ulong id = g.NetworkObjectId;
+            ulong id = it.NetworkObjectId;
             // Cargo is registered only after the discard, so the entry is added once the item has
             // already been placed at worldTarget.
             p.DiscardHeldObject(true, null, worldTarget, false);
-            AddCargo(g, localTarget, localRot);
+            AddCargo(it, localTarget, localRot);
             TruckNet.SendCargoAdd(id, localTarget, localRot);
-            Plugin.Log.LogInfo("Put " + (g.itemProperties?.itemName) + " in the trunk.");
+            Plugin.Log.LogInfo("Put " + (it.itemProperties?.itemName) + " in the trunk.");
         }
 
         // Finds the bed floor or side shelf spot the player's camera points at,
@@ -293,7 +292,7 @@ namespace ELNEVEX.MilitaryTruck
             {
                 item.transform.rotation = rot;
                 var pivot = item.transform.position;
-                float localMin = float.MaxValue;
+                float meshLow = float.MaxValue;
                 foreach (Renderer r in item.GetComponentsInChildren<Renderer>(false))
                 {
                     // Disabled, hidden, inactive and shadow-only renderers are skipped, as is any
@@ -304,9 +303,9 @@ namespace ELNEVEX.MilitaryTruck
                     // Near-empty bounds and bounds larger than 6 units are left out of the
                     // measurement.
                     if (b.size.sqrMagnitude < 1e-6f || b.size.magnitude > 6f) continue;
-                    localMin = Mathf.Min(localMin, b.min.y);
+                    meshLow = Mathf.Min(meshLow, b.min.y);
                 }
-                if (localMin < float.MaxValue) m = pivot.y - localMin;
+                if (meshLow < float.MaxValue) m = pivot.y - meshLow;
                 Collider c = item.GetComponent<Collider>();
                 if (c != null)
                 {
@@ -318,10 +317,10 @@ namespace ELNEVEX.MilitaryTruck
             }
             catch { }
             finally { item.transform.rotation = prev; }
-            // The result is clamped to between 0 and StoreHoldTime. If nothing was measured, m is
+            // The result is clamped to between 0 and 0.7. If nothing was measured, m is
             // still −1 and the fallback is used: verticalOffset, but at least 0.05, or 0.1 when
             // the item has no properties.
-            return m >= 0f ? Mathf.Clamp(m, 0f, StoreHoldTime) : fallback;
+            return m >= 0f ? Mathf.Clamp(m, 0f, 0.7f) : fallback;
         }
 
         private void AddCargo(GrabbableObject item, Vector3 localPos, Quaternion localRot, bool sound = true, bool outside = false)
@@ -338,7 +337,7 @@ namespace ELNEVEX.MilitaryTruck
                 if (c == null) continue;
                 // Ignoring collisions with the body and walk colliders stops a pinned item from
                 // pushing against the truck it is fixed to.
-                foreach (Collider @base in _colliders) if (@base != null) Physics.IgnoreCollision(c, @base, true);
+                foreach (Collider body in _colliders) if (body != null) Physics.IgnoreCollision(c, body, true);
                 foreach (Collider w in _walkColliders) if (w != null) Physics.IgnoreCollision(c, w, true);
             }
             // Since records when the entry was added; PinCargo measures its 1.5 s held-item grace
@@ -353,7 +352,7 @@ namespace ELNEVEX.MilitaryTruck
                 foreach (Collider cc in c.Cols)
                     if (cc != null)
                     {
-                        foreach (Collider @base in _colliders) if (@base != null) Physics.IgnoreCollision(cc, @base, false);
+                        foreach (Collider body in _colliders) if (body != null) Physics.IgnoreCollision(cc, body, false);
                         foreach (Collider w in _walkColliders) if (w != null) Physics.IgnoreCollision(cc, w, false);
                     }
             // Only the collision ignores and the magnet flags are reverted here. Removing the
@@ -387,8 +386,8 @@ namespace ELNEVEX.MilitaryTruck
             // Overlapping colliders beyond the capacity of _adoptHits are not returned. An item
             // with several colliders can appear more than once, but the _cargo check skips it
             // after it has been added the first time.
-            int g = Physics.OverlapBoxNonAlloc(ctr, half, _adoptHits, transform.rotation, ~0, QueryTriggerInteraction.Collide);
-            for (int i = 0; i < g; i++)
+            int hitCount = Physics.OverlapBoxNonAlloc(ctr, half, _adoptHits, transform.rotation, ~0, QueryTriggerInteraction.Collide);
+            for (int i = 0; i < hitCount; i++)
             {
                 GrabbableObject it = _adoptHits[i] != null ? _adoptHits[i].GetComponentInParent<GrabbableObject>() : null;
                 if (it == null || it.isHeld || it.playerHeldBy != null || it.isHeldByEnemy || it.deactivated) continue;
@@ -440,8 +439,8 @@ namespace ELNEVEX.MilitaryTruck
             _nextOnTop = Time.time + 0.4f;
             Vector3 ctr = transform.TransformPoint(L(0f, 0f, 1.25f));
             Vector3 half = new Vector3(1.3f, 1.45f, 2.75f) * S;
-            int g = Physics.OverlapBoxNonAlloc(ctr, half, _onTopHits, transform.rotation, ~0, QueryTriggerInteraction.Collide);
-            for (int i = 0; i < g; i++)
+            int hitCount = Physics.OverlapBoxNonAlloc(ctr, half, _onTopHits, transform.rotation, ~0, QueryTriggerInteraction.Collide);
+            for (int i = 0; i < hitCount; i++)
             {
                 GrabbableObject it = _onTopHits[i] != null ? _onTopHits[i].GetComponentInParent<GrabbableObject>() : null;
                 // Pocketed items are skipped here as well as held ones.
@@ -455,8 +454,8 @@ namespace ELNEVEX.MilitaryTruck
                 // The bed box used here is the same one AdoptLooseItems checks. An item outside it
                 // is flagged Outside, which keeps it exposed in ExposedMetal and unshielded in
                 // Shielded even when the lid is closed.
-                bool x = Mathf.Abs(loff.x) <= lhalf.x && Mathf.Abs(loff.y) <= lhalf.y && Mathf.Abs(loff.z) <= lhalf.z;
-                AddCargo(it, lp, Quaternion.Inverse(transform.rotation) * it.transform.rotation, false, !x);
+                bool inBed = Mathf.Abs(loff.x) <= lhalf.x && Mathf.Abs(loff.y) <= lhalf.y && Mathf.Abs(loff.z) <= lhalf.z;
+                AddCargo(it, lp, Quaternion.Inverse(transform.rotation) * it.transform.rotation, false, !inBed);
             }
         }
 
@@ -465,8 +464,8 @@ namespace ELNEVEX.MilitaryTruck
         private bool RestsOnTruck(GrabbableObject it)
         {
             // Hits beyond the capacity of _downHits are not considered. The ray starts
-            // FiringTraverseFactor above the item and is 1.6 long.
-            int n = Physics.RaycastNonAlloc(it.transform.position + Vector3.up * FiringTraverseFactor, Vector3.down, _downHits, 1.6f, ~0, QueryTriggerInteraction.Ignore);
+            // 0.35 above the item and is 1.6 long.
+            int n = Physics.RaycastNonAlloc(it.transform.position + Vector3.up * 0.35f, Vector3.down, _downHits, 1.6f, ~0, QueryTriggerInteraction.Ignore);
             float best = float.MaxValue;
             Collider first = null;
             for (int i = 0; i < n; i++)

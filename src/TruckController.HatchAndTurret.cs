@@ -175,21 +175,21 @@ namespace ELNEVEX.MilitaryTruck
                 _gunRestRot = _turretGun.localRotation;
             }
 
-            float strafe = 0f, turn = 0f;
+            float turn = 0f, look = 0f;
             // Input is read only for the local player, and only when no UI or the hand tuner is
             // using it; otherwise the gun holds still.
             if (p == TruckDebugSpawner.LocalPlayer && !TruckDebugSpawner.UiBlocksInput(p) && !HandTuner.Editing)
             {
                 InputAction mv = Act("Move");
                 // Move is reused: X turns the ring and Y raises or lowers the aim.
-                if (mv != null) { Vector2 v = mv.ReadValue<Vector2>(); strafe = v.x; turn = v.y; }
+                if (mv != null) { Vector2 v = mv.ReadValue<Vector2>(); turn = v.x; look = v.y; }
             }
 
             float upMax = Mathf.Max(0f, Plugin.GunLookUpDown.Value);      // camera UP limit (degrees)
             float downMax = Mathf.Max(0f, Plugin.GunLookDown.Value);      // camera DOWN limit (degrees)
             // Negative values look down, so the range is -GunLookDown to +GunLookUpDown, with
             // negative settings treated as 0.
-            _gunLook = Mathf.Clamp(_gunLook + turn * GunLookSpeed * Time.deltaTime, -downMax, upMax);
+            _gunLook = Mathf.Clamp(_gunLook + look * GunLookSpeed * Time.deltaTime, -downMax, upMax);
             // Setting both bounds to the same value pins the camera's pitch to the gun view.
             p.maxVerticalClamp = -_gunLook;                      // clamp bounds are negated
             p.minVerticalClamp = -_gunLook;
@@ -206,7 +206,7 @@ namespace ELNEVEX.MilitaryTruck
             float speed = Plugin.GunTraverseSpeed.Value * (_gunFiring ? FiringTraverseFactor : 1f);
             // GunTraverse is clamped to 0..180, so the ring swings at most that many degrees each
             // way from rest; at 180 it turns all the way round.
-            _gunYaw += strafe * speed * Time.deltaTime;
+            _gunYaw += turn * speed * Time.deltaTime;
             if (yawMax >= 180f) _gunYaw = Mathf.DeltaAngle(0f, _gunYaw);   // wrap instead of hitting the clamp
             else _gunYaw = Mathf.Clamp(_gunYaw, -yawMax, yawMax);
 
@@ -256,10 +256,10 @@ namespace ELNEVEX.MilitaryTruck
             // Elevation is the asin of the aim's up part minus the bore's own tilt; an aim.y of
             // 0.5 with a level bore gives 30 degrees.
             float want = Mathf.Asin(Mathf.Clamp(aim.y, -1f, 1f)) * Mathf.Rad2Deg - Mathf.Asin(GunBore.y) * Mathf.Rad2Deg;
-            float sweet = Mathf.Max(MonitorFps, Plugin.GunLookDown.Value + 8f);       // camera limit, +8 margin
-            // The target is clamped between -sweet and MonitorFps and approached by an exponential
+            float downLimit = Mathf.Max(12f, Plugin.GunLookDown.Value + 8f);       // camera limit, +8 margin
+            // The target is clamped between -downLimit and 12 and approached by an exponential
             // blend that depends on frame time.
-            _gunPitch = Mathf.Lerp(_gunPitch, Mathf.Clamp(want, -sweet, MonitorFps), 1f - Mathf.Exp(-Time.deltaTime * MonitorFps));
+            _gunPitch = Mathf.Lerp(_gunPitch, Mathf.Clamp(want, -downLimit, 12f), 1f - Mathf.Exp(-Time.deltaTime * 12f));
             _gunAimYaw = 0f;
         }
 
@@ -399,7 +399,7 @@ namespace ELNEVEX.MilitaryTruck
         }
         private void SetupGlass()
         {
-            Material rugged = null;
+            Material glass = null;
             VehicleController cc = _tune.Vc;
             // Cruiser glass is used only when a vehicle controller exists and UseCruiserGlass is
             // on; otherwise the model keeps its own glass.
@@ -417,27 +417,27 @@ namespace ELNEVEX.MilitaryTruck
                         if (seen.Count < 40 && !seen.Contains(m.name)) seen.Add(m.name);
                         // The first material named like windshield, glass or window that is not
                         // the broken windshield and has no broken or shatter in its name wins.
-                        if (rugged == null && m != cc.windshieldBrokenMat
+                        if (glass == null && m != cc.windshieldBrokenMat
                             && !lower.Contains("broken") && !lower.Contains("shatter")
                             && (lower.Contains("windshield") || lower.Contains("glass") || lower.Contains("window")))
-                            rugged = m;
+                            glass = m;
                     }
                 }
                 Plugin.Log.LogInfo("Cruiser materials: " + string.Join(", ", seen));
-                if (rugged != null)                                           // own copy: never dim the cruiser's shared windscreen
+                if (glass != null)                                           // own copy: never dim the cruiser's shared windscreen
                 {
-                    rugged = new Material(rugged) { name = rugged.name + " (HMMWV)" };
+                    glass = new Material(glass) { name = glass.name + " (HMMWV)" };
                     // GlassFog, clamped to 0..1, scales alpha and smoothness; at 0.5, an alpha of
                     // 0.4 becomes 0.2.
                     float haze = Mathf.Clamp01(Plugin.GlassFog.Value);
-                    if (rugged.HasProperty("_BaseColor"))
+                    if (glass.HasProperty("_BaseColor"))
                     {
-                        Color bc = rugged.GetColor("_BaseColor");
+                        Color bc = glass.GetColor("_BaseColor");
                         bc.a *= haze;
-                        rugged.SetColor("_BaseColor", bc);                    // hazy/dirty glass
+                        glass.SetColor("_BaseColor", bc);                    // hazy/dirty glass
                     }
-                    if (rugged.HasProperty("_Smoothness")) rugged.SetFloat("_Smoothness", rugged.GetFloat("_Smoothness") * haze);
-                    if (rugged.HasProperty("_Metallic")) rugged.SetFloat("_Metallic", 0f);
+                    if (glass.HasProperty("_Smoothness")) glass.SetFloat("_Smoothness", glass.GetFloat("_Smoothness") * haze);
+                    if (glass.HasProperty("_Metallic")) glass.SetFloat("_Metallic", 0f);
                 }
             }
             int panes = 0;
@@ -452,14 +452,14 @@ namespace ELNEVEX.MilitaryTruck
                     if (mats[i] == null || mats[i].name.Replace(" (Instance)", "") != "Glass") continue;
                     // Without a cruiser material, the slot still counts as a pane but keeps its
                     // material.
-                    if (rugged != null) mats[i] = rugged;   // else keep the model's own clear glass
+                    if (glass != null) mats[i] = glass;   // else keep the model's own clear glass
                     changed = true;
                     panes++;
                 }
                 // The array is written back only when a slot was matched.
                 if (changed) r.sharedMaterials = mats;
             }
-            Plugin.Log.LogInfo($"Window glass: {panes} panes, material '{rugged?.name ?? "own clear glass"}'.");
+            Plugin.Log.LogInfo($"Window glass: {panes} panes, material '{glass?.name ?? "own clear glass"}'.");
         }
         private void OnCollisionEnter(Collision c)
         {
@@ -478,24 +478,23 @@ namespace ELNEVEX.MilitaryTruck
             // Impulse over mass is the change in speed; an impulse of 6000 on a body of 1500 gives
             // 4.
             float speed = _rb != null ? c.impulse.magnitude / Mathf.Max(_rb.mass, 1f) : c.relativeVelocity.magnitude;
-            if (speed < RadarFarZoom) return;                    // only a proper knock: no constant ticking while ramming a wall
+            if (speed < 2.2f) return;                    // only a proper knock: no constant ticking while ramming a wall
             // The timer is stamped on every machine that gets this far, before the physics owner
             // check, so hits within 0.9 seconds are dropped everywhere.
             if (Time.time - _lastCrashSound < 0.9f) return;      // one hit is ONE crash, not four
             _lastCrashSound = Time.time;
-            VehicleController cc = _tune.Vc;
             // Only the physics owner plays and sends the crash.
             if (!IsPhysicsOwner) return;                         // the physics owner plays the crash
-            float vk = AverageVelocity.magnitude;
-            // Set 2 needs the truck's average speed above 22 and a hit harder than GunLookSpeed;
+            float truckSpeed = AverageVelocity.magnitude;
+            // Set 2 needs the truck's average speed above 22 and a hit harder than 10;
             // any other hit uses set 1.
-            int set = vk > 22f && speed > GunLookSpeed ? 2 : 1;  // fast at a real hit: the hard crash sound too
+            int set = truckSpeed > 22f && speed > 10f ? 2 : 1;  // fast at a real hit: the hard crash sound too
             // Occupants are hurt at most once a second.
-            if (set == 2 && Time.time > _nextHurt) { _nextHurt = Time.time + 1f; HurtOccupants(vk, true); }
+            if (set == 2 && Time.time > _nextHurt) { _nextHurt = Time.time + 1f; HurtOccupants(truckSpeed, true); }
             // Set 2 volume is 0.6 plus speed/20 within 0.6..1, so a speed of 4 gives 0.8 and a
-            // speed of 8 or more gives 1; set 1 is CoolPerSecond plus the larger speed divided by
+            // speed of 8 or more gives 1; set 1 is 0.2 plus the larger speed divided by
             // 6, within 0.25..1.
-            PlayCrash(set, -1, set == 2 ? Mathf.Clamp(0.6f + speed / 20f, 0.6f, 1f) : Mathf.Clamp(CoolPerSecond + Mathf.Max(speed, vk) / 6f, 0.25f, 1f), true);
+            PlayCrash(set, -1, set == 2 ? Mathf.Clamp(0.6f + speed / 20f, 0.6f, 1f) : Mathf.Clamp(0.2f + Mathf.Max(speed, truckSpeed) / 6f, 0.25f, 1f), true);
         }
 
         /// True when a breakable obstacle or a living enemy is near the contact.
@@ -552,8 +551,8 @@ namespace ELNEVEX.MilitaryTruck
             if (d >= 0 && !_doors[d].Open)
             {
                 SetDoor(d, true, true);                          // the door has to be open to get out through it
-                // Waits FiringTraverseFactor seconds before leaving.
-                yield return new WaitForSeconds(FiringTraverseFactor);        // time for it to swing open
+                // Waits 0.35 seconds before leaving.
+                yield return new WaitForSeconds(0.35f);        // time for it to swing open
             }
             ExitSeat(p);
             _exiting = false;
@@ -590,13 +589,13 @@ namespace ELNEVEX.MilitaryTruck
             if (_waitLamp != null)
             {
                 _waitLampRenderer = _waitLamp.GetComponent<Renderer>();
-                Shader fallback = Shader.Find("HDRP/Lit");
-                if (_waitLampRenderer != null && fallback != null)
+                Shader litShader = Shader.Find("HDRP/Lit");
+                if (_waitLampRenderer != null && litShader != null)
                 {
                     // Both lamp materials are built from HDRP/Lit; the on material glows through a
                     // bright emissive color when the shader has one.
-                    _lampOff = new Material(fallback); _lampOff.SetColor("_BaseColor", new Color(0.30f, ScreenH, 0.05f));
-                    _lampOn = new Material(fallback); _lampOn.SetColor("_BaseColor", new Color(1f, 0.55f, 0.10f));
+                    _lampOff = new Material(litShader); _lampOff.SetColor("_BaseColor", new Color(0.30f, 0.16f, 0.05f));
+                    _lampOn = new Material(litShader); _lampOn.SetColor("_BaseColor", new Color(1f, 0.55f, 0.10f));
                     if (_lampOn.HasProperty("_EmissiveColor")) _lampOn.SetColor("_EmissiveColor", new Color(1f, 0.50f, 0.08f) * 40f);
                     HdMat.Opaque(_lampOff, true); HdMat.Opaque(_lampOn, true);
                     // The lamp starts unlit.

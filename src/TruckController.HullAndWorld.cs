@@ -214,26 +214,26 @@ namespace ELNEVEX.MilitaryTruck
             if (sor == null || sor.allPlayerScripts == null) return; // lobby teardown
             PlayerControllerB local = TruckDebugSpawner.LocalPlayer;
             // True only when this client owns the physics and the network session is online.
-            bool remoteOwned = IsPhysicsOwner && TruckNet.Online;
+            bool ownerOnline = IsPhysicsOwner && TruckNet.Online;
             foreach (PlayerControllerB p in sor.allPlayerScripts)
             {
                 if (p == null) continue;
                 // True for an occupant of any seat, not only the driver's.
-                bool driver = _seats.Exists(s => s.Occupant == p);
+                bool seated = _seats.Exists(s => s.Occupant == p);
                 // && binds tighter than ||, so a player is ignored if seated, if a walk shell
-                // exists, or if the truck is remoteOwned and the player is someone other than the
+                // exists, or if the truck is ownerOnline and the player is someone other than the
                 // local player who is player-controlled. On a hollow truck, for example, every
                 // player ignores the physics colliders, while only seated players also ignore the
                 // walk colliders.
-                bool ignore = driver
+                bool ignore = seated
                            || _walkColliders.Count > 0
-                           || remoteOwned
+                           || ownerOnline
                               && p != local
                               && p.isPlayerControlled;
                 // _bodyIgnored and _walkIgnored record which players are currently ignored, so SetIgnore runs
                 // only when a player's state flips rather than on every pass.
                 if (ignore != _bodyIgnored.ContainsKey(p)) SetIgnore(_bodyIgnored, _colliders, p, ignore);
-                if (driver != _walkIgnored.ContainsKey(p)) SetIgnore(_walkIgnored, _walkColliders, p, driver);
+                if (seated != _walkIgnored.ContainsKey(p)) SetIgnore(_walkIgnored, _walkColliders, p, seated);
             }
         }
 
@@ -303,15 +303,15 @@ namespace ELNEVEX.MilitaryTruck
             Vector3 mpw = sor.magnetPoint.position;
             // Place puts the truck at the magnet point plus (1.06·S + 0.12) along the given
             // horizontal direction, 1.05·S lower, and 0.06·S back along the pose's forward.
-            Vector3 Place(Vector3 w, Quaternion x) =>
-                mpw + w * (1.06f * S + 0.12f)
+            Vector3 Place(Vector3 dir, Quaternion rot) =>
+                mpw + dir * (1.06f * S + 0.12f)
                     - Vector3.up * (1.05f * S)
-                    - x * new Vector3(0f, 0f, 0.06f * S);
+                    - rot * new Vector3(0f, 0f, 0.06f * S);
             // Clear is true when nothing on the masked layers, ignoring triggers, overlaps a box
             // of half extents 1 × 0.5 × 2.2 times S at the pose.
-            bool Clear(Vector3 pos, Quaternion x) => !Physics.CheckBox(
-                pos + x * L(0f, 0.06f, 0.95f),
-                new Vector3(1f, 0.5f, 2.2f) * S, x,
+            bool Clear(Vector3 pos, Quaternion rot) => !Physics.CheckBox(
+                pos + rot * L(0f, 0.06f, 0.95f),
+                new Vector3(1f, 0.5f, 2.2f) * S, rot,
                 2304,
                 QueryTriggerInteraction.Ignore);
 
@@ -343,7 +343,7 @@ namespace ELNEVEX.MilitaryTruck
                 away = Vector3.ProjectOnPlane(transform.position - mpw, Vector3.up);
             away.Normalize();
             Vector3 f;
-            Quaternion tilt;
+            Quaternion hangRot;
             Vector3 pos;
             if (sor.elevatorTransform != null)
             {
@@ -351,7 +351,7 @@ namespace ELNEVEX.MilitaryTruck
                 Vector3 parallel = away;
                 // The value starts below −1, the lowest cosine two unit vectors can have, so the
                 // first usable axis always wins. Near-vertical axes are skipped.
-                float bestAngle = -2f;
+                float bestCos = -2f;
                 foreach (Vector3 a in new[]
                 {
                     sor.elevatorTransform.right, -sor.elevatorTransform.right,
@@ -362,9 +362,9 @@ namespace ELNEVEX.MilitaryTruck
                     if (flat.sqrMagnitude < 0.01f) continue;
                     flat.Normalize();
                     float cos = Vector3.Dot(flat, away);
-                    if (cos > bestAngle)
+                    if (cos > bestCos)
                     {
-                        bestAngle = cos;
+                        bestCos = cos;
                         parallel = flat;
                     }
                 }
@@ -374,10 +374,10 @@ namespace ELNEVEX.MilitaryTruck
             // to agree with the current forward, keeping the yaw turn onto the magnet at most 90°.
             f = Vector3.Cross(Vector3.up, away);
             if (Vector3.Dot(f, transform.forward) < 0f) f = -f;
-            tilt = Quaternion.LookRotation(f, Vector3.up);
-            pos = Place(away, tilt);
+            hangRot = Quaternion.LookRotation(f, Vector3.up);
+            pos = Place(away, hangRot);
             // If that spot is blocked, try the opposite side.
-            if (!Clear(pos, tilt))
+            if (!Clear(pos, hangRot))
             {
                 // The opposite side mirrors both direction and heading. If it is also blocked, the
                 // first pose is kept and only a warning is logged.
@@ -385,7 +385,7 @@ namespace ELNEVEX.MilitaryTruck
                 Vector3 altPos = Place(-away, flip);
                 if (Clear(altPos, flip))
                 {
-                    tilt = flip;
+                    hangRot = flip;
                     pos = altPos;
                 }
                 else
@@ -396,7 +396,7 @@ namespace ELNEVEX.MilitaryTruck
             // The pose is stored relative to the magnet point, so it keeps following the magnet as
             // the ship moves.
             AttachToMagnet(sor.magnetPoint.InverseTransformPoint(pos),
-                Quaternion.Inverse(sor.magnetPoint.rotation) * tilt, true);
+                Quaternion.Inverse(sor.magnetPoint.rotation) * hangRot, true);
         }
 
         // Begins the hang animation: the body goes kinematic and is driven
@@ -411,7 +411,7 @@ namespace ELNEVEX.MilitaryTruck
             _magStartPos = transform.position;
             _magStartRot = transform.rotation;
             _magT = 0f;
-            _magQuietUntil = Time.time + GlowPlugTime;
+            _magQuietUntil = Time.time + 2.5f;
             // Kinematic with no interpolation, so the poses FollowMagnet writes are applied as
             // given rather than blended.
             _rb.isKinematic = true;
@@ -438,7 +438,7 @@ namespace ELNEVEX.MilitaryTruck
         private void DetachFromMagnet()
         {
             MagnetAttached = false;
-            _magQuietUntil = Time.time + GlowPlugTime;
+            _magQuietUntil = Time.time + 2.5f;
             StartOfRound sor = StartOfRound.Instance;
             if (_magClaimed && sor != null)
                 sor.isObjectAttachedToMagnet = false;

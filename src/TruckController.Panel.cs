@@ -501,8 +501,8 @@ namespace ELNEVEX.MilitaryTruck
             if (_turretGun == null || _monRT == null) return false;
             var go = new GameObject("GJ_HMMWV_GunCamera");
             go.transform.SetParent(_turretGun, false);
-            // The camera sits ScreenH above the muzzle and 0.85 m behind it.
-            go.transform.localPosition = MuzzleLocal + new Vector3(0f, ScreenH, -0.85f);
+            // The camera sits 0.16 above the muzzle and 0.85 m behind it.
+            go.transform.localPosition = MuzzleLocal + new Vector3(0f, 0.16f, -0.85f);
             go.transform.localRotation = Quaternion.identity;
             _gunCam = go.AddComponent<Camera>();
             _gunCam.fieldOfView = 55f;

@@ -376,9 +376,9 @@ namespace ELNEVEX.MilitaryTruck{ internal partial class TruckController : MonoBe
             t.SetParent(transform,false);t.localPosition=pos;t.localRotation=Quaternion.identity;
             // A yellow bezel with a red round face set into it.
             Part(t,PrimitiveType.Cube,new Vector3(0f,0f,-0.01f),new Vector3(0.27f,0.27f,0.03f),new Color(0.85f,0.68f,0.10f));
-            // ScreenH is both the x and z scale, and the 90° turn about x points the round face
+            // 0.16 is both the x and z scale, and the 90° turn about x points the round face
             // along z.
-            Part(t,PrimitiveType.Cylinder,new Vector3(0f,0f,-0.045f),new Vector3(ScreenH,0.025f,ScreenH),new Color(0.75f,0.08f,0.06f),Quaternion.Euler(90f,0f,0f));
+            Part(t,PrimitiveType.Cylinder,new Vector3(0f,0f,-0.045f),new Vector3(0.16f,0.025f,0.16f),new Color(0.75f,0.08f,0.06f),Quaternion.Euler(90f,0f,0f));
             _homeBtn=t;
         }catch(Exception e){Plugin.Log.LogWarning("Send-home button: "+e.Message);}
         return _homeBtn;
