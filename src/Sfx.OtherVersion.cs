@@ -113,13 +113,13 @@ internal static class Sfx
             {
                 // 3 + N = keypad preset 1..4 (a key detent + n confirmation beeps).
                 int n = Mathf.Clamp(i - 3, 1, 4);
-                return Make("pl" + n, 0.06f + n * 0.085f, t => Snap(t, 0f, 1.3f) * 0.5f + Enumerable(n, t));
+                return Make("pl" + n, 0.06f + n * 0.085f, t => Snap(t, 0f, 1.3f) * 0.5f + PresetBeeps(n, t));
             }
         }
     }
 
     /// <summary>The n-beep preset chirp (0.085s apart, 45ms each).</summary>
-    private static float Enumerable(int n, float t)
+    private static float PresetBeeps(int n, float t)
     {
         float v = 0f;
         for (int i = 0; i < n; i++) v += Beep(1560f, t, 0.03f + i * 0.085f, 0.045f) * 0.4f;

@@ -76,7 +76,7 @@ internal partial class TruckController
         // Presses are ignored during a crank, so mashing the key cannot start a second coroutine.
         if (!LocalIsDriver || _crankCo != null || Destroyed) return;
         LeftHandTo(_ignition);
-        var vc = _tune.Vc; var p = Driver;
+        var vc = _tune.Vc;
         if (EngineOn)
         {
             SwitchPos = EngineSwitch.Stop;
@@ -104,7 +104,7 @@ internal partial class TruckController
     }
 
     /// <summary>
-    /// Shows START for FiringTraverseFactor seconds and then returns to RUN. Only a warm crank
+    /// Shows START for 0.35 s and then returns to RUN. Only a warm crank
     /// turns the ignition on; a cold one just logs. Clearing _crankCo at the end lets the next
     /// press through.
     /// </summary>
@@ -116,7 +116,7 @@ internal partial class TruckController
         // The key stood at START with the engine off, so the next UpdateEngineNoise sends the catch burst.
         if (warm) { _wasCranking = true; SetIgnition(true); }
         else Plugin.Log.LogInfo("START while the WAIT lamp was still on: nothing happens, wait for the lamp.");
-        yield return new WaitForSeconds(FiringTraverseFactor);
+        yield return new WaitForSeconds(0.35f);
         SwitchPos = EngineSwitch.Run; // the selector snaps back on release, the ignition stays on
         _crankCo = null;
     }
@@ -133,7 +133,7 @@ internal partial class TruckController
             _glowAudio.clip = vc.engineRev;
             _glowAudio.loop = true;
             // This must come after MakeAudio, which copied the template's volume.
-            _glowAudio.volume = StoreHoldTime;
+            _glowAudio.volume = 0.7f;
             // Runs after the template copy, so the 32-unit cap replaces the template's range.
             NearOnly(_glowAudio);
         }
@@ -213,7 +213,7 @@ internal partial class TruckController
                 -(Lights == LightMode.Service ? 35f : Lights == LightMode.Blackout ? 70f : 0f), PanelAxis);
         // The panel backlight comes on with the ignition, dimmed in blackout.
         float targetLit = (SwitchPos != EngineSwitch.Off || EngineOn)
-            ? (Lights == LightMode.Blackout ? FiringTraverseFactor : 1f) : 0f;
+            ? (Lights == LightMode.Blackout ? 0.35f : 1f) : 0f;
         // A negative stored level steps from 0, yet it still differs from lvl, so the first pass
         // always writes the colours. At 3 per second a full fade takes about 0.33 s.
         float lvl = Mathf.MoveTowards(Mathf.Max(_panelLevel, 0f), targetLit, Time.deltaTime * 3f);
@@ -229,7 +229,7 @@ internal partial class TruckController
             {
                 _panelOn = glow;
                 foreach (var pr in _panelRenderers)
-                    if (pr.Item1 != null) pr.Item1.sharedMaterials = glow ? pr.Item3 : pr.Item2;
+                    if (pr.r != null) pr.r.sharedMaterials = glow ? pr.litMats : pr.baseMats;
             }
         }
 

@@ -73,7 +73,7 @@ internal partial class TruckController : MonoBehaviour {
 
         // Shelf only outside ShelfInnerX, along the shelf's length and high enough. Everything
         // else lands on the deck, clamped into its bounds.
-        shelf = Mathf.Abs(p.x) > ShelfInnerX && p.y > -2f && p.y < -0.98f && p.z > 1.0250001f;
+        shelf = Mathf.Abs(p.x) > ShelfInnerX && p.y > -2f && p.y < -0.98f && p.z > ShelfZ - 0.05f;
         float x = shelf ? Mathf.Sign(p.x) * Mathf.Clamp(Mathf.Abs(p.x), 0.65f, 0.86f) : Mathf.Clamp(p.x, -0.56f, 0.56f);
         float y = shelf ? Mathf.Clamp(p.y, -1.95f, -1.03f) : Mathf.Clamp(p.y, DeckBackY, -1.25f);
         world = _modelRoot.TransformPoint(SwapYZ(new Vector3(x, y, shelf ? ShelfZ : CargoFloorZ)));
@@ -151,7 +151,7 @@ internal partial class TruckController : MonoBehaviour {
             item.transform.rotation = was;
         }
 
-        return lowest >= 0f ? Mathf.Clamp(lowest, 0f, StoreHoldTime) : floor;
+        return lowest >= 0f ? Mathf.Clamp(lowest, 0f, 0.7f) : floor;
     }
 
     private void AddCargo(GrabbableObject item, Vector3 localPos, Quaternion localRot, bool sound = true) {
@@ -355,15 +355,15 @@ internal partial class TruckController : MonoBehaviour {
     private void BuildHull() {
         BoxCollider hull = gameObject.AddComponent<BoxCollider>();
         hull.center = L(0f, 0f, 0.8f);
-        hull.size = new Vector3(2.1f, StoreHoldTime, 4.5f) * S;
+        hull.size = new Vector3(2.1f, 0.7f, 4.5f) * S;
 
         BoxCollider deck = gameObject.AddComponent<BoxCollider>();
         deck.center = L(0f, -0.6f, 1.37f);
         deck.size = new Vector3(2f, 0.46f, 3f) * S;
         // The hollow shell has to leave the inertia of the solid body exactly as built.
         _rb.ResetInertiaTensor();
-        Vector3 kitTensor = _rb.inertiaTensor;
-        Quaternion kitTensorRot = _rb.inertiaTensorRotation;
+        Vector3 solidTensor = _rb.inertiaTensor;
+        Quaternion solidTensorRot = _rb.inertiaTensorRotation;
 
         if (!Plugin.HollowCabin.Value) {
             _colliders.Add(hull);
@@ -378,59 +378,59 @@ internal partial class TruckController : MonoBehaviour {
         _walkRoot = WalkBody(transform, "WalkShell");
 
         // Centre and size in model coordinates.
-        void cm(float x, float y, float z, float sx, float sy, float sz, bool walkOnly) =>
+        void ShellPart(float x, float y, float z, float sx, float sy, float sz, bool walkOnly) =>
             ShellBox(transform, _walkRoot, L(x, y, z), SwapYZ(new Vector3(sx, sy, sz)) * S, Quaternion.identity, walkOnly);
 
         // Floor plates.
-        cm(0f, -0.685f, 0.41f, 1.24f, 3.07f, 0.22f, false);
+        ShellPart(0f, -0.685f, 0.41f, 1.24f, 3.07f, 0.22f, false);
         foreach (float wx in new[] { -0.83f, 0.83f }) {
-            cm(wx, -2.035f, 0.41f, 0.42f, 0.37f, 0.22f, false);
-            cm(wx, -0.065f, 0.41f, 0.42f, 1.83f, 0.22f, false);
+            ShellPart(wx, -2.035f, 0.41f, 0.42f, 0.37f, 0.22f, false);
+            ShellPart(wx, -0.065f, 0.41f, 0.42f, 1.83f, 0.22f, false);
         }
 
         // Front block and roof.
-        cm(0f, 1.605f, 0.885f, 2.1f, 1.51f, 0.53f, false);
-        cm(0f, 0.83f, 1.375f, 2.06f, 0.1f, 0.45f, false);
-        cm(0f, 0.5775f, 1.6f, 2.06f, 0.605f, 0.1f, false);
-        cm(0f, -0.9125f, 1.6f, 2.06f, GunnerStepZ, 0.1f, false);
+        ShellPart(0f, 1.605f, 0.885f, 2.1f, 1.51f, 0.53f, false);
+        ShellPart(0f, 0.83f, 1.375f, 2.06f, 0.1f, 0.45f, false);
+        ShellPart(0f, 0.5775f, 1.6f, 2.06f, 0.605f, 0.1f, false);
+        ShellPart(0f, -0.9125f, 1.6f, 2.06f, 0.935f, 0.1f, false);
         foreach (float rx in new[] { -0.695f, 0.695f }) {
-            cm(rx, -0.085f, 1.6f, 0.67f, 0.72f, 0.1f, false);
+            ShellPart(rx, -0.085f, 1.6f, 0.67f, 0.72f, 0.1f, false);
         }
 
         // The roof piece between them covers the hatch and follows its state.
         int bodyIndex = _colliders.Count;
         int walkIndex = _walkColliders.Count;
-        cm(0f, -0.085f, 1.6f, 0.72f, 0.72f, 0.1f, false);
+        ShellPart(0f, -0.085f, 1.6f, 0.72f, 0.72f, 0.1f, false);
         _hatchCover = _colliders.Count > bodyIndex ? _colliders[bodyIndex] : null;
         _hatchCoverWalk = _walkColliders.Count > walkIndex ? _walkColliders[walkIndex] : null;
         UpdateHatchCover();
 
         // Side walls, with walk-only steps outside.
         foreach (float sx in new[] { -1.03f, 1.03f }) {
-            cm(sx, -1.67f, 0.76f, 0.06f, 1f, 0.48f, false);
-            cm(sx, 0f, 1.49f, 0.06f, 1.75f, 0.12f, false);
-            cm(sx * 1.13f, -0.06f, 0.27f, 0.24f, 1.6f, 0.08f, true);
+            ShellPart(sx, -1.67f, 0.76f, 0.06f, 1f, 0.48f, false);
+            ShellPart(sx, 0f, 1.49f, 0.06f, 1.75f, 0.12f, false);
+            ShellPart(sx * 1.13f, -0.06f, 0.27f, 0.24f, 1.6f, 0.08f, true);
         }
 
         // Rear wall pieces and the bumper step.
         foreach (float bx in new[] { -0.8f, 0.8f }) {
-            cm(bx, -2.18f, 0.76f, 0.4f, 0.12f, 0.48f, false);
+            ShellPart(bx, -2.18f, 0.76f, 0.4f, 0.12f, 0.48f, false);
         }
-        cm(0f, -2.18f, 0.535f, 1.2f, 0.12f, 0.03f, false);
-        cm(0f, -2.36f, 0.3f, 1.8f, 0.3f, 0.08f, true);
+        ShellPart(0f, -2.18f, 0.535f, 1.2f, 0.12f, 0.03f, false);
+        ShellPart(0f, -2.36f, 0.3f, 1.8f, 0.3f, 0.08f, true);
 
         // Walk-only seat pads.
         foreach (float px in new[] { -0.64f, 0.64f }) {
             foreach (float py in new[] { 0.22f, -0.52f }) {
-                cm(px, py, 0.645f, 0.46f, 0.5f, 0.1f, true);
+                ShellPart(px, py, 0.645f, 0.46f, 0.5f, 0.1f, true);
             }
         }
-        cm(0f, 0f, ShelfInnerX, 0.32f, 1.4f, 0.1f, true);
+        ShellPart(0f, 0f, 0.57f, 0.32f, 1.4f, 0.1f, true);
 
         // Shelves in the cargo area.
-        cm(0f, -1.42f, 0.685f, 1.13f, 1.16f, 0.04f, false);
+        ShellPart(0f, -1.42f, 0.685f, 1.13f, 1.16f, 0.04f, false);
         foreach (float tx in new[] { -0.78f, 0.78f }) {
-            cm(tx, -1.5f, 1.04f, 0.43f, 1.16f, 0.04f, false);
+            ShellPart(tx, -1.5f, 1.04f, 0.43f, 1.16f, 0.04f, false);
         }
 
         foreach (Door door in _doors) {
@@ -447,20 +447,20 @@ internal partial class TruckController : MonoBehaviour {
 
         if (_trunkLid != null) {
             // The lid gets a plate along its length and two side walls.
-            Transform rseg = WalkBody(_trunkLid, "WalkLid");
+            Transform lidWalk = WalkBody(_trunkLid, "WalkLid");
             Vector3 ld = SwapYZ(new Vector3(0f, -0.963f, -0.387f));
             Quaternion lrot = Quaternion.LookRotation(ld.normalized, Vector3.up);
             // ld runs along the lid. The plate sits at its midpoint, faces along it and is as long
             // as it.
-            ShellBox(_trunkLid, rseg, ld * 0.5f, new Vector3(1.95f, 0.06f, ld.magnitude), lrot);
+            ShellBox(_trunkLid, lidWalk, ld * 0.5f, new Vector3(1.95f, 0.06f, ld.magnitude), lrot);
             foreach (float wx in new[] { -0.98f, 0.98f }) {
-                ShellBox(_trunkLid, rseg, ld * 0.5f + new Vector3(wx, -0.2f, 0f), new Vector3(0.05f, 0.4f, ld.magnitude * 0.9f), lrot);
+                ShellBox(_trunkLid, lidWalk, ld * 0.5f + new Vector3(wx, -0.2f, 0f), new Vector3(0.05f, 0.4f, ld.magnitude * 0.9f), lrot);
             }
         }
 
         if (_tailgate != null) {
-            Transform rseg = WalkBody(_tailgate, "WalkTailgate");
-            ShellBox(_tailgate, rseg, SwapYZ(new Vector3(0f, 0.035f, 0.255f)), SwapYZ(new Vector3(1.2f, 0.06f, 0.51f)), Quaternion.identity);
+            Transform tailWalk = WalkBody(_tailgate, "WalkTailgate");
+            ShellBox(_tailgate, tailWalk, SwapYZ(new Vector3(0f, 0.035f, 0.255f)), SwapYZ(new Vector3(1.2f, 0.06f, 0.51f)), Quaternion.identity);
         }
 
         // Each walk box overlaps its body box but sits on another rigidbody; without these ignores
@@ -473,8 +473,8 @@ internal partial class TruckController : MonoBehaviour {
             }
         }
 
-        _rb.inertiaTensor = kitTensor;
-        _rb.inertiaTensorRotation = kitTensorRot;
+        _rb.inertiaTensor = solidTensor;
+        _rb.inertiaTensorRotation = solidTensorRot;
     }
 
     /// <summary>The wheels never touch the walk-only shell.</summary>
@@ -508,7 +508,7 @@ internal partial class TruckController : MonoBehaviour {
         }
 
         PlayerControllerB local = TruckDebugSpawner.LocalPlayer;
-        bool settle = IsPhysicsOwner && TruckNet.Online;
+        bool ownerOnline = IsPhysicsOwner && TruckNet.Online;
         foreach (PlayerControllerB p in sor.allPlayerScripts) {
             if (p == null) {
                 continue;
@@ -525,7 +525,7 @@ internal partial class TruckController : MonoBehaviour {
             // With a walk-only shell every player passes the body colliders and stands on the walk
             // boxes instead. Without it, only seated players pass them, plus remote players when
             // this client owns the physics online.
-            bool passRider = mountedHere || _walkColliders.Count > 0 || (settle && p != local && p.isPlayerControlled);
+            bool passRider = mountedHere || _walkColliders.Count > 0 || (ownerOnline && p != local && p.isPlayerControlled);
             // The dictionaries hold the current ignore state, so SetIgnore runs only on a change.
             if (passRider != _bodyIgnored.ContainsKey(p)) {
                 SetIgnore(_bodyIgnored, _colliders, p, passRider);
@@ -608,7 +608,7 @@ internal partial class TruckController : MonoBehaviour {
         bool Clear(Vector3 pos, Quaternion q) {
             Vector3 c = pos + q * L(0f, 0.06f, 0.95f);
             return !Physics.CheckBox(
-                c, new Vector3(1f, 0.5f, RadarFarZoom) * S, q, 2304, QueryTriggerInteraction.Ignore);
+                c, new Vector3(1f, 0.5f, 2.2f) * S, q, 2304, QueryTriggerInteraction.Ignore);
         }
 
         // The magnet point is clamped into the hull's box in model units, and the gap scaled back

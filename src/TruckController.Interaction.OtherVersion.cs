@@ -136,9 +136,9 @@ namespace ELNEVEX.MilitaryTruck
         /// <summary>The two spots in the roof hatch where a player can stand up.</summary>
         private void TryHatchStand(Action<TargetKind, int, Transform, Vector3, Vector3> tryBox) {
             tryBox(TargetKind.StandUp, 0, _modelRoot, SwapYZ(new Vector3(0f, -0.085f, 1.58f)),
-                SwapYZ(new Vector3(StoreHoldTime, StoreHoldTime, ScreenH)));
+                SwapYZ(new Vector3(0.7f, 0.7f, 0.16f)));
             tryBox(TargetKind.StandUp, 1, _modelRoot, SwapYZ(new Vector3(0f, GunnerStepY, 0.86f)),
-                SwapYZ(new Vector3(WheelMount1, WheelMount1, CoolPerSecond)));
+                SwapYZ(new Vector3(0.58f, 0.58f, 0.2f)));
         }
 
         /// <summary>The nearest truck part under the local player's crosshair, with its prompt.</summary>
@@ -146,9 +146,9 @@ namespace ELNEVEX.MilitaryTruck
             Target none = new Target { Kind = TargetKind.None, Index = -1 };
             if (p == null || p.gameplayCamera == null || p.isPlayerDead) return none;
             Transform cam = p.gameplayCamera.transform;
-            // Reach is the larger of the player's grab distance and GlowPlugTime, times max(1,
+            // Reach is the larger of the player's grab distance and 2.5, times max(1,
             // S·0.85). It is never shorter than that larger value.
-            float reach = Mathf.Max(p.grabDistance, GlowPlugTime) * Mathf.Max(1f, S * 0.85f);
+            float reach = Mathf.Max(p.grabDistance, 2.5f) * Mathf.Max(1f, S * 0.85f);
             Target best = none;
             // Starting at reach means anything farther is ignored. TryBox only replaces the
             // current best with a strictly nearer hit, so among equal distances the earlier call
@@ -465,9 +465,9 @@ namespace ELNEVEX.MilitaryTruck
                 case TargetKind.Panel:
                     // Pressing the lever turns the alarm on at once. CancelHold turns it back off
                     // if E is let go before 2 s.
-                    if (t.Index == 9) {   // the red lever needs 2 s of holding
+                    if (t.Index == FlashSwitch) {   // the red lever needs 2 s of holding
                         if (Time.time >= _flashReadyAt) {   // still cooling down: the press does nothing
-                            StartHold(TargetKind.Panel, 9, 2f);
+                            StartHold(TargetKind.Panel, FlashSwitch, FlashHoldTime);
                             SetAlarm(true);
                         }
                     }
@@ -509,7 +509,7 @@ namespace ELNEVEX.MilitaryTruck
         /// <summary>Interact let go before the fill completed: stand down without the action.</summary>
         private void CancelHold() {
             // The lever only counts if it was held to completion — otherwise back to black.
-            bool lever = _holding && _holdKind == TargetKind.Panel && _holdIndex == 9;
+            bool lever = _holding && _holdKind == TargetKind.Panel && _holdIndex == FlashSwitch;
             _holding = false;
             if (lever) SetAlarm(false);
         }

@@ -74,9 +74,9 @@ internal partial class TruckController
         foreach (var mat in new[] { body, trim, grey })
             if (mat != null)
             {
-                // The body gets CoolPerSecond smoothness and no metal; trim and screws get 0.75
+                // The body gets 0.2 smoothness and no metal; trim and screws get 0.75
                 // smoothness and 0.9 metallic.
-                if (mat.HasProperty("_Smoothness")) mat.SetFloat("_Smoothness", mat == body ? CoolPerSecond : 0.75f);
+                if (mat.HasProperty("_Smoothness")) mat.SetFloat("_Smoothness", mat == body ? 0.2f : 0.75f);
                 if (mat.HasProperty("_Metallic")) mat.SetFloat("_Metallic", mat == body ? 0f : 0.9f);
                 HdMat.Opaque(mat);
             }

@@ -137,7 +137,7 @@ namespace ELNEVEX.MilitaryTruck
         float _knobAngle = -60f;
         readonly List<Material> _panelMats = new List<Material>();
         readonly List<Color> _panelBase = new List<Color>();
-        readonly List<(Renderer r, Material[] orig, Material[] info)> _panelRenderers = new List<(Renderer, Material[], Material[])>();
+        readonly List<(Renderer r, Material[] baseMats, Material[] litMats)> _panelRenderers = new List<(Renderer, Material[], Material[])>();
         float _panelLevel = -1f;
         readonly List<Renderer> _headLensR = new List<Renderer>(), _tailLensR = new List<Renderer>();
         readonly List<Light> _tailLights = new List<Light>();

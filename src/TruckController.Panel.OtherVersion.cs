@@ -361,18 +361,18 @@ namespace ELNEVEX.MilitaryTruck
             try
             {
                 // The stun grenade's own explosion effect.
-                GameObject gE = _stunPrefab != null
+                GameObject explosionPrefab = _stunPrefab != null
                     ? Traverse.Create(_stunPrefab).Field("stunGrenadeExplosion").GetValue<GameObject>() : null;
-                if (gE != null)
+                if (explosionPrefab != null)
                 {
-                    GameObject ex = UnityEngine.Object.Instantiate(gE, center, Quaternion.identity);
+                    GameObject ex = UnityEngine.Object.Instantiate(explosionPrefab, center, Quaternion.identity);
                     ex.SetActive(true);
                     // The effect copy is removed after 6 s.
                     UnityEngine.Object.Destroy(ex, 6f);
                 }
-                AudioClip sw = _stunPrefab != null ? _stunPrefab.explodeSFX : null;
-                if (sw != null && _oneShotAudio != null)
-                    _oneShotAudio.PlayOneShot(sw, 1f);
+                AudioClip explodeClip = _stunPrefab != null ? _stunPrefab.explodeSFX : null;
+                if (explodeClip != null && _oneShotAudio != null)
+                    _oneShotAudio.PlayOneShot(explodeClip, 1f);
             }
             catch (Exception e)
             {
@@ -437,7 +437,7 @@ namespace ELNEVEX.MilitaryTruck
             // 2 s at 44100 Hz is 88200 mono samples.
             const int frames = (int)(2.0f * rate);  // 2 s
             float[] d = new float[frames];
-            double phase = 0, lfo = 0;
+            double phase = 0, blipPhase = 0;
             for (int i = 0; i < frames; i++)
             {
                 float t = i / (float)rate;
@@ -463,10 +463,10 @@ namespace ELNEVEX.MilitaryTruck
                 // A 50 ms window per bar, starting after the gate has closed.
                 if (u > 0.44f && u < 0.49f)
                 {
-                    // lfo only advances inside the window, so each blip picks up where the last
+                    // blipPhase only advances inside the window, so each blip picks up where the last
                     // one stopped.
-                    lfo += 2 * Math.PI * 2200 / rate;
-                    snap = (float)Math.Sin(lfo) * FiringTraverseFactor;
+                    blipPhase += 2 * Math.PI * 2200 / rate;
+                    snap = (float)Math.Sin(blipPhase) * 0.35f;
                 }
                 // Only the very start of the clip fades in. Later bars rely on the gate.
                 float ramp = Mathf.Clamp01(t / 0.05f);   // 50 ms fade-in
@@ -494,7 +494,7 @@ namespace ELNEVEX.MilitaryTruck
                 // The clone brings the head light's children. Only the light itself is kept.
                 foreach (Transform c in go.transform) UnityEngine.Object.Destroy(c.gameObject);
                 go.name = "AreaLight";
-                go.transform.localPosition = L(0f, 0f, CasingScale) + Vector3.up * 4.5f;
+                go.transform.localPosition = L(0f, 0f, 1.9f) + Vector3.up * 4.5f;
                 // Points straight down in world space, with the truck's forward as up.
                 go.transform.rotation = Quaternion.LookRotation(Vector3.down, transform.forward);
                 Light l = go.GetComponent<Light>();

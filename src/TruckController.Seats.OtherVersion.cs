@@ -473,7 +473,7 @@ namespace ELNEVEX.MilitaryTruck
         /// <summary>
         /// This is an ease-out cubic; t = 0.5 gives 0.875.
         /// </summary>
-        private static float Snap(float t)
+        private static float EaseOutCubic(float t)
         {
             t = Mathf.Clamp01(t);
             float u = 1f - t;
@@ -485,10 +485,10 @@ namespace ELNEVEX.MilitaryTruck
             _trunkAnim = Mathf.MoveTowards(_trunkAnim, TrunkOpen ? 1f : 0f, dt / 0.45f);
             // Closing mirrors the curve, so both directions move fast at first; closing at
             // _trunkAnim 0.5 gives 0.125. The full travel takes 0.45 s.
-            float a = TrunkOpen ? Snap(_trunkAnim) : 1f - Snap(1f - _trunkAnim);
+            float a = TrunkOpen ? EaseOutCubic(_trunkAnim) : 1f - EaseOutCubic(1f - _trunkAnim);
             if (_trunkLid != null) _trunkLid.localRotation = _trunkRest * Quaternion.Euler(80f * a, 0f, 0f);
             _tailAnim = Mathf.MoveTowards(_tailAnim, TailgateOpen ? 1f : 0f, dt / 0.4f);
-            float b = TailgateOpen ? Snap(_tailAnim) : 1f - Snap(1f - _tailAnim);
+            float b = TailgateOpen ? EaseOutCubic(_tailAnim) : 1f - EaseOutCubic(1f - _tailAnim);
             if (_tailgate != null) _tailgate.localRotation = _tailRest * Quaternion.Euler(-90f * b, 0f, 0f);
         }
 
@@ -583,14 +583,14 @@ namespace ELNEVEX.MilitaryTruck
             Vector3 origin = new Vector3(lp.x, lp.z, lp.y);
             Vector3 dir = new Vector3(lf.x, lf.z, lf.y);
             // 화물칸 바닥 높이에서 시선이 닿는 지점에 두고, 화물칸 안으로 잘라 맞춘다.
-            Vector3 lPost = origin + dir * (Mathf.Abs(dir.z) > 0.001f ? (CargoFloorZ - origin.z) / dir.z : 1f);
-            // The bay is inset by CoolPerSecond on x and 0.12 on y, and the y floor is raised to
+            Vector3 land = origin + dir * (Mathf.Abs(dir.z) > 0.001f ? (CargoFloorZ - origin.z) / dir.z : 1f);
+            // The bay is inset by 0.2 on x and 0.12 on y, and the y floor is raised to
             // at least DeckBackY.
-            Vector3 cMin = CargoCenter - CargoSize * 0.5f + new Vector3(CoolPerSecond, 0.12f, 0f);
-            Vector3 cMax = CargoCenter + CargoSize * 0.5f - new Vector3(CoolPerSecond, 0.12f, 0f);
-            lPost = new Vector3(
-                Mathf.Clamp(lPost.x, cMin.x, cMax.x),
-                Mathf.Clamp(lPost.y, Mathf.Max(cMin.y, DeckBackY), cMax.y),
+            Vector3 cMin = CargoCenter - CargoSize * 0.5f + new Vector3(0.2f, 0.12f, 0f);
+            Vector3 cMax = CargoCenter + CargoSize * 0.5f - new Vector3(0.2f, 0.12f, 0f);
+            land = new Vector3(
+                Mathf.Clamp(land.x, cMin.x, cMax.x),
+                Mathf.Clamp(land.y, Mathf.Max(cMin.y, DeckBackY), cMax.y),
                 CargoFloorZ);
 
             // 선반 쪽으로 향한 시선은 그 선반 위에 얹는다
@@ -603,7 +603,7 @@ namespace ELNEVEX.MilitaryTruck
                 if (Mathf.Abs(shelf.x) > ShelfInnerX && Mathf.Abs(shelf.x) < 1f
                                                       && shelf.y > -2f && shelf.y < -0.98f
                                                       && (ShelfZ - origin.z) / dir.z > 0f)
-                    lPost = new Vector3(Mathf.Sign(shelf.x) * Mathf.Clamp(Mathf.Abs(shelf.x), 0.67f, 0.84f),
+                    land = new Vector3(Mathf.Sign(shelf.x) * Mathf.Clamp(Mathf.Abs(shelf.x), 0.67f, 0.84f),
                         Mathf.Clamp(shelf.y, -1.95f, -1.03f), ShelfZ);
             }
 
@@ -615,11 +615,11 @@ namespace ELNEVEX.MilitaryTruck
             Quaternion rot = Quaternion.Euler(rest.x, rest.y + UnityEngine.Random.Range(-25f, 25f), rest.z);
 
             // 바닥 접촉을 월드 기준으로 맞춘다.
-            Vector3 smPos = _modelRoot.TransformPoint(SwapYZ(lPost));
+            Vector3 landWorld = _modelRoot.TransformPoint(SwapYZ(land));
             // The pivot is lifted by the item's lowest point under the chosen rotation plus 2.5
             // cm, so the item rests on the floor instead of sinking into it.
             float drop = LowestBelowPivot(item, transform.rotation * rot);
-            Vector3 wPos = smPos + transform.up * (drop + 0.025f);
+            Vector3 wPos = landWorld + transform.up * (drop + 0.025f);
             Vector3 localPos = transform.InverseTransformPoint(wPos);
 
             // The order is discard, register locally, then broadcast, so peers get the same
