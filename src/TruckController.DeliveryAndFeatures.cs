@@ -48,9 +48,9 @@ internal partial class TruckController : MonoBehaviour
                            (e.currentBehaviourStateIndex > 0 && approach > 0.3f);   // non-search state: stepping aside counts
             if (!walking) continue;                       // grazers standing in our way: no
             _enemyBumpAt[e] = Time.time + UnityEngine.Random.Range(0.55f, 0.9f);   // cooldown per enemy
-            // Medium enemies use GlowPlugTime, giants 1.4 and the rest 1; this factor scales both
+            // Medium enemies use 2.5, giants 1.4 and the rest 1; this factor scales both
             // the push and the crash sound.
-            float mul = e.enemyType != null && e.enemyType.EnemySize == EnemySize.Medium ? GlowPlugTime :
+            float mul = e.enemyType != null && e.enemyType.EnemySize == EnemySize.Medium ? 2.5f :
                         e.enemyType != null && e.enemyType.EnemySize == EnemySize.Giant ? 1.4f : 1f;
             // When the enemy stands at the truck's centre there is no usable direction, so the
             // push goes backward along the truck.
@@ -58,12 +58,11 @@ internal partial class TruckController : MonoBehaviour
             var cp = _enemyHits[i].ClosestPoint(nose);
             // The force is applied between the contact and the nose and lifted along the truck's
             // up, so the push tips the body as well as sliding it.
-            var ap = Vector3.Lerp(cp, nose, 0.25f) + transform.up * (FiringTraverseFactor * S);
-            float m = _rb.mass;
+            var ap = Vector3.Lerp(cp, nose, 0.25f) + transform.up * (0.35f * S);
             // Impulse times mass makes the speed change the same for any truck mass: for mul 1 the
             // vector is about 0.96 m/s, times 0.8 to 1.2, before the torque from the off-centre
             // point.
-            _rb.AddForceAtPosition((away * 0.75f + Vector3.up * 0.6f) * m * mul * UnityEngine.Random.Range(0.8f, 1.2f), ap, ForceMode.Impulse);
+            _rb.AddForceAtPosition((away * 0.75f + Vector3.up * 0.6f) * _rb.mass * mul * UnityEngine.Random.Range(0.8f, 1.2f), ap, ForceMode.Impulse);
             // mul 1 gives crash set 0 at volume 0.45, and a giant's 1.4 gives set 1 at volume
             // 0.63; the clamp keeps volume between 0.4 and 1.
             PlayCrash(mul > 1.2f ? 1 : 0, -1, Mathf.Clamp(0.45f * mul, 0.4f, 1f), send: true);
@@ -97,9 +96,9 @@ internal partial class TruckController
         if (g >= 2 || Time.time > _dropUntil)
         {
             _dropping = false;
-            // The landing plays crash set 1 with StoreHoldTime as its third argument and is sent
+            // The landing plays crash set 1 with 0.7 as its third argument and is sent
             // to other clients.
-            PlayCrash(1, -1, StoreHoldTime, true);
+            PlayCrash(1, -1, 0.7f, true);
             return;
         }
         var v = _rb.velocity;
@@ -299,7 +298,7 @@ internal partial class TruckController
         _radioAudio.spatialBlend = 1f;
         _radioAudio.rolloffMode = AudioRolloffMode.Linear;
         // Linear rolloff with a 26 m maximum makes the radio fade out fully at that distance.
-        _radioAudio.minDistance = GlowPlugTime;
+        _radioAudio.minDistance = 2.5f;
         _radioAudio.maxDistance = 26f;      
         _radioAudio.spread = 0f;
         // BuildRadio runs after _radioAudio exists, since it sets that source to loop and hands it
@@ -337,9 +336,9 @@ internal partial class TruckController
             if (_headLights[i] == null) continue;
             bool dim = Lights == LightMode.Blackout;
             // Blackout keeps the lamps on at 5% of their base intensity, with range scaled by
-            // FiringTraverseFactor; the other modes restore the base values.
+            // 0.35; the other modes restore the base values.
             _headLights[i].intensity = _headIntensity[i] * (dim ? 0.05f : 1f);
-            _headLights[i].range = _headRange[i] * (dim ? FiringTraverseFactor : 1f);
+            _headLights[i].range = _headRange[i] * (dim ? 0.35f : 1f);
         }
         var vc = _tune.Vc;
         if (vc != null && vc.headlightsToggleSFX != null) _oneShotAudio.PlayOneShot(vc.headlightsToggleSFX);
@@ -372,7 +371,7 @@ internal partial class TruckController
         if (vc != null && vc.radioInterference != null) _radioInterf.clip = vc.radioInterference.clip;
         _radioInterf.spatialBlend = 1f;
         _radioInterf.rolloffMode = AudioRolloffMode.Linear;
-        _radioInterf.minDistance = GlowPlugTime;
+        _radioInterf.minDistance = 2.5f;
         _radioInterf.maxDistance = 26f;
         _radioInterf.spread = 0f;       
         _radioInterf.volume = 0f;        
@@ -440,7 +439,7 @@ internal partial class TruckController
         int q = Mathf.RoundToInt(_sigQ);
         // Changing station also changes the signal: quality 0 jumps to 3, 1 to 2, and 2 or 3 to 1,
         // each with a new dropout threshold.
-        if (q == 3) { _sigQ = 1f; _sigThr = GunLookSpeed; }      
+        if (q == 3) { _sigQ = 1f; _sigThr = 10f; }      
         else if (q == 0) { _sigQ = 3f; _sigThr = 90f; }       
         else if (q == 1) { _sigQ = 2f; _sigThr = 70f; }       
         else if (q == 2) { _sigQ = 1f; _sigThr = 30f; }
@@ -569,10 +568,10 @@ internal partial class TruckController
         // Every client, owner or not, sets volumes from the rounded quality: 0 gives radio 0.4
         // with full interference, 3 gives full radio with no interference.
         int q = Mathf.Clamp(Mathf.RoundToInt(_sigQ), 0, 3);
-        float[] vol = { 0.4f, 0.6f, 0.85f, 1f }, mist = { 1f, 0.8f, 0.4f, 0f };
+        float[] vol = { 0.4f, 0.6f, 0.85f, 1f }, interfVol = { 1f, 0.8f, 0.4f, 0f };
         // Lerp at 2 times dt eases the volume over about half a second instead of stepping.
         _radioAudio.volume = Mathf.Lerp(_radioAudio.volume, vol[q], 2f * dt);
-        _radioInterf.volume = Mathf.Lerp(_radioInterf.volume, mist[q], 2f * dt);
+        _radioInterf.volume = Mathf.Lerp(_radioInterf.volume, interfVol[q], 2f * dt);
     }
 
     private void HornDown()
@@ -649,14 +648,14 @@ internal partial class TruckController
         if (motor > 0f && fwdSpeed > 0f) motor *= Mathf.Clamp01((cap - fwdSpeed) / (cap * 0.12f));
         // The 1.35 boost is applied after the taper, so near the top speed it scales an already
         // reduced drive.
-        if (motor > 0f && fwdSpeed > GunLookSpeed && !LowRange) motor *= 1.35f;   // high range at speed: extra pull
+        if (motor > 0f && fwdSpeed > 10f && !LowRange) motor *= 1.35f;   // high range at speed: extra pull
         // Reverse drive is full up to 6 m/s backward and fades to zero at 8: at -7 m/s it is
         // halved.
         if (motor < 0f && fwdSpeed < 0f) motor *= Mathf.Clamp01((8f + fwdSpeed) / 2f);
         if (Time.time < _treeSlowUntil && motor > 0f) motor *= 0.25f;   // wooded ground slows the drive
         if (LowRange)
         {
-            motor *= CasingScale;
+            motor *= 1.9f;
             // Above 8.5 m/s drive is cut only when it pushes in the direction of travel, so
             // reversing against the motion can still slow the truck.
             if (_rb.velocity.magnitude > 8.5f && Mathf.Sign(motor) == Mathf.Sign(Vector3.Dot(_rb.velocity, transform.forward)))
@@ -669,17 +668,17 @@ internal partial class TruckController
     {
         int gi = GunnerSeat;
         // With no gunner seat, or nobody in it, nothing is hidden.
-        var held = gi >= 0 ? _seats[gi].Occupant : null;
-        var onTop = held != null ? held.currentlyHeldObjectServer : null;
-        if (onTop != _gunnerHidden)
+        var gunner = gi >= 0 ? _seats[gi].Occupant : null;
+        var item = gunner != null ? gunner.currentlyHeldObjectServer : null;
+        if (item != _gunnerHidden)
         {
             // When the gunner's held item changes, the previous item's meshes are shown again
             // unless it has been pocketed or deactivated.
             if (_gunnerHidden != null && !_gunnerHidden.isPocketed && !_gunnerHidden.deactivated) { try { _gunnerHidden.EnableItemMeshes(true); } catch { } }
-            _gunnerHidden = onTop;
+            _gunnerHidden = item;
         }
         // The current item is hidden again on each call.
-        if (onTop != null) { try { onTop.EnableItemMeshes(false); } catch { } }
+        if (item != null) { try { item.EnableItemMeshes(false); } catch { } }
     }
 
     // is there a grabbable item under the crosshair

@@ -184,8 +184,8 @@ namespace ELNEVEX.MilitaryTruck
                 float tilt = Vector3.Dot(Vector3.Cross(transform.up, Vector3.up), fwd);
                 float strength = Plugin.StableRideStrength.Value;
                 // Roll is damped at 6 and pitch at 2. The tilt term pushes back toward level,
-                // scaled by GunLookSpeed, and the whole torque by StableRideStrength.
-                _rb.AddTorque(fwd * (-roll * 6f + tilt * GunLookSpeed) * strength, ForceMode.Acceleration);
+                // scaled by 10, and the whole torque by StableRideStrength.
+                _rb.AddTorque(fwd * (-roll * 6f + tilt * 10f) * strength, ForceMode.Acceleration);
                 _rb.AddTorque(right * (-pitch * 2f) * strength, ForceMode.Acceleration);
             }
             CheckTrees();
@@ -219,7 +219,7 @@ namespace ELNEVEX.MilitaryTruck
                 WheelCollider col = w.Item1;
                 // Brake torque is raised to at least 1e6 and never lowered, so a stronger earlier
                 // brake stays.
-                col.brakeTorque = Mathf.Max(col.brakeTorque, 1e+06f);
+                col.brakeTorque = Mathf.Max(col.brakeTorque, 1e6f);
             }
             Vector3 up = transform.up;
             Vector3 slide = Vector3.ProjectOnPlane(_rb.velocity, up);
@@ -353,7 +353,7 @@ namespace ELNEVEX.MilitaryTruck
             float target = _gear == Gear.Drive ? 0f : _gear == Gear.Reverse ? 0.5f : 1f;
             // The lever's speed grows with the time since the last shift: slow straight after it,
             // then faster.
-            _gearAnim = Mathf.MoveTowards(_gearAnim, target, CruiserSteerPerInput * dt * sinceShift);
+            _gearAnim = Mathf.MoveTowards(_gearAnim, target, 15f * dt * sinceShift);
             if (_gearStick != null)
                 _gearStick.localRotation = _gearStickRest * Quaternion.Euler(GearLeverAngle(_gearAnim), 0f, 0f);
             if (_cruiserGearAnim != null)
@@ -568,9 +568,9 @@ namespace ELNEVEX.MilitaryTruck
                 }
             }
             if (!calm) _calmSince = Time.time;
-            // Settled after FiringTraverseFactor seconds of unbroken calm; any non-calm frame
+            // Settled after 0.35 seconds of unbroken calm; any non-calm frame
             // restarts the count.
-            GunPoseSettled = Time.time - _calmSince > FiringTraverseFactor;
+            GunPoseSettled = Time.time - _calmSince > 0.35f;
         }
 
         private float HandWheelTurn => _steerAnim * 200f;
@@ -713,7 +713,7 @@ namespace ELNEVEX.MilitaryTruck
         private void Hop(Vector2 mv)
         {
             // The cooldown starts when the hop is triggered, not when the impulse lands.
-            _nextHopTime = Time.time + StoreHoldTime;
+            _nextHopTime = Time.time + 0.7f;
             StartCoroutine(HopRoutine(mv));
         }
 
@@ -728,8 +728,8 @@ namespace ELNEVEX.MilitaryTruck
         {
             PlayHopSound();
             // The hop sound plays and a Hop message is sent before the delayed push.
-            TruckNet.Send(TruckNet.Msg.Hop, null, true, ulong.MaxValue);
-            yield return new WaitForSeconds(ScreenH);
+            TruckNet.Send(TruckNet.Msg.Hop, null, true);
+            yield return new WaitForSeconds(0.16f);
             // The truck may be destroyed during the wait, so the push is skipped then.
             if (_rb == null || Destroyed) yield break;
             // The Move input is turned into the truck's frame; with no input the hop goes straight
@@ -743,7 +743,7 @@ namespace ELNEVEX.MilitaryTruck
             // JumpForce is applied 0.25 × S ahead of the centre of mass, so the nose lifts first.
             // FixedUpdate then adds lift until _hopLiftUntil.
             _rb.AddForceAtPosition(Vector3.up * _tune.JumpForce * strength, front, ForceMode.Impulse);
-            _hopLiftUntil = Time.time + FiringTraverseFactor;
+            _hopLiftUntil = Time.time + 0.35f;
         }
 
         private void OnDestroy()

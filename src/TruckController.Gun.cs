@@ -52,7 +52,7 @@ namespace ELNEVEX.MilitaryTruck
             foreach(var tr in _tracers){
                 if(!tr.On) continue;
                 float head=(Time.time-tr.T0)*TracerSpeed;          // how far the shot has travelled
-                float tail=head-7f;                                // keep a 7m tail behind it
+                float tail=head-TracerLength;                                // keep a 7m tail behind it
                 // Example: with Len 20 the tracer retires when head reaches 27 m. A zero-length
                 // tracer, fired with the muzzle blocked, retires once head reaches 7 m.
                 if(tail>=tr.Len){ tr.On=false; tr.L.enabled=false; continue; }
@@ -94,7 +94,7 @@ if(firing)
 {
 if(Time.time >= _nextShot)
 {
-_nextShot = Mathf.Max(_nextShot + 0.125f, Time.time);
+_nextShot = Mathf.Max(_nextShot + 1f / FireRate, Time.time);
 FireRound(p);
 // Heat is capped at 1. Reaching the cap sets the lockout that the trigger check reads on the next
 // frame.
@@ -174,7 +174,7 @@ _recoil = Mathf.MoveTowards(_recoil, 0f, dt * 12f);
                 // Fire-rate ticks advance on schedule (480/min = 125ms)
                 if(Time.time >= _netNextShot)
                 {
-                    _netNextShot = Mathf.Max(_netNextShot + 0.125f, Time.time);
+                    _netNextShot = Mathf.Max(_netNextShot + 1f / FireRate, Time.time);
                     _netShots++;
                     Vector3 nfrom = _turretGun.TransformPoint(MuzzleLocal);
                     Vector3 ndir = _turretGun.TransformDirection(GunBore).normalized;
@@ -584,8 +584,7 @@ _recoil = Mathf.MoveTowards(_recoil, 0f, dt * 12f);
             float newMeter=1f;
             try
             {
-                var trav=Traverse.Create(g);
-                var arr=trav.Field("playerStealthMeters").GetValue<float[]>();
+                var arr=Traverse.Create(g).Field("playerStealthMeters").GetValue<float[]>();
                 // Each shot adds 0.22, so an empty meter fills on the fifth shot: 0.22, 0.44,
                 // 0.66, 0.88, then 1. With the 0.5 s throttle, that takes at least 2 s of fire.
                 if(arr!=null && pid<arr.Length) { arr[pid]=Mathf.Min(1f, arr[pid]+0.22f); newMeter=arr[pid]; }

@@ -64,10 +64,9 @@ namespace ELNEVEX.MilitaryTruck
 			// against it fails.
 			if (_trunkLid == null || _modelRoot == null) return 99f;
 			Vector3 p0 = _modelRoot.InverseTransformPoint(_trunkLid.position);
-			float z0 = p0.z;
 			// Linear in y around the lid's own point, with the model's y and z swapped. E.g. a lid
 			// at local (0, 0.8, -1.5) and y = -2.0 gives 0.8 + (-0.5 × 0.40186915) + 0.03 ≈ 0.629.
-			return p0.y + (y - z0) * 0.40186915f + 0.03f;
+			return p0.y + (y - p0.z) * 0.40186915f + 0.03f;
 		}
 
 		// Over the closed trunk lid?
@@ -105,7 +104,7 @@ namespace ELNEVEX.MilitaryTruck
 				// / 0.6 ≈ 0.106 forward overall.
 				float lift = Mathf.Min(_stepLiftLeft, 7f * dt);
 				_stepLiftLeft -= lift;
-				p.transform.position += base.transform.up * lift + _stepPush * (lift / 0.6f);
+				p.transform.position += transform.up * lift + _stepPush * (lift / 0.6f);
 				// The player's fall values are reset on each lift frame so the rise doesn't build
 				// up downward speed.
 				p.fallValue = 0f; p.fallValueUncapped = 0f;
@@ -113,14 +112,14 @@ namespace ELNEVEX.MilitaryTruck
 			}
 
 			Vector2 moveInput = p.moveInputVector;
-			if (moveInput.sqrMagnitude < CoolPerSecond) return;
+			if (moveInput.sqrMagnitude < 0.2f) return;
 			if (!cc.isGrounded) return;
 			Vector3 pos = p.transform.position;
 			// Only players within 8·S of the truck's origin are considered; the check compares
 			// squared distances.
-			if ((pos - base.transform.position).sqrMagnitude > 64f * S * S) return;
+			if ((pos - transform.position).sqrMagnitude > 64f * S * S) return;
 
-			Vector3 up = base.transform.up;
+			Vector3 up = transform.up;
 			// Input direction is flattened against the truck's up, so a tilted truck still gets a
 			// level probe. Zero input normalizes to zero and fails the 0.5 test below.
 			Vector3 fwd = Vector3.ProjectOnPlane(p.transform.forward * moveInput.y + p.transform.right * moveInput.x, up).normalized;
@@ -128,19 +127,19 @@ namespace ELNEVEX.MilitaryTruck
 
 			// Something of the truck right ahead at low, middle or high leg height?
 			float rad = cc.radius;
-			bool hitArm = false;
+			bool hitTruck = false;
 			// Three forward rays at different leg heights, each reaching the capsule radius plus
 			// 0.3. The first hit on a truck surface ends the search.
-			foreach (float h in new float[] { 0.12f, FiringTraverseFactor, 0.6f })
+			foreach (float h in new float[] { 0.12f, 0.35f, 0.6f })
 			{
 				int na = Physics.RaycastNonAlloc(pos + up * h, fwd, StepBuf, rad + 0.3f, -1, QueryTriggerInteraction.Ignore);
-				for (int i = 0; i < na && !hitArm; i++) if (IsTruckSurface(StepBuf[i].collider)) { hitArm = true; }
-				if (hitArm) break;
+				for (int i = 0; i < na && !hitTruck; i++) if (IsTruckSurface(StepBuf[i].collider)) { hitTruck = true; }
+				if (hitTruck) break;
 			}
-			if (!hitArm) return;
+			if (!hitTruck) return;
 
 			// The tread: nearest truck surface straight down just past the front of the body.
-			int np = Physics.RaycastNonAlloc(pos + fwd * (rad + FiringTraverseFactor) + up * 1.3f, -up, StepBuf, 1.35f, -1, QueryTriggerInteraction.Ignore);
+			int np = Physics.RaycastNonAlloc(pos + fwd * (rad + 0.35f) + up * 1.3f, -up, StepBuf, 1.35f, -1, QueryTriggerInteraction.Ignore);
 			float bestDist = float.MaxValue; Vector3 point = Vector3.zero;
 			for (int i = 0; i < np; i++)
 			{
@@ -202,7 +201,7 @@ namespace ELNEVEX.MilitaryTruck
 				if (sh != null)
 				{
 					_mzMat = new Material(sh) { name = "GJ_MuzzleFlash" };
-					_mzMat.SetColor("_UnlitColor", new Color(1f, 0.62f, CoolPerSecond, 1f) * 6f);
+					_mzMat.SetColor("_UnlitColor", new Color(1f, 0.62f, 0.2f, 1f) * 6f);
 					Texture2D tex = FlashTexture();
 					_mzMat.SetTexture("_UnlitColorMap", tex);
 					// Switches the material to additive blending: source and destination weights
@@ -237,8 +236,8 @@ namespace ELNEVEX.MilitaryTruck
 			// One quad faces along the bore, and two lengthwise quads crossed at 90° keep the
 			// flash visible from the side.
 			Quad(Vector3.zero, Vector3.zero, new Vector3(0.32f, 0.32f, 1f));
-			Quad(new Vector3(0f, 0f, CoolPerSecond), new Vector3(0f, 90f, 0f), new Vector3(0.45f, CoolPerSecond, 1f));
-			Quad(new Vector3(0f, 0f, CoolPerSecond), new Vector3(0f, 90f, 90f), new Vector3(0.45f, CoolPerSecond, 1f));
+			Quad(new Vector3(0f, 0f, 0.2f), new Vector3(0f, 90f, 0f), new Vector3(0.45f, 0.2f, 1f));
+			Quad(new Vector3(0f, 0f, 0.2f), new Vector3(0f, 90f, 90f), new Vector3(0.45f, 0.2f, 1f));
 			_mzRenderers = rends.ToArray();
 
 			// light travelling with the muzzle, copied from a headlight
@@ -252,9 +251,9 @@ namespace ELNEVEX.MilitaryTruck
 				{
 					l.color = new Color(1f, 0.6f, 0.25f);
 					// Brightness is the first stored headlight intensity when there is one, else
-					// the copied light's own, scaled by FiringTraverseFactor. It is kept in
+					// the copied light's own, scaled by 0.35. It is kept in
 					// _mzBaseI for the per-shot jitter.
-					_mzBaseI = (_headIntensity != null && _headIntensity.Length > 0 ? _headIntensity[0] : l.intensity) * FiringTraverseFactor;
+					_mzBaseI = (_headIntensity != null && _headIntensity.Length > 0 ? _headIntensity[0] : l.intensity) * 0.35f;
 					l.intensity = _mzBaseI; l.range = 14f;
 					if (l.type == LightType.Spot) l.spotAngle = 170f;
 					l.shadows = LightShadows.None;
@@ -281,7 +280,7 @@ namespace ELNEVEX.MilitaryTruck
 					float nx = (x + 0.5f) / 64f * 2f - 1f, ny = (y + 0.5f) / 64f * 2f - 1f;
 					float r = Mathf.Sqrt(nx * nx + ny * ny);
 					// ragged star: angular lobes pushing the edge out
-					float lobes = Mathf.Pow(Mathf.Abs(Mathf.Cos(Mathf.Atan2(ny, nx) * GlowPlugTime)), 6f) * 0.55f + 0.45f;
+					float lobes = Mathf.Pow(Mathf.Abs(Mathf.Cos(Mathf.Atan2(ny, nx) * 2.5f)), 6f) * 0.55f + 0.45f;
 					// The core's reach varies with angle between 0.45 and 1.0 of the half-width,
 					// and squaring it sharpens the spikes. The halo fades to zero at r ≈ 0.31
 					// (1/3.2).
@@ -355,7 +354,7 @@ namespace ELNEVEX.MilitaryTruck
 				if (g == null || g.isEnemyDead || g.eye == null
 					|| g.inSpecialAnimationWithPlayer != null || g.stunNormalizedTimer > 0f) continue;
 				// Giants farther than 45 from the truck are skipped before any per-player work.
-				if ((g.transform.position - base.transform.position).sqrMagnitude > 45f * 45f) continue;
+				if ((g.transform.position - transform.position).sqrMagnitude > 45f * 45f) continue;
 				float[] stealth = null;
 				// The value read through FStealth is used as a per-player array indexed by client
 				// id. If the read fails it stays null, watched stays 1, and a seen player triggers
@@ -374,9 +373,9 @@ namespace ELNEVEX.MilitaryTruck
 					if (d > 45f || Vector3.Angle(g.eye.forward, toP) > 70f) continue;
 					if (!GiantCanSee(g.eye.position, target)) continue;
 					int pid = (int)p.playerClientId;
-					// Gain goes from StoreHoldTime next to the eye to CoolPerSecond at 45, times
+					// Gain goes from 0.7 next to the eye to 0.2 at 45, times
 					// 0.25, added on each quarter-second check.
-					float gain = 0.25f * Mathf.Lerp(StoreHoldTime, CoolPerSecond, d / 45f);
+					float gain = 0.25f * Mathf.Lerp(0.7f, 0.2f, d / 45f);
 					float watched = 1f;
 					if (stealth != null && pid < stealth.Length)
 					{ stealth[pid] = Mathf.Min(1f, stealth[pid] + gain); watched = stealth[pid]; }
@@ -388,12 +387,11 @@ namespace ELNEVEX.MilitaryTruck
 		private bool InTruck(PlayerControllerB p)
 		{
 			foreach (Seat s in _seats) if (s.Occupant == p) return true;
-			Vector3 lo = base.transform.InverseTransformPoint(p.transform.position) / S;   // wheel-local, ~metres
+			Vector3 lo = transform.InverseTransformPoint(p.transform.position) / S;   // wheel-local, ~metres
 			// Besides seated occupants, anyone inside the bed box counts: |x| < 1, z between -2.2
 			// and 0.9, height 0.3 to 1.5 after dividing by S. E.g. (0.5, 1.0, -1) is inside, but a
 			// height of 1.6 is not.
-			if (Mathf.Abs(lo.x) < 1f && lo.z > -2.2f && lo.z < 0.9f && lo.y > 0.3f) return lo.y < 1.5f;
-			return false;
+			return Mathf.Abs(lo.x) < 1f && lo.z > -2.2f && lo.z < 0.9f && lo.y > 0.3f && lo.y < 1.5f;
 		}
 
 		// Line of sight from the giant's eye: the truck's own parts, players and enemies
@@ -406,7 +404,7 @@ namespace ELNEVEX.MilitaryTruck
 			for (int i = 0; i < n; i++)
 			{
 				Collider c = RayBuf[i].collider;
-				if (c == null || c.transform.IsChildOf(base.transform) || IsOwnCollider(c) || IsWalkCollider(c)) continue;
+				if (c == null || c.transform.IsChildOf(transform) || IsOwnCollider(c) || IsWalkCollider(c)) continue;
 				if (c.GetComponentInParent<PlayerControllerB>() != null || c.GetComponentInParent<EnemyAI>() != null) continue;
 				return false;   // terrain or wall
 			}
@@ -533,8 +531,8 @@ namespace ELNEVEX.MilitaryTruck
 			c.V = right * Random.Range(1.6f, 2.6f) + up * Random.Range(0.8f, 1.6f) - fwd * Random.Range(0.1f, 0.6f);
 			if (_rb != null) c.V += _rb.GetPointVelocity(c.T.position);   // leave with the truck's motion
 			c.Spin = UnityEngine.Random.onUnitSphere * Random.Range(600f, 1400f);
-			// Lives for GlowPlugTime seconds; after that UpdateCasings hides it.
-			c.Die = Time.time + GlowPlugTime; c.Bounces = 0; c.On = true;
+			// Lives for 2.5 seconds; after that UpdateCasings hides it.
+			c.Die = Time.time + 2.5f; c.Bounces = 0; c.On = true;
 			c.T.gameObject.SetActive(true);
 		}
 
@@ -599,11 +597,11 @@ namespace ELNEVEX.MilitaryTruck
 			float now = Time.time;
 			if (firing)
 			{
-				// The first clatter comes half a second into a burst, then every StoreHoldTime to
+				// The first clatter comes half a second into a burst, then every 0.7 to
 				// 1.1 seconds.
 				if (_burstStart < 0f) { _burstStart = now; _nextCasingSound = now + .5f; }
 				_casingTailAt = -1f;
-				if (now >= _nextCasingSound) { PlayCasings(); _nextCasingSound = now + UnityEngine.Random.Range(StoreHoldTime, 1.1f); }
+				if (now >= _nextCasingSound) { PlayCasings(); _nextCasingSound = now + UnityEngine.Random.Range(0.7f, 1.1f); }
 			}
 			else
 			{

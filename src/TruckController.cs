@@ -435,7 +435,7 @@ namespace ELNEVEX.MilitaryTruck
 
 		// The pose target shifted by the difference between the "3P_" offset and the plain one,
 		// along the truck's axes (turned with the gun for the gun grips).
-		private UnityEngine.Vector3 PoseTarget3P(string name)
+		private Vector3 PoseTarget3P(string name)
 		{
 			// The offset difference is not multiplied by S. For example, if the 3P offset is 0.05
 			// higher than the plain one, the hand moves 0.05 along the truck's up axis.
@@ -712,8 +712,7 @@ namespace ELNEVEX.MilitaryTruck
 			Transform visual;
 			// A wheel model part with the same name is used as the visual when one exists;
 			// otherwise a primitive wheel is built.
-			if (modelWheels != null && modelWheels.TryGetValue(name, out visual)) { }
-			else
+			if (modelWheels == null || !modelWheels.TryGetValue(name, out visual))
 			{
 				visual = new GameObject(name + "_Visual").transform;
 				visual.SetParent(_modelRoot, false);
@@ -726,7 +725,7 @@ namespace ELNEVEX.MilitaryTruck
 					new Vector3(0.1f, 0.45f, 0.1f), Quaternion.identity, rim, visual);
 			}
 			// Each collider is stored together with its visual.
-			_wheels.Add(new System.ValueTuple<WheelCollider, Transform>(wc, visual));
+			_wheels.Add((wc, visual));
 			return wc;
 		}
 
