@@ -610,7 +610,7 @@ namespace ELNEVEX.MilitaryTruck
             wc.radius = WheelRadius1 * S;
             wc.mass = setup.Mass;
             wc.wheelDampingRate = setup.DampingRate;
-            wc.suspensionDistance = Mathf.Max(setup.SuspensionDistance, CoolPerSecond) * S;
+            wc.suspensionDistance = Mathf.Max(setup.SuspensionDistance, 0.2f) * S;
             wc.forceAppPointDistance = setup.ForceAppPointDistance;
             wc.suspensionSpring = setup.Spring;
             wc.forwardFriction = CruiserTuning.Forward(front);

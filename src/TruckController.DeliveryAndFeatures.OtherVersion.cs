@@ -194,7 +194,7 @@ namespace ELNEVEX.MilitaryTruck
             _radioAudio.spatialBlend = 1f;
             _radioAudio.rolloffMode = AudioRolloffMode.Linear;
             // Linear rolloff: full volume out to minDistance, falling to silence at 26 m.
-            _radioAudio.minDistance = GlowPlugTime; _radioAudio.maxDistance = 26f;
+            _radioAudio.minDistance = 2.5f; _radioAudio.maxDistance = 26f;
             _radioAudio.spread = 0f;
             // Remember each headlight's stock intensity and range.
             if (_headlights != null)
@@ -242,7 +242,7 @@ namespace ELNEVEX.MilitaryTruck
                     // Scaling always starts from the stored stock values, so switching back and
                     // forth never compounds.
                     _headLights[i].intensity = _headIntensity[i] * (blackout ? 0.05f : 1f);
-                    _headLights[i].range = _headRange[i] * (blackout ? FiringTraverseFactor : 1f);
+                    _headLights[i].range = _headRange[i] * (blackout ? 0.35f : 1f);
                 }
             VehicleController vc = _tune.Vc;
             if (vc != null && vc.headlightsToggleSFX != null) _oneShotAudio.PlayOneShot(vc.headlightsToggleSFX);
@@ -345,7 +345,7 @@ namespace ELNEVEX.MilitaryTruck
             if (LowRange)
             {
                 // Low range: scaled torque with a speed ceiling.
-                motor *= CasingScale;
+                motor *= 1.9f;
                 // Above 8.5 m/s, torque is cut only when it pushes the way the truck is moving.
                 // Torque against the motion still applies.
                 if (_rb.velocity.magnitude > 8.5f &&
@@ -390,10 +390,10 @@ namespace ELNEVEX.MilitaryTruck
                     if (Vector3.Angle(big.eye.forward, to) > 70f) continue;
                     if (!GiantCanSee(big.eye.position, head)) continue;
                     int ci = (int)p.playerClientId;
-                    // Each look adds 0.25 times a value that runs from StoreHoldTime at distance 0
-                    // to CoolPerSecond at 45 m. The 0.25 matches the look interval, so the blend
+                    // Each look adds 0.25 times a value that runs from 0.7 at distance 0
+                    // to 0.2 at 45 m. The 0.25 matches the look interval, so the blend
                     // acts as a per-second rate.
-                    float fill = 0.25f * Mathf.Lerp(StoreHoldTime, CoolPerSecond, d / 45f);
+                    float fill = 0.25f * Mathf.Lerp(0.7f, 0.2f, d / 45f);
                     float val = 1f;
                     // A client id past the end of the meter array gets no meter, and val stays 1.
                     if (store != null && ci < store.Length)
@@ -564,7 +564,7 @@ namespace ELNEVEX.MilitaryTruck
             // Casings inherit the truck's velocity at the ejection point.
             if (_rb != null) pick.V += _rb.GetPointVelocity(pick.T.position);
             pick.Spin = Random.onUnitSphere * Random.Range(600f, 1400f);
-            pick.Die = Time.time + GlowPlugTime;
+            pick.Die = Time.time + 2.5f;
             pick.Bounces = 0;
             pick.On = true;
             pick.T.gameObject.SetActive(true);

@@ -203,7 +203,7 @@ internal partial class TruckController : MonoBehaviour
             // forward axis, so the torque along modelForward also trims roll back toward level.
             float yawError = Vector3.Dot(gunRight, modelForward);
             float sr = Plugin.StableRideStrength.Value;
-            _rb.AddTorque(modelForward * (-rollRate * 6f + yawError * GunLookSpeed) * sr,
+            _rb.AddTorque(modelForward * (-rollRate * 6f + yawError * 10f) * sr,
                           ForceMode.Acceleration);
             _rb.AddTorque(modelRight * (-pitchRate * 2f) * sr, ForceMode.Acceleration);
         }
@@ -847,7 +847,7 @@ internal partial class TruckController : MonoBehaviour
     private void Hop(Vector2 mv)
     {
         // Jump is ignored until this time passes.
-        _nextHopTime = Time.time + StoreHoldTime;     // cooldown between hops
+        _nextHopTime = Time.time + 0.7f;     // cooldown between hops
         StartCoroutine(HopRoutine(mv));
     }
 
@@ -865,9 +865,9 @@ internal partial class TruckController : MonoBehaviour
     private System.Collections.IEnumerator HopRoutine(Vector2 mv)
     {
         PlayHopSound();
-        // Peers hear the hop at once; the force follows after the ScreenH delay.
-        TruckNet.Send(TruckNet.Msg.Hop, null, true, ulong.MaxValue);
-        yield return new WaitForSeconds(ScreenH);
+        // Peers hear the hop at once; the force follows after the 0.16 s delay.
+        TruckNet.Send(TruckNet.Msg.Hop, null, true);
+        yield return new WaitForSeconds(0.16f);
         // The truck may be gone by the time the wait ends.
         if (_rb == null || Destroyed)
         {
@@ -885,7 +885,7 @@ internal partial class TruckController : MonoBehaviour
         _rb.AddForceAtPosition(Vector3.up * _tune.JumpForce * boostGate,
                                c, ForceMode.Impulse);
         // This opens the window during which FixedUpdate keeps lifting the body.
-        _hopLiftUntil = Time.time + FiringTraverseFactor;
+        _hopLiftUntil = Time.time + 0.35f;
     }
 
     private void OnDestroy()
@@ -1007,18 +1007,17 @@ internal partial class TruckController : MonoBehaviour
 
             // Each enemy gets its own random 0.55-0.9 s cooldown.
             _enemyBumpAt[e] = Time.time + Random.Range(0.55f, 0.9f);
-            float mul = e.enemyType != null && e.enemyType.EnemySize == EnemySize.Medium ? GlowPlugTime
+            float mul = e.enemyType != null && e.enemyType.EnemySize == EnemySize.Medium ? 2.5f
                       : e.enemyType != null && e.enemyType.EnemySize == EnemySize.Giant ? 1.4f : 1f;
             // away from the enemy, from a point between the contact and the box centre,
             // lifted off the ground
             var away = rel.sqrMagnitude > 0.01f ? rel.normalized : -transform.forward;
             Vector3 cp = _enemyHits[i].ClosestPoint(c);
-            cp = Vector3.Lerp(cp, c, 0.25f) + transform.up * (FiringTraverseFactor * S);
-            float m = _rb.mass;
+            cp = Vector3.Lerp(cp, c, 0.25f) + transform.up * (0.35f * S);
             // The impulse is scaled by mass, so the velocity change is the same for any mass. At
             // mul 1 and a random factor of 1 that is 0.75 m/s away and 0.6 m/s up. Applying it
             // off-centre adds a tumble.
-            _rb.AddForceAtPosition((away * 0.75f + Vector3.up * 0.6f) * m * mul
+            _rb.AddForceAtPosition((away * 0.75f + Vector3.up * 0.6f) * _rb.mass * mul
                                    * Random.Range(0.8f, 1.2f),
                                    cp, ForceMode.Impulse);
             // Only sizes with mul above 1.2 pick crash set 1. Volume is 0.45 * mul within 0.4..1,
@@ -1077,7 +1076,7 @@ internal partial class TruckController : MonoBehaviour
         if (grounded >= 2 || Time.time > _dropUntil)
         {
             _dropping = false;
-            PlayCrash(1, -1, StoreHoldTime, true);
+            PlayCrash(1, -1, 0.7f, true);
             return;
         }
 

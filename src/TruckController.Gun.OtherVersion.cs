@@ -72,7 +72,7 @@ namespace ELNEVEX.MilitaryTruck
                 // Firing again cancels a pending tail clip.
                 _casingTailAt = -1f;
                 // Casings keep tinkling for the whole burst, one clip after another.
-                if (now >= _nextCasingSound) { PlayCasings(); _nextCasingSound = now + Random.Range(StoreHoldTime, 1.1f); }
+                if (now >= _nextCasingSound) { PlayCasings(); _nextCasingSound = now + Random.Range(0.7f, 1.1f); }
             } else if (_burstStart >= 0f) {
                 // Bursts of 0.1 s or less get no tail. Longer ones get one clip 0.5 s after
                 // release.
@@ -125,7 +125,7 @@ namespace ELNEVEX.MilitaryTruck
                 // ends once the tail reaches the hit point, so a 120-long shot ends when travelled
                 // reaches 127.
                 float travelled = (Time.time - t.T0) * TracerSpeed;
-                float tail = travelled - 7f;
+                float tail = travelled - TracerLength;
                 if (tail >= t.Len) { t.On = false; t.L.enabled = false; continue; }
                 Vector3 d = (t.To - t.From).normalized;
                 // Both ends are clamped between the muzzle and the hit point.
@@ -157,7 +157,7 @@ namespace ELNEVEX.MilitaryTruck
                     // jitter. With a next shot of 1.0 and a frame at 1.05, the following one is
                     // due at 1.125. After a stall, Max drops the backlog, so at most one round is
                     // fired per frame.
-                    _nextShot = Mathf.Max(_nextShot + 0.125f, Time.time);
+                    _nextShot = Mathf.Max(_nextShot + 1f / FireRate, Time.time);
                     FireRound(p);
                     GunHeat = Mathf.Min(1f, GunHeat + HeatPerShot);
                     if (GunHeat >= 1f) {
@@ -181,7 +181,7 @@ namespace ELNEVEX.MilitaryTruck
                 else if (!pull && _gunLoop.isPlaying) { _gunLoop.Stop(); if (_tailClip != null) _gunOneShot.PlayOneShot(_tailClip, 1f); }
             }
             UpdateCasingSound(pull);
-            _recoil = Mathf.MoveTowards(_recoil, 0f, dt * MonitorFps);
+            _recoil = Mathf.MoveTowards(_recoil, 0f, dt * 12f);
         }
 
         // Screen-height recoil fraction the chase camera applies this frame.
@@ -215,7 +215,7 @@ namespace ELNEVEX.MilitaryTruck
             if (pull && !_gunAudioReady) SetupGunAudio();
             if (pull) {
                 if (Time.time >= _netNextShot) {
-                    _netNextShot = Mathf.Max(_netNextShot + 0.125f, Time.time);
+                    _netNextShot = Mathf.Max(_netNextShot + 1f / FireRate, Time.time);
                     _netShots++;
                     Vector3 muzzle = _turretGun.TransformPoint(MuzzleLocal);
                     Vector3 aimDir = _turretGun.TransformDirection(GunBore).normalized;
@@ -234,7 +234,7 @@ namespace ELNEVEX.MilitaryTruck
                     Tracer tr = GetTracer();
                     tr.From = muzzle; tr.To = hitPoint; tr.Len = Vector3.Distance(muzzle, hitPoint); tr.T0 = Time.time; tr.On = true;
                     EjectCasing();
-                    _recoil = Mathf.Min(_recoil + 0.9f, GlowPlugTime);
+                    _recoil = Mathf.Min(_recoil + 0.9f, 2.5f);
                     // Every second remote round raises the in-game noise, and only on the server.
                     if (_netShots % 2 == 0 && TruckNet.IsServer && RoundManager.Instance != null) {
                         try { RoundManager.Instance.PlayAudibleNoise(muzzle, Plugin.GunNoiseRange.Value, 0.9f, 0, false, 9127); } catch { }
@@ -247,7 +247,7 @@ namespace ELNEVEX.MilitaryTruck
             }
             UpdateCasingSound(pull);
             // ApplyGunYaw is reapplied only while recoil is still settling.
-            if (_recoil > 0f) { _recoil = Mathf.MoveTowards(_recoil, 0f, dt * MonitorFps); ApplyGunYaw(); }
+            if (_recoil > 0f) { _recoil = Mathf.MoveTowards(_recoil, 0f, dt * 12f); ApplyGunYaw(); }
         }
 
         private static AudioClip LoadWav(string file)
@@ -297,9 +297,9 @@ namespace ELNEVEX.MilitaryTruck
             // where there's no loop.
             if (_loopClip == null && _shotClip != null) {
                 _gunOneShot.pitch = Random.Range(1.35f, 1.5f);
-                _gunOneShot.PlayOneShot(_shotClip, StoreHoldTime);
+                _gunOneShot.PlayOneShot(_shotClip, 0.7f);
             }
-            _recoil = Mathf.Min(_recoil + 0.9f, GlowPlugTime);
+            _recoil = Mathf.Min(_recoil + 0.9f, 2.5f);
             if (_shotCount % 3 == 0 && HUDManager.Instance != null) HUDManager.Instance.ShakeCamera(ScreenShakeType.Big);
 
             // Hits along the bore are walked nearest first. Players are found separately by a
@@ -477,7 +477,7 @@ namespace ELNEVEX.MilitaryTruck
             UnityEngine.Matrix4x4 prevM = UnityEngine.GUI.matrix;
             UnityEngine.Color hot = GunOverheated ? new UnityEngine.Color(1f, 0.15f, 0.1f, 0.95f)
                                                   : UnityEngine.Color.Lerp(new UnityEngine.Color(1f, 0.9f, 0.4f, 0.9f), new UnityEngine.Color(1f, 0.25f, 0.1f, 0.95f), GunHeat);
-            if (GunOverheated && UnityEngine.Mathf.Repeat(Time.time * 4f, 1f) < FiringTraverseFactor) hot.a = FiringTraverseFactor;   // strobe when locked out
+            if (GunOverheated && UnityEngine.Mathf.Repeat(Time.time * 4f, 1f) < 0.35f) hot.a = 0.35f;   // strobe when locked out
             int segs = 34;   // ticks spread over the 80-degree arc
             for (int i = 0; i < segs; i++) {
                 // Each tick sits at the middle of its slice. Tick i lights when its fraction is
@@ -497,7 +497,7 @@ namespace ELNEVEX.MilitaryTruck
             // Made lazily because GUI.skin is only usable inside OnGUI.
             if (_heatStyle == null) _heatStyle = new UnityEngine.GUIStyle(UnityEngine.GUI.skin.label) { alignment = UnityEngine.TextAnchor.MiddleLeft, fontStyle = UnityEngine.FontStyle.Bold };
             _heatStyle.fontSize = Mathf.RoundToInt(13f * s);
-            _heatStyle.normal.textColor = GunOverheated ? new UnityEngine.Color(1f, 0.3f, CoolPerSecond) : new UnityEngine.Color(1f, 1f, 1f, 0.85f);
+            _heatStyle.normal.textColor = GunOverheated ? new UnityEngine.Color(1f, 0.3f, 0.2f) : new UnityEngine.Color(1f, 1f, 1f, 0.85f);
             UnityEngine.GUI.color = UnityEngine.Color.white;
             // The percentage label sits at the lower, -40 degree end of the arc.
             UnityEngine.Vector2 tip = c + new UnityEngine.Vector2(UnityEngine.Mathf.Cos(-40f * Mathf.Deg2Rad), -UnityEngine.Mathf.Sin(-40f * Mathf.Deg2Rad)) * r;
@@ -513,7 +513,7 @@ namespace ELNEVEX.MilitaryTruck
                 UnityEngine.GUI.color = kill ? new UnityEngine.Color(1f, 0.15f, 0.15f, Mathf.Clamp01(fade * 2f))
                                                : new UnityEngine.Color(1f, 1f, 1f, Mathf.Clamp01(fade * 2f));
                 float off = (kill ? 9f : 7f) * s;     // small gap: ticks nearly touch the centre
-                float len = (kill ? MonitorFps : 9f) * s, wid = GlowPlugTime * s;
+                float len = (kill ? 12f : 9f) * s, wid = 2.5f * s;
                 // Tilted 45 degrees so the mark reads as an X.
                 for (int i = 0; i < 4; i++) {
                     float ang = 45f + 90f * i, rad = ang * Mathf.Deg2Rad;

@@ -332,11 +332,11 @@ namespace ELNEVEX.MilitaryTruck
             // own built-in elevation (GunBore.y), so a bore that already points slightly up is not
             // raised twice.
             float pitch = Mathf.Asin(Mathf.Clamp(localDir.y, -1f, 1f)) * Mathf.Rad2Deg - Mathf.Asin(GunBore.y) * Mathf.Rad2Deg;
-            // Pitch is held between -max(MonitorFps, GunLookDown + 8) and MonitorFps degrees and
-            // eased by 1 - exp(-dt * MonitorFps), which gives the same settling speed at any frame
+            // Pitch is held between -max(12, GunLookDown + 8) and 12 degrees and
+            // eased by 1 - exp(-dt * 12), which gives the same settling speed at any frame
             // rate.
-            _gunPitch = Mathf.Lerp(_gunPitch, Mathf.Clamp(pitch, -Mathf.Max(MonitorFps, Plugin.GunLookDown.Value + 8f), MonitorFps),
-                                   1f - Mathf.Exp(-Time.deltaTime * MonitorFps));
+            _gunPitch = Mathf.Lerp(_gunPitch, Mathf.Clamp(pitch, -Mathf.Max(12f, Plugin.GunLookDown.Value + 8f), 12f),
+                                   1f - Mathf.Exp(-Time.deltaTime * 12f));
             _gunAimYaw = 0f;
         }
 
@@ -572,7 +572,7 @@ namespace ELNEVEX.MilitaryTruck
             float impact = _rb != null ? collision.impulse.magnitude / Mathf.Max(_rb.mass, 1f) : collision.relativeVelocity.magnitude;
             // The impact is the velocity change (impulse over mass, mass at least 1), or the
             // relative speed when there is no rigidbody.
-            if (impact < RadarFarZoom || Time.time - _lastCrashSound < 0.9f)
+            if (impact < 2.2f || Time.time - _lastCrashSound < 0.9f)
                 return;
             // The 0.9 s cooldown is stamped before the owner check, so every client keeps it. Only
             // the physics owner plays the sound and sends it.
@@ -581,9 +581,9 @@ namespace ELNEVEX.MilitaryTruck
                 return;
 
             float speed = AverageVelocity.magnitude;
-            // A heavy set needs both a speed over 22 and an impact over GunLookSpeed. Occupants
+            // A heavy set needs both a speed over 22 and an impact over 10. Occupants
             // are hurt at most once per second.
-            int set = speed > 22f && impact > GunLookSpeed ? 2 : 1;
+            int set = speed > 22f && impact > 10f ? 2 : 1;
             if (set == 2 && Time.time > _nextHurt)
             {
                 _nextHurt = Time.time + 1f;
@@ -592,7 +592,7 @@ namespace ELNEVEX.MilitaryTruck
             // Heavy volume is 0.6 + impact/20, clamped to 0.6..1, so an impact of 4 gives 0.8.
             PlayCrash(set, -1, set == 2
                 ? Mathf.Clamp(0.6f + impact / 20f, 0.6f, 1f)
-                : Mathf.Clamp(CoolPerSecond + Mathf.Max(impact, speed) / 6f, 0.25f, 1f), true);
+                : Mathf.Clamp(0.2f + Mathf.Max(impact, speed) / 6f, 0.25f, 1f), true);
         }
 
         internal void PlayCrash(int @set, int clip, float vol, bool send)
@@ -621,12 +621,12 @@ namespace ELNEVEX.MilitaryTruck
                 yield break;
             _exiting = true;
             int door = _seats[_localSeat].Door;
-            // A closed door is opened first, and the exit waits FiringTraverseFactor seconds.
+            // A closed door is opened first, and the exit waits 0.35 seconds.
             // Seats with no door (-1) exit at once.
             if (door >= 0 && !_doors[door].Open)
             {
                 SetDoor(door, true, true);
-                yield return new WaitForSeconds(FiringTraverseFactor);
+                yield return new WaitForSeconds(0.35f);
             }
             ExitSeat(p);
             _exiting = false;
@@ -674,7 +674,7 @@ namespace ELNEVEX.MilitaryTruck
                 if (_waitLampRenderer != null && lit != null)
                 {
                     _lampOff = new Material(lit);
-                    _lampOff.SetColor("_BaseColor", new Color(0.3f, ScreenH, 0.05f));
+                    _lampOff.SetColor("_BaseColor", new Color(0.3f, 0.16f, 0.05f));
                     _lampOn = new Material(lit);
                     _lampOn.SetColor("_BaseColor", new Color(1f, 0.55f, 0.1f));
                     if (_lampOn.HasProperty("_EmissiveColor"))

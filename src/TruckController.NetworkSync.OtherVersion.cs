@@ -38,7 +38,7 @@ namespace ELNEVEX.MilitaryTruck
             {
                 if (Time.time > _monWarnAt)
                 {
-                    _monWarnAt = Time.time + GunLookSpeed;
+                    _monWarnAt = Time.time + 10f;
                     Plugin.Log.LogWarning("HMMWV radar: no ship map camera found.");
                 }
                 return;
@@ -48,7 +48,7 @@ namespace ELNEVEX.MilitaryTruck
                 PlaceEnemyMarks(Vector3.zero);
                 if (_gunCam == null && !MakeGunCamera()) return;
                 if (Time.time < _monNextRender) return;
-                _monNextRender = Time.time + 1f / 12f;
+                _monNextRender = Time.time + 1f / MonitorFps;
                 _gunCam.enabled = true;
                 _monRenderedThisFrame = true;
                 return;
@@ -62,7 +62,7 @@ namespace ELNEVEX.MilitaryTruck
             if (ta == null || ta.transform == null) return;
 
             if (Time.time < _monNextRender) return;
-            _monNextRender = Time.time + 1f / 12f;
+            _monNextRender = Time.time + 1f / MonitorFps;
 
             var map = StartOfRound.Instance.mapScreen;
             // A missing field or a non-float value gives 0.
@@ -364,7 +364,7 @@ namespace ELNEVEX.MilitaryTruck
             // Swaps y and z and divides by S, so the bounds below are in the truck's unscaled
             // frame.
             Vector3 tru = new Vector3(loc.x, loc.z, loc.y) / S;
-            bool inside = Mathf.Abs(tru.x) < 1f && tru.y > -2.15f && tru.y < .85f && tru.z > FiringTraverseFactor && tru.z < 1.2f;
+            bool inside = Mathf.Abs(tru.x) < 1f && tru.y > -2.15f && tru.y < .85f && tru.z > 0.35f && tru.z < 1.2f;
             // Leaving clears the ride, so re-entering never applies a stale offset.
             if (!inside) { _riding = false; _underRoof = false; return; }
             _underRoof = tru.y > -1.4f || !TrunkOpen;
@@ -439,7 +439,7 @@ namespace ELNEVEX.MilitaryTruck
 
         internal void ReadFullState(ref Unity.Netcode.FastBufferReader r)
         {
-            r.ReadValueSafe(out int doors);   r.ReadValueSafe(out bool hatch, default);
+            r.ReadValueSafe(out int doors);   r.ReadValueSafe(out bool hatch);
             r.ReadValueSafe(out bool trunk); r.ReadValueSafe(out bool tailgate);
             SetTailgate(tailgate, false);
             r.ReadValueSafe(out bool radio);
@@ -498,18 +498,18 @@ namespace ELNEVEX.MilitaryTruck
                 _overrev += dt;
                 if (!_revAudio.isPlaying && _revAudio.clip != null) _revAudio.Play();
                 // Strain ramps 0..1 over 5 s, taking the pitch from 1.2 to 2.8.
-                float strain = Mathf.Clamp01(_overrev / 5f);
+                float strain = Mathf.Clamp01(_overrev / OverrevExplodeTime);
                 _revAudio.pitch = 1.2f + strain * 1.6f;
                 _revAudio.volume = 1f;
                 if (_revScream != null)
                 {
                     if (!_revScream.isPlaying) _revScream.Play();
                     _revScream.volume = Mathf.Lerp(_revScream.volume, 1f, 3f * dt);
-                    _revScream.pitch = .9f + strain * FiringTraverseFactor;
+                    _revScream.pitch = .9f + strain * 0.35f;
                 }
                 // Shaking and the explosion happen only on the machine that simulates.
                 if (simulating) _rb.AddTorque(UnityEngine.Random.insideUnitSphere * strain * 4f, ForceMode.Acceleration);
-                if (simulating && _overrev >= 5f) { Explode(); return; }
+                if (simulating && _overrev >= OverrevExplodeTime) { Explode(); return; }
             }
             else
             {
