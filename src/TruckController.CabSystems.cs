@@ -29,7 +29,7 @@ namespace ELNEVEX.MilitaryTruck
         /// Creates an extra AudioSource on host. The defaults make a 3D linear source from 4 to 40
         /// m, and a non-null template's mixer group, spatial settings and volume are copied over
         /// them. The last lines then force full 3D linear rolloff again, cap minDistance at 4 m and
-        /// clamp maxDistance between GunLookSpeed and 45 m. For example, a template with
+        /// clamp maxDistance between 10 and 45 m. For example, a template with
         /// minDistance 10 and maxDistance 60 ends at 4 m and 45 m. loop comes from the argument,
         /// not the template.
         /// </summary>
@@ -63,7 +63,7 @@ namespace ELNEVEX.MilitaryTruck
             a.spatialBlend = 1f;
             a.rolloffMode = AudioRolloffMode.Linear;
             a.minDistance = Mathf.Min(a.minDistance, 4f);
-            a.maxDistance = Mathf.Clamp(a.maxDistance, GunLookSpeed, 45f);
+            a.maxDistance = Mathf.Clamp(a.maxDistance, 10f, 45f);
             return a;
         }
 
@@ -140,7 +140,7 @@ namespace ELNEVEX.MilitaryTruck
             // The key stood at START with the engine off, so the next UpdateEngineNoise sends the catch burst.
             if (warm) { _wasCranking = true; SetIgnition(true); }
             else Plugin.Log.LogInfo("START while the WAIT lamp was still on: nothing happens, wait for the lamp.");
-            yield return new WaitForSeconds(FiringTraverseFactor);
+            yield return new WaitForSeconds(0.35f);
             SwitchPos = EngineSwitch.Run;
             // Clearing _crankCo is what lets OnEngineSwitch accept presses again and lets
             // EngineSwitchTip stop showing "Starting...".
@@ -155,13 +155,13 @@ namespace ELNEVEX.MilitaryTruck
             bool want = WaitLampOn && vc != null && vc.engineRev != null;
             // The hum source is created the first time the lamp is lit and then kept. It takes
             // engineAudio1's mixer and distance settings through MakeAudio, with volume
-            // StoreHoldTime.
+            // 0.7.
             if (want && _glowAudio == null)
             {
                 _glowAudio = MakeAudio(gameObject, vc.engineAudio1, true);
                 _glowAudio.clip = vc.engineRev;
                 _glowAudio.loop = true;
-                _glowAudio.volume = StoreHoldTime;
+                _glowAudio.volume = 0.7f;
                 NearOnly(_glowAudio, 32f); // inside the truck only
             }
             if (_glowAudio == null) return;
@@ -252,9 +252,9 @@ namespace ELNEVEX.MilitaryTruck
             // START is +60, RUN is 0 and any other position is -60 degrees. The knob turns toward
             // the target at 400 degrees per second, so RUN to START takes 0.15 s and OFF to START
             // 0.3 s. The angle is applied negated about PanelAxis.
-            float wantead = SwitchPos == EngineSwitch.Start ? 60f :
+            float targetAngle = SwitchPos == EngineSwitch.Start ? 60f :
                             SwitchPos == EngineSwitch.Run   ? 0f : -60f;
-            _knobAngle = Mathf.MoveTowards(_knobAngle, wantead, 400f * Time.deltaTime);
+            _knobAngle = Mathf.MoveTowards(_knobAngle, targetAngle, 400f * Time.deltaTime);
             if (_ignition != null)
                 _ignition.localRotation = Quaternion.AngleAxis(-_knobAngle, PanelAxis);
             // Headlight switch knob: OFF / SERVICE / BLACKOUT.
@@ -264,12 +264,12 @@ namespace ELNEVEX.MilitaryTruck
                       Lights == LightMode.Blackout ? 70f : 0f), PanelAxis);
 
             // Target panel level: 0 while the key is at OFF and the engine is stopped,
-            // FiringTraverseFactor in BLACKOUT, and 1 otherwise.
+            // 0.35 in BLACKOUT, and 1 otherwise.
             float want = (SwitchPos != EngineSwitch.Off || EngineOn)
-                ? (Lights == LightMode.Blackout ? FiringTraverseFactor : 1f) : 0f;
+                ? (Lights == LightMode.Blackout ? 0.35f : 1f) : 0f;
             // Panel goes live once the key leaves OFF or the engine runs,
             // and the glow eases in rather than snapping on.
-            float now = Mathf.MoveTowards(Mathf.Max(_panelLevel, 0f), want,
+            float level = Mathf.MoveTowards(Mathf.Max(_panelLevel, 0f), want,
                                           Time.deltaTime * 3f);
             // The level moves 3 per second, so dark to full takes about 0.33 s, and materials are
             // rewritten only when it changes. Taking Max with 0 above means a negative stored
@@ -277,21 +277,21 @@ namespace ELNEVEX.MilitaryTruck
             // base scaled from 0.15 at level 0 to 1 at full, times DashGlow. At level 0.5 with
             // DashGlow 1, that is 0.575 of base. _panelBase needs one entry per _panelMats entry,
             // since both are read by the same index.
-            if (!Mathf.Approximately(now, _panelLevel))
+            if (!Mathf.Approximately(level, _panelLevel))
             {
-                _panelLevel = now;
+                _panelLevel = level;
                 for (int i = 0; i < _panelMats.Count; i++)
                     _panelMats[i].SetColor("_UnlitColor",
-                        _panelBase[i] * Mathf.Lerp(0.15f, 1f, now)
+                        _panelBase[i] * Mathf.Lerp(0.15f, 1f, level)
                         * Plugin.DashGlow.Value);
                 // Renderers swap material arrays only when the panel crosses 0.01 or DashGlow is
                 // 0: Item3 while lit, Item2 while dark.
-                bool want2 = now > 0.01f && Plugin.DashGlow.Value > 0f;
-                if (want2 != _panelOn)
+                bool panelOn = level > 0.01f && Plugin.DashGlow.Value > 0f;
+                if (panelOn != _panelOn)
                 {
-                    _panelOn = want2;
+                    _panelOn = panelOn;
                     foreach (var pr in _panelRenderers)
-                        if (pr.Item1 != null) pr.Item1.sharedMaterials = want2 ? pr.Item3 : pr.Item2;
+                        if (pr.Item1 != null) pr.Item1.sharedMaterials = panelOn ? pr.Item3 : pr.Item2;
                 }
             }
             // WAIT lamp follows the glow plugs.
@@ -414,12 +414,12 @@ namespace ELNEVEX.MilitaryTruck
             // The local Part function makes a collider-less, shadowless primitive under root,
             // placed in root's own space, with cylinders turned to lie along Z.
             var root = new GameObject(front ? "HeadLamp" : "TailLamp").transform;
-            Transform Part(PrimitiveType t, string q, Vector3 pos, Vector3 scale, Material mat)
+            Transform Part(PrimitiveType t, string partName, Vector3 pos, Vector3 scale, Material mat)
             {
                 var g = GameObject.CreatePrimitive(t);
                 var col = g.GetComponent<Collider>();
                 if (col != null) UnityEngine.Object.DestroyImmediate(col);
-                g.name = q;
+                g.name = partName;
                 g.transform.SetParent(root, false);
                 g.transform.localPosition = pos;
                 g.transform.localScale = scale;
@@ -440,7 +440,7 @@ namespace ELNEVEX.MilitaryTruck
             if (front) root.localScale = Vector3.one * 0.56f; // smaller bullet headlamp
 
             // Three new materials are made per assembly, and a null one is skipped. Black plastic
-            // gets smoothness CoolPerSecond and metallic 0. Chrome and the dark screw material get
+            // gets smoothness 0.2 and metallic 0. Chrome and the dark screw material get
             // smoothness 0.75 and metallic 0.9.
             var blackPlastic = MakeMat(new Color(0.05f, 0.05f, 0.05f));
             var chrome       = MakeMat(new Color(0.62f, 0.63f, 0.60f));
@@ -448,7 +448,7 @@ namespace ELNEVEX.MilitaryTruck
             foreach (var mm in new[] { blackPlastic, chrome, dark })
             {
                 if (mm == null) continue;
-                if (mm.HasProperty("_Smoothness")) mm.SetFloat("_Smoothness", mm == blackPlastic ? CoolPerSecond : 0.75f);
+                if (mm.HasProperty("_Smoothness")) mm.SetFloat("_Smoothness", mm == blackPlastic ? 0.2f : 0.75f);
                 if (mm.HasProperty("_Metallic"))   mm.SetFloat("_Metallic", mm == blackPlastic ? 0f : 0.9f);
                 HdMat.Opaque(mm, true);
             }
@@ -581,16 +581,16 @@ namespace ELNEVEX.MilitaryTruck
             // are not rewritten each frame.
             if (eff == _lampState) return;
             _lampState = eff;
-            bool everything = eff != LightMode.Off;
-            // beam is true in BLACKOUT. It keeps the head lenses on the off material while the
+            bool anyOn = eff != LightMode.Off;
+            // blackout is true in BLACKOUT. It keeps the head lenses on the off material while the
             // tail lenses and red lights stay lit.
-            bool beam       = eff == LightMode.Blackout;
+            bool blackout       = eff == LightMode.Blackout;
             foreach (var r in _headLensR) if (r != null)
-                r.sharedMaterial = everything && !beam ? _headOn : _headOff;
+                r.sharedMaterial = anyOn && !blackout ? _headOn : _headOff;
             foreach (var r in _tailLensR) if (r != null)
-                r.sharedMaterial = everything ? _tailOn : _tailOff;
+                r.sharedMaterial = anyOn ? _tailOn : _tailOff;
             foreach (var l in _tailLights) if (l != null)
-                l.gameObject.SetActive(everything);
+                l.gameObject.SetActive(anyOn);
         }
 
         // --- Sound ---------------------------------------------------------
@@ -618,10 +618,10 @@ namespace ELNEVEX.MilitaryTruck
             if ((!EngineOn && !cranking) || Time.time < _nextEngineNoise) return;
             _nextEngineNoise = Time.time + 0.75f;
             float range; float noiseLevel;
-            // The pulse picks range and level by state: cranking uses CruiserSteerPerInput at
+            // The pulse picks range and level by state: cranking uses 15 at
             // 0.60, and the running bands split at revs 0.6 and 0.25. For example, rev 0.625 falls
             // in the 32 band at 0.75.
-            if (!EngineOn)   { range = CruiserSteerPerInput; noiseLevel = 0.60f; } // dry stutter while she turns over
+            if (!EngineOn)   { range = 15f; noiseLevel = 0.60f; } // dry stutter while she turns over
             else if (_engineRpm01 > 0.6f) { range = 32.0f; noiseLevel = 0.75f; } // hard revving
             else if (_engineRpm01 > 0.25f) { range = 25.0f; noiseLevel = 0.60f; } // cruising
             else { range = 11.0f; noiseLevel = 0.50f; } // idle

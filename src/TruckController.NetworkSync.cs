@@ -63,14 +63,14 @@ namespace ELNEVEX.MilitaryTruck
             if (!show)
                 return;
 
-            // When no map camera can be made, the warning repeats no sooner than GunLookSpeed
+            // When no map camera can be made, the warning repeats no sooner than 10
             // seconds after the last one, so the log is not flooded.
             if (_monCam == null && !MakeMonitorCamera())
 
             {
                 if (Time.time > _monWarnAt)
                 {
-                    _monWarnAt = Time.time + GunLookSpeed;
+                    _monWarnAt = Time.time + 10f;
                     Plugin.Log.LogWarning("HMMWV radar: no ship map camera found.");
                 }
 
@@ -89,9 +89,9 @@ namespace ELNEVEX.MilitaryTruck
                 if (Time.time < _monNextRender)
                     return;
 
-                // 0.083333336 s is 1/12 s, so the camera renders at most about twelve times a
+                // 1/MonitorFps s is 1/12 s, so the camera renders at most about twelve times a
                 // second.
-                _monNextRender = Time.time + 0.083333336f;
+                _monNextRender = Time.time + 1f / MonitorFps;
                 _gunCam.enabled = true;
                 _monRenderedThisFrame = true;
                 return;
@@ -112,43 +112,43 @@ namespace ELNEVEX.MilitaryTruck
             if (Time.time < _monNextRender)
                 return;
 
-            _monNextRender = Time.time + 0.083333336f;
+            _monNextRender = Time.time + 1f / MonitorFps;
 
             ManualCameraRenderer mapScreen = StartOfRound.Instance.mapScreen;
 
             // The map screen's clip planes are read through reflection. A missing field or a
             // non-float value gives 0.
             object n = FNearPlane?.GetValue(mapScreen);
-            float num = ((n != null && n is float) ? ((float)n) : 0f);
+            float nearClip = (n is float nf ? nf : 0f);
 
             n = FFarPlane?.GetValue(mapScreen);
-            float num2 = ((n != null && n is float) ? ((float)n) : 0f);
+            float farClip = (n is float ff ? ff : 0f);
 
-            GameNetcodeStuff.PlayerControllerB componentInChildren = tracking.transform.GetComponent<GameNetcodeStuff.PlayerControllerB>();
+            GameNetcodeStuff.PlayerControllerB targetPlayer = tracking.transform.GetComponent<GameNetcodeStuff.PlayerControllerB>();
             Vector3 pos = tracking.transform.position;
 
             // For a dead player who still has a body, the camera follows the body rather than the
             // player object.
-            if (componentInChildren != null && componentInChildren.isPlayerDead && componentInChildren.deadBody != null)
-                pos = componentInChildren.deadBody.transform.position;
+            if (targetPlayer != null && targetPlayer.isPlayerDead && targetPlayer.deadBody != null)
+                pos = targetPlayer.deadBody.transform.position;
 
             // Clip planes are fixed inside the ship, widened by 18 on each side for a player
             // outdoors, and otherwise copied from the map screen. The last case covers both
             // players inside the factory and targets that are not players.
-            if (componentInChildren != null && componentInChildren.isInHangarShipRoom)
+            if (targetPlayer != null && targetPlayer.isInHangarShipRoom)
             {
                 _monCam.nearClipPlane = -0.96f;
                 _monCam.farClipPlane = 7.52f;
             }
-            else if (componentInChildren != null && !componentInChildren.isInsideFactory)
+            else if (targetPlayer != null && !targetPlayer.isInsideFactory)
             {
-                _monCam.nearClipPlane = num - 18f;
-                _monCam.farClipPlane = num2 + 18f;
+                _monCam.nearClipPlane = nearClip - 18f;
+                _monCam.farClipPlane = farClip + 18f;
             }
             else
             {
-                _monCam.nearClipPlane = num;
-                _monCam.farClipPlane = num2;
+                _monCam.nearClipPlane = nearClip;
+                _monCam.farClipPlane = farClip;
             }
 
             // The camera sits 3.636 units above the target and keeps its existing rotation.
@@ -173,7 +173,7 @@ namespace ELNEVEX.MilitaryTruck
                 // The tangent of the half-angle is scaled, not the angle itself, so the visible
                 // width grows by the factor. Example: base 60° and factor 2 give tan 30° × 2 =
                 // 1.155, atan 49.1°, so a 98.2° field of view. The result is capped at 170°.
-                _monCam.fieldOfView = Mathf.Min(170f, 2f * Mathf.Atan(Mathf.Tan(_monBaseSize * 0.5f * (MathF.PI / 180f)) * factor) * 57.29578f);
+                _monCam.fieldOfView = Mathf.Min(170f, 2f * Mathf.Atan(Mathf.Tan(_monBaseSize * 0.5f * Mathf.Deg2Rad) * factor) * 57.29578f);
             }
 
             _monCam.enabled = true;
@@ -215,8 +215,6 @@ namespace ELNEVEX.MilitaryTruck
                 return;
 
             TruckNet.SendSpawn(pos, rot, ulong.MaxValue);
-
-            return;
         }
 
         internal static void OnSessionEnded()
@@ -257,14 +255,14 @@ namespace ELNEVEX.MilitaryTruck
         /// </summary>
         private bool NetFollowStep(float dt)
         {
-            bool flag = IsPhysicsOwner;
+            bool owner = IsPhysicsOwner;
             // On gaining ownership, the rigidbody turns dynamic and starts from the last received
             // velocities, so the truck does not stop dead at the handover. This is not done while
             // it hangs on the magnet.
-            if (flag != _wasOwner)
+            if (owner != _wasOwner)
             {
-                _wasOwner = flag;
-                if (flag && !MagnetAttached)
+                _wasOwner = owner;
+                if (owner && !MagnetAttached)
                 {
                     _rb.isKinematic = false;
                     _rb.velocity = (_hasNet ? _netVel : Vector3.zero);
@@ -273,7 +271,7 @@ namespace ELNEVEX.MilitaryTruck
                     Plugin.Log.LogInfo("This game now drives the truck's physics.");
                 }
             }
-            if (flag)
+            if (owner)
             {
                 return false;
             }
@@ -290,30 +288,29 @@ namespace ELNEVEX.MilitaryTruck
             // The received pose is extrapolated by at most 0.3 s. Example: a packet 0.1 s old with
             // velocity (10,0,0) puts the target 1 unit ahead. Angular velocity in rad/s is turned
             // into degrees about its own axis.
-            float num = Mathf.Clamp(Time.time - _netTime, 0f, 0.3f);
-            Vector3 vector = _netPos + _netVel * num;
-            Quaternion quaternion = Quaternion.AngleAxis(_netAngVel.magnitude * 57.29578f * num, 
+            float extra = Mathf.Clamp(Time.time - _netTime, 0f, 0.3f);
+            Vector3 predicted = _netPos + _netVel * extra;
+            Quaternion predRot = Quaternion.AngleAxis(_netAngVel.magnitude * 57.29578f * extra, 
                        _netAngVel.sqrMagnitude > 1E-06f ? _netAngVel.normalized : Vector3.up) * _netRot;
             // Frame-rate-independent smoothing: at dt = 1/60 the blend is 1 − e^−0.233 ≈ 0.21 of
             // the gap per step. A gap over 6 units snaps the truck straight to the target.
-            float num2 = 1f - Mathf.Exp(-dt * 14f);
-            if (Vector3.Distance(_rb.position, vector) > 6f)
+            float blend = 1f - Mathf.Exp(-dt * 14f);
+            if (Vector3.Distance(_rb.position, predicted) > 6f)
             {
-                num2 = 1f;
+                blend = 1f;
             }
-            _rb.MovePosition(Vector3.Lerp(_rb.position, vector, num2));
-            _rb.MoveRotation(Quaternion.Slerp(_rb.rotation, quaternion, num2));
+            _rb.MovePosition(Vector3.Lerp(_rb.position, predicted, blend));
+            _rb.MoveRotation(Quaternion.Slerp(_rb.rotation, predRot, blend));
             // A ring buffer of received velocities is kept, and AverageVelocity is their mean over
             // the buffer's length.
             _velHistory[_velIndex] = _netVel;
             _velIndex = (_velIndex + 1) % _velHistory.Length;
-            Vector3 vector2 = Vector3.zero;
-            Vector3[] velHistory = _velHistory;
-            foreach (Vector3 vector3 in velHistory)
+            Vector3 sum = Vector3.zero;
+            foreach (Vector3 v in _velHistory)
             {
-                vector2 += vector3;
+                sum += v;
             }
-            AverageVelocity = vector2 / _velHistory.Length;
+            AverageVelocity = sum / _velHistory.Length;
             // Both front wheels take the steering angle from the received steering input.
             _fl.steerAngle = CruiserSteerPerInput * _steeringInput;
             _fr.steerAngle = CruiserSteerPerInput * _steeringInput;
@@ -327,30 +324,30 @@ namespace ELNEVEX.MilitaryTruck
         /// </summary>
         private void PoseRemoteWheels()
         {
-            float value = Vector3.Dot(_hasNet ? _netVel : Vector3.zero, transform.forward);
+            float groundSpeed = Vector3.Dot(_hasNet ? _netVel : Vector3.zero, transform.forward);
             // Example: 5 units/s forward with WheelRadius1 × S = 0.5 gives 10 rad/s, about 573°/s,
             // wrapped into 0–360. The radius is floored at 0.1 so a tiny value cannot blow up the
             // spin.
-            _remoteSpin = Mathf.Repeat(_remoteSpin + value / Mathf.Max(WheelRadius1 * S, 0.1f) * 57.29578f * Time.deltaTime, 360f);
-            foreach (var valueTuple in _wheels)
+            _remoteSpin = Mathf.Repeat(_remoteSpin + groundSpeed / Mathf.Max(WheelRadius1 * S, 0.1f) * 57.29578f * Time.deltaTime, 360f);
+            foreach (var wheel in _wheels)
             {
-                WheelCollider item = valueTuple.Item1;
-                Transform item2 = valueTuple.Item2;
-                Transform group = item.transform;
+                WheelCollider wc = wheel.Item1;
+                Transform wheelT = wheel.Item2;
+                Transform mount = wc.transform;
                 // The fallback height is the wheel lowered along its suspension by the spring's
                 // target position, used when the ray hits nothing.
-                Vector3 position = group.position - group.up * item.suspensionDistance * (1f - item.suspensionSpring.targetPosition);
+                Vector3 targetPos = mount.position - mount.up * wc.suspensionDistance * (1f - wc.suspensionSpring.targetPosition);
                 
                 // Hits on the truck's own colliders are ignored. Without StartOfRound the mask is
                 // −1, which tests all layers.
-                if (Physics.Raycast(group.position, -group.up, out var temphit, item.suspensionDistance + item.radius, 
+                if (Physics.Raycast(mount.position, -mount.up, out var hit, wc.suspensionDistance + wc.radius, 
                                     (StartOfRound.Instance != null) ? StartOfRound.Instance.collidersAndRoomMaskAndDefault : -1,
-                                    QueryTriggerInteraction.Ignore) && !IsOwnCollider(temphit.collider))
+                                    QueryTriggerInteraction.Ignore) && !IsOwnCollider(hit.collider))
                 {
-                    position = temphit.point + group.up * item.radius;
+                    targetPos = hit.point + mount.up * wc.radius;
                 }
-                item2.SetPositionAndRotation(position, group.rotation * 
-                            Quaternion.Euler(0f, item.steerAngle, 0f) * 
+                wheelT.SetPositionAndRotation(targetPos, mount.rotation * 
+                            Quaternion.Euler(0f, wc.steerAngle, 0f) * 
                             Quaternion.Euler(_remoteSpin, 0f, 0f));
             }
         }
@@ -390,7 +387,7 @@ namespace ELNEVEX.MilitaryTruck
             Vector3 mp = _magLocalPos;
             Quaternion mr = _magLocalRot;
 
-            TruckNet.Send(TruckNet.Msg.Phys, new TruckNet.Writer((ref Unity.Netcode.FastBufferWriter w) =>
+            TruckNet.Send(TruckNet.Msg.Phys, (ref Unity.Netcode.FastBufferWriter w) =>
                     {
                         w.WriteValueSafe(pos);
                         w.WriteValueSafe(rot);
@@ -409,7 +406,7 @@ namespace ELNEVEX.MilitaryTruck
                             w.WriteValueSafe(mp);
                             w.WriteValueSafe(mr);
                         }
-                    }),
+                    },
                           false, ulong.MaxValue);
                         
         }
@@ -418,49 +415,49 @@ namespace ELNEVEX.MilitaryTruck
         {
             // The whole payload is read before the ownership check, in exactly the order
             // SendPhysIfOwner writes it.
-            r.ReadValueSafe(out Vector3 vector);
-            r.ReadValueSafe(out Quaternion quaternion);
-            r.ReadValueSafe(out Vector3 value);
-            r.ReadValueSafe(out Vector3 value2);
-            r.ReadValueSafe(out float value3);
-            r.ReadValueSafe(out float value4);
-            r.ReadValueSafe(out byte value5);
-            r.ReadValueSafe(out byte value6);
-            r.ReadValueSafe(out byte value7);
-            r.ReadValueSafe(out int value8);
-            Vector3 value9 = Vector3.zero;
-            Quaternion value10 = Quaternion.identity;
-            if ((value8 & 32) != 0)
+            r.ReadValueSafe(out Vector3 pos);
+            r.ReadValueSafe(out Quaternion rot);
+            r.ReadValueSafe(out Vector3 vel);
+            r.ReadValueSafe(out Vector3 av);
+            r.ReadValueSafe(out float steer);
+            r.ReadValueSafe(out float thr);
+            r.ReadValueSafe(out byte gear);
+            r.ReadValueSafe(out byte sw);
+            r.ReadValueSafe(out byte lights);
+            r.ReadValueSafe(out int flags);
+            Vector3 mp = Vector3.zero;
+            Quaternion mr = Quaternion.identity;
+            if ((flags & 32) != 0)
             {
-                r.ReadValueSafe(out value9);
-                r.ReadValueSafe(out value10);
+                r.ReadValueSafe(out mp);
+                r.ReadValueSafe(out mr);
             }
             if (IsPhysicsOwner)
             {
                 return;
             }
-            _netPos = vector;
-            _netRot = quaternion;
-            _netVel = value;
-            _netAngVel = value2;
+            _netPos = pos;
+            _netRot = rot;
+            _netVel = vel;
+            _netAngVel = av;
             _netTime = Time.time;
             // The first packet places the truck at once, so it does not glide in from wherever it
             // started.
             if (!_hasNet)
             {
                 _hasNet = true;
-                _rb.position = vector;
-                _rb.rotation = quaternion;
-                transform.SetPositionAndRotation(vector, quaternion);
+                _rb.position = pos;
+                _rb.rotation = rot;
+                transform.SetPositionAndRotation(pos, rot);
             }
-            _steeringInput = value3;
+            _steeringInput = steer;
             // The steering animation value is the input divided by 3 and kept inside ±0.99.
-            _steerAnim = Mathf.Clamp(value3 / 3f, -0.99f, 0.99f);
-            _throttle = value4;
+            _steerAnim = Mathf.Clamp(steer / 3f, -0.99f, 0.99f);
+            _throttle = thr;
 
             GameNetcodeStuff.PlayerControllerB driver = Driver;
 
-            var newGear = (Gear)value5;
+            var newGear = (Gear)gear;
 
             // Each control that changed triggers RemoteReachFor on the driver, then the new value
             // is applied.
@@ -469,11 +466,11 @@ namespace ELNEVEX.MilitaryTruck
                 SetGear(newGear);
                 RemoteReachFor(driver, "Gear", false);
             }
-            var newSwitch = (EngineSwitch)value6;
+            var newSwitch = (EngineSwitch)sw;
 
             // Moving the switch from Off to Run while the engine flag is clear starts the
             // glow-plug timer for GlowPlugTime seconds.
-            if (newSwitch != SwitchPos && SwitchPos == EngineSwitch.Off && newSwitch == EngineSwitch.Run && (value8 & 1) == 0)
+            if (newSwitch != SwitchPos && SwitchPos == EngineSwitch.Off && newSwitch == EngineSwitch.Run && (flags & 1) == 0)
             {
                 _glowUntil = Time.time + GlowPlugTime;
             }
@@ -482,38 +479,38 @@ namespace ELNEVEX.MilitaryTruck
                 RemoteReachFor(driver, "Ignition", true);
             }
             SwitchPos = newSwitch;
-            bool flag = (value8 & 1) != 0;
-            if (flag != EngineOn)
+            bool engineOn = (flags & 1) != 0;
+            if (engineOn != EngineOn)
             {
-                SetIgnition(flag);
+                SetIgnition(engineOn);
             }
-            if (value7 != (int)Lights)
+            if (lights != (int)Lights)
             {
                 RemoteReachFor(driver, "Lights", true);
             }
-            SetLightMode((LightMode)value7);
-            if (ParkBrake != ((value8 & 2) != 0))
+            SetLightMode((LightMode)lights);
+            if (ParkBrake != ((flags & 2) != 0))
             {
                 RemoteReachFor(driver, "ParkBrake", true);
             }
-            if (LowRange != ((value8 & 4) != 0))
+            if (LowRange != ((flags & 4) != 0))
             {
                 RemoteReachFor(driver, "Transfer", false);
             }
-            if (WipersOn != ((value8 & 8) != 0))
+            if (WipersOn != ((flags & 8) != 0))
             {
                 RemoteReachFor(driver, "Wipers", true);
             }
-            ParkBrake = (value8 & 2) != 0;
-            LowRange = (value8 & 4) != 0;
-            WipersOn = (value8 & 8) != 0;
-            bool flag2 = (value8 & 0x10) != 0;
+            ParkBrake = (flags & 2) != 0;
+            LowRange = (flags & 4) != 0;
+            WipersOn = (flags & 8) != 0;
+            bool hornHeld = (flags & 0x10) != 0;
             // _hornFromNet is set before HornDown or HornUp, so those calls can tell the change
             // came from the network.
-            if (flag2 != _hornHeld)
+            if (hornHeld != _hornHeld)
             {
-                _hornFromNet = flag2;
-                if (flag2)
+                _hornFromNet = hornHeld;
+                if (hornHeld)
                 {
                     HornDown();
                 }
@@ -524,31 +521,31 @@ namespace ELNEVEX.MilitaryTruck
             }
             // While the horn is held, the reach animation is requested on every packet, not only
             // on the change.
-            if (flag2)
+            if (hornHeld)
             {
                 RemoteReachFor(driver, "Horn", false);
             }
-            bool flag3 = (value8 & 0x20) != 0;
+            bool magnetOn = (flags & 0x20) != 0;
             // MagnetOnQuiet runs only if the magnet's state has never been seen before. After
             // detaching, the truck is snapped to the sent world pose.
-            if (flag3 && !MagnetAttached)
+            if (magnetOn && !MagnetAttached)
             {
                 if (!_seenMagState)
                 {
                     MagnetOnQuiet();
                 }
-                AttachToMagnet(value9, value10, false);
+                AttachToMagnet(mp, mr, false);
             }
-            else if (!flag3 && MagnetAttached)
+            else if (!magnetOn && MagnetAttached)
             {
                 DetachFromMagnet();
-                _rb.position = vector;
-                _rb.rotation = quaternion;
-                transform.SetPositionAndRotation(vector, quaternion);
+                _rb.position = pos;
+                _rb.rotation = rot;
+                transform.SetPositionAndRotation(pos, rot);
             }
             _seenMagState = true;
             // Explode(false) applies the received explosion locally without sending it again.
-            if ((value8 & 0x40) != 0 && !Destroyed)
+            if ((flags & 0x40) != 0 && !Destroyed)
             {
                 Explode(false);
             }
@@ -639,13 +636,13 @@ namespace ELNEVEX.MilitaryTruck
                     continue;
                 }
                 Vector3 localPos;
-                Quaternion localRot;
+                Quaternion worldRot;
                 if (s.Standing)
                 {
                     // A standing gunner is placed at the gunner step and turned with the gun's
-                    // yaw. localRot is already a world rotation.
+                    // yaw. worldRot is already a world rotation.
                     localPos = L(s.Eye.x, s.Eye.y, GunnerStepZ) + HandTuner.Offset("3P_GunnerBody");
-                    localRot = transform.rotation * Quaternion.AngleAxis(_gunYaw, Vector3.up);
+                    worldRot = transform.rotation * Quaternion.AngleAxis(_gunYaw, Vector3.up);
                 }
                 else
                 {
@@ -653,9 +650,9 @@ namespace ELNEVEX.MilitaryTruck
                     // below the eye. It is then moved by the tuning offset and raised by 0.22 −
                     // DriverViewUp.
                     localPos = (s.HasRoot ? s.RootLocal : L(s.Eye) - Vector3.up * 1.2f) + HandTuner.Offset("3P_SeatBody") + Vector3.up * (0.22f - Plugin.DriverViewUp.Value);
-                    localRot = transform.rotation;
+                    worldRot = transform.rotation;
                 }
-                occupant.transform.SetPositionAndRotation(transform.TransformPoint(localPos), localRot);
+                occupant.transform.SetPositionAndRotation(transform.TransformPoint(localPos), worldRot);
             }
         }
 
@@ -678,10 +675,10 @@ namespace ELNEVEX.MilitaryTruck
             }
             // The player's position is taken into truck space and swizzled to (x, z, y) / S. box.y
             // then runs along the truck's length and box.z is height, bounded below by
-            // FiringTraverseFactor and above by 1.2.
+            // 0.35 and above by 1.2.
             Vector3 rel = transform.InverseTransformPoint(local.transform.position);
             Vector3 box = new Vector3(rel.x, rel.z, rel.y) / S;
-            bool onTruck = Mathf.Abs(box.x) < 1f && box.y > -2.15f && box.y < 0.85f && box.z > FiringTraverseFactor && box.z < 1.2f;
+            bool onTruck = Mathf.Abs(box.x) < 1f && box.y > -2.15f && box.y < 0.85f && box.z > 0.35f && box.z < 1.2f;
             if (onTruck && AboveClosedLid(box))
             {
                 onTruck = false;
@@ -787,7 +784,7 @@ namespace ELNEVEX.MilitaryTruck
                     cargo.Add((item.Item.NetworkObjectId, item.LocalPos, item.LocalRot));
                 }
             }
-            TruckNet.Send(TruckNet.Msg.FullState, new TruckNet.Writer((ref Unity.Netcode.FastBufferWriter w) =>
+            TruckNet.Send(TruckNet.Msg.FullState, (ref Unity.Netcode.FastBufferWriter w) =>
                 {
                     w.WriteValueSafe(bits);
                     w.WriteValueSafe(hatch);
@@ -803,13 +800,13 @@ namespace ELNEVEX.MilitaryTruck
                         w.WriteValueSafe(seat.Item2);
                     }
                     w.WriteValueSafe(cargo.Count);
-                    foreach (var item2 in cargo)
+                    foreach (var entry in cargo)
                     {
-                        w.WriteValueSafe(item2.Item1);
-                        w.WriteValueSafe(item2.Item2);
-                        w.WriteValueSafe(item2.Item3);
+                        w.WriteValueSafe(entry.Item1);
+                        w.WriteValueSafe(entry.Item2);
+                        w.WriteValueSafe(entry.Item3);
                     }
-                }), true, client);
+                }, true, client);
             truckController.SendPanel(client);
             Plugin.Log.LogInfo($"Sent the truck to a player who joined (client {client}).");
         }
@@ -821,37 +818,37 @@ namespace ELNEVEX.MilitaryTruck
         /// </summary>
         internal void ReadFullState(ref Unity.Netcode.FastBufferReader r)
         {
-            r.ReadValueSafe(out int value, default(Unity.Netcode.FastBufferWriter.ForPrimitives));
-            r.ReadValueSafe(out bool value2, default(Unity.Netcode.FastBufferWriter.ForPrimitives));
-            r.ReadValueSafe(out bool value3, default(Unity.Netcode.FastBufferWriter.ForPrimitives));
-            r.ReadValueSafe(out bool value4, default(Unity.Netcode.FastBufferWriter.ForPrimitives));
-            SetTailgate(value4, false);
-            r.ReadValueSafe(out bool value5, default(Unity.Netcode.FastBufferWriter.ForPrimitives));
-            r.ReadValueSafe(out int value6, default(Unity.Netcode.FastBufferWriter.ForPrimitives));
-            r.ReadValueSafe(out float value7, default(Unity.Netcode.FastBufferWriter.ForPrimitives));
+            r.ReadValueSafe(out int doors);
+            r.ReadValueSafe(out bool hatch);
+            r.ReadValueSafe(out bool trunk);
+            r.ReadValueSafe(out bool tailgate);
+            SetTailgate(tailgate, false);
+            r.ReadValueSafe(out bool radio);
+            r.ReadValueSafe(out int radioClip);
+            r.ReadValueSafe(out float radioTime);
             for (int i = 0; i < _doors.Count; i++)
-                SetDoor(i, (value & (1 << i)) != 0, false);
+                SetDoor(i, (doors & (1 << i)) != 0, false);
 
-            SetHatch(value2, false);
-            SetTrunk(value3, false);
-            if (value5)
-                SetRadio(true, value6, value7, false);
+            SetHatch(hatch, false);
+            SetTrunk(trunk, false);
+            if (radio)
+                SetRadio(true, radioClip, radioTime, false);
 
-            r.ReadValueSafe(out int value8, default(Unity.Netcode.FastBufferWriter.ForPrimitives));
-            for (int j = 0; j < value8; j++)
+            r.ReadValueSafe(out int seatCount);
+            for (int j = 0; j < seatCount; j++)
             {
-                r.ReadValueSafe(out int value9, default(Unity.Netcode.FastBufferWriter.ForPrimitives));
-                r.ReadValueSafe(out ulong value10, default(Unity.Netcode.FastBufferWriter.ForPrimitives));
+                r.ReadValueSafe(out int seat);
+                r.ReadValueSafe(out ulong clientId);
                 // NetSeat ignores an id that resolves to no player or to the local player.
-                NetSeat(value9, TruckNet.PlayerById(value10));
+                NetSeat(seat, TruckNet.PlayerById(clientId));
             }
-            r.ReadValueSafe(out int value11, default(Unity.Netcode.FastBufferWriter.ForPrimitives));
-            for (int k = 0; k < value11; k++)
+            r.ReadValueSafe(out int cargoCount);
+            for (int k = 0; k < cargoCount; k++)
             {
-                r.ReadValueSafe(out ulong value12, default(Unity.Netcode.FastBufferWriter.ForPrimitives));
-                r.ReadValueSafe(out Vector3 value13);
-                r.ReadValueSafe(out Quaternion value14);
-                NetCargoAdd(value12, value13, value14);
+                r.ReadValueSafe(out ulong id);
+                r.ReadValueSafe(out Vector3 localPos);
+                r.ReadValueSafe(out Quaternion localRot);
+                NetCargoAdd(id, localPos, localRot);
             }
 
         }
@@ -864,31 +861,31 @@ namespace ELNEVEX.MilitaryTruck
         /// </summary>
         private void UpdateOverrev(bool revving, float dt, bool simulating = true)
         {
-            VehicleController component = _tune.Vc;
+            VehicleController vc = _tune.Vc;
             if (_revAudio == null)
             {
-                _revAudio = MakeAudio(base.gameObject, (component != null) ? component.engineAudio1 : null, true);
-                _revAudio.clip = ((component != null) ? ((component.engineRun != null) ? component.engineRun : component.engineRun2) : null);
+                _revAudio = MakeAudio(gameObject, (vc != null) ? vc.engineAudio1 : null, true);
+                _revAudio.clip = ((vc != null) ? ((vc.engineRun != null) ? vc.engineRun : vc.engineRun2) : null);
                 _revAudio.loop = true;
                 _revAudio.volume = 0f;
                 NearOnly(_revAudio, 32f);
-                AudioSource extremeStressAudio = ((component != null) ? component.extremeStressAudio : null);
+                AudioSource extremeStressAudio = ((vc != null) ? vc.extremeStressAudio : null);
                 if (extremeStressAudio != null && extremeStressAudio.clip != null)
                 {
-                    _revScream = MakeAudio(base.gameObject, extremeStressAudio, true);
+                    _revScream = MakeAudio(gameObject, extremeStressAudio, true);
                     _revScream.clip = extremeStressAudio.clip;
                     _revScream.loop = true;
                     _revScream.volume = 0f;
                     NearOnly(_revScream, 40f);
                 }
                 
-                Plugin.Log.LogInfo("Park rev sounds: " + ((UnityEngine.Object)_revAudio.clip)?.name + " + stress " + (_revScream?.clip?.name ?? "none"));
+                Plugin.Log.LogInfo("Park rev sounds: " + _revAudio.clip?.name + " + stress " + (_revScream?.clip?.name ?? "none"));
             }
             if (revving && !Destroyed)
             {
                 if (_overrev <= 0f)
                 {
-                    Plugin.Log.LogInfo("Over-revving in Park (" + ((UnityEngine.Object)_revAudio.clip)?.name + " / " + _revScream?.clip?.name + ").");
+                    Plugin.Log.LogInfo("Over-revving in Park (" + _revAudio.clip?.name + " / " + _revScream?.clip?.name + ").");
                 }
                 _overrev += dt;
                 if (!_revAudio.isPlaying && _revAudio.clip != null)
@@ -897,7 +894,7 @@ namespace ELNEVEX.MilitaryTruck
                 }
                 // Pitch rises from 1.2 to 2.8 over the first 5 s. Example: 2.5 s gives t = 0.5 and
                 // pitch 2.0.
-                float t = Mathf.Clamp01(_overrev / 5f);
+                float t = Mathf.Clamp01(_overrev / OverrevExplodeTime);
                 _revAudio.pitch = 1.2f + t * 1.6f;
                 _revAudio.volume = 1f;
                 if (_revScream != null)
@@ -907,7 +904,7 @@ namespace ELNEVEX.MilitaryTruck
                         _revScream.Play();
                     }
                     _revScream.volume = Mathf.Lerp(_revScream.volume, 1f, 3f * dt);
-                    _revScream.pitch = 0.9f + t * FiringTraverseFactor;
+                    _revScream.pitch = 0.9f + t * 0.35f;
                 }
                 // Only a simulating game shakes the body and can trigger the explosion. Other
                 // games just play the sound.
@@ -915,7 +912,7 @@ namespace ELNEVEX.MilitaryTruck
                 {
                     _rb.AddTorque(UnityEngine.Random.insideUnitSphere * t * 4f, ForceMode.Acceleration);
                 }
-                if (simulating && _overrev >= 5f)
+                if (simulating && _overrev >= OverrevExplodeTime)
                 {
                     Explode();
                 }
@@ -997,14 +994,14 @@ namespace ELNEVEX.MilitaryTruck
                 _rb.AddForce(Vector3.up * 6f + UnityEngine.Random.insideUnitSphere * 2f, ForceMode.VelocityChange);
                 _rb.AddTorque(UnityEngine.Random.insideUnitSphere * 3f, ForceMode.VelocityChange);
             }
-            Renderer[] componentsInChildren = _modelRoot.GetComponentsInChildren<Renderer>(true);
-            for (int i = 0; i < componentsInChildren.Length; i++)
+            Renderer[] renderers = _modelRoot.GetComponentsInChildren<Renderer>(true);
+            for (int i = 0; i < renderers.Length; i++)
             
             {
                 // Reading .materials gives this renderer its own material copies, so the darkening
                 // does not affect other objects that share the materials. _BaseColor is scaled to
                 // 18% and _UnlitColor is set to black.
-                Material[] materials = componentsInChildren[i].materials;
+                Material[] materials = renderers[i].materials;
                 for (int j = 0; j < materials.Length; j++)
                 {
                     Material material = materials[j];
