@@ -234,10 +234,10 @@ namespace ELNEVEX.MilitaryTruck
                 {
                     if (_cruiserGear != null)
                     {
-                        Bounds rb = CruiserParts.RenderBounds(_cruiserGear);
+                        Bounds gearBounds = CruiserParts.RenderBounds(_cruiserGear);
                         Consider(TargetKind.GearStick, 0, transform,
-                            transform.InverseTransformPoint(rb.center),
-                            Vector3.Max(rb.size, Vector3.one * 0.12f) + Vector3.one * 0.04f);
+                            transform.InverseTransformPoint(gearBounds.center),
+                            Vector3.Max(gearBounds.size, Vector3.one * 0.12f) + Vector3.one * 0.04f);
                     }
                     else if (_gearStick != null && _gearStick.parent != null)
                     {
@@ -266,15 +266,15 @@ namespace ELNEVEX.MilitaryTruck
                 if (_tailgate != null)
                     Consider(TargetKind.Tailgate, 0, _tailgate, _tailBounds.center, _tailBounds.size + Vector3.one * 0.03f);
 
-                Transform buzzer = HomeButton();
-                if (buzzer != null)
-                    Consider(TargetKind.SendHome, 0, buzzer, Vector3.zero, new Vector3(0.30f, 0.30f, 0.30f));
+                Transform homeButton = HomeButton();
+                if (homeButton != null)
+                    Consider(TargetKind.SendHome, 0, homeButton, Vector3.zero, new Vector3(0.30f, 0.30f, 0.30f));
 
                 // While the closed tailgate is under the aim, storing is not offered, so a press
                 // goes to the tailgate rather than the cargo box.
                 bool aimAtTailgate = !TailgateOpen && _tailgate != null &&
                                      RayBox(_tailgate, _tailBounds.center, _tailBounds.size + Vector3.one * 0.03f,
-                                            cam.position, cam.forward, out float tgHit);
+                                            cam.position, cam.forward, out _);
                 if ((TrunkOpen || TailgateOpen) && !aimAtTailgate && p.isHoldingObject && p.currentlyHeldObjectServer != null)
                     Consider(TargetKind.Cargo, 0, _modelRoot, SwapYZ(CargoCenter), SwapYZ(CargoSize));
 
@@ -284,10 +284,10 @@ namespace ELNEVEX.MilitaryTruck
                 if (best.Kind != TargetKind.None && ItemUnderAim(p, cam, out float itemDist) && itemDist <= bestDist + 0.1f)
                 { best = none; bestDist = itemDist; }
 
-                // Camera position in truck space divided by S, so the stern box below is in
-                // unscaled units. A camera at local (0.5, 1.2, 0) with S 1 counts as on the stern.
-                Vector3 boat = transform.InverseTransformPoint(cam.position) / S;
-                bool onStern = Mathf.Abs(boat.x) < 1f && boat.z > -1.45f && boat.z < 0.9f && boat.y > 0.3f && boat.y < 2.4f;
+                // Camera position in truck space divided by S, so the cab box below is in
+                // unscaled units. A camera at local (0.5, 1.2, 0) with S 1 counts as in the cab.
+                Vector3 camLocal = transform.InverseTransformPoint(cam.position) / S;
+                bool inCab = Mathf.Abs(camLocal.x) < 1f && camLocal.z > -1.45f && camLocal.z < 0.9f && camLocal.y > 0.3f && camLocal.y < 2.4f;
                 for (int i = 0; i < _seats.Count; i++)
                 {
                     Seat st = _seats[i];
@@ -295,9 +295,9 @@ namespace ELNEVEX.MilitaryTruck
                     Door d = _doors[st.Door];
                     // Peeking means standing beside an open door on the same side as the seat, at
                     // least 0.8 out from the centre line and no higher than 1.75.
-                    bool peek = d.Open && Mathf.Sign(boat.x) == Mathf.Sign(st.BoxCenter.x) &&
-                                Mathf.Abs(boat.x) >= 0.8f && boat.y <= 1.75f;
-                    if (!onStern && !peek) continue;
+                    bool peek = d.Open && Mathf.Sign(camLocal.x) == Mathf.Sign(st.BoxCenter.x) &&
+                                Mathf.Abs(camLocal.x) >= 0.8f && camLocal.y <= 1.75f;
+                    if (!inCab && !peek) continue;
                     // Seats are only taken within 2.1, and only when nearer than the current best.
                     if (RayBox(_modelRoot, SwapYZ(st.BoxCenter), SwapYZ(st.BoxSize), cam.position, cam.forward, out float seatHit)
                         && seatHit < Mathf.Min(bestDist, 2.1f))
@@ -307,9 +307,9 @@ namespace ELNEVEX.MilitaryTruck
                     }
                 }
 
-                // From the stern, the standing spot is tried only when nothing else was found. Its
+                // From the cab, the standing spot is tried only when nothing else was found. Its
                 // reach is briefly capped at 1.8 and restored if it misses.
-                if (onStern && best.Kind == TargetKind.None && HatchOpen && GunnerSeat >= 0 &&
+                if (inCab && best.Kind == TargetKind.None && HatchOpen && GunnerSeat >= 0 &&
                     _seats[GunnerSeat].Occupant == null)
                 {
                     float saved = bestDist;
@@ -585,13 +585,13 @@ namespace ELNEVEX.MilitaryTruck
                     if (EngineOn) NextMonitorTarget();
                     return true;
                 case TargetKind.Panel:
-                    // Panel 9 needs a 2 s hold once _flashReadyAt has passed. The alarm starts at
+                    // The flash needs a 2 s hold once _flashReadyAt has passed. The alarm starts at
                     // once and is turned off again if the hold is cancelled.
-                    if (t.Index == 9)
+                    if (t.Index == FlashSwitch)
                     {
                         if (Time.time >= _flashReadyAt)
                         {
-                            StartHold(TargetKind.Panel, 9, 2f);
+                            StartHold(TargetKind.Panel, FlashSwitch, FlashHoldTime);
                             SetAlarm(true, true);
                         }
                     }
@@ -636,11 +636,11 @@ namespace ELNEVEX.MilitaryTruck
         }
         private void CancelHold()
         {
-            // The panic alarm is turned off only when a panel 9 hold is still running; a completed
+            // The alarm is turned off only when a flash switch hold is still running; a completed
             // one has already cleared _holding, so its alarm stays on.
-            bool wasPanic = _holding && _holdKind == TargetKind.Panel && _holdIndex == 9;
+            bool wasFlash = _holding && _holdKind == TargetKind.Panel && _holdIndex == FlashSwitch;
             _holding = false;
-            if (wasPanic) SetAlarm(false, true);
+            if (wasFlash) SetAlarm(false, true);
         }
     }
 }
