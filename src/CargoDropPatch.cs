@@ -34,11 +34,11 @@ namespace ELNEVEX.MilitaryTruck
             // Allow for the lowest point the object reaches below its pivot at its resting rotation on the truck.
             try
             {
-                Vector3 rr = __instance.itemProperties != null ? __instance.itemProperties.restingRotation : Vector3.zero;
-                Quaternion heldRot = truck.transform.rotation * Quaternion.Euler(rr);
+                Vector3 restEuler = __instance.itemProperties != null ? __instance.itemProperties.restingRotation : Vector3.zero;
+                Quaternion restRot = truck.transform.rotation * Quaternion.Euler(restEuler);
                 // The larger value wins, so an object whose pivot sits above its lowest point does
                 // not sink into the floor.
-                rest = Mathf.Max(rest, TruckController.LowestBelowPivot(__instance, heldRot));
+                rest = Mathf.Max(rest, TruckController.LowestBelowPivot(__instance, restRot));
             }
             catch { /* the vanilla offset alone applies */ }
             // Offset along the truck's up, not world up, so a tilted truck still lifts the object

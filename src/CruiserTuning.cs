@@ -353,8 +353,8 @@ namespace ELNEVEX.MilitaryTruck
                     t.ExitCarLayerMask = tr.Field("exitCarLayerMask").GetValue<int>();
                     // A mask of 0 would match no surface, so it is widened.
                     if (t.ExitCarLayerMask == 0) t.ExitCarLayerMask = -1; // -1 is every layer
-                    float ic = tr.Field("chanceToStartIgnition").GetValue<float>();
-                    if (ic > 0f) t.StartChance = ic;
+                    float startChance = tr.Field("chanceToStartIgnition").GetValue<float>();
+                    if (startChance > 0f) t.StartChance = startChance;
                     t.HitMultiplier = prefab.carReactToPlayerHitMultiplier;
                     // Each read is guarded on its own, so one failure loses neither the other nor
                     // the tuning.

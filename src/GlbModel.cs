@@ -79,7 +79,7 @@ internal static class GlbModel
         }
     }
 
-    private static Vector3 G2U(Vector3 g) => new Vector3(g.x, g.y, -g.z);
+    private static Vector3 ToUnity(Vector3 g) => new Vector3(g.x, g.y, -g.z);
 
     private static List<Part> Load(byte[] glb)
     {
@@ -272,9 +272,9 @@ internal static class GlbModel
                     // Vertices are stored relative to the node origin, which becomes the part's
                     // localPosition.
                     Vector3 wP = world.MultiplyPoint3x4(new Vector3(p[i * 3], p[i * 3 + 1], p[i * 3 + 2])) - pivot;
-                    verts.Add(G2U(wP));
+                    verts.Add(ToUnity(wP));
                     nrms.Add(nrm != null
-                        ? G2U(world.MultiplyVector(new Vector3(nrm[i * 3], nrm[i * 3 + 1], nrm[i * 3 + 2])).normalized)
+                        ? ToUnity(world.MultiplyVector(new Vector3(nrm[i * 3], nrm[i * 3 + 1], nrm[i * 3 + 2])).normalized)
                         : Vector3.up);
                     // glTF UVs start at the top-left, Unity's at the bottom-left. For example, v =
                     // 0.25 becomes 0.75.
@@ -299,23 +299,23 @@ internal static class GlbModel
                 subMats.Add(matIdx >= 0 && matIdx < mats.Count ? mats[matIdx] : fallbackMat);
             }
 
-            var um = new Mesh
+            var unityMesh = new Mesh
             {
                 name = name,
                 // >65k vertices need 32-bit indices
                 indexFormat = verts.Count > 65000 ? IndexFormat.UInt32 : IndexFormat.UInt16
             };
-            um.SetVertices(verts);
-            um.SetNormals(nrms);
-            um.SetUVs(0, uvs);
-            um.subMeshCount = tris.Count;
-            for (int s = 0; s < tris.Count; s++) um.SetTriangles(tris[s], s);
-            um.RecalculateBounds();
+            unityMesh.SetVertices(verts);
+            unityMesh.SetNormals(nrms);
+            unityMesh.SetUVs(0, uvs);
+            unityMesh.subMeshCount = tris.Count;
+            for (int s = 0; s < tris.Count; s++) unityMesh.SetTriangles(tris[s], s);
+            unityMesh.RecalculateBounds();
             // Passing true frees the CPU copy, so the mesh cannot be read or edited from script
             // afterwards.
-            um.UploadMeshData(true);
+            unityMesh.UploadMeshData(true);
 
-            return new Part { Name = name, LocalPosition = G2U(pivot), Mesh = um, Materials = subMats.ToArray() };
+            return new Part { Name = name, LocalPosition = ToUnity(pivot), Mesh = unityMesh, Materials = subMats.ToArray() };
         }
 
         JArray scenes = (JArray)doc["scenes"];

@@ -176,11 +176,11 @@ internal static class HandTuner
                 var p = Get(line.Substring(0, eq).Trim());
                 if (p == null) continue;
                 var v = line.Substring(eq + 1).Split(',');
-                if (v.Length >= 3) p.Offset = new Vector3(F(v[0]), F(v[1]), F(v[2]));
-                if (v.Length >= 4) p.Hold = F(v[3]);
-                if (v.Length >= 5) p.Grip = F(v[4]);
+                if (v.Length >= 3) p.Offset = new Vector3(ParseFloat(v[0]), ParseFloat(v[1]), ParseFloat(v[2]));
+                if (v.Length >= 4) p.Hold = ParseFloat(v[3]);
+                if (v.Length >= 5) p.Grip = ParseFloat(v[4]);
                 // With 6 or 7 fields, Rot is left as it was.
-                if (v.Length >= 8) p.Rot = new Vector3(F(v[5]), F(v[6]), F(v[7]));
+                if (v.Length >= 8) p.Rot = new Vector3(ParseFloat(v[5]), ParseFloat(v[6]), ParseFloat(v[7]));
             }
             Plugin.Log.LogInfo("Hand poses: built-in.");
         }
@@ -192,13 +192,13 @@ internal static class HandTuner
     /// which ends Load at that line: earlier lines stay applied and later poses keep constructor
     /// values.
     /// </summary>
-    private static float F(string s) => float.Parse(s.Trim(), CultureInfo.InvariantCulture);
+    private static float ParseFloat(string s) => float.Parse(s.Trim(), CultureInfo.InvariantCulture);
 
     /// <summary>
     /// "0.###" rounds to three decimals and drops trailing zeros, so 0.1234 is written as "0.123"
     /// and 2 as "2".
     /// </summary>
-    private static string S(float f) => f.ToString("0.###", CultureInfo.InvariantCulture);
+    private static string FormatFloat(float f) => f.ToString("0.###", CultureInfo.InvariantCulture);
 
     private static void Save(bool quiet = false)
     {
@@ -208,7 +208,7 @@ internal static class HandTuner
             // z.
             var lines = new List<string> { "# GJ_MilitaryTruck hand poses: name = offsetX(right), offsetY(up), offsetZ(forward) [m], hold [s], grip [0..1], wrist pitch, yaw, twist [deg]. Edit in game with F6." };
             foreach (var p in Poses)
-                lines.Add($"{p.Name} = {S(p.Offset.x)}, {S(p.Offset.y)}, {S(p.Offset.z)}, {S(p.Hold)}, {S(p.Grip)}, {S(p.Rot.x)}, {S(p.Rot.y)}, {S(p.Rot.z)}");
+                lines.Add($"{p.Name} = {FormatFloat(p.Offset.x)}, {FormatFloat(p.Offset.y)}, {FormatFloat(p.Offset.z)}, {FormatFloat(p.Hold)}, {FormatFloat(p.Grip)}, {FormatFloat(p.Rot.x)}, {FormatFloat(p.Rot.y)}, {FormatFloat(p.Rot.z)}");
             File.WriteAllLines(FilePath, lines);
             if (!quiet) Plugin.Log.LogInfo("Hand poses saved to " + FilePath + ".");
         }
@@ -255,8 +255,8 @@ internal static class HandTuner
             _lbl = new GUIStyle(GUI.skin.label) { fontSize = 15 };
             _lbl.normal.textColor = Color.white;
             _btn = new GUIStyle(GUI.skin.button) { fontSize = 15 };
-            _sel2 = new GUIStyle(GUI.skin.button) { fontSize = 15, fontStyle = FontStyle.Bold };
-            _sel2.normal.textColor = _sel2.hover.textColor = new Color(1, 0.75f, 0.2f);
+            _btnSelected = new GUIStyle(GUI.skin.button) { fontSize = 15, fontStyle = FontStyle.Bold };
+            _btnSelected.normal.textColor = _btnSelected.hover.textColor = new Color(1, 0.75f, 0.2f);
         }
 
         var p = Poses[_sel];
@@ -271,8 +271,8 @@ internal static class HandTuner
         GUILayout.Label("기능을 고르면 그 손이 거기 가 있어요. 화살표 버튼을 누르고 있으면 움직여요.", _lbl);
 
         GUILayout.BeginHorizontal();
-        if (GUILayout.Button("1인칭 (내 손)", _third ? _btn : _sel2, GUILayout.Height(30))) { _third = false; SelectFirst(); }
-        if (GUILayout.Button("3인칭 (다른 사람 몸)", _third ? _sel2 : _btn, GUILayout.Height(30))) { _third = true; SelectFirst(); }
+        if (GUILayout.Button("1인칭 (내 손)", _third ? _btn : _btnSelected, GUILayout.Height(30))) { _third = false; SelectFirst(); }
+        if (GUILayout.Button("3인칭 (다른 사람 몸)", _third ? _btnSelected : _btn, GUILayout.Height(30))) { _third = true; SelectFirst(); }
         GUILayout.EndHorizontal();
         if (_third)
             GUILayout.Label("3인칭: 차에 탄 다른 플레이어를 보면서 맞추세요. 고른 동작으로 그 사람 손이 가 있어요.", _lbl);
@@ -368,7 +368,7 @@ internal static class HandTuner
         GUILayout.EndArea();
     }
 
-    private static GUIStyle _title, _btn, _sel2, _lbl, _rich;
+    private static GUIStyle _title, _btn, _btnSelected, _lbl, _rich;
     private static Vector2 _scroll;
     private static bool _fine;
     private static bool _third;
@@ -398,7 +398,7 @@ internal static class HandTuner
             // No InSet check is needed, since every body pose is in the third-person set.
             if (!Poses[i].Body) continue;
             // Strip the "[3인칭] " marker, same as the hand rows.
-            if (GUILayout.Button(Poses[i].Label.Replace("[3인칭] ", ""), i == _sel ? _sel2 : _btn, GUILayout.Height(30))) _sel = i;
+            if (GUILayout.Button(Poses[i].Label.Replace("[3인칭] ", ""), i == _sel ? _btnSelected : _btn, GUILayout.Height(30))) _sel = i;
         }
         GUILayout.EndHorizontal();
     }
@@ -412,7 +412,7 @@ internal static class HandTuner
             if (Poses[i].Body) continue;
             if (Poses[i].Left != left) continue;
             if (!InSet(Poses[i])) continue;
-            if (GUILayout.Button(Poses[i].Label.Replace(left ? " (왼손)" : " (오른손)", "").Replace("[3인칭] ", ""), i == _sel ? _sel2 : _btn, GUILayout.Height(30))) _sel = i;
+            if (GUILayout.Button(Poses[i].Label.Replace(left ? " (왼손)" : " (오른손)", "").Replace("[3인칭] ", ""), i == _sel ? _btnSelected : _btn, GUILayout.Height(30))) _sel = i;
             // Starts a new row after every third button.
             if (++n % 3 == 0) { GUILayout.EndHorizontal(); GUILayout.BeginHorizontal(); }
         }

@@ -27,7 +27,7 @@ namespace ELNEVEX.MilitaryTruck
         /// </summary>
         internal static bool Enabled => Plugin.EnableHumvee == null || Plugin.EnableHumvee.Value;
 
-        static TerminalKeyword Kw(Terminal t, string word)
+        static TerminalKeyword Keyword(Terminal t, string word)
         {
             if (t.terminalNodes == null || t.terminalNodes.allKeywords == null)
                 return null;
@@ -59,7 +59,7 @@ namespace ELNEVEX.MilitaryTruck
                 _confirm = Node("", true);
                 _confirm.isConfirmationNode = true;
                 _confirm.overrideOptions = true;
-                TerminalKeyword confirm = Kw(t, "confirm"), deny = Kw(t, "deny");
+                TerminalKeyword confirm = Keyword(t, "confirm"), deny = Keyword(t, "deny");
                 _confirm.terminalOptions = new CompatibleNoun[]
                 {
                     new CompatibleNoun(confirm, _bought),
@@ -346,15 +346,15 @@ namespace ELNEVEX.MilitaryTruck
                 }
                 if (at < 0) return;
                 string add = "\n* HMMWV  //  Price: $" + Price;
-                string text2 = text.Insert(at, add);
+                string listed = text.Insert(at, add);
                 // The write is bracketed by the terminal's modifyingText flag, and currentText is
                 // set to match, so the terminal's own record of the screen agrees with the new
                 // text.
                 Traverse.Create(_term).Field("modifyingText").SetValue(true);
-                _term.screenText.text = text2;
+                _term.screenText.text = listed;
                 Traverse.Create(_term).Field("modifyingText").SetValue(false);
-                Traverse.Create(_term).Field("currentText").SetValue(text2);
-                _lastScreen = text2;
+                Traverse.Create(_term).Field("currentText").SetValue(listed);
+                _lastScreen = listed;
                 return;
             }
         }
@@ -453,8 +453,8 @@ namespace ELNEVEX.MilitaryTruck
             if (_landedAt < 0f) _landedAt = Time.time;
 
             ItemDropship ship = UnityEngine.Object.FindObjectOfType<ItemDropship>();
-            bool delivering = ship != null && ship.deliverVehiclePoint != null;
-            if (delivering)
+            bool hasDropship = ship != null && ship.deliverVehiclePoint != null;
+            if (hasDropship)
             {
                 // This is re-armed every frame while waiting, so the terminal keeps reporting a
                 // vehicle in the dropship.
@@ -480,12 +480,12 @@ namespace ELNEVEX.MilitaryTruck
                 }
             }
 
-            Transform cart = sor.elevatorTransform;
+            Transform elevator = sor.elevatorTransform;
             // The drop spot is 14 units ahead of the elevator, turned 90° from its heading. The
             // ray starts 50 above and reaches 200 down, so ground from 50 above to 150 below the
             // spot is found. With no hit, the spot keeps the elevator's height.
-            Vector3 pos = cart.position + cart.forward * 14f;
-            Quaternion rot = Quaternion.Euler(0f, cart.eulerAngles.y + 90f, 0f);
+            Vector3 pos = elevator.position + elevator.forward * 14f;
+            Quaternion rot = Quaternion.Euler(0f, elevator.eulerAngles.y + 90f, 0f);
             // the ground under the drop spot
             if (Physics.Raycast(pos + Vector3.up * 50f, Vector3.down, out RaycastHit hit, 200f,
                     sor.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore))
@@ -524,7 +524,7 @@ namespace ELNEVEX.MilitaryTruck
         /// "R" with the invariant culture round-trips the float exactly and always writes "." as
         /// the decimal point. A "1,5" would break the comma split when loading.
         /// </summary>
-        static string F(float v) => v.ToString("R", System.Globalization.CultureInfo.InvariantCulture);
+        static string FormatFloat(float v) => v.ToString("R", System.Globalization.CultureInfo.InvariantCulture);
 
         // The game's save library (ES3) is found by reflection among the loaded assemblies.
 
@@ -656,8 +656,8 @@ namespace ELNEVEX.MilitaryTruck
                 if (haveTruck)
                 {
                     t.GetMagnetPose(out Vector3 pos, out Quaternion rot);
-                    lines.Add("magnet=" + F(pos.x) + "," + F(pos.y) + "," + F(pos.z) + ","
-                        + F(rot.x) + "," + F(rot.y) + "," + F(rot.z) + "," + F(rot.w));
+                    lines.Add("magnet=" + FormatFloat(pos.x) + "," + FormatFloat(pos.y) + "," + FormatFloat(pos.z) + ","
+                        + FormatFloat(rot.x) + "," + FormatFloat(rot.y) + "," + FormatFloat(rot.z) + "," + FormatFloat(rot.w));
                     lines.Add($"engine={(t.EngineOn ? 1 : 0)}");
                 }
                 WriteSave(string.Join("\n", lines));
@@ -774,7 +774,7 @@ namespace ELNEVEX.MilitaryTruck
         internal static void Patch(Harmony h)
         {
             // Each hook is patched on its own, so a missing method turns off only that part.
-            void ch(Type type, string method, string prefix = null, string postfix = null)
+            void Hook(Type type, string method, string prefix = null, string postfix = null)
             {
                 try
                 {
@@ -790,15 +790,15 @@ namespace ELNEVEX.MilitaryTruck
                 }
                 catch (Exception e) { Plugin.Log.LogWarning($"Patch {type.Name}.{method}: {e.Message}"); }
             }
-            ch(typeof(Terminal), "ParsePlayerSentence", postfix: nameof(ParsePostfix));
-            ch(typeof(Terminal), "LoadNewNode", prefix: nameof(LoadNodePrefix));
-            ch(typeof(Terminal), "LoadNewNodeIfAffordable", prefix: nameof(AffordablePrefix));
-            ch(typeof(Terminal), "TextPostProcess", prefix: nameof(StoreTextPrefix), postfix: nameof(StoreTextPostfix));
-            ch(typeof(GameNetworkManager), "SaveGameValues", postfix: nameof(SavePostfix));
-            ch(typeof(GameNetworkManager), "ResetSavedGameValues", postfix: nameof(ResetPostfix));
-            ch(typeof(StartOfRound), "LoadShipGrabbableItems", prefix: nameof(LoadItemsPrefix));
-            ch(typeof(ItemDropship), "DeliverVehicleOnServer", prefix: nameof(DeliverPrefix));
-            ch(typeof(ElevatorAnimationEvents), "ElevatorFullyRunning", prefix: nameof(ElevatorPrefix));
+            Hook(typeof(Terminal), "ParsePlayerSentence", postfix: nameof(ParsePostfix));
+            Hook(typeof(Terminal), "LoadNewNode", prefix: nameof(LoadNodePrefix));
+            Hook(typeof(Terminal), "LoadNewNodeIfAffordable", prefix: nameof(AffordablePrefix));
+            Hook(typeof(Terminal), "TextPostProcess", prefix: nameof(StoreTextPrefix), postfix: nameof(StoreTextPostfix));
+            Hook(typeof(GameNetworkManager), "SaveGameValues", postfix: nameof(SavePostfix));
+            Hook(typeof(GameNetworkManager), "ResetSavedGameValues", postfix: nameof(ResetPostfix));
+            Hook(typeof(StartOfRound), "LoadShipGrabbableItems", prefix: nameof(LoadItemsPrefix));
+            Hook(typeof(ItemDropship), "DeliverVehicleOnServer", prefix: nameof(DeliverPrefix));
+            Hook(typeof(ElevatorAnimationEvents), "ElevatorFullyRunning", prefix: nameof(ElevatorPrefix));
         }
 
         /// <summary>

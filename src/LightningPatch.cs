@@ -34,19 +34,19 @@ namespace ELNEVEX.MilitaryTruck
 
         private static void Prefix(StormyWeather __instance)
         {
-            var c = TruckController.Current;
-            if (c == null || __instance == null) return;
+            var truck = TruckController.Current;
+            if (truck == null || __instance == null) return;
             try
             {
                 var t = Targeting(__instance);
                 // This runs every frame, ahead of the half-second throttle. The item already
                 // carrying static is left as the target.
-                if (t != null && t != StaticItem(__instance) && c.Shielded(t)) Targeting(__instance) = null;
+                if (t != null && t != StaticItem(__instance) && truck.Shielded(t)) Targeting(__instance) = null;
                 // When the charged item is held by the truck, take the muffling off the static effect's audio once.
-                var si = StaticItem(__instance);
+                var charged = StaticItem(__instance);
                 // The latch resets only when no item carries static, so each new charged item is
                 // unmuffled once.
-                if (si != null && c.Holds(si) && !_unmuffled)
+                if (charged != null && truck.Holds(charged) && !_unmuffled)
                 {
                     _unmuffled = true;
                     var effect = Traverse.Create(__instance).Field("staticElectricityParticle").GetValue<Component>();
@@ -62,7 +62,7 @@ namespace ELNEVEX.MilitaryTruck
                             Plugin.Log.LogInfo("Static crackle in the HMMWV: unmuffled.");
                         }
                 }
-                else if (si == null) _unmuffled = false;
+                else if (charged == null) _unmuffled = false;
                 if (Time.time < _next) return;
                 _next = Time.time + 0.5f;
                 var list = Metal(__instance);
@@ -72,7 +72,7 @@ namespace ELNEVEX.MilitaryTruck
                 for (var i = list.Count - 1; i >= 0; i--)
                 {
                     var x = list[i];
-                    if (x != null && x != Targeting(__instance) && c.Shielded(x))
+                    if (x != null && x != Targeting(__instance) && truck.Shielded(x))
                     {
                         list.RemoveAt(i);
                         Removed.Add(x);
@@ -82,14 +82,14 @@ namespace ELNEVEX.MilitaryTruck
                 Removed.RemoveWhere(g => g == null);
                 // Collected first because removing from the set while enumerating it would throw.
                 var back = new List<GrabbableObject>();
-                foreach (var x in Removed) if (!c.Shielded(x)) back.Add(x);
+                foreach (var x in Removed) if (!truck.Shielded(x)) back.Add(x);
                 foreach (var x in back)
                 {
                     Removed.Remove(x);
                     // Skips objects the storm has already re-added, so none appears twice.
                     if (!list.Contains(x)) list.Add(x);
                 }
-                foreach (var x in c.ExposedMetal())
+                foreach (var x in truck.ExposedMetal())
                     if (x != null && !list.Contains(x)) list.Add(x);
             }
             catch (Exception e)
@@ -113,10 +113,10 @@ namespace ELNEVEX.MilitaryTruck
         /// </summary>
         private static bool Prefix(StormyWeather __instance, NetworkObject __0)
         {
-            var c = TruckController.Current;
-            if (c == null || __0 == null) return true;
+            var truck = TruckController.Current;
+            if (truck == null || __0 == null) return true;
             var o = __0.GetComponent<GrabbableObject>();
-            if (o == null || !c.Shielded(o)) return true;
+            if (o == null || !truck.Shielded(o)) return true;
             try
             {
                 if (LightningPatch.TargetOf(__instance) == o) LightningPatch.ClearTarget(__instance);

@@ -94,7 +94,7 @@ namespace ELNEVEX.MilitaryTruck
                         Snap(t, 0f) + Mathf.Sin(2 * Mathf.PI * (300 * t + 900 * t * t)) * 0.35f *
                         Mathf.Clamp01((t - 0.03f) / 0.02f) * Mathf.Clamp01((0.42f - t) / 0.12f) +
                         Beep(1760f, t, 0.30f, 0.05f) * 0.4f);
-                case 1:    // prev/next radio station
+                case 1:    // prev/next radar target
                     // Both clips use the same two pitches in opposite order: prev plays 1320 Hz
                     // then 990 Hz, next plays 990 Hz then 1320 Hz.
                     return Make("prev", 0.2f, t => Snap(t, 0f, 1.2f) * 0.6f + Beep(1320f, t, 0.02f, 0.045f) * 0.45f + Beep(990f, t, 0.09f, 0.06f) * 0.45f);
@@ -118,7 +118,7 @@ namespace ELNEVEX.MilitaryTruck
                         Snap(t, 0f) * 0.6f +
                         Sin(1480f, t) * Mathf.Exp(-Mathf.Max(0f, t - 0.02f) * 6.0f) * 0.45f * Mathf.Clamp01((t - 0.02f) / 0.003f) +
                         Sin(1480f, t) * Mathf.Exp(-Mathf.Max(0f, t - 0.45f) * 8.0f) * 0.15f * Mathf.Clamp01((t - 0.45f) / 0.003f));
-                default:   // poker numbers: one beep per step, up to four
+                default:   // player numbers: one beep per step, up to four
                 {
                     // For example, i = 5 gives 2 beeps in a 0.23 s clip, at 30 ms and 115 ms.
                     // Every i of 7 and above gives 4 beeps and shares the cached pl4 clip.
@@ -156,8 +156,8 @@ namespace ELNEVEX.MilitaryTruck
                     float f = (t - 0.05f) / 0.4f;
                     float hz = 180f + 260f * f;
                     // saw: the whine; its phase is the time since 50 ms times the mean pitch so far
-                    float tri = 2f * ((0.2f * f * (180f + hz)) % 1f) - 1f;
-                    s += (tri * 0.18f + Noise() * 0.06f) * Mathf.Sin(Mathf.PI * f);
+                    float saw = 2f * ((0.2f * f * (180f + hz)) % 1f) - 1f;
+                    s += (saw * 0.18f + Noise() * 0.06f) * Mathf.Sin(Mathf.PI * f);
                 }
                 s += Beep(2093f, t, 0.48f, 0.04f) * 0.35f + Beep(2637f, t, 0.56f, 0.06f) * 0.35f;
                 if (t > 0.46f && t < 0.52f) s += Noise() * 0.15f * (1f - (t - 0.46f) / 0.06f);

@@ -17,17 +17,17 @@ namespace ELNEVEX.MilitaryTruck
         private class Rig
         {
             public Arm L, R;
-            public float W;                  // 0..1 fade of the whole override
-            public float WL, WR;             // 0..1 fade of each arm, so a hand that lets go eases out
-            public Vector3 SL, SR;           // where the hands are held, truck local
+            public float Weight;                   // 0..1 fade of the whole override
+            public float WeightL, WeightR;         // 0..1 fade of each arm, so a hand that lets go eases out
+            public Vector3 HoldL, HoldR;           // where the hands are held, truck local
             public bool Init;
             // Finger bones of the avatar mesh, curled by the grip while holding something.
             public SkinnedMeshRenderer Smr;
             public Transform Head, Neck;
-            public float Yaw, Pitch;          // how far the camera is looking, smoothed
-            public Transform[] FL, FR;        // finger bones of each hand
-            public bool[] TL, TR;             // which of them are thumbs
-            public float GL, GR;              // curl, smoothed
+            public float Yaw, Pitch;               // how far the camera is looking, smoothed
+            public Transform[] FingersL, FingersR; // finger bones of each hand
+            public bool[] ThumbsL, ThumbsR;        // which of them are thumbs
+            public float GripL, GripR;             // curl, smoothed
         }
 
         /// <summary>
@@ -38,7 +38,7 @@ namespace ELNEVEX.MilitaryTruck
         private static Rig Get(PlayerControllerB p)
         {
             SkinnedMeshRenderer smr = p.thisPlayerModel;
-            Transform B(string n)
+            Transform Bone(string n)
             {
                 // First bone in the mesh's list with this exact name.
                 foreach (Transform x in smr.bones)
@@ -50,7 +50,7 @@ namespace ELNEVEX.MilitaryTruck
 
             Arm MakeArm(string s)
             {
-                Arm a = new Arm { Upper = B("arm." + s + "_upper"), Lower = B("arm." + s + "_lower"), Hand = B("hand." + s) };
+                Arm a = new Arm { Upper = Bone("arm." + s + "_upper"), Lower = Bone("arm." + s + "_lower"), Hand = Bone("hand." + s) };
                 // An arm is usable only if all three bones were found; a null arm is skipped by
                 // Solve.
                 return (a.Upper != null && a.Lower != null && a.Hand != null) ? a : null;
@@ -65,7 +65,7 @@ namespace ELNEVEX.MilitaryTruck
                     // so the list is ordered by finger number, then segment.
                     foreach (string n in new[] { string.Format("finger{0}.{1}", i, s), string.Format("finger{0}.{1}.001", i, s) })
                     {
-                        Transform f = B(n);
+                        Transform f = Bone(n);
                         if (f != null) list.Add(f);
                     }
                 }
@@ -83,12 +83,12 @@ namespace ELNEVEX.MilitaryTruck
                 {
                     r.L = MakeArm("L");
                     r.R = MakeArm("R");
-                    r.Head = B("spine.004");
-                    r.Neck = B("spine.003");
-                    r.FL = Fingers("L");
-                    r.FR = Fingers("R");
-                    r.TL = FingerCurl.Thumbs(r.FL);
-                    r.TR = FingerCurl.Thumbs(r.FR);
+                    r.Head = Bone("spine.004");
+                    r.Neck = Bone("spine.003");
+                    r.FingersL = Fingers("L");
+                    r.FingersR = Fingers("R");
+                    r.ThumbsL = FingerCurl.Thumbs(r.FingersL);
+                    r.ThumbsR = FingerCurl.Thumbs(r.FingersR);
                     if (r.Head == null)
                     {
                         // Fallback: any bone whose name contains "head".
@@ -99,7 +99,7 @@ namespace ELNEVEX.MilitaryTruck
                     }
                 }
                 Plugin.Log.LogInfo(string.Format("3rd-person arm bones for {0}: L={1} R={2} fingers={3}/{4}",
-                    p.playerUsername, r.L != null, r.R != null, r.FL?.Length ?? 0, r.FR?.Length ?? 0));
+                    p.playerUsername, r.L != null, r.R != null, r.FingersL?.Length ?? 0, r.FingersR?.Length ?? 0));
                 Rigs[p] = r;
             }
             return r;
@@ -115,33 +115,32 @@ namespace ELNEVEX.MilitaryTruck
 
             bool any = useL || useR;
             // Fades at 4 per second, so going from 0 to 1 takes a quarter of a second.
-            r.W = Mathf.MoveTowards(r.W, any ? 1f : 0f, Time.deltaTime * 4f);
+            r.Weight = Mathf.MoveTowards(r.Weight, any ? 1f : 0f, Time.deltaTime * 4f);
             // Clearing Init makes the next use snap to the new hand targets instead of easing in
             // from old ones.
-            if (r.W <= 0f) { r.Init = false; return; }
+            if (r.Weight <= 0f) { r.Init = false; return; }
 
             // Exponential smoothing of the hand targets in truck space, so they follow the moving truck.
             float a = 1f - Mathf.Exp(-Time.deltaTime * 10f);
             Vector3 tl = truck.InverseTransformPoint(left), tr = truck.InverseTransformPoint(right);
-            if (!r.Init) { r.SL = tl; r.SR = tr; r.Init = true; }
+            if (!r.Init) { r.HoldL = tl; r.HoldR = tr; r.Init = true; }
             // A hand that has let go keeps its last hold while its arm eases out.
-            if (useL) r.SL = Vector3.Lerp(r.SL, tl, a);
-            if (useR) r.SR = Vector3.Lerp(r.SR, tr, a);
-            r.WL = Mathf.MoveTowards(r.WL, useL ? 1f : 0f, Time.deltaTime * 4f);
-            r.WR = Mathf.MoveTowards(r.WR, useR ? 1f : 0f, Time.deltaTime * 4f);
+            if (useL) r.HoldL = Vector3.Lerp(r.HoldL, tl, a);
+            if (useR) r.HoldR = Vector3.Lerp(r.HoldR, tr, a);
+            r.WeightL = Mathf.MoveTowards(r.WeightL, useL ? 1f : 0f, Time.deltaTime * 4f);
+            r.WeightR = Mathf.MoveTowards(r.WeightR, useR ? 1f : 0f, Time.deltaTime * 4f);
 
-            // fwd is the truck's backward direction, so the pole leans the elbow toward the back.
-            Vector3 down = -truck.up, out1 = truck.right, fwd = -truck.forward;
+            Vector3 down = -truck.up, side = truck.right, back = -truck.forward;
             // The elbow goes down and a little back, outward on each side.
-            if (r.WL > 0f) Solve(r.L, truck.TransformPoint(r.SL), down - out1 * 0.7f + fwd * 0.2f, rotL, twL, truck, r.WL);
-            if (r.WR > 0f) Solve(r.R, truck.TransformPoint(r.SR), down + out1 * 0.7f + fwd * 0.2f, rotR, twR, truck, r.WR);
+            if (r.WeightL > 0f) Solve(r.L, truck.TransformPoint(r.HoldL), down - side * 0.7f + back * 0.2f, rotL, twL, truck, r.WeightL);
+            if (r.WeightR > 0f) Solve(r.R, truck.TransformPoint(r.HoldR), down + side * 0.7f + back * 0.2f, rotR, twR, truck, r.WeightR);
 
-            // The grip fades out when a hand lets go and is also scaled by W, so the fingers relax
+            // The grip fades out when a hand lets go and is also scaled by Weight, so the fingers relax
             // along with the arm.
-            r.GL = Mathf.MoveTowards(r.GL, useL ? gripL : 0f, Time.deltaTime * 4f);
-            r.GR = Mathf.MoveTowards(r.GR, useR ? gripR : 0f, Time.deltaTime * 4f);
-            Curl(r.FL, r.TL, r.GL * r.W);
-            Curl(r.FR, r.TR, r.GR * r.W);
+            r.GripL = Mathf.MoveTowards(r.GripL, useL ? gripL : 0f, Time.deltaTime * 4f);
+            r.GripR = Mathf.MoveTowards(r.GripR, useR ? gripR : 0f, Time.deltaTime * 4f);
+            Curl(r.FingersL, r.ThumbsL, r.GripL * r.Weight);
+            Curl(r.FingersR, r.ThumbsR, r.GripR * r.Weight);
         }
 
         // Rotates every finger bone about the configured axis by the grip-scaled angle; thumbs curl less.
@@ -219,8 +218,8 @@ namespace ELNEVEX.MilitaryTruck
             lower = a.Lower.position; hand = a.Hand.position;
             // Aims at the clamped point at distance d rather than the raw target.
             a.Lower.rotation = Quaternion.FromToRotation(hand - lower, (upper + dir * d) - lower) * a.Lower.rotation;
-            Quaternion twistR = Quaternion.AngleAxis(rot.y, truck.up) * Quaternion.AngleAxis(rot.x, truck.right) * Quaternion.AngleAxis(rot.z, truck.forward);
-            a.Hand.rotation = Quaternion.Slerp(Quaternion.identity, twist * twistR, w) * before;
+            Quaternion handTurn = Quaternion.AngleAxis(rot.y, truck.up) * Quaternion.AngleAxis(rot.x, truck.right) * Quaternion.AngleAxis(rot.z, truck.forward);
+            a.Hand.rotation = Quaternion.Slerp(Quaternion.identity, twist * handTurn, w) * before;
         }
     }
 }

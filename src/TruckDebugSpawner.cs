@@ -9,7 +9,7 @@ namespace ELNEVEX.MilitaryTruck
     [DefaultExecutionOrder(30000)]
     internal class TruckDebugSpawner : MonoBehaviour
     {
-        private static TruckController _truck { get { return TruckController.Current; } }
+        private static TruckController Truck { get { return TruckController.Current; } }
 
         internal static PlayerControllerB LocalPlayer { get { return GameNetworkManager.Instance != null ? GameNetworkManager.Instance.localPlayerController : null; } }
 
@@ -35,10 +35,10 @@ namespace ELNEVEX.MilitaryTruck
             if (player == null || kb == null) return;
 
             // A truck that fell far below the map is put back near the local player by its physics owner.
-            if (_truck != null && _truck.transform.position.y < -300f && _truck.IsPhysicsOwner)
+            if (Truck != null && Truck.transform.position.y < -300f && Truck.IsPhysicsOwner)
             {
                 Plugin.Log.LogInfo("Truck fell out of the world; putting it back near you.");
-                TruckController.SpawnOrMove(player.transform.position + Vector3.up * 3f, _truck.transform.rotation, true);
+                TruckController.SpawnOrMove(player.transform.position + Vector3.up * 3f, Truck.transform.rotation, true);
             }
 
             // Typing in the chat box or a terminal, or an open menu, shouldn't also run the truck's keys.
@@ -74,21 +74,21 @@ namespace ELNEVEX.MilitaryTruck
             PlayerControllerB lp = LocalPlayer;
             if (lp != null)
             {
-                TruckController lh = TruckController.LocalHands;
-                bool vm = lh != null && lh.GetHandTargets(out Vector3 tL, out Vector3 tR);
-                Vector3 iPosL = Vector3.zero, iPosR = Vector3.zero;
-                if (vm)
+                TruckController handsTruck = TruckController.LocalHands;
+                bool handsOn = handsTruck != null && handsTruck.GetHandTargets(out Vector3 tL, out Vector3 tR);
+                Vector3 posL = Vector3.zero, posR = Vector3.zero;
+                if (handsOn)
                 {
-                    lh.GetHandTargets(out iPosL, out iPosR);
+                    handsTruck.GetHandTargets(out posL, out posR);
                 }
                 ArmBoneIK.Apply(
-                    lp, vm, iPosL, iPosR,
-                    vm ? lh.RotL : Vector3.zero, vm ? lh.RotR : Vector3.zero,
-                    vm ? lh.TwistL : Quaternion.identity,
-                    vm ? lh.TwistR : Quaternion.identity,
-                    lh != null ? lh.transform : null,
-                    !vm || lh.UseLeftHand, vm && lh.NoHandSmoothing, vm && lh.NoHandSmoothing, vm && lh.GunPoseSettled);
-                if (vm && lh.GetGrips(out float gl, out float gr))
+                    lp, handsOn, posL, posR,
+                    handsOn ? handsTruck.RotL : Vector3.zero, handsOn ? handsTruck.RotR : Vector3.zero,
+                    handsOn ? handsTruck.TwistL : Quaternion.identity,
+                    handsOn ? handsTruck.TwistR : Quaternion.identity,
+                    handsTruck != null ? handsTruck.transform : null,
+                    !handsOn || handsTruck.UseLeftHand, handsOn && handsTruck.NoHandSmoothing, handsOn && handsTruck.NoHandSmoothing, handsOn && handsTruck.GunPoseSettled);
+                if (handsOn && handsTruck.GetGrips(out float gl, out float gr))
                 {
                     FingerCurl.Apply(lp, gl, gr);
                 }
@@ -105,16 +105,16 @@ namespace ELNEVEX.MilitaryTruck
                 TruckController.Current?.LateHoldFill();
             }
             // Hover and interact need both a truck and a local player.
-            if (_truck == null || lp == null) return;
-            _truck.UpdateLocalHover(lp);
+            if (Truck == null || lp == null) return;
+            Truck.UpdateLocalHover(lp);
             // Hover is updated before this check, so it still runs while typing or dead.
             if (UiBlocksInput(lp) || lp.isPlayerDead) return; // a dead body doesn't jump out
 
             // Returns null instead of throwing when there is no "Interact" action, and both uses
             // below check for that.
             UnityEngine.InputSystem.InputAction interact = InputSystem.actions?.FindAction("Interact", throwIfNotFound: false);
-            if (interact != null && interact.WasPressedThisFrame()) { _truck.OnInteractPressed(lp); }
-            if (interact != null && interact.WasReleasedThisFrame()) { _truck.OnInteractReleased(); }
+            if (interact != null && interact.WasPressedThisFrame()) { Truck.OnInteractPressed(lp); }
+            if (interact != null && interact.WasReleasedThisFrame()) { Truck.OnInteractReleased(); }
         }
     }
 }

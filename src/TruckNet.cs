@@ -336,9 +336,9 @@ namespace ELNEVEX.MilitaryTruck
                     truck.DoFlash();
                     return;
                 case Msg.Aggro:
-                    r.ReadValueSafe(out ulong aggroOwner);
-                    r.ReadValueSafe(out int aggroAmount);
-                    TruckController.AggroOnOwner(aggroOwner, aggroAmount);
+                    r.ReadValueSafe(out ulong aggroEnemy);
+                    r.ReadValueSafe(out int aggroPlayer);
+                    TruckController.AggroOnOwner(aggroEnemy, aggroPlayer);
                     return;
                 case Msg.Hop:
                     truck.PlayHopSound();

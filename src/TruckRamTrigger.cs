@@ -80,16 +80,16 @@ namespace ELNEVEX.MilitaryTruck
         {
             if (_truck == null || other == null || !other.CompareTag("Enemy")) return;
 
-            var ca = other.GetComponent<EnemyAICollisionDetect>();
-            var enemy = ca != null ? ca.mainScript : null;
+            var detect = other.GetComponent<EnemyAICollisionDetect>();
+            var enemy = detect != null ? detect.mainScript : null;
             if (enemy == null || enemy.isEnemyDead) return;
 
             // A driven truck is handled by its driver's machine; an empty one by the server.
-            var self = TruckDebugSpawner.LocalPlayer;
+            var local = TruckDebugSpawner.LocalPlayer;
             // With a driver, only the driver's client goes on. With no driver, only the server
             // goes on. With no NetworkManager, no machine does.
-            bool exempt = _truck.Driver != null ? _truck.Driver != self : NetworkManager.Singleton == null || !NetworkManager.Singleton.IsServer;
-            if (exempt) return;
+            bool notInCharge = _truck.Driver != null ? _truck.Driver != local : NetworkManager.Singleton == null || !NetworkManager.Singleton.IsServer;
+            if (notInCharge) return;
 
             Vector3 vel = _truck.AverageVelocity;
             float speed = vel.magnitude;
@@ -110,15 +110,15 @@ namespace ELNEVEX.MilitaryTruck
 
             // Giant maps to 2, Medium to 3 and every other size to 1, so React's higher threshold
             // applies to Medium only.
-            float sizeMult;
+            float sizeClass;
             switch (enemy.enemyType.EnemySize)
             {
-                case EnemySize.Giant: sizeMult = 2f; break;
-                case EnemySize.Medium: sizeMult = 3f; break;
-                default: sizeMult = 1f; break;
+                case EnemySize.Giant: sizeClass = 2f; break;
+                case EnemySize.Medium: sizeClass = 3f; break;
+                default: sizeClass = 1f; break;
             }
 
-            React(enemy, vel, sizeMult);
+            React(enemy, vel, sizeClass);
         }
 
         readonly Dictionary<EnemyAI, float> _acc = new Dictionary<EnemyAI, float>();
@@ -138,7 +138,7 @@ namespace ELNEVEX.MilitaryTruck
             Plugin.Log.LogInfo($"  -> {whole} damage to {enemy.enemyType.enemyName}.");
         }
 
-        void React(EnemyAI enemy, Vector3 vel, float sizeMult)
+        void React(EnemyAI enemy, Vector3 vel, float sizeClass)
         {
             Rigidbody rb = _truck.Body;
             CruiserTuning tune = _truck.Tune;
@@ -152,10 +152,10 @@ namespace ELNEVEX.MilitaryTruck
 
             // Horizontal speed decides the case. Medium enemies need 15 m/s to be rammed, and all
             // others need 9 m/s.
-            float scale = sizeMult > 2f ? 15f : 9f;
-            if (flat.magnitude < scale)
+            float ramSpeed = sizeClass > 2f ? 15f : 9f;
+            if (flat.magnitude < ramSpeed)
             {
-                if (sizeMult <= 1f)
+                if (sizeClass <= 1f)
                 {
                     // A small enemy below the threshold slows the truck by 4 m/s. It is killed
                     // only above 1 m/s horizontal.

@@ -17,7 +17,7 @@ namespace ELNEVEX.MilitaryTruck
             // These defaults apply when no fmt chunk comes before the data chunk, because the loop
             // stops at data.
             channels = 1; rate = 44100; error = null;
-            int fmt = 16;                        // bits per sample
+            int bits = 16;                        // bits per sample
             int pos = 12;                        // first chunk, past "RIFF....WAVE"
             int dataAt = -1, dataLen = 0;
             while (pos + 8 <= b.Length)
@@ -31,7 +31,7 @@ namespace ELNEVEX.MilitaryTruck
                     // sample rate at +12, bits per sample at +22.
                     channels = BitConverter.ToInt16(b, pos + 10);
                     rate = BitConverter.ToInt32(b, pos + 12);
-                    fmt = BitConverter.ToInt16(b, pos + 22);
+                    bits = BitConverter.ToInt16(b, pos + 22);
                 }
                 else if (dataChunk)
                 {
@@ -45,7 +45,7 @@ namespace ELNEVEX.MilitaryTruck
                 if (size < 0) break;
                 pos += 8 + size + (size & 1);    // chunks are padded to even length
             }
-            if (dataAt < 0 || fmt != 16 || channels < 1) { error = "unsupported wav (16-bit PCM only)"; return null; }
+            if (dataAt < 0 || bits != 16 || channels < 1) { error = "unsupported wav (16-bit PCM only)"; return null; }
             // Each sample is two bytes, interleaved across channels, and an odd trailing byte is
             // dropped. Dividing by 32768 maps -32768 to -1 and 32767 to just under 1.
             int n = dataLen / 2;
