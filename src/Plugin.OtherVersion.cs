@@ -26,7 +26,7 @@ public class Plugin : BaseUnityPlugin
     internal static ConfigEntry<float> TorqueMultiplier;
     internal static ConfigEntry<float> MassMultiplier;
     internal static ConfigEntry<bool> AutoGearbox;
-    internal static ConfigEntry<float> DriverViewUp;
+    internal static ConfigEntry<float> SeatHeight;
     internal static ConfigEntry<float> SeatForward;
     internal static ConfigEntry<float> SeatLookDown;
     internal static ConfigEntry<float> FingerCurlDegrees;
@@ -109,7 +109,7 @@ public class Plugin : BaseUnityPlugin
         TorqueMultiplier = Hidden.Bind("Vehicle", "TorqueMultiplier", 1f, "Engine power relative to the vanilla Company Cruiser.");
         MassMultiplier = Hidden.Bind("Vehicle", "MassMultiplier", 1f, "Weight relative to the vanilla Company Cruiser.");
         AutoGearbox = Hidden.Bind("Vehicle", "PedalShifting", false, "Off (default): shift P-R-D with the automatic gear selector like the cruiser (look at it, [E]). On: W/S change between D and R by themselves.");
-        DriverViewUp = Hidden.Bind("Seats", "SeatHeight", 0.12f, "Raise (+) or lower (-) everyone sitting in the HMMWV (your view height when seated), in metres.");
+        SeatHeight = Hidden.Bind("Seats", "SeatHeight", 0.12f, "Raise (+) or lower (-) everyone sitting in the HMMWV (your view height when seated), in metres.");
         SeatLookDown = Hidden.Bind("Seats", "LookDownAngle", 80f, "How far down you can look while seated (degrees).");
         FingerCurlDegrees = Hidden.Bind("Hands", "FingerCurlDegrees", 70f, "How far the fingers bend at full grip (negative = the other way). Grip per function is set in game with F6.");
         DashGlow = Hidden.Bind("Vehicle", "DashGlow2", 0.6f, "Brightness of the lit gauges and labels when the engine switch is on RUN (0 = off, 1 = full colour).");

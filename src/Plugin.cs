@@ -46,7 +46,7 @@ namespace ELNEVEX.MilitaryTruck
         /// </summary>
         internal static ConfigEntry<float> Scale, TorqueMultiplier, MassMultiplier;
         internal static ConfigEntry<bool> AutoGearbox;
-        internal static ConfigEntry<float> DriverViewUp, SeatForward, SeatLookDown, FingerCurlDegrees;
+        internal static ConfigEntry<float> SeatHeight, SeatForward, SeatLookDown, FingerCurlDegrees;
         internal static ConfigEntry<string> FingerCurlAxis;
         internal static ConfigEntry<bool> UseRigIK, HandFollowsAim, StableRide, HollowCabin, DevSpawnKey;
         internal static ConfigEntry<float> GlassOpacity;
@@ -143,7 +143,7 @@ namespace ELNEVEX.MilitaryTruck
             AutoGearbox = Hidden.Bind("Vehicle", "PedalShifting", false,
                 "Off (default): shift P-R-D with the automatic gear selector like the cruiser " +
                 "(look at it, [E]). On: W/S change between D and R by themselves.");
-            DriverViewUp = Hidden.Bind("Seats", "SeatHeight", 0.12f,
+            SeatHeight = Hidden.Bind("Seats", "SeatHeight", 0.12f,
                 "Raise (+) or lower (-) everyone sitting in the HMMWV (your view height when seated), in metres.");
             SeatLookDown = Hidden.Bind("Seats", "LookDownAngle", 80f,
                 "How far down you can look while seated (degrees).");

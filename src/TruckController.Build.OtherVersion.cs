@@ -25,9 +25,9 @@ namespace ELNEVEX.MilitaryTruck
         /// Model-space geometry, multiplied by S wherever used. At S = 1 the track is 1.644 and the
         /// wheelbase 1.609 + 1.422 = 3.031.
         /// </summary>
-        const float WheelRadius1 = 0.408f, WheelHalfTrack1 = 0.822f;
-        const float FrontAxle1 = 1.609f, RearAxle1 = -1.422f;
-        const float WheelMount1 = 0.58f;
+        const float WheelRadius = 0.408f, WheelHalfTrack = 0.822f;
+        const float FrontAxle = 1.609f, RearAxle = -1.422f;
+        const float WheelMount = 0.58f;
         const float CruiserBrake = 2000f;
         const float CruiserMinDrive = 325f, CruiserMaxDrive = 1000f;
         const float CruiserSteerPerInput = 15f;
@@ -545,10 +545,10 @@ namespace ELNEVEX.MilitaryTruck
 
             BuildHull();
             BuildNavObstacle();
-            _fl = AddWheel("Wheel_FL", -WheelHalfTrack1, FrontAxle1, true, tireMat, rimMat, modelWheels);
-            _fr = AddWheel("Wheel_FR", WheelHalfTrack1, FrontAxle1, true, tireMat, rimMat, modelWheels);
-            _rl = AddWheel("Wheel_RL", -WheelHalfTrack1, RearAxle1, false, tireMat, rimMat, modelWheels);
-            _rr = AddWheel("Wheel_RR", WheelHalfTrack1, RearAxle1, false, tireMat, rimMat, modelWheels);
+            _fl = AddWheel("Wheel_FL", -WheelHalfTrack, FrontAxle, true, tireMat, rimMat, modelWheels);
+            _fr = AddWheel("Wheel_FR", WheelHalfTrack, FrontAxle, true, tireMat, rimMat, modelWheels);
+            _rl = AddWheel("Wheel_RL", -WheelHalfTrack, RearAxle, false, tireMat, rimMat, modelWheels);
+            _rr = AddWheel("Wheel_RR", WheelHalfTrack, RearAxle, false, tireMat, rimMat, modelWheels);
             // This configures substeps for every wheel collider on the rigidbody, not just the
             // front-left one. Below 5 m/s it uses 12 substeps, above it 15.
             _fl.ConfigureVehicleSubsteps(5f, 12, 15);
@@ -605,9 +605,9 @@ namespace ELNEVEX.MilitaryTruck
             go.transform.SetParent(transform, false);
             // The collider sits on the unscaled root, so mount height and radius are multiplied by
             // S here.
-            go.transform.localPosition = L(x, yFwd, WheelMount1);
+            go.transform.localPosition = L(x, yFwd, WheelMount);
             var wc = go.AddComponent<WheelCollider>();
-            wc.radius = WheelRadius1 * S;
+            wc.radius = WheelRadius * S;
             wc.mass = setup.Mass;
             wc.wheelDampingRate = setup.DampingRate;
             wc.suspensionDistance = Mathf.Max(setup.SuspensionDistance, 0.2f) * S;
@@ -623,7 +623,7 @@ namespace ELNEVEX.MilitaryTruck
                 visual = new GameObject(name + "_Visual").transform;
                 visual.SetParent(_modelRoot, false);
                 // The cylinder primitive is 2 units tall, so 0.15 gives a 0.3-wide tire. Its 0.816
-                // diameter matches 2 × WheelRadius1. Rotating 90 degrees about Z lays the axis
+                // diameter matches 2 × WheelRadius. Rotating 90 degrees about Z lays the axis
                 // along the axle.
                 Visual(PrimitiveType.Cylinder, "Tire", Vector3.zero, new Vector3(0.816f, 0.15f, 0.816f), Quaternion.Euler(0f, 0f, 90f), tire, visual);
                 // The rim marker is pushed outward on whichever side the wheel sits.

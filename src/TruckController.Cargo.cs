@@ -204,8 +204,8 @@ namespace ELNEVEX.MilitaryTruck
             if (p == null || p.gameplayCamera == null || _modelRoot == null || (!TrunkOpen && !TailgateOpen)) return false;
             Transform cam = p.gameplayCamera.transform;
             // The player must be within 4.5 of this fixed point on the truck.
-            Vector3 vp = transform.TransformPoint(L(0f, -1.6f, 0.9f));
-            if ((cam.position - vp).magnitude > 4.5f) return false;
+            Vector3 bedCenter = transform.TransformPoint(L(0f, -1.6f, 0.9f));
+            if ((cam.position - bedCenter).magnitude > 4.5f) return false;
             Vector3 o = _modelRoot.InverseTransformPoint(cam.position);
             Vector3 d = _modelRoot.InverseTransformDirection(cam.forward);
             Vector3 origin = new Vector3(o.x, o.z, o.y);
@@ -287,7 +287,7 @@ namespace ELNEVEX.MilitaryTruck
         {
             float fallback = item.itemProperties != null ? Mathf.Max(0.05f, item.itemProperties.verticalOffset) : 0.1f;
             Quaternion prev = item.transform.rotation;
-            float m = -1f;
+            float depth = -1f;
             try
             {
                 item.transform.rotation = rot;
@@ -305,22 +305,22 @@ namespace ELNEVEX.MilitaryTruck
                     if (b.size.sqrMagnitude < 1e-6f || b.size.magnitude > 6f) continue;
                     meshLow = Mathf.Min(meshLow, b.min.y);
                 }
-                if (meshLow < float.MaxValue) m = pivot.y - meshLow;
+                if (meshLow < float.MaxValue) depth = pivot.y - meshLow;
                 Collider c = item.GetComponent<Collider>();
                 if (c != null)
                 {
                     // Transforms are synced first, so the collider bounds reflect the temporary
                     // rotation.
                     Physics.SyncTransforms();
-                    m = Mathf.Max(m, pivot.y - c.bounds.min.y);
+                    depth = Mathf.Max(depth, pivot.y - c.bounds.min.y);
                 }
             }
             catch { }
             finally { item.transform.rotation = prev; }
-            // The result is clamped to between 0 and 0.7. If nothing was measured, m is
+            // The result is clamped to between 0 and 0.7. If nothing was measured, depth is
             // still −1 and the fallback is used: verticalOffset, but at least 0.05, or 0.1 when
             // the item has no properties.
-            return m >= 0f ? Mathf.Clamp(m, 0f, 0.7f) : fallback;
+            return depth >= 0f ? Mathf.Clamp(depth, 0f, 0.7f) : fallback;
         }
 
         private void AddCargo(GrabbableObject item, Vector3 localPos, Quaternion localRot, bool sound = true, bool outside = false)

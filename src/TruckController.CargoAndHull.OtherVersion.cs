@@ -597,13 +597,13 @@ internal partial class TruckController : MonoBehaviour {
             return;
         }
 
-        Vector3 mpw = sor.magnetPoint.position;
+        Vector3 magnetPos = sor.magnetPoint.position;
         const float height = 1.06f;
 
         // p is a horizontal unit direction. With S = 1 the spot is 1.18 m out from the magnet,
         // 1.05 m below it and 0.06 m back along the truck's facing.
         Vector3 Place(Vector3 p, Quaternion q) =>
-            mpw + p * (height * S + 0.12f) - Vector3.up * (1.05f * S) - q * new Vector3(0f, 0f, 0.06f * S);
+            magnetPos + p * (height * S + 0.12f) - Vector3.up * (1.05f * S) - q * new Vector3(0f, 0f, 0.06f * S);
 
         bool Clear(Vector3 pos, Quaternion q) {
             Vector3 c = pos + q * L(0f, 0.06f, 0.95f);
@@ -613,27 +613,27 @@ internal partial class TruckController : MonoBehaviour {
 
         // The magnet point is clamped into the hull's box in model units, and the gap scaled back
         // by S must be at most 4.5. For example, a magnet at height 5 above a 1.6 top is 3.4 away.
-        Vector3 local = transform.InverseTransformPoint(mpw) / S;
+        Vector3 local = transform.InverseTransformPoint(magnetPos) / S;
         Vector3 hp = new(local.x, local.z, local.y);
-        Vector3 q0 = new(
+        Vector3 nearest = new(
             Mathf.Clamp(hp.x, -1.06f, 1.06f),
             Mathf.Clamp(hp.y, -2.24f, 2.36f),
             Mathf.Clamp(hp.z, 0.4f, 1.6f));
-        if (Vector3.Distance(hp, q0) * S > 4.5f) {
+        if (Vector3.Distance(hp, nearest) * S > 4.5f) {
             return;
         }
 
         // Line of sight: not attaching through a wall between the hull point and the magnet.
-        if (Physics.Linecast(transform.TransformPoint(L(0f, 0f, 1f)), mpw, 256, QueryTriggerInteraction.Ignore)) {
+        if (Physics.Linecast(transform.TransformPoint(L(0f, 0f, 1f)), magnetPos, 256, QueryTriggerInteraction.Ignore)) {
             return;
         }
 
         // u points horizontally from the elevator out through the magnet. If the magnet sits
         // straight above the elevator, the direction toward the truck is used instead.
-        Vector3 towards = sor.elevatorTransform != null ? sor.elevatorTransform.position : mpw - sor.magnetPoint.forward;
-        Vector3 u = Vector3.ProjectOnPlane(mpw - towards, Vector3.up);
+        Vector3 towards = sor.elevatorTransform != null ? sor.elevatorTransform.position : magnetPos - sor.magnetPoint.forward;
+        Vector3 u = Vector3.ProjectOnPlane(magnetPos - towards, Vector3.up);
         if (u.sqrMagnitude < 0.01f) {
-            u = Vector3.ProjectOnPlane(transform.position - mpw, Vector3.up);
+            u = Vector3.ProjectOnPlane(transform.position - magnetPos, Vector3.up);
         }
 
         u.Normalize();

@@ -55,14 +55,14 @@ internal partial class TruckController : MonoBehaviour
             // When the enemy stands at the truck's centre there is no usable direction, so the
             // push goes backward along the truck.
             var away = fromMe.sqrMagnitude > 0.01f ? fromMe.normalized : -transform.forward;
-            var cp = _enemyHits[i].ClosestPoint(nose);
+            var contact = _enemyHits[i].ClosestPoint(nose);
             // The force is applied between the contact and the nose and lifted along the truck's
             // up, so the push tips the body as well as sliding it.
-            var ap = Vector3.Lerp(cp, nose, 0.25f) + transform.up * (0.35f * S);
+            var pushAt = Vector3.Lerp(contact, nose, 0.25f) + transform.up * (0.35f * S);
             // Impulse times mass makes the speed change the same for any truck mass: for mul 1 the
             // vector is about 0.96 m/s, times 0.8 to 1.2, before the torque from the off-centre
             // point.
-            _rb.AddForceAtPosition((away * 0.75f + Vector3.up * 0.6f) * _rb.mass * mul * UnityEngine.Random.Range(0.8f, 1.2f), ap, ForceMode.Impulse);
+            _rb.AddForceAtPosition((away * 0.75f + Vector3.up * 0.6f) * _rb.mass * mul * UnityEngine.Random.Range(0.8f, 1.2f), pushAt, ForceMode.Impulse);
             // mul 1 gives crash set 0 at volume 0.45, and a giant's 1.4 gives set 1 at volume
             // 0.63; the clamp keeps volume between 0.4 and 1.
             PlayCrash(mul > 1.2f ? 1 : 0, -1, Mathf.Clamp(0.45f * mul, 0.4f, 1f), send: true);
@@ -92,8 +92,8 @@ internal partial class TruckController
     {
         if (!_dropping) return;
         // Landing counts once two wheels are grounded.
-        int g = 0; foreach (var sw in _wheels) if (sw.Item1.isGrounded) g++;
-        if (g >= 2 || Time.time > _dropUntil)
+        int grounded = 0; foreach (var w in _wheels) if (w.Item1.isGrounded) grounded++;
+        if (grounded >= 2 || Time.time > _dropUntil)
         {
             _dropping = false;
             // The landing plays crash set 1 with 0.7 as its third argument and is sent
@@ -132,12 +132,12 @@ internal partial class TruckController
     private bool CarryStep()
     {
         if (_carrier == null) return false;
-        bool alive = false;
-        // Any failure in the reflected reads leaves alive false, so the truck is released rather
+        bool carried = false;
+        // Any failure in the reflected reads leaves carried false, so the truck is released rather
         // than left stuck in the air.
-        try { alive = _delivering(_carrier) && !_untethered(_carrier) && _carrier.deliverVehiclePoint != null; }
+        try { carried = _delivering(_carrier) && !_untethered(_carrier) && _carrier.deliverVehiclePoint != null; }
         catch { }
-        if (!alive)
+        if (!carried)
         {
             _carrier = null;
             _rb.isKinematic = false;
@@ -148,14 +148,14 @@ internal partial class TruckController
             Plugin.Log.LogInfo("The dropship let the HMMWV go.");
             return false;
         }
-        var hp = _carrier.deliverVehiclePoint;
+        var hook = _carrier.deliverVehiclePoint;
         // Re-applied each call in case something else turned physics back on while carried.
         if (!_rb.isKinematic) _rb.isKinematic = true;
-        _rb.MovePosition(hp.position);
-        _rb.MoveRotation(hp.rotation);
+        _rb.MovePosition(hook.position);
+        _rb.MoveRotation(hook.rotation);
         // The transform is set as well as the body moves, so the truck is at the hang point in
         // this same frame and does not lag behind the ship.
-        transform.SetPositionAndRotation(hp.position, hp.rotation);
+        transform.SetPositionAndRotation(hook.position, hook.rotation);
         // The reported velocity stays zero while carried, since the truck is only following the
         // ship.
         AverageVelocity = Vector3.zero;

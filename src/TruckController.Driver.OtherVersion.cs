@@ -575,7 +575,7 @@ internal partial class TruckController : MonoBehaviour
             leftHand = _leftHandKey;
         }
 
-        string hover = HoverPose(CurrentTarget.Kind, out bool left0);
+        string hover = HoverPose(CurrentTarget.Kind, out bool hoverLeft);
         if (hover != _hoverKey)
         {
             _hoverKey = hover;
@@ -586,12 +586,12 @@ internal partial class TruckController : MonoBehaviour
 
         if (hover != null && Plugin.HandFollowsAim.Value)
         {
-            if (left0 && leftHand == null)
+            if (hoverLeft && leftHand == null)
             {
                 leftHand = hover;
                 _leftHandStart = _hoverStart;
             }
-            if (!left0 && rightHand == null)
+            if (!hoverLeft && rightHand == null)
             {
                 rightHand = hover;
                 _rightHandStart = _hoverStart;
@@ -808,16 +808,16 @@ internal partial class TruckController : MonoBehaviour
         }
 
         Vector3 o = HandTuner.Offset(name);
-        Vector3 a = transform.right, u2 = transform.up, f = transform.forward;
+        Vector3 right = transform.right, up = transform.up, fwd = transform.forward;
         // Gun offsets rotate with GunTwist so the grips stay on the gun as it turns.
         if (name == "GunL" || name == "GunR")
         {
-            a = GunTwist * a;
-            u2 = GunTwist * u2;          // the gun's turn rotates the offset frame too,
-            f = GunTwist * f;            // so the hands follow the gun
+            right = GunTwist * right;
+            up = GunTwist * up;          // the gun's turn rotates the offset frame too,
+            fwd = GunTwist * fwd;        // so the hands follow the gun
         }
 
-        return c + a * o.x + u2 * o.y + f * o.z;
+        return c + right * o.x + up * o.y + fwd * o.z;
     }
 
     /// <summary>Where the palm meets the lever: a quarter down from the top of the cruiser

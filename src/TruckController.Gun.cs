@@ -176,25 +176,25 @@ _recoil = Mathf.MoveTowards(_recoil, 0f, dt * 12f);
                 {
                     _netNextShot = Mathf.Max(_netNextShot + 1f / FireRate, Time.time);
                     _netShots++;
-                    Vector3 nfrom = _turretGun.TransformPoint(MuzzleLocal);
-                    Vector3 ndir = _turretGun.TransformDirection(GunBore).normalized;
+                    Vector3 from = _turretGun.TransformPoint(MuzzleLocal);
+                    Vector3 dir = _turretGun.TransformDirection(GunBore).normalized;
                     // The echo aims along the posed gun's bore rather than at an aim point, and
                     // reaches at most 120 m.
-                    Vector3 nto = nfrom + ndir * 120f;
+                    Vector3 to = from + dir * 120f;
                     // With no round instance the mask is -1, which tests every layer.
-                    int nmask = StartOfRound.Instance != null ? StartOfRound.Instance.collidersRoomMaskDefaultAndPlayers | (1 << 19) : -1;
-                    int n = Physics.RaycastNonAlloc(nfrom, ndir, RayBuf, 120f, nmask, QueryTriggerInteraction.Ignore);
+                    int mask = StartOfRound.Instance != null ? StartOfRound.Instance.collidersRoomMaskDefaultAndPlayers | (1 << 19) : -1;
+                    int n = Physics.RaycastNonAlloc(from, dir, RayBuf, 120f, mask, QueryTriggerInteraction.Ignore);
                     // RaycastNonAlloc returns hits in no set order. Comparing each hit against the
-                    // current distance to nto keeps the nearest hit that is not part of the truck.
+                    // current shot length keeps the nearest hit that is not part of the truck.
                     for(int i=0;i<n;i++)
                     {
                         var h = RayBuf[i];
                         if(h.collider != null && !h.collider.transform.IsChildOf(transform)
-                            && h.distance < Vector3.Distance(nfrom, nto)) nto = h.point;
+                            && h.distance < Vector3.Distance(from, to)) to = h.point;
                     }
-                    var ntr = GetTracer(); ntr.From = nfrom; ntr.To = nto;
-                    ntr.Len = Vector3.Distance(nfrom, nto);
-                    ntr.T0 = Time.time; ntr.On = true;
+                    var tr = GetTracer(); tr.From = from; tr.To = to;
+                    tr.Len = Vector3.Distance(from, to);
+                    tr.T0 = Time.time; tr.On = true;
                     EjectCasing(); MuzzleKick();
                     _recoil = Mathf.Min(_recoil + 0.9f, 2.5f);
                     // Every second echoed round makes noise, the same rate as FireRound, but only
@@ -202,7 +202,7 @@ _recoil = Mathf.MoveTowards(_recoil, 0f, dt * 12f);
                     if(_netShots % 2 == 0 && TruckNet.IsServer && RoundManager.Instance != null)
                     {
                         try { RoundManager.Instance.PlayAudibleNoise(
-                            nfrom, Plugin.GunNoiseRange.Value, 0.9f,
+                            from, Plugin.GunNoiseRange.Value, 0.9f,
                             0, false, 9127); } catch { }
                     }
                 }
@@ -289,10 +289,10 @@ _recoil = Mathf.MoveTowards(_recoil, 0f, dt * 12f);
             // Walk the line of fire in range order until something solid stops the round.
             // The tracer and any hit use the same answer, so nothing is damaged through cover.
             Vector3 to = from + dir * 120f;
-            int gmask = StartOfRound.Instance != null ? StartOfRound.Instance.collidersRoomMaskDefaultAndPlayers | (1 << 19) : -1;
+            int mask = StartOfRound.Instance != null ? StartOfRound.Instance.collidersRoomMaskDefaultAndPlayers | (1 << 19) : -1;
             // Triggers are included so that hittable trigger colliders are reported. In the loop
             // below, only a hittable or a solid collider stops the round.
-            int n = Physics.RaycastNonAlloc(from, dir, ShotBuf, 120f, gmask, QueryTriggerInteraction.Collide);
+            int n = Physics.RaycastNonAlloc(from, dir, ShotBuf, 120f, mask, QueryTriggerInteraction.Collide);
             // The hits must be sorted because RaycastNonAlloc leaves them unordered, and the loop
             // stops at the first blocker.
             System.Array.Sort(ShotBuf, 0, n, ByDistance);
@@ -311,42 +311,42 @@ _recoil = Mathf.MoveTowards(_recoil, 0f, dt * 12f);
                 {
                     // Fractional damage accumulates per target, and zero-damage flinches are
                     // throttled so a fast gun doesn't spam hits.
-                    Object hk = (hittable as Component) ?? h.collider;
-                    _dmgAcc.TryGetValue(hk, out float acc);
+                    Object hitKey = (hittable as Component) ?? h.collider;
+                    _dmgAcc.TryGetValue(hitKey, out float acc);
                     acc += Plugin.GunDamage.Value * Mathf.Max(0f, Plugin.GunDamageScale.Value);
                     // Example: damage 0.4 at scale 1 accumulates to 0.4, then 0.8, then 1.2 on the
                     // third hit, which deals 1 and carries 0.2 forward.
                     int d=Mathf.FloorToInt(acc);
-                    _dmgAcc[hk] = acc - d;
+                    _dmgAcc[hitKey] = acc - d;
                     _hitMarkUntil = Time.time + 0.18f;
-                    var ec = (hittable as Component)!=null ? (hittable as Component).GetComponentInParent<EnemyAICollisionDetect>() : null;
-                    _flinchAt.TryGetValue(hk, out float flinchT);
+                    var detect = (hittable as Component)!=null ? (hittable as Component).GetComponentInParent<EnemyAICollisionDetect>() : null;
+                    _flinchAt.TryGetValue(hitKey, out float flinchT);
                     if(d>0)
                     {
                         try { hittable.Hit(d, dir, p, true); } catch(System.Exception e){ Plugin.Log.LogWarning("Gun hit: "+e.Message); }
                         // The kill mark reads isEnemyDead right after Hit, so it shows only when
                         // the enemy flags its death within that call.
-                        if(ec!=null && ec.mainScript!=null && ec.mainScript.isEnemyDead) _killMarkUntil = Time.time + 0.45f;
-                        _flinchAt[hk] = Time.time + 0.6f;
+                        if(detect!=null && detect.mainScript!=null && detect.mainScript.isEnemyDead) _killMarkUntil = Time.time + 0.45f;
+                        _flinchAt[hitKey] = Time.time + 0.6f;
                     }
                     else if(Time.time >= flinchT) // 0-HP call: flinch, throttled like the damaging ones
                     {
                         // A zero-damage hit goes out at most once per 0.6 s per target, and a
                         // damaging hit also restarts that window.
                         try { hittable.Hit(0, dir, p, true); } catch { }
-                        _flinchAt[hk] = Time.time + 0.6f;
+                        _flinchAt[hitKey] = Time.time + 0.6f;
                     }
                     // Forest giants turn on whoever shot them.
                     try
                     {
-                        if(ec!=null && ec.mainScript is ForestGiantAI gAI && !gAI.isEnemyDead)
-                            AggroGiant(gAI, p);
+                        if(detect!=null && detect.mainScript is ForestGiantAI giant && !giant.isEnemyDead)
+                            AggroGiant(giant, p);
                     } catch { }
                     // Let the enemy hear where the shooter is.
                     try
                     {
-                        if(ec!=null && ec.mainScript!=null && !ec.mainScript.isEnemyDead)
-                            ec.mainScript.DetectNoise(p.transform.position, 1f);
+                        if(detect!=null && detect.mainScript!=null && !detect.mainScript.isEnemyDead)
+                            detect.mainScript.DetectNoise(p.transform.position, 1f);
                     } catch { }
                     // A hittable always stops the round, whether or not damage was dealt. It also
                     // clears the player victim, because the cutoff above guarantees the hittable
@@ -364,14 +364,14 @@ _recoil = Mathf.MoveTowards(_recoil, 0f, dt * 12f);
                 _hitMarkUntil = Time.time + 0.18f;
                 // Player damage is rounded rather than accumulated, so a scaled value under 0.5
                 // deals nothing and no shot is sent.
-                int pd = Mathf.Max(0, Mathf.RoundToInt(Plugin.GunPlayerDamage.Value * Mathf.Max(0f, Plugin.GunDamageScale.Value)));
-                if(pd > 0)
+                int playerDamage = Mathf.Max(0, Mathf.RoundToInt(Plugin.GunPlayerDamage.Value * Mathf.Max(0f, Plugin.GunDamageScale.Value)));
+                if(playerDamage > 0)
                 {
                     // Mark the kill before routing the damage.
-                    if(victim.health <= pd && !victim.isPlayerDead) _killMarkUntil = Time.time + 0.45f;
+                    if(victim.health <= playerDamage && !victim.isPlayerDead) _killMarkUntil = Time.time + 0.45f;
                     // PlayerShot applies damage only when the victim is the local player.
-                    TruckNet.SendPlayerShot(victim, pd, dir);
-                    if(victim == TruckDebugSpawner.LocalPlayer) PlayerShot(victim, pd, dir);
+                    TruckNet.SendPlayerShot(victim, playerDamage, dir);
+                    if(victim == TruckDebugSpawner.LocalPlayer) PlayerShot(victim, playerDamage, dir);
                 }
             }
             // Tracer runs to wherever the round stopped.

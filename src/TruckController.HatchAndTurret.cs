@@ -247,12 +247,12 @@ namespace ELNEVEX.MilitaryTruck
             dist = Mathf.Max(dist, 40f);
             GunAimPoint = cam.position + cam.forward * dist;                              // the spot bullets will actually hit
 
-            Vector3 pivot = _turretGun.TransformPoint(MuzzleLocal);
+            Vector3 muzzle = _turretGun.TransformPoint(MuzzleLocal);
             Quaternion ring = Quaternion.AngleAxis(_gunYaw, Vector3.up);
             // The gun's world rest rotation at the current ring angle, with no pitch, is used as
             // the frame for measuring elevation.
             Quaternion restWorld = (_turretGun.parent != null ? _turretGun.parent.rotation : Quaternion.identity) * ring * _gunRestRot;
-            Vector3 aim = Quaternion.Inverse(restWorld) * (GunAimPoint - pivot).normalized;
+            Vector3 aim = Quaternion.Inverse(restWorld) * (GunAimPoint - muzzle).normalized;
             // Elevation is the asin of the aim's up part minus the bore's own tilt; an aim.y of
             // 0.5 with a level bore gives 30 degrees.
             float want = Mathf.Asin(Mathf.Clamp(aim.y, -1f, 1f)) * Mathf.Rad2Deg - Mathf.Asin(GunBore.y) * Mathf.Rad2Deg;
@@ -275,8 +275,8 @@ namespace ELNEVEX.MilitaryTruck
             Quaternion twist = Quaternion.AngleAxis(_gunYaw, Vector3.up);
             // Applies only the ring yaw around that hinge, with no pitch or recoil, so a grip
             // point follows the turning gun but not its elevation.
-            Vector3 world = hingeRest + twist * (_gunRestPos + _gunRestRot * gunLocal - hingeRest);
-            return _turretGun.parent != null ? _turretGun.parent.TransformPoint(world) : world;
+            Vector3 inParent = hingeRest + twist * (_gunRestPos + _gunRestRot * gunLocal - hingeRest);
+            return _turretGun.parent != null ? _turretGun.parent.TransformPoint(inParent) : inParent;
         }
 
         internal Quaternion GunYawTwist
@@ -400,14 +400,14 @@ namespace ELNEVEX.MilitaryTruck
         private void SetupGlass()
         {
             Material glass = null;
-            VehicleController cc = _tune.Vc;
+            VehicleController vc = _tune.Vc;
             // Cruiser glass is used only when a vehicle controller exists and UseCruiserGlass is
             // on; otherwise the model keeps its own glass.
-            if (cc != null && Plugin.UseCruiserGlass.Value)
+            if (vc != null && Plugin.UseCruiserGlass.Value)
             {
                 // Take the first cruiser material that looks like window glass (never the broken-glass one).
                 List<string> seen = new List<string>();
-                foreach (Renderer r in cc.GetComponentsInChildren<Renderer>(true))
+                foreach (Renderer r in vc.GetComponentsInChildren<Renderer>(true))
                 {
                     foreach (Material m in r.sharedMaterials)
                     {
@@ -417,7 +417,7 @@ namespace ELNEVEX.MilitaryTruck
                         if (seen.Count < 40 && !seen.Contains(m.name)) seen.Add(m.name);
                         // The first material named like windshield, glass or window that is not
                         // the broken windshield and has no broken or shatter in its name wins.
-                        if (glass == null && m != cc.windshieldBrokenMat
+                        if (glass == null && m != vc.windshieldBrokenMat
                             && !lower.Contains("broken") && !lower.Contains("shatter")
                             && (lower.Contains("windshield") || lower.Contains("glass") || lower.Contains("window")))
                             glass = m;
@@ -527,11 +527,11 @@ namespace ELNEVEX.MilitaryTruck
 
         internal void PlayCrash(int set, int clip, float vol, bool send)
         {
-            VehicleController cc = _tune != null ? _tune.Vc : null;
-            if (cc == null || _oneShotAudio == null) return;
+            VehicleController vc = _tune != null ? _tune.Vc : null;
+            if (vc == null || _oneShotAudio == null) return;
             // Set 2 uses the heaviest clips, set 1 the medium ones, and any other value the
             // lightest.
-            AudioClip[] clips = set == 2 ? cc.maxCollisions : set == 1 ? cc.medCollisions : cc.minCollisions;
+            AudioClip[] clips = set == 2 ? vc.maxCollisions : set == 1 ? vc.medCollisions : vc.minCollisions;
             if (clips == null || clips.Length == 0) return;
             // An out-of-range index picks a random clip, and that index is what gets sent, so
             // other machines hear the same clip.
@@ -568,14 +568,14 @@ namespace ELNEVEX.MilitaryTruck
         internal bool HeadlightsOn => Lights != LightMode.Off;
         private void BuildAudio()
         {
-            VehicleController cc = _tune.Vc;
-            _engineAudio   = MakeAudio(gameObject, cc != null ? cc.engineAudio1   : null, true);
+            VehicleController vc = _tune.Vc;
+            _engineAudio   = MakeAudio(gameObject, vc != null ? vc.engineAudio1   : null, true);
             // The one-shot source is left at its copied settings and is not limited by NearOnly.
-            _oneShotAudio  = MakeAudio(gameObject, cc != null ? cc.engineAudio2   : null, false);
-            _rollingAudio  = MakeAudio(gameObject, cc != null ? cc.rollingAudio   : null, true);
+            _oneShotAudio  = MakeAudio(gameObject, vc != null ? vc.engineAudio2   : null, false);
+            _rollingAudio  = MakeAudio(gameObject, vc != null ? vc.rollingAudio   : null, true);
             // Rolling audio prefers the cruiser's tire clip and starts silent.
-            if (cc != null && cc.tireAudio != null && cc.tireAudio.clip != null) _rollingAudio.clip = cc.tireAudio.clip;
-            else if (cc != null && cc.rollingAudio != null) _rollingAudio.clip = cc.rollingAudio.clip;
+            if (vc != null && vc.tireAudio != null && vc.tireAudio.clip != null) _rollingAudio.clip = vc.tireAudio.clip;
+            else if (vc != null && vc.rollingAudio != null) _rollingAudio.clip = vc.rollingAudio.clip;
             _rollingAudio.volume = 0f;
             NearOnly(_engineAudio);
             NearOnly(_rollingAudio);
@@ -642,19 +642,19 @@ namespace ELNEVEX.MilitaryTruck
             }
             Plugin.Log.LogInfo($"Dash backlight: {map.Count} materials on {_panelRenderers.Count} renderers");
 
-            VehicleController cc = _tune.Vc;                    // the cruiser's headlights: cloned once, lit with the lights switch
-            if (cc != null && cc.headlightsContainer != null)
+            VehicleController vc = _tune.Vc;                    // the cruiser's headlights: cloned once, lit with the lights switch
+            if (vc != null && vc.headlightsContainer != null)
             {
-                _headlights = CruiserParts.CloneVisual(cc.headlightsContainer, "Headlights", true);
+                _headlights = CruiserParts.CloneVisual(vc.headlightsContainer, "Headlights", true);
                 if (_headlights != null)
                 {
                     _headlights.transform.SetParent(transform, false);
                     // The clone takes the cruiser lights' world scale as its local scale.
-                    _headlights.transform.localScale = cc.headlightsContainer.transform.lossyScale;
+                    _headlights.transform.localScale = vc.headlightsContainer.transform.lossyScale;
                     _headlights.transform.localPosition = L(0f, 2.22f, 0.98f);
                     // The clone's rotation relative to the truck matches the cruiser lights'
                     // rotation relative to the cruiser body.
-                    _headlights.transform.localRotation = Quaternion.Inverse(cc.transform.rotation) * cc.headlightsContainer.transform.rotation;
+                    _headlights.transform.localRotation = Quaternion.Inverse(vc.transform.rotation) * vc.headlightsContainer.transform.rotation;
                     // The clone is lit from the start when the switch starts at a lit mode.
                     _headlights.SetActive(HeadlightsOn);
                 }

@@ -38,13 +38,13 @@ namespace ELNEVEX.MilitaryTruck
         /// </summary>
         private void BuildHull()
         {
-            // Drive hitbox: side walls and a base slab.
-            BoxCollider sides = gameObject.AddComponent<BoxCollider>();
-            sides.center = L(0, 0, 0.8f);
-            sides.size = new Vector3(2.1f, 0.7f, 4.5f) * S;
-            BoxCollider baseCol = gameObject.AddComponent<BoxCollider>();
-            baseCol.center = L(0, -0.6f, 1.37f);
-            baseCol.size = new Vector3(2f, 0.46f, 3f) * S;
+            // Drive hitbox: the body and the cab on top of it.
+            BoxCollider body = gameObject.AddComponent<BoxCollider>();
+            body.center = L(0, 0, 0.8f);
+            body.size = new Vector3(2.1f, 0.7f, 4.5f) * S;
+            BoxCollider cab = gameObject.AddComponent<BoxCollider>();
+            cab.center = L(0, -0.6f, 1.37f);
+            cab.size = new Vector3(2f, 0.46f, 3f) * S;
             // Adding colliders recomputes the body's inertia tensor; keep
             // this one and re-assert it once the shell colliders are added.
             _rb.ResetInertiaTensor();
@@ -57,16 +57,16 @@ namespace ELNEVEX.MilitaryTruck
             // a non-empty _walkColliders as a walkable shell.
             if (!Plugin.HollowCabin.Value)
             {
-                _colliders.Add(sides);
-                _colliders.Add(baseCol);
+                _colliders.Add(body);
+                _colliders.Add(cab);
                 return;
             }
 
             // --- Walkable-through body ---
             // The physics boxes go away and the hull is rebuilt from thin
             // walls, each with a twin on the walk body.
-            Object.DestroyImmediate(sides);
-            Object.DestroyImmediate(baseCol);
+            Object.DestroyImmediate(body);
+            Object.DestroyImmediate(cab);
             _walkRoot = WalkBody(transform, "WalkShell");
             HullBox(0f, -0.685f, 0.41f, 1.24f, 3.07f, 0.22f, false); // cabin floor
             foreach (float wx in new float[] { -0.83f, 0.83f })
@@ -300,11 +300,11 @@ namespace ELNEVEX.MilitaryTruck
                 || sor.isObjectAttachedToMagnet || sor.magnetPoint == null
                 || Destroyed) return;
 
-            Vector3 mpw = sor.magnetPoint.position;
+            Vector3 magnetPos = sor.magnetPoint.position;
             // Place puts the truck at the magnet point plus (1.06·S + 0.12) along the given
             // horizontal direction, 1.05·S lower, and 0.06·S back along the pose's forward.
             Vector3 Place(Vector3 dir, Quaternion rot) =>
-                mpw + dir * (1.06f * S + 0.12f)
+                magnetPos + dir * (1.06f * S + 0.12f)
                     - Vector3.up * (1.05f * S)
                     - rot * new Vector3(0f, 0f, 0.06f * S);
             // Clear is true when nothing on the masked layers, ignoring triggers, overlaps a box
@@ -316,31 +316,31 @@ namespace ELNEVEX.MilitaryTruck
                 QueryTriggerInteraction.Ignore);
 
             // Distance of the magnet point from the hull box, in hull units.
-            Vector3 tgt = transform.InverseTransformPoint(mpw) / S;
+            Vector3 tgt = transform.InverseTransformPoint(magnetPos) / S;
             // The local y and z are swapped before clamping to the hull ranges, and the distance
             // from the raw point to the clamped one is how far the magnet lies outside them. For
             // example, (0, 3.0, 0.5) clamps to (0, 2.36, 0.5), 0.64 away, and 0.64 × S must not
             // exceed 4.5.
-            Vector3 hookRaw = new Vector3(tgt.x, tgt.z, tgt.y);
-            Vector3 hookH = new Vector3(
-                Mathf.Clamp(hookRaw.x, -1.06f, 1.06f),
-                Mathf.Clamp(hookRaw.y, -2.24f, 2.36f),
-                Mathf.Clamp(hookRaw.z, 0.4f, 1.6f));
-            if (Vector3.Distance(hookRaw, hookH) * S > 4.5f)
+            Vector3 magnetModel = new Vector3(tgt.x, tgt.z, tgt.y);
+            Vector3 nearest = new Vector3(
+                Mathf.Clamp(magnetModel.x, -1.06f, 1.06f),
+                Mathf.Clamp(magnetModel.y, -2.24f, 2.36f),
+                Mathf.Clamp(magnetModel.z, 0.4f, 1.6f));
+            if (Vector3.Distance(magnetModel, nearest) * S > 4.5f)
                 return; // magnet isn't over the truck
-            if (Physics.Linecast(transform.TransformPoint(L(0f, 0f, 1f)), mpw,
+            if (Physics.Linecast(transform.TransformPoint(L(0f, 0f, 1f)), magnetPos,
                     256, QueryTriggerInteraction.Ignore))
                 return; // something between truck and magnet
 
             // Direction away from the ship.
             Vector3 shipPt = sor.elevatorTransform != null
                 ? sor.elevatorTransform.position
-                : mpw - sor.magnetPoint.forward;
+                : magnetPos - sor.magnetPoint.forward;
             // This is the horizontal direction from the ship point to the magnet. If it is under
             // 0.1 m long, the horizontal direction from the magnet to the truck is used instead.
-            Vector3 away = Vector3.ProjectOnPlane(mpw - shipPt, Vector3.up);
+            Vector3 away = Vector3.ProjectOnPlane(magnetPos - shipPt, Vector3.up);
             if (away.sqrMagnitude < 0.01f)
-                away = Vector3.ProjectOnPlane(transform.position - mpw, Vector3.up);
+                away = Vector3.ProjectOnPlane(transform.position - magnetPos, Vector3.up);
             away.Normalize();
             Vector3 f;
             Quaternion hangRot;

@@ -32,7 +32,7 @@ namespace ELNEVEX.MilitaryTruck
 
             // 2) The step from the authored wheel node to wherever the wheel instance sits, plus the
             //    configured view offset.
-            Vector3 viewOffset = new Vector3(0f, Plugin.DriverViewUp.Value, Plugin.SeatForward.Value);
+            Vector3 viewOffset = new Vector3(0f, Plugin.SeatHeight.Value, Plugin.SeatForward.Value);
             Vector3 wheelLocal = transform.InverseTransformPoint(_steeringWheel.position);
             Vector3 step = wheelLocal - _tune.WheelFromNode
                          + viewOffset;          // where your eyes should be, relative to where you are

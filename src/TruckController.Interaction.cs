@@ -47,7 +47,7 @@ namespace ELNEVEX.MilitaryTruck
                     _steeringWheel.localScale = Vector3.one * Mathf.Clamp(_tune.WheelDiameter / native, 0.6f, 1.8f);
             }
 
-            Vector3 off = new Vector3(0f, Plugin.DriverViewUp.Value, Plugin.SeatForward.Value);
+            Vector3 off = new Vector3(0f, Plugin.SeatHeight.Value, Plugin.SeatForward.Value);
             // The wheel is measured after rescaling, in truck space; subtracting WheelFromNode
             // gives the root that would put the wheel in place, and the config offsets then shift
             // the view up and forward.

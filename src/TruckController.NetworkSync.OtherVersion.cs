@@ -66,8 +66,8 @@ namespace ELNEVEX.MilitaryTruck
 
             var map = StartOfRound.Instance.mapScreen;
             // A missing field or a non-float value gives 0.
-            float nearClip = FNearPlane != null && FNearPlane.GetValue(map) is float n0 ? n0 : 0f;
-            float farClip = FFarPlane != null && FFarPlane.GetValue(map) is float f0 ? f0 : 0f;
+            float nearClip = FNearPlane != null && FNearPlane.GetValue(map) is float nearPlane ? nearPlane : 0f;
+            float farClip = FFarPlane != null && FFarPlane.GetValue(map) is float farPlane ? farPlane : 0f;
 
             PlayerControllerB pt = ta.transform.GetComponent<PlayerControllerB>();
             Vector3 focus = ta.transform.position;
@@ -185,7 +185,7 @@ namespace ELNEVEX.MilitaryTruck
             // Spin in degrees is speed / radius × Rad2Deg × dt. For example, 5 m/s on a 0.5 m
             // wheel gives 573°/s. The radius is floored at 0.1 to avoid dividing by zero, and
             // Repeat keeps the value in 0..360.
-            _remoteSpin = Mathf.Repeat(_remoteSpin + groundSpeed / Mathf.Max(WheelRadius1 * S, .1f) * Mathf.Rad2Deg * Time.deltaTime, 360f);
+            _remoteSpin = Mathf.Repeat(_remoteSpin + groundSpeed / Mathf.Max(WheelRadius * S, .1f) * Mathf.Rad2Deg * Time.deltaTime, 360f);
             foreach (var wh in _wheels)
             {
                 WheelCollider wc = wh.Item1;
@@ -341,7 +341,7 @@ namespace ELNEVEX.MilitaryTruck
                     // The body root is the seat's own root, or 1.2 below the eye. It is then
                     // raised by 0.22 minus the driver view setting.
                     bodyLocal = (s.HasRoot ? s.RootLocal : L(s.Eye) - Vector3.up * 1.2f) + HandTuner.Offset("3P_SeatBody")
-                                + Vector3.up * (0.22f - Plugin.DriverViewUp.Value);
+                                + Vector3.up * (0.22f - Plugin.SeatHeight.Value);
                     bodyRot = transform.rotation;
                 }
                 p.transform.position = transform.TransformPoint(bodyLocal);
@@ -405,7 +405,7 @@ namespace ELNEVEX.MilitaryTruck
             for (int i = 0; i < t._doors.Count; i++) if (t._doors[i].Open) doors |= 1 << i;
             bool hatch = t.HatchOpen, trunk = t.TrunkOpen, radio = t.RadioOn, tailgate = t.TailgateOpen;
             int radioClip = -1; float radioTime = 0f;
-            VehicleController vcTune = t._tune.Vc;
+            VehicleController vc = t._tune.Vc;
             // A queued song's start time is advanced by the time spent waiting.
             if (radio && t._radioPending >= 0) { radioClip = t._radioPending; radioTime = t._radioPendingTime + (Time.time - t._radioPendingAt); }
             else if (radio && t._radioAudio.clip != null)
@@ -414,7 +414,7 @@ namespace ELNEVEX.MilitaryTruck
                 // Radio clip code: 100 plus the index for the truck's own songs, the vehicle's
                 // radioClips index below that, and -1 when the clip is unknown. This only stays
                 // unambiguous while radioClips has fewer than 100 entries.
-                radioClip = mine >= 0 ? 100 + mine : (vcTune != null && vcTune.radioClips != null ? System.Array.IndexOf(vcTune.radioClips, t._radioAudio.clip) : -1);
+                radioClip = mine >= 0 ? 100 + mine : (vc != null && vc.radioClips != null ? System.Array.IndexOf(vc.radioClips, t._radioAudio.clip) : -1);
                 radioTime = t._radioAudio.time;
             }
             var seats = new System.Collections.Generic.List<(int, ulong)>();

@@ -325,10 +325,10 @@ namespace ELNEVEX.MilitaryTruck
         private void PoseRemoteWheels()
         {
             float groundSpeed = Vector3.Dot(_hasNet ? _netVel : Vector3.zero, transform.forward);
-            // Example: 5 units/s forward with WheelRadius1 × S = 0.5 gives 10 rad/s, about 573°/s,
+            // Example: 5 units/s forward with WheelRadius × S = 0.5 gives 10 rad/s, about 573°/s,
             // wrapped into 0–360. The radius is floored at 0.1 so a tiny value cannot blow up the
             // spin.
-            _remoteSpin = Mathf.Repeat(_remoteSpin + groundSpeed / Mathf.Max(WheelRadius1 * S, 0.1f) * 57.29578f * Time.deltaTime, 360f);
+            _remoteSpin = Mathf.Repeat(_remoteSpin + groundSpeed / Mathf.Max(WheelRadius * S, 0.1f) * 57.29578f * Time.deltaTime, 360f);
             foreach (var wheel in _wheels)
             {
                 WheelCollider wc = wheel.Item1;
@@ -578,11 +578,11 @@ namespace ELNEVEX.MilitaryTruck
             }
             // The player is first removed from every seat, so each player ends up in at most one
             // seat.
-            foreach (Seat item in _seats)
+            foreach (Seat s in _seats)
             {
-                if (item.Occupant == p)
+                if (s.Occupant == p)
                 {
-                    item.Occupant = null;
+                    s.Occupant = null;
                 }
             }
             if (seat >= 0 && seat < _seats.Count)
@@ -648,8 +648,8 @@ namespace ELNEVEX.MilitaryTruck
                 {
                     // A seated body goes to the seat's root if it has one, otherwise 1.2 units
                     // below the eye. It is then moved by the tuning offset and raised by 0.22 −
-                    // DriverViewUp.
-                    localPos = (s.HasRoot ? s.RootLocal : L(s.Eye) - Vector3.up * 1.2f) + HandTuner.Offset("3P_SeatBody") + Vector3.up * (0.22f - Plugin.DriverViewUp.Value);
+                    // SeatHeight.
+                    localPos = (s.HasRoot ? s.RootLocal : L(s.Eye) - Vector3.up * 1.2f) + HandTuner.Offset("3P_SeatBody") + Vector3.up * (0.22f - Plugin.SeatHeight.Value);
                     worldRot = transform.rotation;
                 }
                 occupant.transform.SetPositionAndRotation(transform.TransformPoint(localPos), worldRot);
@@ -730,52 +730,52 @@ namespace ELNEVEX.MilitaryTruck
         /// </summary>
         internal static void SendWholeStateTo(ulong client)
         {
-            TruckController truckController = Current;
-            if (truckController == null)
+            TruckController truck = Current;
+            if (truck == null)
             {
                 return;
             }
-            TruckNet.SendSpawn(truckController.transform.position, truckController.transform.rotation, client);
+            TruckNet.SendSpawn(truck.transform.position, truck.transform.rotation, client);
             int bits = 0;
-            for (int i = 0; i < truckController._doors.Count; i++)
+            for (int i = 0; i < truck._doors.Count; i++)
             {
-                if (truckController._doors[i].Open)
+                if (truck._doors[i].Open)
                 {
                     // Door i maps to bit i. Example: doors 0 and 2 open give bits = 5.
                     bits |= 1 << i;
                 }
             }
-            bool hatch = truckController.HatchOpen;
-            bool trunk = truckController.TrunkOpen;
-            bool radio = truckController.RadioOn;
-            bool tail = truckController.TailgateOpen;
+            bool hatch = truck.HatchOpen;
+            bool trunk = truck.TrunkOpen;
+            bool radio = truck.RadioOn;
+            bool tail = truck.TailgateOpen;
             // −1 marks no station when the radio is off or has no clip.
             int radioClip = -1;
             float radioTime = 0f;
-            VehicleController vcTune = truckController._tune.Vc;
+            VehicleController vc = truck._tune.Vc;
             // A queued song's start time is advanced by the time spent waiting.
-            if (radio && truckController._radioPending >= 0) { radioClip = truckController._radioPending; radioTime = truckController._radioPendingTime + (Time.time - truckController._radioPendingAt); }
-            else if (radio && truckController._radioAudio.clip != null)
+            if (radio && truck._radioPending >= 0) { radioClip = truck._radioPending; radioTime = truck._radioPendingTime + (Time.time - truck._radioPendingAt); }
+            else if (radio && truck._radioAudio.clip != null)
             {
-                int mine = RadioSongs.IndexOf(truckController._radioAudio.clip);
+                int mine = RadioSongs.IndexOf(truck._radioAudio.clip);
                 // Radio clip code: 100 plus the index for the truck's own songs, the vehicle's
                 // radioClips index below that, and -1 when the clip is unknown. This only stays
                 // unambiguous while radioClips has fewer than 100 entries.
-                radioClip = mine >= 0 ? 100 + mine : (vcTune != null && vcTune.radioClips != null ? System.Array.IndexOf(vcTune.radioClips, truckController._radioAudio.clip) : -1);
-                radioTime = truckController._radioAudio.time;
+                radioClip = mine >= 0 ? 100 + mine : (vc != null && vc.radioClips != null ? System.Array.IndexOf(vc.radioClips, truck._radioAudio.clip) : -1);
+                radioTime = truck._radioAudio.time;
             }
             // Seats are sent as pairs of seat index and playerClientId. The receiver resolves each
             // id through TruckNet.PlayerById.
             List<(int, ulong)> seats = new List<(int, ulong)>();
-            for (int j = 0; j < truckController._seats.Count; j++)
+            for (int j = 0; j < truck._seats.Count; j++)
             {
-                if (truckController._seats[j].Occupant != null)
+                if (truck._seats[j].Occupant != null)
                 {
-                    seats.Add((j, truckController._seats[j].Occupant.playerClientId));
+                    seats.Add((j, truck._seats[j].Occupant.playerClientId));
                 }
             }
             List<(ulong, Vector3, Quaternion)> cargo = new List<(ulong, Vector3, Quaternion)>();
-            foreach (CargoItem item in truckController._cargo)
+            foreach (CargoItem item in truck._cargo)
             {
                 // Cargo entries whose item is gone are skipped, so the count written matches the
                 // entries that follow it.
@@ -807,7 +807,7 @@ namespace ELNEVEX.MilitaryTruck
                         w.WriteValueSafe(entry.Item3);
                     }
                 }, true, client);
-            truckController.SendPanel(client);
+            truck.SendPanel(client);
             Plugin.Log.LogInfo($"Sent the truck to a player who joined (client {client}).");
         }
 

@@ -86,9 +86,9 @@ namespace ELNEVEX.MilitaryTruck
         /// </summary>
         private static GameNetcodeStuff.PlayerControllerB PlayerN(int n)
         {
-            var start = StartOfRound.Instance;
-            if (start == null || start.allPlayerScripts == null || n < 1 || n > start.allPlayerScripts.Length) return null;
-            var pl = start.allPlayerScripts[n - 1];
+            var round = StartOfRound.Instance;
+            if (round == null || round.allPlayerScripts == null || n < 1 || n > round.allPlayerScripts.Length) return null;
+            var pl = round.allPlayerScripts[n - 1];
             return pl != null && (pl.isPlayerControlled || pl.isPlayerDead) ? pl : null;
         }
         /// <summary>
@@ -221,10 +221,10 @@ namespace ELNEVEX.MilitaryTruck
             {
                 // Reads the grenade's explosion prefab from its "stunGrenadeExplosion" field by
                 // reflection. The spawned copy is destroyed after 6 s.
-                GameObject glowp = _stunPrefab != null ? Traverse.Create(_stunPrefab).Field("stunGrenadeExplosion").GetValue<GameObject>() : null;
-                if (glowp != null)
+                GameObject effect = _stunPrefab != null ? Traverse.Create(_stunPrefab).Field("stunGrenadeExplosion").GetValue<GameObject>() : null;
+                if (effect != null)
                 {
-                    GameObject go = UnityEngine.Object.Instantiate(glowp, burst, Quaternion.identity);
+                    GameObject go = UnityEngine.Object.Instantiate(effect, burst, Quaternion.identity);
                     go.SetActive(true);
                     UnityEngine.Object.Destroy(go, 6f);
                 }
@@ -234,10 +234,10 @@ namespace ELNEVEX.MilitaryTruck
 
             // The last StunExplosion argument is 1 when the local player is seated or riding on
             // this truck, and 0 otherwise.
-            bool driverSide = _localSeat >= 0 || _riding;
+            bool aboard = _localSeat >= 0 || _riding;
             try
             {
-                StunGrenadeItem.StunExplosion(burst, true, 1f, 5f, 1f, false, null, null, driverSide ? 1f : 0f);
+                StunGrenadeItem.StunExplosion(burst, true, 1f, 5f, 1f, false, null, null, aboard ? 1f : 0f);
 
                 HUDManager hud = HUDManager.Instance;
                 // If the stun left a visible flash filter, it is raised to 2.5 times its value,
@@ -376,13 +376,13 @@ namespace ELNEVEX.MilitaryTruck
             }
             // The light is off whenever the truck is destroyed, whatever the switch says.
             bool show = SearchlightOn && !Destroyed;
-            foreach (var L in _searchlights)
+            foreach (var lamp in _searchlights)
             {
-                if (L == null) continue;
+                if (lamp == null) continue;
                 // The light is a child of the truck, so its rotation is reset each frame to keep
                 // it pointing straight down when the truck tilts.
-                if (show) L.transform.rotation = Quaternion.LookRotation(Vector3.down, transform.forward);
-                if (L.gameObject.activeSelf != show) L.gameObject.SetActive(show);
+                if (show) lamp.transform.rotation = Quaternion.LookRotation(Vector3.down, transform.forward);
+                if (lamp.gameObject.activeSelf != show) lamp.gameObject.SetActive(show);
             }
         }
 
@@ -543,7 +543,7 @@ namespace ELNEVEX.MilitaryTruck
         {
             // Front doors are 0.745 m wide and rear doors 0.86 m. A name ending in "L" marks a
             // left door.
-            float W = name.EndsWith("FL") || name.EndsWith("FR") ? 0.745f : 0.86f;
+            float width = name.EndsWith("FL") || name.EndsWith("FR") ? 0.745f : 0.86f;
             // The hit box is centred half a width along local -Z. For example, a front door box
             // spans z from 0 to -0.745 from its hinge.
             _doors.Add(new Door
@@ -551,8 +551,8 @@ namespace ELNEVEX.MilitaryTruck
                 Name = name,
                 T = t,
                 Left = name.EndsWith("L"),
-                BoxCenter = new Vector3(0f, 0f, -W / 2f),
-                BoxSize = new Vector3(0.28f, 0.95f, W),
+                BoxCenter = new Vector3(0f, 0f, -width / 2f),
+                BoxSize = new Vector3(0.28f, 0.95f, width),
             });
         }
 

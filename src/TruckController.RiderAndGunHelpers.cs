@@ -63,10 +63,10 @@ namespace ELNEVEX.MilitaryTruck
 			// The 99 puts the surface far above any reachable point, so a height comparison
 			// against it fails.
 			if (_trunkLid == null || _modelRoot == null) return 99f;
-			Vector3 p0 = _modelRoot.InverseTransformPoint(_trunkLid.position);
+			Vector3 hinge = _modelRoot.InverseTransformPoint(_trunkLid.position);
 			// Linear in y around the lid's own point, with the model's y and z swapped. E.g. a lid
 			// at local (0, 0.8, -1.5) and y = -2.0 gives 0.8 + (-0.5 × 0.40186915) + 0.03 ≈ 0.629.
-			return p0.y + (y - p0.z) * 0.40186915f + 0.03f;
+			return hinge.y + (y - hinge.z) * 0.40186915f + 0.03f;
 		}
 
 		// Over the closed trunk lid?
@@ -132,16 +132,16 @@ namespace ELNEVEX.MilitaryTruck
 			// 0.3. The first hit on a truck surface ends the search.
 			foreach (float h in new float[] { 0.12f, 0.35f, 0.6f })
 			{
-				int na = Physics.RaycastNonAlloc(pos + up * h, fwd, StepBuf, rad + 0.3f, -1, QueryTriggerInteraction.Ignore);
-				for (int i = 0; i < na && !hitTruck; i++) if (IsTruckSurface(StepBuf[i].collider)) { hitTruck = true; }
+				int aheadHits = Physics.RaycastNonAlloc(pos + up * h, fwd, StepBuf, rad + 0.3f, -1, QueryTriggerInteraction.Ignore);
+				for (int i = 0; i < aheadHits && !hitTruck; i++) if (IsTruckSurface(StepBuf[i].collider)) { hitTruck = true; }
 				if (hitTruck) break;
 			}
 			if (!hitTruck) return;
 
 			// The tread: nearest truck surface straight down just past the front of the body.
-			int np = Physics.RaycastNonAlloc(pos + fwd * (rad + 0.35f) + up * 1.3f, -up, StepBuf, 1.35f, -1, QueryTriggerInteraction.Ignore);
+			int downHits = Physics.RaycastNonAlloc(pos + fwd * (rad + 0.35f) + up * 1.3f, -up, StepBuf, 1.35f, -1, QueryTriggerInteraction.Ignore);
 			float bestDist = float.MaxValue; Vector3 point = Vector3.zero;
-			for (int i = 0; i < np; i++)
+			for (int i = 0; i < downHits; i++)
 			{
 				RaycastHit h = StepBuf[i];
 				if (!IsTruckSurface(h.collider)) continue;
@@ -153,18 +153,18 @@ namespace ELNEVEX.MilitaryTruck
 			if (rise < 0.08f || rise > 1.25f) return;
 
 			// Model-local limits; standing over the closed lid allows a taller step.
-			Vector3 pl = _modelRoot.InverseTransformPoint(point);
-			Vector3 lp = new Vector3(pl.x, pl.z, pl.y);          // zup-local
+			Vector3 step = _modelRoot.InverseTransformPoint(point);
+			Vector3 stepModel = new Vector3(step.x, step.z, step.y);          // zup-local
 			Vector3 feet = _modelRoot.InverseTransformPoint(pos);
-			Vector3 ff = new Vector3(feet.x, feet.z, feet.y);
+			Vector3 feetModel = new Vector3(feet.x, feet.z, feet.y);
 			// overLid means the feet already stand over the lid region and the tread lies further
-			// back (lp.y below -1.9). There the tread may sit up to 1.15 high in model space
+			// back (stepModel.y below -1.9). There the tread may sit up to 1.15 high in model space
 			// instead of 0.8.
-			bool overLid = ff.y < -1.15f && ff.y > -2.2f && Mathf.Abs(ff.x) < 1f && ff.z > 0.55f && ff.z < 0.95f && lp.y < -1.9f;
+			bool overLid = feetModel.y < -1.15f && feetModel.y > -2.2f && Mathf.Abs(feetModel.x) < 1f && feetModel.z > 0.55f && feetModel.z < 0.95f && stepModel.y < -1.9f;
 			float maxRise = overLid ? 1.15f : 0.8f;
 			// Treads outside the truck's footprint (|x| over 1.3, or along-truck position outside
 			// -2.5 to 0.9) are rejected.
-			if (Mathf.Abs(lp.x) > 1.3f || lp.y < -2.5f || lp.y > 0.9f || lp.z > maxRise) return;
+			if (Mathf.Abs(stepModel.x) > 1.3f || stepModel.y < -2.5f || stepModel.y > 0.9f || stepModel.z > maxRise) return;
 
 			// The landing spot must have room for the whole body.
 			Vector3 land = point + up * 0.03f + fwd * 0.12f;
@@ -420,17 +420,17 @@ namespace ELNEVEX.MilitaryTruck
 			// The caller restores layers from the returned pairs. seen keeps an object from being
 			// stored twice when it is in both lists, which would otherwise record layer 2 as its
 			// previous layer.
-			List<KeyValuePair<GameObject, int>> done = new List<KeyValuePair<GameObject, int>>();
+			List<KeyValuePair<GameObject, int>> oldLayers = new List<KeyValuePair<GameObject, int>>();
 			HashSet<GameObject> seen = new HashSet<GameObject>();
 			void Hide(Collider co)
 			{
 				if (co == null || !seen.Add(co.gameObject)) return;
-				done.Add(new KeyValuePair<GameObject, int>(co.gameObject, co.gameObject.layer));
+				oldLayers.Add(new KeyValuePair<GameObject, int>(co.gameObject, co.gameObject.layer));
 				co.gameObject.layer = 2;   // Ignore Raycast
 			}
 			foreach (Collider c in _colliders) Hide(c);
 			foreach (Collider c in _walkColliders) Hide(c);
-			return done;
+			return oldLayers;
 		}
 
 		internal float GunHeat { get; private set; }

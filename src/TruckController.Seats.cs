@@ -69,7 +69,7 @@ namespace ELNEVEX.MilitaryTruck{ internal partial class TruckController : MonoBe
         // the seat is taken.
         if(p==null||_localSeat>=0||index<0||index>=_seats.Count||_seats[index].Occupant!=null)return;
         Seat seat=_seats[index];
-        InteractTrigger v=Template(seat);
+        InteractTrigger template=Template(seat);
         _localSeat=index;
         seat.Occupant=p;
         // A negative Door means the seat has no door.
@@ -103,31 +103,31 @@ namespace ELNEVEX.MilitaryTruck{ internal partial class TruckController : MonoBe
             Plugin.Log.LogInfo("Standing in the roof hatch.");return;
         }
         // The template's clamps may come in either order, so take the lower and the higher.
-        if((v!=null)&&v.clampLooking){
+        if((template!=null)&&template.clampLooking){
             // For example, a template with min 60 and max -30 gives nmin -30 and nmax 60.
-            float nmin=Mathf.Min(v.minVerticalClamp,v.maxVerticalClamp);
-            float nmax=Mathf.Max(v.minVerticalClamp,v.maxVerticalClamp);
+            float nmin=Mathf.Min(template.minVerticalClamp,template.maxVerticalClamp);
+            float nmax=Mathf.Max(template.minVerticalClamp,template.maxVerticalClamp);
             p.maxVerticalClamp=nmin;
             // A truck's windshield is under the camera, so a driver has to be able to lean far
             // forward to see the road. The stock cap would stop them at the horizon.
             p.minVerticalClamp=Mathf.Max(nmax,Plugin.SeatLookDown.Value);
-            p.horizontalClamp=v.horizontalClamp;
+            p.horizontalClamp=template.horizontalClamp;
             p.clampLooking=true;
         }
         p.ladderCameraHorizontal=0f;
         // Without a template, vehicle animation is on by default.
-        if(v==null||v.setVehicleAnimation)p.inVehicleAnimation=true;
+        if(template==null||template.setVehicleAnimation)p.inVehicleAnimation=true;
         // Meshes hidden here are shown again by StopSeatAnimation.
-        if(v!=null&&v.hidePlayerItem&&p.currentlyHeldObjectServer!=null)p.currentlyHeldObjectServer.EnableItemMeshes(false);
+        if(template!=null&&template.hidePlayerItem&&p.currentlyHeldObjectServer!=null)p.currentlyHeldObjectServer.EnableItemMeshes(false);
         p.Crouch(false);
         p.UpdateSpecialAnimationValue(true,(short)transform.eulerAngles.y,0f,false);
         p.inSpecialInteractAnimation=true;
-        if(v!=null&&!string.IsNullOrEmpty(v.animationString)&&p.playerBodyAnimator!=null){
+        if(template!=null&&!string.IsNullOrEmpty(template.animationString)&&p.playerBodyAnimator!=null){
             // Clearing both triggers first keeps a queued stop or earlier start from firing after
             // the new start.
-            if(!string.IsNullOrEmpty(v.stopAnimationString))p.playerBodyAnimator.ResetTrigger(v.stopAnimationString);
-            p.playerBodyAnimator.ResetTrigger(v.animationString);
-            p.playerBodyAnimator.SetTrigger(v.animationString);
+            if(!string.IsNullOrEmpty(template.stopAnimationString))p.playerBodyAnimator.ResetTrigger(template.stopAnimationString);
+            p.playerBodyAnimator.ResetTrigger(template.animationString);
+            p.playerBodyAnimator.SetTrigger(template.animationString);
         }
         {
             if(HUDManager.Instance!=null)HUDManager.Instance.ClearControlTips();
@@ -195,7 +195,7 @@ namespace ELNEVEX.MilitaryTruck{ internal partial class TruckController : MonoBe
     }
     private void StopSeatAnimation(PlayerControllerB p,Seat seat)
     {
-        InteractTrigger v=Template(seat);
+        InteractTrigger template=Template(seat);
         // Seat state is released and sent to the network first, and the static references are
         // cleared only when they point at this truck.
         seat.Occupant=null;_localSeat=-1;
@@ -208,7 +208,7 @@ namespace ELNEVEX.MilitaryTruck{ internal partial class TruckController : MonoBe
             p.playerBodyAnimator.SetFloat("animationSpeed",1f);
             // Only seated, not standing, templates that ask for a manual stop get the stop
             // trigger.
-            if((!seat.Standing)&&v!=null&&v.stopAnimationManually&&!string.IsNullOrEmpty(v.stopAnimationString))p.playerBodyAnimator.SetTrigger(v.stopAnimationString);
+            if((!seat.Standing)&&template!=null&&template.stopAnimationManually&&!string.IsNullOrEmpty(template.stopAnimationString))p.playerBodyAnimator.SetTrigger(template.stopAnimationString);
         }
         if(p.currentlyHeldObjectServer!=null)p.currentlyHeldObjectServer.EnableItemMeshes(true);
         p.inSpecialInteractAnimation=false;
@@ -269,8 +269,8 @@ namespace ELNEVEX.MilitaryTruck{ internal partial class TruckController : MonoBe
         // inSpecialInteractAnimation, which unlocks the player's movement and leaves them
         // free to walk away while their camera and body stay parented to the truck.
         p.inSpecialInteractAnimation=true;
-        InteractTrigger v=Template(seat);
-        if(!seat.Standing&&((v==null)||v.setVehicleAnimation))p.inVehicleAnimation=true;
+        InteractTrigger template=Template(seat);
+        if(!seat.Standing&&((template==null)||template.setVehicleAnimation))p.inVehicleAnimation=true;
         // Place the body so that the camera ends up at the seat's eye point.
         Vector3 target;
         if(seat.Standing)
@@ -487,7 +487,7 @@ namespace ELNEVEX.MilitaryTruck{ internal partial class TruckController : MonoBe
         if(sor==null||sor.elevatorTransform==null)return;
         // The player credited for the move is the presser, or the local player when that id is
         // unknown.
-        PlayerControllerB ref_=TruckNet.PlayerById(who)??TruckDebugSpawner.LocalPlayer;
+        PlayerControllerB sender=TruckNet.PlayerById(who)??TruckDebugSpawner.LocalPlayer;
         foreach(HomeSpot s in spots)
         {
             GrabbableObject g=null;
@@ -520,7 +520,7 @@ namespace ELNEVEX.MilitaryTruck{ internal partial class TruckController : MonoBe
                 // The flags are false during the call and true afterward, so the invoked method
                 // sees the item as arriving from outside. The item then ends marked as in the
                 // ship.
-                if(ref_!=null&&_setInElevator!=null)_setInElevator.Invoke(ref_,new object[]{true,true,g});
+                if(sender!=null&&_setInElevator!=null)_setInElevator.Invoke(sender,new object[]{true,true,g});
                 g.isInElevator=true;g.isInShipRoom=true;
             }catch(Exception e){Plugin.Log.LogWarning("Send to ship: "+e.Message);}
         }

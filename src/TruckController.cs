@@ -29,11 +29,11 @@ namespace ELNEVEX.MilitaryTruck
 		/// Wheel geometry is in unscaled model units (x across, forward, up) and is multiplied by S
 		/// where it is used.
 		/// </summary>
-		private const float WheelRadius1 = 0.408f;
-		private const float WheelHalfTrack1 = 0.822f;
-		private const float FrontAxle1 = 1.609f;
-		private const float RearAxle1 = -1.422f;
-		private const float WheelMount1 = 0.58f;
+		private const float WheelRadius = 0.408f;
+		private const float WheelHalfTrack = 0.822f;
+		private const float FrontAxle = 1.609f;
+		private const float RearAxle = -1.422f;
+		private const float WheelMount = 0.58f;
 		private const float CruiserBrake = 2000f;
 		private const float CruiserMinDrive = 325f;
 		private const float CruiserMaxDrive = 1000f;
@@ -458,7 +458,7 @@ namespace ELNEVEX.MilitaryTruck
 			// included.
 			if (_steeringWheel == null) return;
 			var me = TruckDebugSpawner.LocalPlayer;
-			var tun = HandTuner.Current;
+			var tuned = HandTuner.Current;
 			for (int i = 0; i < _seats.Count; i++)
 			{
 				var s = _seats[i];
@@ -471,7 +471,7 @@ namespace ELNEVEX.MilitaryTruck
 				if (_remoteLook.TryGetValue(p, out look)) ThirdPersonArms.Look(p, look.x, look.y);
 
 				bool left = false, right = false;
-				Vector3 lPos3 = Vector3.zero, rPos3 = Vector3.zero, lRot = Vector3.zero, rRot = Vector3.zero;
+				Vector3 lPos = Vector3.zero, rPos = Vector3.zero, lRot = Vector3.zero, rRot = Vector3.zero;
 				Quaternion lTwist = Quaternion.identity, rTwist = Quaternion.identity;
 				float lGrip = 0f, rGrip = 0f;
 
@@ -481,7 +481,7 @@ namespace ELNEVEX.MilitaryTruck
 				if (s.Standing && _turretGun != null)
 				{
 					left = right = true;
-					lPos3 = PoseTarget3P("GunL"); rPos3 = PoseTarget3P("GunR");
+					lPos = PoseTarget3P("GunL"); rPos = PoseTarget3P("GunR");
 					lRot = HandTuner.Rot(ThirdPersonName("GunL")); rRot = HandTuner.Rot(ThirdPersonName("GunR"));
 					lTwist = rTwist = GunTwist;
 					lGrip = HandTuner.Grip(ThirdPersonName("GunL")); rGrip = HandTuner.Grip(ThirdPersonName("GunR"));
@@ -496,7 +496,7 @@ namespace ELNEVEX.MilitaryTruck
 					// scaled model root, so the hands rotate with the wheel rim.
 					Vector3 axis = _modelRoot.TransformDirection(SteeringAxis).normalized;
 					left = right = true;
-					lPos3 = PoseTarget3P("WheelL"); rPos3 = PoseTarget3P("WheelR");
+					lPos = PoseTarget3P("WheelL"); rPos = PoseTarget3P("WheelR");
 					lRot = HandTuner.Rot(ThirdPersonName("WheelL")); rRot = HandTuner.Rot(ThirdPersonName("WheelR"));
 					lGrip = HandTuner.Grip(ThirdPersonName("WheelL")); rGrip = HandTuner.Grip(ThirdPersonName("WheelR"));
 					lTwist = Quaternion.AngleAxis(_rimL + HandWheelTurn, axis);
@@ -508,19 +508,19 @@ namespace ELNEVEX.MilitaryTruck
 				RemoteReach rr;
 				if (_remoteReach.TryGetValue(p, out rr) && Time.time < rr.Until)
 				{
-					if (rr.Left) { left = true; lPos3 = PoseTarget3P(rr.Key); lRot = HandTuner.Rot(ThirdPersonName(rr.Key)); lTwist = Quaternion.identity; lGrip = HandTuner.Grip(ThirdPersonName(rr.Key)); }
-					else { right = true; rPos3 = PoseTarget3P(rr.Key); rRot = HandTuner.Rot(ThirdPersonName(rr.Key)); rTwist = Quaternion.identity; rGrip = HandTuner.Grip(ThirdPersonName(rr.Key)); }
+					if (rr.Left) { left = true; lPos = PoseTarget3P(rr.Key); lRot = HandTuner.Rot(ThirdPersonName(rr.Key)); lTwist = Quaternion.identity; lGrip = HandTuner.Grip(ThirdPersonName(rr.Key)); }
+					else { right = true; rPos = PoseTarget3P(rr.Key); rRot = HandTuner.Rot(ThirdPersonName(rr.Key)); rTwist = Quaternion.identity; rGrip = HandTuner.Grip(ThirdPersonName(rr.Key)); }
 				}
 				// While a "3P_" hand pose is being tuned, it is shown on every seated remote
 				// player. The "3P_" prefix is stripped to find the plain target, and the tuner's
 				// live grip value is used instead of the stored one.
-				if (tun != null && !tun.Body && tun.Name.StartsWith("3P_"))
+				if (tuned != null && !tuned.Body && tuned.Name.StartsWith("3P_"))
 				{
-					string targetName = tun.Name.Substring(3);
-					if (tun.Left) { left = true; lPos3 = PoseTarget3P(targetName); lRot = HandTuner.Rot(tun.Name); lGrip = tun.Grip; }
-					else { right = true; rPos3 = PoseTarget3P(targetName); rRot = HandTuner.Rot(tun.Name); rGrip = tun.Grip; }
+					string targetName = tuned.Name.Substring(3);
+					if (tuned.Left) { left = true; lPos = PoseTarget3P(targetName); lRot = HandTuner.Rot(tuned.Name); lGrip = tuned.Grip; }
+					else { right = true; rPos = PoseTarget3P(targetName); rRot = HandTuner.Rot(tuned.Name); rGrip = tuned.Grip; }
 				}
-				ThirdPersonArms.Apply(p, transform, left, lPos3, lRot, lTwist, right, rPos3, rRot, rTwist, lGrip, rGrip);
+				ThirdPersonArms.Apply(p, transform, left, lPos, lRot, lTwist, right, rPos, rRot, rTwist, lGrip, rGrip);
 			}
 		}
 
@@ -627,10 +627,10 @@ namespace ELNEVEX.MilitaryTruck
 
 			BuildHull();
 			BuildNavObstacle();
-			_fl = AddWheel("Wheel_FL", -WheelHalfTrack1, FrontAxle1, true, tire, rim, glbWheels);
-			_fr = AddWheel("Wheel_FR", WheelHalfTrack1, FrontAxle1, true, tire, rim, glbWheels);
-			_rl = AddWheel("Wheel_RL", -WheelHalfTrack1, RearAxle1, false, tire, rim, glbWheels);
-			_rr = AddWheel("Wheel_RR", WheelHalfTrack1, RearAxle1, false, tire, rim, glbWheels);
+			_fl = AddWheel("Wheel_FL", -WheelHalfTrack, FrontAxle, true, tire, rim, glbWheels);
+			_fr = AddWheel("Wheel_FR", WheelHalfTrack, FrontAxle, true, tire, rim, glbWheels);
+			_rl = AddWheel("Wheel_RL", -WheelHalfTrack, RearAxle, false, tire, rim, glbWheels);
+			_rr = AddWheel("Wheel_RR", WheelHalfTrack, RearAxle, false, tire, rim, glbWheels);
 			// Sub-stepping is set per vehicle, so calling it on one wheel covers all four: 12
 			// substeps below 5 m/s and 15 above.
 			_fl.ConfigureVehicleSubsteps(5f, 12, 15);
@@ -697,9 +697,9 @@ namespace ELNEVEX.MilitaryTruck
 			go.transform.SetParent(transform, false);
 			// The collider sits on the root, not the scaled model root, so its position and radius
 			// are scaled by hand; at S = 1.5 the radius is 0.612.
-			go.transform.localPosition = L(x, yFwd, WheelMount1);
+			go.transform.localPosition = L(x, yFwd, WheelMount);
 			var wc = go.AddComponent<WheelCollider>();
-			wc.radius = WheelRadius1 * S;
+			wc.radius = WheelRadius * S;
 			wc.mass = w.Mass;
 			wc.wheelDampingRate = w.DampingRate;
 			// The suspension travel is at least 0.2 before scaling.
@@ -719,7 +719,7 @@ namespace ELNEVEX.MilitaryTruck
 				// The cylinder is turned 90° about Z so its axis runs along x, like an axle, and
 				// it is 0.816 across at S = 1.
 				Visual(PrimitiveType.Cylinder, "Tire", Vector3.zero,
-					new Vector3(WheelRadius1 * 2f, 0.15f, WheelRadius1 * 2f), Quaternion.Euler(0f, 0f, 90f), tire, visual);
+					new Vector3(WheelRadius * 2f, 0.15f, WheelRadius * 2f), Quaternion.Euler(0f, 0f, 90f), tire, visual);
 				// rim nut on the outboard side
 				Visual(PrimitiveType.Cube, "Rim", new Vector3(Mathf.Sign(x) * 0.1f, 0f, 0f),
 					new Vector3(0.1f, 0.45f, 0.1f), Quaternion.identity, rim, visual);
