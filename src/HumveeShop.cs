@@ -648,7 +648,7 @@ namespace ELNEVEX.MilitaryTruck
                     return;
                 }
 
-                System.Collections.Generic.List<string> lines = new System.Collections.Generic.List<string>();
+                List<string> lines = new List<string>();
                 // The format is one key=value per line, e.g.
                 // "pending=0\nmagnet=1.5,0,-2,0,0,0,1\nengine=1", with the pose in the magnet's
                 // local space.

@@ -45,7 +45,7 @@ internal static class Sfx
     /// </summary>
     private static System.Random _rng = new(7);
     private static float Noise() => (float)(_rng.NextDouble() * 2.0 - 1.0);
-    private static float Sin(float hz, float t) => Mathf.Sin(6.2831855f * hz * t);
+    private static float Sin(float hz, float t) => Mathf.Sin(2f * Mathf.PI * hz * t);
     private static float Sq(float hz, float t) => Sin(hz, t) >= 0 ? 1 : -1;
 
     /// <summary>One soft electronic beep with a quick fade in/out (so it can't click).</summary>
@@ -79,9 +79,9 @@ internal static class Sfx
             case 0:
                 // Power on/off: a key detent drops into place, then a confirmation chirp (and a starting level for "on").
                 if (!on) return Make("pwr_off", 0.38f, t =>
-                    Snap(t, 0f) + Mathf.Sin(6.2831855f * (900f * t - 900f * t * t)) * 0.35f * Mathf.Clamp01((t - 0.03f) / 0.02f) * Mathf.Exp(-t * 7f));
+                    Snap(t, 0f) + Mathf.Sin(2f * Mathf.PI * (900f * t - 900f * t * t)) * 0.35f * Mathf.Clamp01((t - 0.03f) / 0.02f) * Mathf.Exp(-t * 7f));
                 return Make("pwr_on", 0.42f, t =>
-                    Snap(t, 0f) + Mathf.Sin(6.2831855f * (300f * t + 900f * t * t)) * 0.35f * Mathf.Clamp01((t - 0.03f) / 0.02f) * Mathf.Clamp01((0.42f - t) / 0.12f)
+                    Snap(t, 0f) + Mathf.Sin(2f * Mathf.PI * (300f * t + 900f * t * t)) * 0.35f * Mathf.Clamp01((t - 0.03f) / 0.02f) * Mathf.Clamp01((0.42f - t) / 0.12f)
                     + Beep(1760f, t, 0.30f, 0.05f) * 0.4f);
 
             case 1:
@@ -93,12 +93,12 @@ internal static class Sfx
             case 3:
                 // Gun camera open / close: detent + a rising (or falling) electronic whoosh.
                 if (!on) return Make("zoom_in", 0.32f, t =>
-                    Snap(t, 0f) * 0.6f + (t > 0.02f && t < 0.22f ? Mathf.Sin(6.2831855f * (1500f * t - 2200f * t * t)) * 0.28f * Mathf.Sin(Mathf.PI * (t - 0.02f) / 0.20f) : 0f) + Beep(660f, t, 0.23f, 0.05f) * 0.35f);
+                    Snap(t, 0f) * 0.6f + (t > 0.02f && t < 0.22f ? Mathf.Sin(2f * Mathf.PI * (1500f * t - 2200f * t * t)) * 0.28f * Mathf.Sin(Mathf.PI * (t - 0.02f) / 0.20f) : 0f) + Beep(660f, t, 0.23f, 0.05f) * 0.35f);
                 // This sweep rises from 700 to about 1670 Hz between 0.02 and 0.22 s, and the
                 // branch above falls from 1500 to about 530 Hz; both sit under a half-sine window
                 // over those 0.2 s.
                 return Make("zoom_out", 0.32f, t =>
-                    Snap(t, 0f) * 0.6f + (t > 0.02f && t < 0.22f ? Mathf.Sin(6.2831855f * (700f * t + 2200f * t * t)) * 0.28f * Mathf.Sin(Mathf.PI * (t - 0.02f) / 0.20f) : 0f) + Beep(1980f, t, 0.23f, 0.04f) * 0.35f);
+                    Snap(t, 0f) * 0.6f + (t > 0.02f && t < 0.22f ? Mathf.Sin(2f * Mathf.PI * (700f * t + 2200f * t * t)) * 0.28f * Mathf.Sin(Mathf.PI * (t - 0.02f) / 0.20f) : 0f) + Beep(1980f, t, 0.23f, 0.04f) * 0.35f);
 
             case 99:
                 // Sonar radar: a ping followed by a softer echo on, a dry tick off.

@@ -105,7 +105,7 @@ namespace ELNEVEX.MilitaryTruck
         /// </summary>
         const float HeatPerShot = 1f / 60f;
         const float CoolPerSecond = 0.2f;
-        const float OverheatCoolPerSecond = 0.33333334f;       // full recovery from overheat takes 3 seconds
+        const float OverheatCoolPerSecond = 1f / 3f;           // full recovery from overheat takes 3 seconds
         float _nextShot, _recoil;
         int _shotCount;
 
@@ -513,7 +513,7 @@ namespace ELNEVEX.MilitaryTruck
             _modelRoot.localScale = Vector3.one * S;
 
             var tireMat = MakeMat(new Color(0.08f, 0.08f, 0.08f));
-            var rimMat = MakeMat(new Color(0.45490196f, 0.5019608f, 0.36078432f));
+            var rimMat = MakeMat(new Color(116f / 255f, 128f / 255f, 92f / 255f));
 
             var modelWheels = new Dictionary<string, Transform>();
             var glb = GlbModel.Get();

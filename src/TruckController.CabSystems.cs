@@ -291,7 +291,7 @@ namespace ELNEVEX.MilitaryTruck
                 {
                     _panelOn = panelOn;
                     foreach (var pr in _panelRenderers)
-                        if (pr.Item1 != null) pr.Item1.sharedMaterials = panelOn ? pr.Item3 : pr.Item2;
+                        if (pr.r != null) pr.r.sharedMaterials = panelOn ? pr.litMats : pr.baseMats;
                 }
             }
             // WAIT lamp follows the glow plugs.
@@ -351,7 +351,7 @@ namespace ELNEVEX.MilitaryTruck
                 // 0.8 at speed 15; speed 8 gives 7/14 * 0.8 = 0.4. Volume fades toward the target
                 // at 2 per second, and pitch runs from 0.8 at rest to 1.3 at speed 20.
                 bool grounded = false;
-                foreach (var w in _wheels) if (w.Item1.isGrounded) { grounded = true; break; }
+                foreach (var w in _wheels) if (w.wc.isGrounded) { grounded = true; break; }
                 float tVol = grounded ? Mathf.Clamp01((speed - 1f) / 14f) * 0.8f : 0f;
                 _rollingAudio.volume = Mathf.MoveTowards(_rollingAudio.volume, tVol, Time.deltaTime * 2f);
                 _rollingAudio.pitch = Mathf.Lerp(0.8f, 1.3f, Mathf.Clamp01(speed / 20f));
@@ -677,7 +677,7 @@ namespace ELNEVEX.MilitaryTruck
             _monTarget = Mathf.Max(0, index);
             // With send true, the index goes to TruckNet.SendMonitor with ulong.MaxValue as its
             // second argument. With send false, it is only applied here.
-            if (send) TruckNet.SendMonitor(_monTarget, ulong.MaxValue);
+            if (send) TruckNet.SendMonitor(_monTarget);
             // A quiet click, the first gear-stick clip at volume 0.25, marks the change whether
             // sent or not, when the source and clips exist.
             if (_oneShotAudio != null && _tune.Vc != null

@@ -142,7 +142,7 @@ namespace ELNEVEX.MilitaryTruck
         {
             // The broadcast goes out before any local check, so it is sent even when the local
             // player is dead or not in the truck.
-            if (send) TruckNet.Send(TruckNet.Msg.CrashHurt, new TruckNet.Writer(w => w.WriteValueSafe(speed)), true, ulong.MaxValue);
+            if (send) TruckNet.Send(TruckNet.Msg.CrashHurt, new TruckNet.Writer(w => w.WriteValueSafe(speed)), true);
             PlayerControllerB player = TruckDebugSpawner.LocalPlayer;
             if (player == null || player.isPlayerDead) return;
             int dmg;

@@ -30,7 +30,7 @@ internal partial class TruckController : MonoBehaviour
         // NonAlloc fills the shared _enemyHits buffer, so n is capped by its length and entries
         // past n are stale from earlier scans.
         int n = Physics.OverlapBoxNonAlloc(nose, half, _enemyHits, transform.rotation,
-            0x80000, QueryTriggerInteraction.Collide);     // layer 19 = enemy bodies
+            1 << 19, QueryTriggerInteraction.Collide);     // layer 19 = enemy bodies
         for (int i = 0; i < n; i++)
         {
             var d = _enemyHits[i] != null ? _enemyHits[i].GetComponentInParent<EnemyAICollisionDetect>() : null;
@@ -92,7 +92,7 @@ internal partial class TruckController
     {
         if (!_dropping) return;
         // Landing counts once two wheels are grounded.
-        int grounded = 0; foreach (var w in _wheels) if (w.Item1.isGrounded) grounded++;
+        int grounded = 0; foreach (var w in _wheels) if (w.wc.isGrounded) grounded++;
         if (grounded >= 2 || Time.time > _dropUntil)
         {
             _dropping = false;

@@ -157,7 +157,7 @@ namespace ELNEVEX.MilitaryTruck
             brake *= _torqueScale;
             foreach (var w in _wheels)
             {
-                WheelCollider col = w.Item1;
+                WheelCollider col = w.wc;
                 col.motorTorque = motor;
                 col.brakeTorque = brake;
             }
@@ -202,7 +202,7 @@ namespace ELNEVEX.MilitaryTruck
             bool hold = (_gear == Gear.Park || ParkBrake || !EngineOn) && !drivePedal;
             int grounded = 0;
             foreach (var w in _wheels)
-                if (w.Item1.isGrounded) grounded++;
+                if (w.wc.isGrounded) grounded++;
             float speed = _rb.velocity.magnitude;
             if (!hold || grounded < 3)
             {
@@ -216,7 +216,7 @@ namespace ELNEVEX.MilitaryTruck
             if (!_parkedHold) return;
             foreach (var w in _wheels)
             {
-                WheelCollider col = w.Item1;
+                WheelCollider col = w.wc;
                 // Brake torque is raised to at least 1e6 and never lowered, so a stronger earlier
                 // brake stays.
                 col.brakeTorque = Mathf.Max(col.brakeTorque, 1e6f);
@@ -247,8 +247,8 @@ namespace ELNEVEX.MilitaryTruck
             {
                 foreach (var w in _wheels)
                 {
-                    w.Item1.GetWorldPose(out Vector3 pos, out Quaternion rot);
-                    w.Item2.SetPositionAndRotation(pos, rot);
+                    w.wc.GetWorldPose(out Vector3 pos, out Quaternion rot);
+                    w.mesh.SetPositionAndRotation(pos, rot);
                 }
             }
             UpdateTrunk(Time.deltaTime);
@@ -632,7 +632,7 @@ namespace ELNEVEX.MilitaryTruck
                     Quaternion turn = Quaternion.AngleAxis(name == "WheelL" ? _rimL + HandWheelTurn : _rimR + HandWheelTurn, axis);
                     // Grips sit 60° from the top of the rim (cos 0.5 up, sin 0.866 sideways), at
                     // 92% of the wheel's radius, and turn with the rim.
-                    float angle = 1.0471976f;
+                    float angle = 60f * Mathf.Deg2Rad;
                     float side = name == "WheelL" ? -1f : 1f;
                     pos = hub + turn * (rimUp * Mathf.Cos(angle) + side * rimSide * Mathf.Sin(angle)) * radius - axis * 0.02f;
                     break;

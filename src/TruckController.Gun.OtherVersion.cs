@@ -540,7 +540,7 @@ namespace ELNEVEX.MilitaryTruck
             int pid = (int)p.playerClientId;
             if (g.IsOwner) GiantShot(g, pid);
             else {
-                TruckNet.Send(TruckNet.Msg.Aggro, new TruckNet.Writer(w => { w.WriteValueSafe(id); w.WriteValueSafe(pid); }), true, ulong.MaxValue);
+                TruckNet.Send(TruckNet.Msg.Aggro, new TruckNet.Writer(w => { w.WriteValueSafe(id); w.WriteValueSafe(pid); }), true);
             }
         }
 

@@ -187,7 +187,7 @@ namespace ELNEVEX.MilitaryTruck
             // _walkColliders are ignored, so walk colliders added afterwards are not covered.
             foreach (var w in _wheels)
             {
-                WheelCollider wc = w.Item1;
+                WheelCollider wc = w.wc;
                 foreach (Collider wl in _walkColliders)
                     if (wc != null && wl != null) Physics.IgnoreCollision(wc, wl, true);
             }
@@ -532,7 +532,7 @@ namespace ELNEVEX.MilitaryTruck
             _magnetPulledAt = Time.time;
             _autoOffEaten = true;
             if (send && TruckNet.Online)
-                TruckNet.Send(TruckNet.Msg.MagnetPulled, null, true, ulong.MaxValue);
+                TruckNet.Send(TruckNet.Msg.MagnetPulled, null, true);
         }
 
         // The local player pulling the ship's magnet lever.
@@ -668,7 +668,7 @@ namespace ELNEVEX.MilitaryTruck
                 SetIntercom(lp.playerClientId, want);
                 if (TruckNet.Online)
                     TruckNet.Send(TruckNet.Msg.Intercom, (ref FastBufferWriter w) => { w.WriteValueSafe(lp.playerClientId); w.WriteValueSafe(want); },
-                        true, ulong.MaxValue);
+                        true);
             }
             foreach (PlayerControllerB p in StartOfRound.Instance.allPlayerScripts)
             {

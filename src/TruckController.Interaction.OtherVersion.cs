@@ -94,9 +94,9 @@ namespace ELNEVEX.MilitaryTruck
 
         private void UpdateDoors() {
             foreach (Door d in _doors) {
-                // 68° at 178.94737°/s means a full swing in either direction takes 0.38 s.
+                // A full 68° swing in either direction takes 0.38 s.
                 d.Angle = Mathf.MoveTowards(d.Angle, d.Open ? 68f : 0f,
-                    178.94737f * Time.deltaTime);
+                    68f / 0.38f * Time.deltaTime);
                 // Left and right doors turn with opposite signs, so a right door's angle mirrors a
                 // left door's.
                 d.T.localRotation = Quaternion.Euler(0f, d.Left ? d.Angle : -d.Angle, 0f);

@@ -115,7 +115,7 @@ namespace ELNEVEX.MilitaryTruck
                 // At about 178.9 degrees per second, a full swing to 68 degrees takes 0.38 s. Left
                 // doors turn with positive yaw and right doors with negative yaw, so both swing
                 // outward from the same angle value.
-                d.Angle = Mathf.MoveTowards(d.Angle, d.Open ? 68f : 0f, 178.94737f * Time.deltaTime);
+                d.Angle = Mathf.MoveTowards(d.Angle, d.Open ? 68f : 0f, 68f / 0.38f * Time.deltaTime);
                 d.T.localRotation = Quaternion.Euler(0f, d.Left ? d.Angle : -d.Angle, 0f);
 
                 if (d.Col != null)

@@ -95,7 +95,7 @@ namespace ELNEVEX.MilitaryTruck
         readonly Dictionary<PlayerControllerB, RemoteReach> _remoteReach = new Dictionary<PlayerControllerB, RemoteReach>();
         readonly Dictionary<PlayerControllerB, Vector2> _remoteLook = new Dictionary<PlayerControllerB, Vector2>();
         Vector2 _lastLookSent = new Vector2(999f, 999f);
-        readonly List<(WheelCollider w, Transform t)> _wheels = new List<(WheelCollider, Transform)>();
+        readonly List<(WheelCollider wc, Transform mesh)> _wheels = new List<(WheelCollider, Transform)>();
         readonly List<Collider> _colliders = new List<Collider>();
 
         Quaternion _gearStickRest = Quaternion.identity;

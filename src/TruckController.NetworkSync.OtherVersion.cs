@@ -107,7 +107,7 @@ namespace ELNEVEX.MilitaryTruck
                 Plugin.Log.LogInfo("Truck spawned at " + pos + ".");
             }
             else Current.ResetTo(pos, rot);
-            if (send) TruckNet.SendSpawn(pos, rot, ulong.MaxValue);
+            if (send) TruckNet.SendSpawn(pos, rot);
         }
 
         internal static void OnSessionEnded()
@@ -188,8 +188,8 @@ namespace ELNEVEX.MilitaryTruck
             _remoteSpin = Mathf.Repeat(_remoteSpin + groundSpeed / Mathf.Max(WheelRadius * S, .1f) * Mathf.Rad2Deg * Time.deltaTime, 360f);
             foreach (var wh in _wheels)
             {
-                WheelCollider wc = wh.Item1;
-                Transform t = wh.Item2;
+                WheelCollider wc = wh.wc;
+                Transform t = wh.mesh;
                 Transform wheelMount = wc.transform;
                 // Resting spring pose, used when the ray misses or hits the truck's own collider.
                 Vector3 targetPos = wheelMount.position - wheelMount.up * wc.suspensionDistance * (1f - wc.suspensionSpring.targetPosition);
@@ -228,7 +228,7 @@ namespace ELNEVEX.MilitaryTruck
                 w.WriteValueSafe(gear); w.WriteValueSafe(sw); w.WriteValueSafe(lights);
                 w.WriteValueSafe(flags);
                 if ((flags & 32) != 0) { w.WriteValueSafe(mp); w.WriteValueSafe(mr); }
-            }, false, ulong.MaxValue);
+            }, false);
         }
 
         internal void ReadPhys(ref Unity.Netcode.FastBufferReader r)

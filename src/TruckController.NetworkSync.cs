@@ -173,7 +173,7 @@ namespace ELNEVEX.MilitaryTruck
                 // The tangent of the half-angle is scaled, not the angle itself, so the visible
                 // width grows by the factor. Example: base 60° and factor 2 give tan 30° × 2 =
                 // 1.155, atan 49.1°, so a 98.2° field of view. The result is capped at 170°.
-                _monCam.fieldOfView = Mathf.Min(170f, 2f * Mathf.Atan(Mathf.Tan(_monBaseSize * 0.5f * Mathf.Deg2Rad) * factor) * 57.29578f);
+                _monCam.fieldOfView = Mathf.Min(170f, 2f * Mathf.Atan(Mathf.Tan(_monBaseSize * 0.5f * Mathf.Deg2Rad) * factor) * Mathf.Rad2Deg);
             }
 
             _monCam.enabled = true;
@@ -214,7 +214,7 @@ namespace ELNEVEX.MilitaryTruck
             if (!send)
                 return;
 
-            TruckNet.SendSpawn(pos, rot, ulong.MaxValue);
+            TruckNet.SendSpawn(pos, rot);
         }
 
         internal static void OnSessionEnded()
@@ -290,8 +290,8 @@ namespace ELNEVEX.MilitaryTruck
             // into degrees about its own axis.
             float extra = Mathf.Clamp(Time.time - _netTime, 0f, 0.3f);
             Vector3 predicted = _netPos + _netVel * extra;
-            Quaternion predRot = Quaternion.AngleAxis(_netAngVel.magnitude * 57.29578f * extra, 
-                       _netAngVel.sqrMagnitude > 1E-06f ? _netAngVel.normalized : Vector3.up) * _netRot;
+            Quaternion predRot = Quaternion.AngleAxis(_netAngVel.magnitude * Mathf.Rad2Deg * extra, 
+                       _netAngVel.sqrMagnitude > 1e-6f ? _netAngVel.normalized : Vector3.up) * _netRot;
             // Frame-rate-independent smoothing: at dt = 1/60 the blend is 1 − e^−0.233 ≈ 0.21 of
             // the gap per step. A gap over 6 units snaps the truck straight to the target.
             float blend = 1f - Mathf.Exp(-dt * 14f);
@@ -328,11 +328,11 @@ namespace ELNEVEX.MilitaryTruck
             // Example: 5 units/s forward with WheelRadius × S = 0.5 gives 10 rad/s, about 573°/s,
             // wrapped into 0–360. The radius is floored at 0.1 so a tiny value cannot blow up the
             // spin.
-            _remoteSpin = Mathf.Repeat(_remoteSpin + groundSpeed / Mathf.Max(WheelRadius * S, 0.1f) * 57.29578f * Time.deltaTime, 360f);
+            _remoteSpin = Mathf.Repeat(_remoteSpin + groundSpeed / Mathf.Max(WheelRadius * S, 0.1f) * Mathf.Rad2Deg * Time.deltaTime, 360f);
             foreach (var wheel in _wheels)
             {
-                WheelCollider wc = wheel.Item1;
-                Transform wheelT = wheel.Item2;
+                WheelCollider wc = wheel.wc;
+                Transform wheelT = wheel.mesh;
                 Transform mount = wc.transform;
                 // The fallback height is the wheel lowered along its suspension by the spring's
                 // target position, used when the ray hits nothing.
@@ -407,7 +407,7 @@ namespace ELNEVEX.MilitaryTruck
                             w.WriteValueSafe(mr);
                         }
                     },
-                          false, ulong.MaxValue);
+                          false);
                         
         }
 
@@ -710,7 +710,7 @@ namespace ELNEVEX.MilitaryTruck
                 Vector3 carried = transform.TransformPoint(_rideLocal);
                 // Nothing is moved when the truck did not move. Otherwise the player's yaw turns
                 // by the truck's yaw change, so a 10° turn of the truck turns him 10° too.
-                if ((carried - _rideWorld).sqrMagnitude > 1E-06f)
+                if ((carried - _rideWorld).sqrMagnitude > 1e-6f)
                 {
                     local.transform.position = carried + walked;
                     float turn = Mathf.DeltaAngle(_rideYaw, transform.eulerAngles.y);

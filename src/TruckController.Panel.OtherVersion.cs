@@ -45,7 +45,7 @@ namespace ELNEVEX.MilitaryTruck
                 }
                 case 8:
                     return Lang.T("Gun camera (" + OnOff(GunCamMode) + ") : [E]", "기관총 카메라 (" + OnOff(GunCamMode) + ") : [E]");
-                case 9:
+                case FlashSwitch:
                 {
                     // CeilToInt keeps the read-out at 1 until the flash is ready. For example,
                     // 12.3 s left shows 13 s.
@@ -261,7 +261,7 @@ namespace ELNEVEX.MilitaryTruck
                 }
                 // Returns before PlayPanelSound and SendPanel, because the flash reaches other
                 // clients through Msg.Flash rather than the panel state.
-                case 9: // FLASH: panel E hold
+                case FlashSwitch: // FLASH: panel E hold
                     if (Time.time < _flashReadyAt) return;
                     // Must come before DoFlash, because SetAlarm(false) zeroes _flashLeverUntil
                     // and DoFlash then sets it again for the lever swing.

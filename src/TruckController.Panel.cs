@@ -49,13 +49,13 @@ namespace ELNEVEX.MilitaryTruck
             switch (i)
             {
                 case 0:
-                    return Lang.T(("Monitor power (" + onoff(MonitorPower) + ") : [E]"), ("모니터 전원 (" + onoff(MonitorPower) + ") : [E]"));
+                    return Lang.T("Monitor power (" + onoff(MonitorPower) + ") : [E]", "모니터 전원 (" + onoff(MonitorPower) + ") : [E]");
                 case 1:
-                    return Lang.T(("< Previous on radar : [E]"), ("< " + "이전 레이더 대상 : [E]"));
+                    return Lang.T("< Previous on radar : [E]", "< 이전 레이더 대상 : [E]");
                 case 2:
-                    return Lang.T(("> Next on radar : [E]"), ("> " + "다음 레이더 대상 : [E]"));
+                    return Lang.T("> Next on radar : [E]", "> 다음 레이더 대상 : [E]");
                 case 3:
-                    return RadarFar ? Lang.T(("Radar: zoom in (near) : [E]"), ("레이더: 가까이 보기 : [E]")) : Lang.T(("Radar: zoom out (far) : [E]"), ("레이더: 멀리 보기 : [E]"));
+                    return RadarFar ? Lang.T("Radar: zoom in (near) : [E]", "레이더: 가까이 보기 : [E]") : Lang.T("Radar: zoom out (far) : [E]", "레이더: 멀리 보기 : [E]");
                 // Switches 4 to 7 stand for players 1 to 4, so for example switch 6 gives
                 // PlayerN(3). A seat with no player shows "nobody" instead of a name.
                 case 4: case 5: case 6: case 7:
@@ -66,7 +66,7 @@ namespace ELNEVEX.MilitaryTruck
                     }
                 case 8:
                     return Lang.T("Gun camera (" + onoff(GunCamMode) + ") : [E]", "기관총 카메라 (" + onoff(GunCamMode) + ") : [E]");
-                case 9:
+                case FlashSwitch:
                     // The remaining cooldown is rounded up for display. For example, 12.3 s left
                     // shows as 13; at or below zero the ready prompt appears.
                     float cd = _flashReadyAt - Time.time;
@@ -98,7 +98,7 @@ namespace ELNEVEX.MilitaryTruck
         /// </summary>
         private void PressPanel(int i)
         {
-            var entries = TruckController.RadarTargets;
+            var entries = RadarTargets;
             // With no radar entries, n is 0 and the previous/next cases do nothing, which avoids a
             // modulo by zero.
             int n = entries != null ? entries.Count : 0;
@@ -126,7 +126,7 @@ namespace ELNEVEX.MilitaryTruck
                         break;
                     }
                 case 8: GunCamMode = !GunCamMode; break;
-                case 9:
+                case FlashSwitch:
                     // A press during cooldown is ignored without any click.
                     if (Time.time < _flashReadyAt) return;
                     // Stops the alarm locally without sending. The flash message then carries the
@@ -274,7 +274,7 @@ namespace ELNEVEX.MilitaryTruck
                 _alarmAudio.Play();
                 // Keeps the flash lever pulled for the 2 s clip plus 0.6 s. Stopping resets it to
                 // 0 so the lever returns at once.
-                _flashLeverUntil = Time.time + 2f + 0.6f;
+                _flashLeverUntil = Time.time + FlashHoldTime + 0.6f;
             }
             else
             {
@@ -530,7 +530,6 @@ namespace ELNEVEX.MilitaryTruck
             return true;
         }
 
-        #region ────────────── drivable state machine ──────────────
         /// <summary>
         /// Seat 0 is the driver because BuildSeats adds it first.
         /// </summary>
@@ -538,7 +537,7 @@ namespace ELNEVEX.MilitaryTruck
         internal bool LocalSeated => _localSeat >= 0;
         internal bool LocalIsDriver => _localSeat == 0;
 
-        internal TruckController.Target CurrentTarget { get; private set; } = new TruckController.Target();
+        internal Target CurrentTarget { get; private set; } = new Target();
         private void RegisterDoor(string name, Transform t)
         {
             // Front doors are 0.745 m wide and rear doors 0.86 m. A name ending in "L" marks a
@@ -633,7 +632,5 @@ namespace ELNEVEX.MilitaryTruck
                 cruiserDoor != null ? cruiserDoor.clip?.name : "none"));
             FitControlsToCruiserDriver();
         }
-
-        #endregion
     }
 }

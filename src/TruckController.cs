@@ -138,9 +138,9 @@ namespace ELNEVEX.MilitaryTruck
 		private float _blindLevel;
 		private float _nextGiantLook;
 		private const float FireRate = 8f;
-		private const float HeatPerShot = 0.016666668f;
+		private const float HeatPerShot = 1f / 60f;
 		private const float CoolPerSecond = 0.2f;
-		private const float OverheatCoolPerSecond = 0.33333334f;
+		private const float OverheatCoolPerSecond = 1f / 3f;
 		private float _nextShot;
 		private float _recoil;
 		private int _shotCount;
@@ -590,7 +590,7 @@ namespace ELNEVEX.MilitaryTruck
 			// MakeMat can return null when the HDRP/Lit shader is not found; Visual then keeps the
 			// primitive's default material.
 			var tire = MakeMat(new Color(0.08f, 0.08f, 0.08f));
-			var rim = MakeMat(new Color(0.28235295f, 0.36078432f, 0.23529412f));
+			var rim = MakeMat(new Color(72f / 255f, 92f / 255f, 60f / 255f));
 
 			var glbWheels = new Dictionary<string, Transform>();
 			var parts = GlbModel.Get();

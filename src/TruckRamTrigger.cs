@@ -72,7 +72,7 @@ namespace ELNEVEX.MilitaryTruck
 
             // The query includes trigger colliders, and the hit count is capped by the buffer
             // length.
-            int n = Physics.OverlapBoxNonAlloc(center, half, _hits, t.rotation, 524288, QueryTriggerInteraction.Collide);
+            int n = Physics.OverlapBoxNonAlloc(center, half, _hits, t.rotation, 1 << 19, QueryTriggerInteraction.Collide);
             for (int i = 0; i < n; i++) Check(_hits[i]);
         }
 
@@ -148,7 +148,7 @@ namespace ELNEVEX.MilitaryTruck
 
             // An empty truck is handled on the server, where the local player is credited as the
             // hitter.
-            GameNetcodeStuff.PlayerControllerB hitter = _truck.Driver ?? TruckDebugSpawner.LocalPlayer;
+            PlayerControllerB hitter = _truck.Driver ?? TruckDebugSpawner.LocalPlayer;
 
             // Horizontal speed decides the case. Medium enemies need 15 m/s to be rammed, and all
             // others need 9 m/s.
