@@ -69,8 +69,8 @@ namespace ELNEVEX.MilitaryTruck
             _lockReady = lockReady;
             _body = p.transform;
             // Elbows point down and out, slightly back.
-            if (useLeft) Solve(_armL, left, down * 1.0f - side * 0.7f + back * 0.2f, rotL, twL, truck);
-            Solve(_armR, right, down * 1.0f + side * 0.7f + back * 0.2f, rotR, twR, truck);
+            if (useLeft) Solve(_armL, left, down - side * 0.7f + back * 0.2f, rotL, twL, truck);
+            Solve(_armR, right, down + side * 0.7f + back * 0.2f, rotR, twR, truck);
         }
 
         private class Arm { public Transform Upper, Lower, Hand; public bool HasCanon; public Quaternion Canon; }

@@ -21,12 +21,12 @@ namespace ELNEVEX.MilitaryTruck
             if (__instance != TruckDebugSpawner.LocalPlayer) return;
             if (!Plugin.UseRigIK.Value) return;
             TruckController t = TruckController.LocalDriven;
-            bool on = t != null && t.GetHandTargets(out Vector3 lPos, out Vector3 rPos);
+            bool on = t != null && t.GetHandTargets(out _, out _);
             // Runs one more frame after driving stops so the rig weights get dropped to zero.
             if (!on && !_active) return;
             Vector3 lp = Vector3.zero, rp = Vector3.zero;
-            // The out values from the check above are not definitely assigned when t is null, so
-            // they are fetched again here.
+            // Out values from the check above would not be definitely assigned when t is null, so
+            // the targets are fetched here.
             if (on) t.GetHandTargets(out lp, out rp);
             // Fraction of the remaining gap closed per frame; at 60 fps, 0.0167 × 12 ≈ 0.2. The
             // clamp keeps a long frame from overshooting past 1.

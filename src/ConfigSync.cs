@@ -27,11 +27,10 @@ namespace ELNEVEX.MilitaryTruck
             }
             TruckNet.Send(TruckNet.Msg.Config, (ref FastBufferWriter w) =>
             {
-                int cnt = list.Count;
                 // The count goes first, and Read loops on it.
-                w.WriteValueSafe(cnt);
+                w.WriteValueSafe(list.Count);
                 // Section, key and value must be written in the same order Read expects.
-                foreach (var e in list) { string a = e.Item1, b = e.Item2, c = e.Item3; w.WriteValueSafe(a, false); w.WriteValueSafe(b, false); w.WriteValueSafe(c, false); }
+                foreach (var (section, key, value) in list) { w.WriteValueSafe(section, false); w.WriteValueSafe(key, false); w.WriteValueSafe(value, false); }
             }, true, client);
         }
 

@@ -24,7 +24,7 @@ namespace ELNEVEX.MilitaryTruck
                 // contains "Light" or "Flare" is kept.
                 if (keepLights && (c is Light || c.GetType().Name.Contains("Light") || c.GetType().Name.Contains("Flare"))) continue;
                 bool isTrigger = c is InteractTrigger ||
-                                 ((c as Collider) != null && ((Collider)c).isTrigger) ||
+                                 (c is Collider col && col.isTrigger) ||
                                  c.gameObject.name.ToLowerInvariant().Contains("trigger");
                 if (isTrigger)
                 {

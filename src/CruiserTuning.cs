@@ -260,8 +260,8 @@ namespace ELNEVEX.MilitaryTruck
             // An unreadable turned node reuses the not-turned position, and then its rotation too.
             KeyTurnedFromNode = keyTurned != null ? Rel(seat, keyTurned.position) : KeyFromNode;
             // Stays identity when the not-turned node can't be read.
-            if (keyNotTurned != null) KeyRotFromNode = RelRot(seat, keyNotTurned.transform.rotation);
-            KeyTurnedRotFromNode = keyTurned != null ? RelRot(seat, keyTurned.transform.rotation) : KeyRotFromNode;
+            if (keyNotTurned != null) KeyRotFromNode = RelRot(seat, keyNotTurned.rotation);
+            KeyTurnedRotFromNode = keyTurned != null ? RelRot(seat, keyTurned.rotation) : KeyRotFromNode;
 
             // Without a gear stick animator, the offset is guessed from the wheel, and the
             // rotation and prefab stay unset.

@@ -355,7 +355,6 @@ namespace ELNEVEX.MilitaryTruck
                 Traverse.Create(_term).Field("modifyingText").SetValue(false);
                 Traverse.Create(_term).Field("currentText").SetValue(listed);
                 _lastScreen = listed;
-                return;
             }
         }
 

@@ -510,7 +510,7 @@ namespace ELNEVEX.MilitaryTruck{ internal partial class TruckController : MonoBe
                 // The offset is applied along the ship's up in elevator space.
                 Vector3 local=s.Pos+el.InverseTransformDirection(Vector3.up)*off;
                 g.transform.localPosition=local;
-                g.transform.rotation=Quaternion.Euler(g.itemProperties!=null?g.itemProperties.restingRotation:Vector3.zero)*Quaternion.identity;
+                g.transform.rotation=Quaternion.Euler(g.itemProperties!=null?g.itemProperties.restingRotation:Vector3.zero);
                 // The resting rotation comes first, then the spot's yaw about world up.
                 g.transform.Rotate(Vector3.up,s.Yaw,Space.World);
                 // Mark the item as already resting on the floor.

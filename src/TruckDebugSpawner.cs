@@ -75,7 +75,7 @@ namespace ELNEVEX.MilitaryTruck
             if (lp != null)
             {
                 TruckController handsTruck = TruckController.LocalHands;
-                bool handsOn = handsTruck != null && handsTruck.GetHandTargets(out Vector3 tL, out Vector3 tR);
+                bool handsOn = handsTruck != null && handsTruck.GetHandTargets(out _, out _);
                 Vector3 posL = Vector3.zero, posR = Vector3.zero;
                 if (handsOn)
                 {
@@ -112,7 +112,7 @@ namespace ELNEVEX.MilitaryTruck
 
             // Returns null instead of throwing when there is no "Interact" action, and both uses
             // below check for that.
-            UnityEngine.InputSystem.InputAction interact = InputSystem.actions?.FindAction("Interact", throwIfNotFound: false);
+            InputAction interact = InputSystem.actions?.FindAction("Interact", throwIfNotFound: false);
             if (interact != null && interact.WasPressedThisFrame()) { Truck.OnInteractPressed(lp); }
             if (interact != null && interact.WasReleasedThisFrame()) { Truck.OnInteractReleased(); }
         }

@@ -128,8 +128,7 @@ namespace ELNEVEX.MilitaryTruck
             FastBufferWriter writer = new FastBufferWriter(64, Allocator.Temp, 65536);
             try
             {
-                byte id = (byte)type;
-                writer.WriteValueSafe(id);
+                writer.WriteValueSafe((byte)type);
                 write?.Invoke(ref writer);
                 NetworkDelivery delivery = reliable
                     ? (writer.Length > 1000 ? NetworkDelivery.ReliableFragmentedSequenced : NetworkDelivery.ReliableSequenced)
@@ -407,8 +406,7 @@ namespace ELNEVEX.MilitaryTruck
         {
             Send(Msg.Door, (ref FastBufferWriter w) =>
             {
-                byte index = (byte)i;
-                w.WriteValueSafe(index);
+                w.WriteValueSafe((byte)i);
                 w.WriteValueSafe(open);
             }, true);
         }
@@ -542,10 +540,8 @@ namespace ELNEVEX.MilitaryTruck
         {
             Send(Msg.Crash, (ref FastBufferWriter w) =>
             {
-                byte setByte = (byte)set;
-                w.WriteValueSafe(setByte);
-                byte clipByte = (byte)clip;
-                w.WriteValueSafe(clipByte);
+                w.WriteValueSafe((byte)set);
+                w.WriteValueSafe((byte)clip);
                 w.WriteValueSafe(vol);
             }, true);
         }
