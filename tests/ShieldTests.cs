@@ -4,7 +4,7 @@ using GameNetcodeStuff;
 using UnityEngine;
 using Xunit;
 
-// Job 15: the dog, the giant (its grab and its sight) and the storm meet a player in the truck through the game's own methods the plugin patches;
+// The dog, the giant (its grab and its sight) and the storm meet a player in the truck through the game's own methods the plugin patches;
 // the grabs come from the enemies' collision relays touching the player on the physics steps.
 public class ShieldTests
 {

@@ -2,7 +2,7 @@ using ELNEVEX.MilitaryTruck;
 using UnityEngine;
 using Xunit;
 
-// Job 17 from the frame loop: a tree ahead of the moving truck breaks, the ship's magnet over it hangs it on and
+// From the frame loop: a tree ahead of the moving truck breaks, the ship's magnet over it hangs it on and
 // keeps it through the flight until a player pulls the magnet lever, and the ship leaving without the truck on its
 // magnet removes it.
 public class ShipTests
@@ -68,7 +68,7 @@ public class ShipTests
             ds.deliverVehiclePoint = new GameObject("HangPoint").transform;
             ds.deliverVehiclePoint.SetParent(ds.transform, false);
             ds.transform.position = new Vector3(10f, 12f, 5f);
-            // An order at the terminal arms the dropship for the HMMWV (job 2); the game then calls its delivery.
+            // An order at the terminal arms the dropship for the HMMWV; the game then calls its delivery.
             typeof(Plugin).Assembly.GetType("ELNEVEX.MilitaryTruck.HumveeShop")
                 .GetField("_viaDropship", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, true);
             ds.DeliverVehicleOnServer();

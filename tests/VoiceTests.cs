@@ -2,7 +2,7 @@ using GameNetcodeStuff;
 using UnityEngine;
 using Xunit;
 
-// Job 16: the game's voice pass, as the truck's frame loop calls it, with the local player seated.
+// The game's voice pass, as the truck's frame loop calls it, with the local player seated.
 public class VoiceTests
 {
     [Fact]
